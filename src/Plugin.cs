@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Logging;
+using HarmonyLib;
+using UnityEngine;
+
+namespace Stitchwork
+{
+    /// <summary>
+    /// The plug-in that the loader starts: it binds Stitchwork.cfg, settles the working folder,
+    /// applies the Harmony patches and starts the parts that run beside the game.
+    /// </summary>
+    [BepInPlugin(Guid, "Stitchwork", Version)]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string Guid = "Stitchwork";
+        public const string Version = "0.9.1";
+
+        public static Plugin Instance { get; private set; }
+        public new static ManualLogSource Logger { get; private set; }
+        public new static StitchworkConfig Config { get; private set; }
+        public static Harmony HarmonyInstance { get; private set; }
+
+        /// <summary>The plug-in's own folder, where the loader found its assembly.</summary>
+        public static string InstallPath { get; private set; }
+        /// <summary>The working folder: packs, dumps and reports live under it.</summary>
+        public static string BasePath { get; private set; }
+
+        /// <summary>The enabled packs' folders, in the order they apply.</summary>
+        public static List<string> PluginPackPaths { get; } = new List<string>();
+
+        public static bool ShowDevHub { get; set; }
+        public static int DevHubTab { get; set; }
+        public static bool ShowStatusOverlay => Config != null && Config.ShowStatusOverlay;
+
+        /// <summary>One of Stitchwork's own windows is open.</summary>
+        public static bool StitchworkUiOpen => ShowDevHub;
+        /// <summary>Stitchwork wants the pointer shown, whatever the game asks for.</summary>
+        public static bool CursorWanted => StitchworkUiOpen;
+
+        private void Awake()
+        {
+            Instance = this;
+            Logger = base.Logger;
+            Config = new StitchworkConfig(base.Config);
+
+            InstallPath = Path.GetDirectoryName(Info.Location);
+            BasePath = ResolveWorkingRoot();
+            Logger.LogInfo("[Stitchwork] " + Version + " working folder: " + BasePath);
+
+            HarmonyInstance = new Harmony(Guid);
+            HarmonyInstance.PatchAll(typeof(Plugin).Assembly);
+            Logger.LogInfo("[Stitchwork] " + Version + " loaded.");
+        }
+
+        /// <summary>
+        /// The folder a WorkingRootPath names: empty means the default beside the game, a relative
+        /// path is taken from the game's folder.
+        /// </summary>
+        public static string ConfiguredRoot(string raw)
+        {
+            raw = (raw ?? "").Trim();
+            if (raw.Length == 0) return Path.Combine(Paths.GameRootPath, "Stitchwork");
+            return Path.IsPathRooted(raw) ? raw : Path.Combine(Paths.GameRootPath, raw);
+        }
+
+        /// <summary>The configured root when it can be made and written; else the install folder.</summary>
+        private static string ResolveWorkingRoot()
+        {
+            string root = ConfiguredRoot(Config.WorkingRootPath);
+            string why = Usable(root);
+            if (why == null) return root;
+            Logger.LogWarning("[Stitchwork] The working folder " + root + " is not usable (" + why + "); the install folder stands in.");
+            return InstallPath;
+        }
+
+        /// <summary>Null when the folder exists or can be made and takes a file; else the reason.</summary>
+        private static string Usable(string root)
+        {
+            try
+            {
+                Directory.CreateDirectory(root);
+                string probe = Path.Combine(root, ".stitchwork-write-test");
+                File.WriteAllText(probe, "");
+                File.Delete(probe);
+                return null;
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is NotSupportedException)
+            {
+                return e.Message;
+            }
+        }
+
+        /// <summary>
+        /// Saves a new working folder for the next launch. Null when it was taken; otherwise the
+        /// reason it was refused, and the setting is left as it was.
+        /// </summary>
+        public static string SwitchWorkingRoot(string path)
+        {
+            string why = Usable(ConfiguredRoot(path));
+            if (why != null) return why;
+            Config.WorkingRootPath = (path ?? "").Trim();
+            Logger.LogInfo("[Stitchwork] Working folder set to " + ConfiguredRoot(path) + "; it takes effect on the next launch.");
+            return null;
+        }
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Stitchwork.Tests
+{
+    /// <summary>
+    /// Starts the plug-in once for every test, as the example host does: the loader's folders in a
+    /// fresh game folder, the log captured, the plug-in added by the loader, a scene loaded.
+    /// </summary>
+    public sealed class PluginFixture : IDisposable
+    {
+        public string GameRoot { get; }
+        public List<string> Log { get; } = new List<string>();
+
+        public PluginFixture()
+        {
+            GameRoot = Path.Combine(Path.GetTempPath(), "stitchwork-tests-" + Guid.NewGuid().ToString("N"));
+            Paths.SetRoot(GameRoot);
+            BepInEx.Logging.Logger.LogEvent += (_, e) => { lock (Log) Log.Add(e.ToString()); };
+            Chainloader.Start(typeof(Plugin));
+            SceneManager.LoadScene("Menu_Title");
+            StandInEngine.Tick(3);
+        }
+
+        public bool Logged(string part) { lock (Log) return Log.Exists(l => l.Contains(part)); }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(GameRoot, true); } catch (IOException) { }
+        }
+    }
+
+    [CollectionDefinition("Plugin")]
+    public sealed class PluginCollection : ICollectionFixture<PluginFixture> { }
+}
