@@ -1,5 +1,6 @@
 namespace Stitchwork.Handlers;
 
+using System.Collections.Generic;
 using System.Text;
 using Stitchwork.Util;
 using UnityEngine;

@@ -1,5 +1,6 @@
 namespace Stitchwork.Handlers;
 
+using System.Collections.Generic;
 using System.Collections;
 using Stitchwork.Util;
 using UnityEngine;

@@ -25,7 +25,7 @@ using UnityEngine.SceneManagement;
 
 namespace Stitchwork.Handlers;
 
-internal static partial class AnimationController
+public static partial class AnimationController
 {
     private static string SetAnchorByRename(string anchor)
     {

@@ -1,0 +1,192 @@
+// Stand-in for the game's own assembly (host program, not rebuilt): the game classes that src/
+// reads, patches or calls, with only those members. Bodies do the plain thing their names say so
+// that Harmony patches on them run and a run can drive them; none of the game's logic is here.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class GameManager : MonoBehaviour
+{
+    public static GameManager instance { get; set; }
+    public static GameManager UnsafeInstance => instance;
+    public bool isPaused { get; set; }
+    public PlayerData playerData => PlayerData.instance;
+    public class SceneLoadInfo { public string SceneName; public string EntryGateName; public bool IsFirstLevelForPlayer; }
+    public SceneLoad LastSceneLoad { get; set; }
+    public event Action<SceneLoadInfo> SceneTransitionBegan;
+    protected void Awake() { if (instance == null) instance = this; }
+}
+
+public class PlayerData
+{
+    private static PlayerData _instance;
+    public static PlayerData instance { get => _instance ??= new PlayerData(); set => _instance = value; }
+    public static bool HasInstance => _instance != null;
+    public bool isInvincible;
+    private readonly Dictionary<string, object> _vars = new Dictionary<string, object>();
+    public static event Action<string> OnUpdatedVariable;
+    public bool GetBool(string name) => _vars.TryGetValue(name, out var v) && v is bool b && b;
+    public void SetBool(string name, bool value) { _vars[name] = value; OnUpdatedVariable?.Invoke(name); }
+    public int GetInt(string name) => _vars.TryGetValue(name, out var v) && v is int i ? i : 0;
+    public void SetInt(string name, int value) { _vars[name] = value; OnUpdatedVariable?.Invoke(name); }
+    public void IncrementInt(string name) => SetInt(name, GetInt(name) + 1);
+    public void DecrementInt(string name) => SetInt(name, GetInt(name) - 1);
+    public string GetString(string name) => _vars.TryGetValue(name, out var v) ? v as string : null;
+    public void SetString(string name, string value) { _vars[name] = value; OnUpdatedVariable?.Invoke(name); }
+    public float GetFloat(string name) => _vars.TryGetValue(name, out var v) && v is float f ? f : 0f;
+    public void SetFloat(string name, float value) { _vars[name] = value; OnUpdatedVariable?.Invoke(name); }
+}
+
+public class HeroController : MonoBehaviour
+{
+    public static HeroController instance { get; set; }
+    public static HeroController UnsafeInstance => instance;
+    public PlayerData playerData => PlayerData.instance;
+    protected void Awake() { if (instance == null) instance = this; }
+}
+
+public class InputHandler : MonoBehaviour
+{
+    public static InputHandler UnsafeInstance { get; set; }
+    public static InputHandler Instance => UnsafeInstance;
+    public HeroActions inputActions { get; set; } = new HeroActions();
+    protected void Awake() { if (UnsafeInstance == null) UnsafeInstance = this; }
+    public void SetCursorVisible(bool value) { Cursor.visible = value; }
+}
+
+public class HeroActions : InControl.PlayerActionSet { }
+
+public class GameCameras : MonoBehaviour
+{
+    public static GameCameras instance { get; set; }
+    public static GameCameras SilentInstance => instance;
+    public SceneColorManager sceneColorManager { get; set; }
+    public CameraController cameraController { get; set; }
+    public Camera mainCamera { get; set; }
+    public Camera hudCamera { get; set; }
+    protected void Awake() { if (instance == null) instance = this; }
+}
+public class SceneColorManager : MonoBehaviour { }
+public class CameraController : MonoBehaviour
+{
+    public enum CameraMode { FROZEN, FOLLOWING, LOCKED, PANNING, FADEOUT, FADEIN, PREVIOUS }
+    public CameraMode mode { get; set; }
+}
+
+public class DialogueBox : MonoBehaviour
+{
+    public struct DialogueLine { public string Text; public bool IsPlayer; public string Event; }
+    public static List<DialogueLine> ParseTextForDialogueLines(string text)
+    {
+        var r = new List<DialogueLine>();
+        foreach (var l in (text ?? "").Split(new[] { "<page>" }, StringSplitOptions.None)) r.Add(new DialogueLine { Text = l });
+        return r;
+    }
+}
+public class ChangeFontByLanguage : MonoBehaviour { public void SetFont() { } }
+public class CollectableRelic : ScriptableObject { public AudioClip gramaphoneClip; }
+public class CollectionGramaphone : MonoBehaviour { public void Play(CollectableRelic relic) { } }
+public class AudioSourceMovingClips : MonoBehaviour { public AudioClip[] clips = new AudioClip[0]; protected void LateUpdate() { } }
+public class AtmosCue : ScriptableObject
+{
+    [Serializable] public class AtmosChannelInfo { public AudioClip clip; }
+    public AtmosChannelInfo[] channelInfos = new AtmosChannelInfo[0];
+}
+public class AudioManager : MonoBehaviour { public void BeginApplyAtmosCue(AtmosCue cue, float transitionTime) { } }
+public class OverrideNeedolinLoop : MonoBehaviour
+{
+    private static OverrideNeedolinLoop _current;
+    public static bool IsOverridden => _current != null;
+    public static void StartSyncedAudio(AudioSource source, AudioClip clip) { source.clip = clip; source.Play(); }
+}
+public class StagTravel : MonoBehaviour
+{
+    public CinematicVideoReference normalVideo, normalVideo30FPS, childrenVideo, childrenVideo30FPS;
+    public CinematicVideoReference GetVideoReference() => normalVideo;
+}
+public class CinematicVideoReference : ScriptableObject { public string VideoFileName; }
+public class ToolItem : ScriptableObject { public float PoisonHueShift => 0f; }
+public class TextMeshProFontFallback : MonoBehaviour { protected void OnChangedLanguage(TeamCherry.Localization.LanguageCode code) { } }
+public class SceneLoad
+{
+    public string TargetSceneName;
+    public static bool IsClearMemoryRequired() => false;
+    public static System.Collections.IEnumerator TryClearMemory(bool revertGlobalPool, bool unloadUnused) { yield break; }
+}
+public class NailImbuementConfig : ScriptableObject { public Color NailTintColor = Color.white; public Color ExtraSlashTintColor = Color.white; }
+public class HeroNailImbuement : MonoBehaviour { public NailImbuementConfig[] nailConfigs = new NailImbuementConfig[0]; }
+public class HeroAnimationController : MonoBehaviour { public tk2dSpriteAnimation windyAnimLib; }
+public class RandomAudioClipTable : ScriptableObject { public AudioClip[] clips = new AudioClip[0]; public int type; }
+public class SceneAdditiveLoadConditional : MonoBehaviour { private static List<SceneAdditiveLoadConditional> _additiveSceneLoads = new List<SceneAdditiveLoadConditional>(); }
+public class HeroExtraNailSlash : MonoBehaviour { protected void OnEnable() { } }
+public class NailAttackBase : MonoBehaviour { protected virtual void OnSlashStarting() { } }
+public class InventoryPaneFollowAudio : MonoBehaviour { public void FadeTo(float volume, float duration) { } }
+public class InventoryToolCrestSlot : MonoBehaviour { public void UpdateSlotDisplay(bool isOn) { } }
+public class LightBlurredBackground : MonoBehaviour { protected void OnCameraFovChanged(float fov) { } }
+public class MenuStyleUnlock : MonoBehaviour { public void Unlock() { } }
+public class PoisonTintBase : MonoBehaviour
+{
+    public void UpdatePoison() { }
+    protected virtual void SetFloat(int id, float value) { }
+}
+public class SplineRunner : MonoBehaviour { public void PlayLoop() { } }
+public static class GlobalSettings
+{
+    public class Gameplay : ScriptableObject
+    {
+        public static Color PoisonPouchTintColour => new Color(0.6f, 0.2f, 0.9f);
+        public static Color PoisonPouchHeroTintColour => new Color(0.6f, 0.2f, 0.9f);
+    }
+}
+public class PlayMakerFSM : MonoBehaviour
+{
+    public static void BroadcastEvent(string fsmEventName) { }
+    public string FsmName { get; set; } = "";
+    public void SendEvent(string eventName) { }
+}
+
+namespace GlobalEnums
+{
+    public enum HeroTransitionState { WAITING_TO_TRANSITION, EXITING_SCENE, WAITING_TO_ENTER_LEVEL, ENTERING_SCENE, DROPPING_DOWN }
+    public enum MapZone { NONE, TOWN, CLOVER }
+}
+namespace HutongGames.PlayMaker
+{
+    public class Fsm { public string Name { get; set; } = ""; }
+    public abstract class FsmStateAction { public Fsm Fsm { get; set; } public virtual void OnEnter() { } }
+}
+namespace UnityStandardAssets.ImageEffects
+{
+    public class ColorCorrectionCurves : MonoBehaviour { public float saturation = 1f; }
+    public class ColorCorrectionCurvesAnimator : MonoBehaviour
+    {
+        public ColorCorrectionCurves curves;
+        public bool getDurationFromCinematic;
+        protected void DoPlay() { }
+    }
+}
+namespace TeamCherry.Localization
+{
+    public enum LanguageCode { EN, DE, ES, FR, IT, JA, KO, PT, RU, ZH }
+    public static class Language
+    {
+        private static LanguageCode _current = LanguageCode.EN;
+        private static readonly Dictionary<string, Dictionary<string, string>> Sheets = new Dictionary<string, Dictionary<string, string>>();
+        public static LanguageCode CurrentLanguage() => _current;
+        public static void SwitchLanguage(LanguageCode code) { _current = code; }
+        public static IEnumerable<string> GetLanguages() => Enum.GetNames(typeof(LanguageCode));
+        public static IEnumerable<string> GetSheets() => Sheets.Keys;
+        public static IEnumerable<string> GetKeys(string sheet) => Sheets.TryGetValue(sheet, out var s) ? s.Keys : (IEnumerable<string>)new string[0];
+        public static bool Has(string key, string sheet) => Sheets.TryGetValue(sheet, out var s) && s.ContainsKey(key);
+        public static string Get(string key, string sheet) => Sheets.TryGetValue(sheet, out var s) && s.TryGetValue(key, out var v) ? v : "#!#" + key + "#!#";
+        /// <summary>Stand-in only: the game loads its sheets itself; a run puts a string in one.</summary>
+        public static void Set(string sheet, string key, string value) { if (!Sheets.TryGetValue(sheet, out var s)) Sheets[sheet] = s = new Dictionary<string, string>(); s[key] = value; }
+    }
+    public static class StringExtensions { public static string UnescapeXml(this string s) => System.Net.WebUtility.HtmlDecode(s ?? ""); }
+}
+namespace TeamCherry.NestedFadeGroup { public class NestedFadeGroupBase : MonoBehaviour { public float AlphaSelf { get; set; } = 1f; } }
+namespace TeamCherry.Cinematics { public class CinematicPlayer : MonoBehaviour { } }
+namespace TeamCherry.SharedUtils
+{
+    public static class Encryption { public static string Decrypt(string encryptedString) => encryptedString; }
+}
