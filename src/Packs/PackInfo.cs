@@ -13,7 +13,7 @@ using System.Linq;
 namespace Stitchwork.Packs
 {
     /// <summary>A pack: its manifest fields, its state and its conditions.</summary>
-    internal class PackInfo
+    public class PackInfo
     {
         public string Path { get; }
         public string Name { get; }
@@ -190,7 +190,7 @@ namespace Stitchwork.Packs
     }
 
     /// <summary>A set's player state: off, or on with its conditions.</summary>
-    internal sealed class SetUserState
+    public sealed class SetUserState
     {
         public bool Off { get; set; }
         /// <summary>Nothing that can change the render.</summary>

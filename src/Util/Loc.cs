@@ -1,0 +1,102 @@
+/*
+ * The interface's translations. Every shown string passes through T, written in English in the
+ * code; T looks it up in the table of the active language and falls back to the English. A key
+ * starting with '#' is an id whose English comes as the second argument. Key marks a string for
+ * translation without translating it, for text that is stored and translated when shown.
+ * Tables are lang/<code>.yml beside the plug-in, read by LocFile. The active language is the
+ * GUI/UILanguage setting, or the game's language for "auto"; a change of it, seen by the next T,
+ * reloads the table and bumps Generation so that built windows know to rebuild their text.
+ */
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+
+namespace Stitchwork.Util;
+
+internal static class Loc
+{
+    private static Dictionary<string, string> _table = new(StringComparer.Ordinal);
+    private static string _loadedCode;
+
+    /// <summary>Counts language changes; starts at 1 so a window built under 0 is stale.</summary>
+    public static int Generation { get; private set; } = 1;
+
+    /// <summary>The folder of the shipped tables.</summary>
+    public static string LangDir => Path.Combine(Plugin.InstallPath ?? "", "lang");
+
+    /// <summary>The language in use: the setting, or the game's language for "auto"; lower case.</summary>
+    public static string ActiveCode
+    {
+        get
+        {
+            string set = Plugin.Config?.UILanguage;
+            if (string.IsNullOrWhiteSpace(set) || set.Equals("auto", StringComparison.OrdinalIgnoreCase))
+            {
+                try { return TeamCherry.Localization.Language.CurrentLanguage().ToString().ToLowerInvariant(); }
+                catch (Exception) { return "en"; }
+            }
+            return set.Trim().ToLowerInvariant();
+        }
+    }
+
+    /// <summary>The text for the active language, or <paramref name="text"/> itself.</summary>
+    public static string T(string text) => T(text, null);
+
+    /// <summary>
+    /// For an id ("#doctor.kind-audio") the English is <paramref name="english"/>; for plain
+    /// English text the second argument is a note for translators and is not shown.
+    /// </summary>
+    public static string T(string text, string english)
+    {
+        if (text == null) return null;
+        Refresh();
+        if (_table.TryGetValue(text, out string s) && s.Length > 0) return s;
+        return text.StartsWith("#", StringComparison.Ordinal) && english != null ? english : text;
+    }
+
+    /// <summary>Marks English text for the tables and returns it untranslated.</summary>
+    public static string Key(string text, string note = null) => text;
+
+    /// <summary>The language's own name where the culture is known, else the code.</summary>
+    public static string NativeName(string code)
+    {
+        if (string.IsNullOrEmpty(code)) return code;
+        try
+        {
+            var c = CultureInfo.GetCultureInfo(code);
+            return c.CultureTypes.HasFlag(CultureTypes.UserCustomCulture) || c.NativeName.Length == 0 ? code
+                : char.ToUpper(c.NativeName[0], c) + c.NativeName.Substring(1);
+        }
+        catch (CultureNotFoundException) { return code; }
+    }
+
+    /// <summary>English, then every language that has a table, sorted.</summary>
+    public static List<string> DiscoverLanguages()
+    {
+        var codes = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
+        if (Directory.Exists(LangDir))
+            foreach (string f in Directory.GetFiles(LangDir, "*.yml")) codes.Add(Path.GetFileNameWithoutExtension(f).ToLowerInvariant());
+        codes.Remove("en");
+        var all = new List<string> { "en" };
+        all.AddRange(codes);
+        return all;
+    }
+
+    private static void Refresh()
+    {
+        string code = ActiveCode;
+        if (code == _loadedCode) return;
+        _loadedCode = code;
+        var table = new Dictionary<string, string>(StringComparer.Ordinal);
+        string file = Path.Combine(LangDir, code + ".yml");
+        if (code != "en" && File.Exists(file))
+        {
+            try { foreach (var e in LocFile.Read(file)) table[e.Key] = e.Value; }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            { Plugin.Logger.LogWarning("[Loc] Cannot read " + file + ": " + ex.Message); }
+        }
+        _table = table;
+        Generation++;
+    }
+}
