@@ -52,6 +52,7 @@ namespace Stitchwork
 
             HarmonyInstance = new Harmony(Guid);
             HarmonyInstance.PatchAll(typeof(Plugin).Assembly);
+            Handlers.SceneLoadGuard.ApplyPatches(HarmonyInstance);
             Logger.LogInfo("[Stitchwork] " + Version + " loaded.");
         }
 

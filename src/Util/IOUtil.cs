@@ -341,7 +341,7 @@ namespace Stitchwork.Util
         /// Returns baseName unchanged and null when no recognized tag is present
         /// (e.g. "email@host" is not a tag).
         /// </summary>
-        public static (string baseName, string anchor) ParseAnchorTag(string baseName)
+        public static (string Name, string Anchor) ParseAnchorTag(string baseName)
         {
             if (string.IsNullOrEmpty(baseName)) return (baseName, null);
             // Only the last '@' counts. For example, "a@b@r" gives ("a@b", "right-center").

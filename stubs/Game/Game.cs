@@ -11,7 +11,7 @@ public class GameManager : MonoBehaviour
     public static GameManager UnsafeInstance => instance;
     public bool isPaused { get; set; }
     public PlayerData playerData => PlayerData.instance;
-    public class SceneLoadInfo { public string SceneName; public string EntryGateName; public bool IsFirstLevelForPlayer; }
+    public class SceneLoadInfo { public string SceneName; public string EntryGateName; public bool IsFirstLevelForPlayer; public bool EntrySkip; }
     public SceneLoad LastSceneLoad { get; set; }
     public event Action<SceneLoadInfo> SceneTransitionBegan;
     protected void Awake() { if (instance == null) instance = this; }
@@ -19,6 +19,8 @@ public class GameManager : MonoBehaviour
 
 public class PlayerData
 {
+    public string CurrentCrestID = "Hunter";
+    public int nailUpgrades;
     private static PlayerData _instance;
     public static PlayerData instance { get => _instance ??= new PlayerData(); set => _instance = value; }
     public static bool HasInstance => _instance != null;
@@ -117,7 +119,18 @@ public class NailImbuementConfig : ScriptableObject { public Color NailTintColor
 public class HeroNailImbuement : MonoBehaviour { public NailImbuementConfig[] nailConfigs = new NailImbuementConfig[0]; }
 public class HeroAnimationController : MonoBehaviour { public tk2dSpriteAnimation windyAnimLib; }
 public class RandomAudioClipTable : ScriptableObject { public AudioClip[] clips = new AudioClip[0]; public int type; }
-public class SceneAdditiveLoadConditional : MonoBehaviour { private static List<SceneAdditiveLoadConditional> _additiveSceneLoads = new List<SceneAdditiveLoadConditional>(); }
+public class SceneAdditiveLoadConditional : MonoBehaviour
+{
+    private static List<SceneAdditiveLoadConditional> _additiveSceneLoads = new List<SceneAdditiveLoadConditional>();
+    public string SceneNameToLoad = "";
+    protected void Awake() { _additiveSceneLoads.Add(this); }
+    /// <summary>Unloads the additive scenes of the loaders in the given scene; reads each loader's scene.</summary>
+    public static void Unload(string sceneName, bool force)
+    {
+        foreach (var c in _additiveSceneLoads.ToArray())
+            if (c.gameObject.scene.name == sceneName || force) UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(c.SceneNameToLoad);
+    }
+}
 public class HeroExtraNailSlash : MonoBehaviour { protected void OnEnable() { } }
 public class NailAttackBase : MonoBehaviour { protected virtual void OnSlashStarting() { } }
 public class InventoryPaneFollowAudio : MonoBehaviour { public void FadeTo(float volume, float duration) { } }
@@ -140,6 +153,7 @@ public static class GlobalSettings
 }
 public class PlayMakerFSM : MonoBehaviour
 {
+    public HutongGames.PlayMaker.FsmTransition[] FsmGlobalTransitions { get; set; } = new HutongGames.PlayMaker.FsmTransition[0];
     public static void BroadcastEvent(string fsmEventName) { }
     public string FsmName { get; set; } = "";
     public void SendEvent(string eventName) { }
@@ -153,6 +167,7 @@ namespace GlobalEnums
 namespace HutongGames.PlayMaker
 {
     public class Fsm { public string Name { get; set; } = ""; }
+    public class FsmTransition { public string EventName { get; set; } = ""; }
     public abstract class FsmStateAction { public Fsm Fsm { get; set; } public virtual void OnEnter() { } }
 }
 namespace UnityStandardAssets.ImageEffects
@@ -189,4 +204,35 @@ namespace TeamCherry.Cinematics { public class CinematicPlayer : MonoBehaviour {
 namespace TeamCherry.SharedUtils
 {
     public static class Encryption { public static string Decrypt(string encryptedString) => encryptedString; }
+}
+
+public static class CheatManager
+{
+    public enum InvincibilityStates { Off, TestInvincible, FullInvincible, PreventDeath }
+    public static InvincibilityStates Invincibility { get; set; }
+}
+public static class HudCanvas { public static bool IsVisible { get; set; } = true; }
+public class BindOrbHudFrame : MonoBehaviour
+{
+    private object currentFrameCrest;
+    private GameObject reaperModeEffect;
+}
+public class SilkChunk : MonoBehaviour { }
+public class SilkSpool : MonoBehaviour
+{
+    public static SilkSpool Instance { get; set; }
+    private bool hasDrawnSpool;
+    private List<SilkChunk> silkChunks = new List<SilkChunk>();
+    private SilkChunk partsChunk;
+    private bool wasUsingChunk;
+}
+public class TransitionPoint : MonoBehaviour
+{
+    public static List<TransitionPoint> TransitionPoints { get; } = new List<TransitionPoint>();
+    protected void Awake() { TransitionPoints.Add(this); }
+    protected void OnDestroy() { TransitionPoints.Remove(this); }
+}
+public static class ObjectPoolExtensions
+{
+    public static void Recycle(this GameObject obj) { if (obj != null) obj.SetActive(false); }
 }

@@ -177,8 +177,11 @@ namespace UnityEngine
         {
             if (_destroyed) return;
             foreach (Transform child in transform.Cast<Transform>().ToList()) child.gameObject.DestroyNow();
-            foreach (var c in components.ToList()) c.DestroyNow();
-            transform.SetParent(null, false);
+            // The transform goes last: the other components still reach the hierarchy while they go.
+            foreach (var c in components.Skip(1).Reverse().ToList()) c.DestroyNow();
+            var t = transform;
+            t.SetParent(null, false);
+            t.DestroyNow();
             base.DestroyNow();
         }
     }

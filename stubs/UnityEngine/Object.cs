@@ -120,7 +120,8 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject _gameObject;
-        public GameObject gameObject => _gameObject;
+        /// <summary>Throws on a destroyed component, as the engine does.</summary>
+        public GameObject gameObject => _destroyed ? throw new MissingReferenceException("The object of type '" + GetType().Name + "' has been destroyed.") : _gameObject;
         public Transform transform => _gameObject?.transform;
         public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
         public new string name { get => _gameObject != null ? _gameObject.name : base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
@@ -295,4 +296,9 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
         public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type);
     }
+}
+
+namespace UnityEngine
+{
+    public class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) { } }
 }
