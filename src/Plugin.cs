@@ -5,6 +5,7 @@ using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Stitchwork
 {
@@ -53,6 +54,8 @@ namespace Stitchwork
             HarmonyInstance = new Harmony(Guid);
             HarmonyInstance.PatchAll(typeof(Plugin).Assembly);
             Handlers.SceneLoadGuard.ApplyPatches(HarmonyInstance);
+            Util.DumpSaveGuard.ApplyPatches(HarmonyInstance);
+            SceneManager.sceneLoaded += (scene, _) => Util.DumpSaveGuard.OnSceneLoaded(scene.name);
             Logger.LogInfo("[Stitchwork] " + Version + " loaded.");
         }
 

@@ -15,6 +15,22 @@ public class GameManager : MonoBehaviour
     public SceneLoad LastSceneLoad { get; set; }
     public event Action<SceneLoadInfo> SceneTransitionBegan;
     protected void Awake() { if (instance == null) instance = this; }
+    /// <summary>Stand-in only: how many writes reached the save, so a run can see one was made or blocked.</summary>
+    public int SaveWrites;
+    public void SaveGame(int saveSlot, Action<bool> callback) { SaveWrites++; callback?.Invoke(true); }
+    public void SaveGame(Action<bool> callback) => SaveGame(0, callback);
+    public void SetStatusRecordInt(string key, int value) { SaveWrites++; }
+    public void SaveStatusRecords() { SaveWrites++; }
+    public void CreateRestorePoint(string name, bool fromMenu, Action<bool> callback) { SaveWrites++; callback?.Invoke(true); }
+    public void SaveGameData(int saveSlot, object data, bool withAutoSave, Action<bool> callback) { SaveWrites++; callback?.Invoke(true); }
+}
+public class AchievementHandler : MonoBehaviour
+{
+    public void AwardAchievementToPlayer(string key) { }
+    public void QueueAchievement(string key) { }
+    public void AwardQueuedAchievements() { }
+    public void UpdateAchievementProgress(string key, int value, int max) { }
+    public void QueueAchievementProgress(string key, int value, int max) { }
 }
 
 public class PlayerData

@@ -9,6 +9,7 @@ using System.IO;
 namespace UnityEngine.Rendering
 {
     public enum CameraEvent { BeforeDepthTexture, AfterDepthTexture, BeforeForwardOpaque = 6, AfterForwardOpaque = 7, BeforeImageEffects = 12, AfterImageEffects = 13, AfterEverything = 14, BeforeForwardAlpha = 16, AfterForwardAlpha = 17 }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Metal = 16, Vulkan = 21 }
     public enum BuiltinRenderTextureType { None = 0, CurrentActive = 1, CameraTarget = 2 }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }

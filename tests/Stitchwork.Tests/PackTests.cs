@@ -55,3 +55,61 @@ public class PackTests
         Object.DestroyImmediate(live.gameObject);
     }
 }
+
+[Collection("Plugin")]
+public class PackCreationAndGuardTests
+{
+    private readonly PluginFixture _fx;
+    public PackCreationAndGuardTests(PluginFixture fx) { _fx = fx; }
+
+    [Fact]
+    public void ANewPackGetsItsFolderAndManifestInThePacksFolder()
+    {
+        string packs = System.IO.Path.Combine(_fx.GameRoot, "MyPacks");
+        Plugin.Config.GlobalPacksPath = packs;
+        try
+        {
+            string made = PackCreator.Create("  My: Skin ", "Ann", out string error);
+            Assert.Null(error);
+            string manifest = System.IO.File.ReadAllText(System.IO.Path.Combine(made, "pack.json"));
+            var json = Newtonsoft.Json.Linq.JObject.Parse(manifest);
+            Assert.Equal("My: Skin", (string)json["name"]);
+            Assert.Equal("Ann", (string)json["author"]);
+            Assert.Equal("0.1.0", (string)json["version"]);
+            Assert.StartsWith(packs, made);
+
+            Assert.Null(PackCreator.Create("My: Skin", null, out error));
+            Assert.Contains("already has a folder", error);
+            Assert.Null(PackCreator.Create(" ... ", null, out error));
+            Assert.Equal("Give the pack a name.", error);
+        }
+        finally { Plugin.Config.GlobalPacksPath = ""; }
+    }
+
+    [Fact]
+    public void TheDumpGuardBlocksSavesUntilTheTitleScreen()
+    {
+        var gm = new GameObject("GameManager").AddComponent<GameManager>();
+        Object.DontDestroyOnLoad(gm.gameObject);
+        bool answered = false;
+        gm.SaveGame(0, ok => answered = ok);
+        Assert.Equal(1, gm.SaveWrites);
+
+        Stitchwork.Util.DumpSaveGuard.Engage();
+        answered = false;
+        gm.SaveGame(0, ok => answered = ok);
+        gm.SetStatusRecordInt("RecPermadeathMode", 1);
+        Assert.Equal(1, gm.SaveWrites);
+        Assert.True(answered);           // a blocked save still answers its callback
+
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Tut_01");
+        StandInEngine.Tick();
+        gm.SaveGame(0, null);
+        Assert.Equal(1, gm.SaveWrites);
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title");
+        StandInEngine.Tick();
+        gm.SaveGame(0, null);
+        Assert.Equal(2, gm.SaveWrites);
+        Object.DestroyImmediate(gm.gameObject);
+    }
+}
