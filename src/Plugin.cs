@@ -56,7 +56,19 @@ namespace Stitchwork
             Handlers.SceneLoadGuard.ApplyPatches(HarmonyInstance);
             Util.DumpSaveGuard.ApplyPatches(HarmonyInstance);
             SceneManager.sceneLoaded += (scene, _) => Util.DumpSaveGuard.OnSceneLoaded(scene.name);
+            Packs.PackManager.ReloadAll("start");
+            Util.WorkingRootMigration.Detect();
+            RulesWatcher = new Watchers.RulesFileWatcher();
             Logger.LogInfo("[Stitchwork] " + Version + " loaded.");
+        }
+
+        /// <summary>Watches the enabled packs' conditions.json and Sets folders.</summary>
+        internal static Watchers.RulesFileWatcher RulesWatcher { get; private set; }
+
+        private void Update()
+        {
+            Util.WorkingRootMigration.PollReloadRequest();
+            Watchers.RulesFileWatcher.Tick();
         }
 
         /// <summary>

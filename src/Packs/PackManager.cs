@@ -1,0 +1,192 @@
+/*
+ * The list of packs. ReloadAll scans the packs folder (PackLayout.GlobalPacksRoot), the
+ * Customizer folder and the plug-ins folder, where a plug-in carries its pack in a Stitchwork or
+ * Patchwork subfolder (Plugin.PluginPackPaths). A pack folder's content is its Stitchwork
+ * subfolder, described by its pack.json; a folder without one is counted in SkippedFolders. The
+ * player's order, enabled packs and switched-off sets are kept by pack identity (StableId) in
+ * packs.json in the working folder, so they survive a renamed folder. AllPacks is highest first;
+ * each pack's conditions.json and Sets are read and bound in one rule scope.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Stitchwork.Util;
+
+namespace Stitchwork.Packs
+{
+    internal static class PackManager
+    {
+        /// <summary>Every pack found, highest first, enabled or not.</summary>
+        public static List<PackInfo> AllPacks { get; } = new List<PackInfo>();
+
+        /// <summary>The content folders of the enabled packs, highest first.</summary>
+        public static IEnumerable<string> ActivePackPaths => AllPacks.Where(p => p.IsEnabled).Select(p => p.Path).ToList();
+
+        /// <summary>Folders in the packs folder that hold no pack.</summary>
+        public static int SkippedFolders { get; private set; }
+
+        /// <summary>Stitchwork's own conditions, which every pack may name.</summary>
+        public static RuleRegistry BuiltInRules { get; } = RuleRegistry.Parse("{}", "built-in");
+
+        /// <summary>A full reload is being applied; ReloadCoordinator ends it.</summary>
+        public static bool SwitchPending { get; private set; }
+        private static readonly Stopwatch SwitchClock = new Stopwatch();
+
+        private static string StateFile => Path.Combine(Plugin.BasePath, "packs.json");
+
+        public static void ReloadAll(string reason)
+        {
+            var saved = ReadState();
+            var found = new List<PackInfo>();
+            SkippedFolders = 0;
+
+            Plugin.PluginPackPaths.Clear();
+            if (Directory.Exists(Paths.PluginPath))
+                foreach (string dir in Directory.GetDirectories(Paths.PluginPath))
+                    foreach (string inner in new[] { "Stitchwork", "Patchwork" })
+                        if (Directory.Exists(Path.Combine(dir, inner))) { Plugin.PluginPackPaths.Add(Path.Combine(dir, inner)); break; }
+            foreach (string content in Plugin.PluginPackPaths) found.Add(Read(content, PackSource.Plugin));
+
+            string root = PackLayout.GlobalPacksRoot;
+            if (Directory.Exists(root))
+                foreach (string dir in Directory.GetDirectories(root).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
+                {
+                    string content = Path.Combine(dir, "Stitchwork");
+                    if (Directory.Exists(content)) found.Add(Read(content, PackSource.Global));
+                    else if (PackLayout.LooksLikeCustomizerSkin(dir)) { PackLayout.RegisterMarkerRoot(dir); found.Add(Read(dir, PackSource.Customizer)); }
+                    else SkippedFolders++;
+                }
+            if (Directory.Exists(PackLayout.CustomizerRoot))
+                foreach (string dir in Directory.GetDirectories(PackLayout.CustomizerRoot))
+                    if (PackLayout.LooksLikeCustomizerSkin(dir)) found.Add(Read(dir, PackSource.Customizer));
+
+            // Saved packs keep their place and state; new ones go on top, enabled.
+            AllPacks.Clear();
+            AllPacks.AddRange(found.Where(p => !saved.ContainsKey(p.StableId)));
+            foreach (var p in AllPacks) p.IsEnabled = true;
+            foreach (var (id, state) in saved.OrderBy(kv => kv.Value.Order))
+            {
+                var p = found.FirstOrDefault(f => f.StableId == id && !AllPacks.Contains(f));
+                if (p == null) continue;
+                p.IsEnabled = state.Enabled;
+                foreach (string set in state.Off) p.SetStates[set] = new SetUserState { Off = true };
+                AllPacks.Add(p);
+            }
+            ReloadRulesFromDisk();
+            Plugin.RulesWatcher?.RebuildWatchers();
+            SaveState();
+            Plugin.Logger.LogInfo($"[Packs] {AllPacks.Count} pack(s), {AllPacks.Count(p => p.IsEnabled)} enabled ({reason}).");
+        }
+
+        /// <summary>Reads the packs again and starts a switch that the reload coordinator ends.</summary>
+        public static void TriggerFullReload()
+        {
+            ReloadAll("full reload");
+            SwitchPending = true;
+            SwitchClock.Restart();
+        }
+
+        public static void RestartSwitchClock() => SwitchClock.Restart();
+
+        public static void EndSwitch()
+        {
+            if (!SwitchPending) return;
+            SwitchPending = false;
+            Plugin.Logger.LogInfo($"[Packs] Switch applied in {SwitchClock.ElapsedMilliseconds} ms.");
+        }
+
+        /// <summary>Whether the player switched the set off in the pack at this path.</summary>
+        public static bool SetSwitchedOff(string packPath, string set)
+        {
+            var p = AllPacks.FirstOrDefault(x => IOUtil.SamePath(x.Path, packPath));
+            return p != null && set != null && p.SetStates.TryGetValue(set, out var s) && s.Off;
+        }
+
+        /// <summary>The global conditions of the enabled packs, highest first, over the built-in ones.</summary>
+        public static RuleScope CurrentRuleScope() =>
+            RuleScope.Build(BuiltInRules, AllPacks.Where(p => p.IsEnabled).Select(p => (p.Name, p.Rules?.Registry)));
+
+        public static void ReloadRulesFromDisk()
+        {
+            foreach (var p in AllPacks)
+                p.Rules = p.Source == PackSource.Customizer ? null : PackRules.Load(p.Path);
+            var scope = CurrentRuleScope();
+            foreach (var p in AllPacks) p.Rules?.Bind(scope, p.Name);
+        }
+
+        /// <summary>A top-level string of a JSON object, or null when the text or the key is not there.</summary>
+        public static string ParseJsonString(string json, string key)
+        {
+            try { return JObject.Parse(json)[key] is JValue v && v.Type == JTokenType.String ? (string)v : null; }
+            catch (JsonException) { return null; }
+        }
+
+        /// <summary>The name of the pack at this path, or the folder's name.</summary>
+        public static string GetPackName(string packPath)
+        {
+            var p = AllPacks.FirstOrDefault(x => IOUtil.SamePath(x.Path, packPath));
+            if (p != null) return p.DisplayName;
+            string leaf = Path.GetFileName(packPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            return string.Equals(leaf, "Stitchwork", StringComparison.OrdinalIgnoreCase)
+                ? Path.GetFileName(Path.GetDirectoryName(packPath.TrimEnd(Path.DirectorySeparatorChar))) : leaf;
+        }
+
+        private static PackInfo Read(string content, PackSource source)
+        {
+            JObject man = null;
+            string file = Path.Combine(content, "pack.json");
+            if (File.Exists(file))
+            {
+                try { man = JObject.Parse(File.ReadAllText(file)); }
+                catch (Exception e) when (e is JsonException || e is IOException)
+                { Plugin.Logger.LogWarning($"[Packs] {file} cannot be read: {e.Message}"); }
+            }
+            string Field(string k) => man?[k] is JValue v && v.Type == JTokenType.String ? (string)v : null;
+            string folder = source == PackSource.Customizer ? Path.GetFileName(content) : Path.GetFileName(Path.GetDirectoryName(content));
+            return new PackInfo(content, Field("name") ?? folder, source, Field("author"), Field("version"), Field("description"), Field("cover"))
+            {
+                Stats = PackStats.Scan(content),
+            };
+        }
+
+        private sealed class SavedState { public int Order; public bool Enabled; public List<string> Off = new List<string>(); }
+
+        private static Dictionary<string, SavedState> ReadState()
+        {
+            var r = new Dictionary<string, SavedState>();
+            try
+            {
+                if (!File.Exists(StateFile)) return r;
+                int i = 0;
+                foreach (JObject o in JArray.Parse(File.ReadAllText(StateFile)).OfType<JObject>())
+                {
+                    string id = (string)o["id"];
+                    if (id == null || r.ContainsKey(id)) continue;
+                    r[id] = new SavedState { Order = i++, Enabled = (bool?)o["enabled"] ?? true, Off = o["off"]?.Values<string>().ToList() ?? new List<string>() };
+                }
+            }
+            catch (Exception e) when (e is JsonException || e is IOException || e is InvalidCastException)
+            { Plugin.Logger.LogWarning($"[Packs] {StateFile} cannot be read; packs keep their defaults: {e.Message}"); }
+            return r;
+        }
+
+        /// <summary>Writes the order, enabled packs and switched-off sets.</summary>
+        public static void SaveState()
+        {
+            var a = new JArray(AllPacks.Select(p => new JObject
+            {
+                ["id"] = p.StableId,
+                ["enabled"] = p.IsEnabled,
+                ["off"] = new JArray(p.SetStates.Where(kv => kv.Value.Off).Select(kv => kv.Key)),
+            }));
+            try { File.WriteAllText(StateFile, a.ToString()); }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            { Plugin.Logger.LogWarning($"[Packs] {StateFile} cannot be written: {e.Message}"); }
+        }
+    }
+}
