@@ -17,6 +17,8 @@ namespace Stitchwork
         static bool ShiftHeld => Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
         static bool AltHeld => Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
 
+        public bool HasModifier => Ctrl || Shift || Alt;
+
         /// <summary>The key went down this frame with exactly its modifiers held.</summary>
         public bool Down => Key != KeyCode.None && Input.GetKeyDown(Key) && Ctrl == CtrlHeld && Shift == ShiftHeld && Alt == AltHeld;
 

@@ -51,7 +51,7 @@ namespace Stitchwork.GUI
     /// back until 17000 ms.
     /// </summary>
     static readonly Stopwatch QuietClock = Stopwatch.StartNew();
-    private static Color Lamp(int tab) => GUIHelper.TabIdentity[tab].lamp;
+    private static Color Lamp(int tab) => GUIHelper.TabIdentity[tab].ink;
 
     private static Color Graphics => Lamp(2);
 

@@ -32,6 +32,7 @@ namespace UnityEngine.Rendering
         public void Blit(RenderTargetIdentifier src, RenderTargetIdentifier dest, Material mat) { }
         public void Blit(RenderTargetIdentifier src, RenderTargetIdentifier dest, Material mat, int pass) { }
         public void Blit(Texture src, RenderTargetIdentifier dest, Material mat) { }
+        public void Blit(RenderTargetIdentifier src, RenderTargetIdentifier dest, Vector2 scale, Vector2 offset) { }
         public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer = 0, FilterMode filter = FilterMode.Point, RenderTextureFormat format = RenderTextureFormat.Default) { }
         public void ReleaseTemporaryRT(int nameID) { }
         public void SetRenderTarget(RenderTargetIdentifier rt) { }

@@ -302,3 +302,17 @@ namespace UnityEngine
 {
     public class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) { } }
 }
+
+namespace UnityEngine
+{
+    /// <summary>Finds loaded objects; the stand-in loads nothing from disk.</summary>
+    public static class Resources
+    {
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object { lock (Object.Live) return Object.Live.OfType<T>().Where(o => !o._destroyed).ToArray(); }
+        public static Object[] FindObjectsOfTypeAll(Type type) { lock (Object.Live) return Object.Live.Where(o => type.IsInstanceOfType(o) && !o._destroyed).ToArray(); }
+        public static T Load<T>(string path) where T : Object => null;
+        public static T GetBuiltinResource<T>(string path) where T : Object => null;
+        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
+        public static void UnloadAsset(Object assetToUnload) { }
+    }
+}

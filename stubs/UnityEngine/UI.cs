@@ -368,6 +368,7 @@ namespace UnityEngine.UI
         public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => color = useAlpha ? targetColor : new Color(targetColor.r, targetColor.g, targetColor.b, color.a);
         public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => color = new Color(color.r, color.g, color.b, alpha);
         public virtual bool Raycast(Vector2 sp, Camera eventCamera) => isActiveAndEnabled && raycastTarget;
+        public Rect GetPixelAdjustedRect() => rectTransform != null ? rectTransform.rect : new Rect();
         protected virtual void OnPopulateMesh(VertexHelper vh) { vh.Clear(); }
         protected virtual void UpdateGeometry() { }
         /// <summary>Stand-in only: runs OnPopulateMesh and the mesh modifiers once, as a canvas rebuild would.</summary>
@@ -469,7 +470,6 @@ namespace UnityEngine.UI
         private string StripTags(string s) => supportRichText ? System.Text.RegularExpressions.Regex.Replace(s ?? "", "<[^>]+>", "") : s;
     }
 
-    public enum Transition { None, ColorTint, SpriteSwap, Animation }
     public struct ColorBlock
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor; public float colorMultiplier, fadeDuration;
@@ -488,6 +488,7 @@ namespace UnityEngine.UI
     }
     public class Selectable : EventSystems.UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
         public static List<Selectable> allSelectablesArray => new List<Selectable>(Object.FindObjectsOfType<Selectable>());
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public Transition transition { get; set; } = Transition.ColorTint;
@@ -636,6 +637,7 @@ namespace UnityEngine.UI
             if (send) onValueChanged.Invoke(value);
         }
         public Text textComponent { get; set; }
+        protected TextGenerator cachedInputTextGenerator { get; } = new TextGenerator();
         public Graphic placeholder { get; set; }
         public ContentType contentType { get; set; }
         public InputType inputType { get; set; }
@@ -722,6 +724,35 @@ namespace UnityEngine.UI
     {
         public RectOffset padding { get; set; } = new RectOffset();
         public TextAnchor childAlignment { get; set; }
+        protected RectTransform rectTransform => transform as RectTransform;
+        /// <summary>The active children that take part in layout.</summary>
+        protected List<RectTransform> rectChildren
+        {
+            get
+            {
+                var list = new List<RectTransform>();
+                foreach (Transform t in transform)
+                {
+                    var rt = t as RectTransform;
+                    if (rt == null || !rt.gameObject.activeInHierarchy) continue;
+                    var ig = rt.GetComponent<ILayoutIgnorer>();
+                    if (ig != null && ig.ignoreLayout) continue;
+                    list.Add(rt);
+                }
+                return list;
+            }
+        }
+        /// <summary>Places a child along one axis (0 horizontal, 1 vertical) from the top left.</summary>
+        protected void SetChildAlongAxis(RectTransform rect, int axis, float pos, float size)
+        {
+            if (rect == null) return;
+            rect.anchorMin = new Vector2(0, 1); rect.anchorMax = new Vector2(0, 1);
+            var sd = rect.sizeDelta; sd[axis] = size; rect.sizeDelta = sd;
+            var ap = rect.anchoredPosition;
+            ap[axis] = axis == 0 ? pos + size * rect.pivot.x : -pos - size * (1 - rect.pivot.y);
+            rect.anchoredPosition = ap;
+        }
+        protected void SetChildAlongAxis(RectTransform rect, int axis, float pos) => SetChildAlongAxis(rect, axis, pos, rect.sizeDelta[axis]);
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
         public virtual void SetLayoutHorizontal() { }

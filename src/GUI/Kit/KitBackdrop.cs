@@ -1,5 +1,4 @@
 using System;
-using FabricGUI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -403,6 +403,15 @@ namespace Stitchwork.GUI.Kit
         public void OnPointerDown(PointerEventData e)  { if (e.button == PointerEventData.InputButton.Left) { _down = true; RefreshWash(); } }
         public void OnPointerUp(PointerEventData e)    { _down = false; RefreshWash(); }
 
+        /// <summary>Presses the button from the keyboard as a left click would; false when it is not
+        /// active and interactable.</summary>
+        internal bool PressByKey()
+        {
+            if (!_interactable || !isActiveAndEnabled) return false;
+            OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+            return true;
+        }
+
         public void OnPointerClick(PointerEventData e)
         {
             if (!_interactable || e.button != PointerEventData.InputButton.Left) return;

@@ -13,7 +13,7 @@ namespace Stitchwork.GUI.Kit
 		/// </summary>
 		private static readonly Regex PathLike = new Regex("\\S*/\\S*", RegexOptions.Compiled);
 
-		public static Text Label(Transform parent, string text, int size, Color color, bool wrap)
+		public static Text Label(Transform parent, string text, int size, Color color, bool wrap = false)
 		{
 			Text component = FabricUI.CreateText(parent, "Text", text, size, color, TextAnchor.MiddleLeft).GetComponent<Text>();
 			// Wrapped labels anchor at the upper left so added lines run downward.
@@ -36,7 +36,7 @@ namespace Stitchwork.GUI.Kit
 			t.verticalOverflow = VerticalWrapMode.Truncate;
 		}
 
-		public static Transform Row(Transform parent, string name, float spacing)
+		public static Transform Row(Transform parent, string name, float spacing = 0f)
 		{
 			return FabricUI.CreateHorizontalGroup(parent, name, spacing).transform;
 		}

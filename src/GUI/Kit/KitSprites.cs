@@ -61,7 +61,7 @@ internal static class KitSprites
     }
 
     /// <summary>Inner shadow (CSS inset): the edge of a rounded rect masked by the shape shrunk by <c>spread</c> and displaced by <c>offsetY</c>, fading over <c>blur</c>; 9-sliced like <see cref="SoftShadow"/>. Cached by shape like the rest.</summary>
-    public static Sprite InnerShadow(int radius, int offsetY, int blur, int spread)
+    public static Sprite InnerShadow(int radius, int offsetY, int blur, int spread = 0)
     {
         radius = Mathf.Max(0, radius);
         blur = Mathf.Max(1, blur);

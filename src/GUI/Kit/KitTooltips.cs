@@ -40,7 +40,7 @@ public class KitTip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     /// <param name="body">Optional prose; pass null or empty for a hint-only
     /// tooltip.</param>
     /// <param name="hints">Zero args gives a prose-only tooltip.</param>
-    public static KitTip Set(GameObject go, string body,
+    public static KitTip Set(GameObject go, string body = null,
         params KitHint[] hints)
     {
         // The existing component is reused, so a control never carries two tips.

@@ -1,4 +1,3 @@
-using FabricGUI;
 using UnityEngine;
 using UnityEngine.UI;
 
