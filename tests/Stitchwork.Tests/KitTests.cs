@@ -1,0 +1,99 @@
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Configuration;
+using Stitchwork.GUI;
+using Stitchwork.GUI.Kit;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Stitchwork.Tests;
+
+[Collection("Plugin")]
+public class KitTests
+{
+    private readonly PluginFixture _fx;
+    public KitTests(PluginFixture fx) { _fx = fx; }
+
+    /// <summary>Ticks the key captures each frame, as the settings window does.</summary>
+    private sealed class CaptureDriver : MonoBehaviour { private void Update() => KitKeyCapture.Tick(); }
+
+    private static void Click(GameObject go, PointerEventData.InputButton button = PointerEventData.InputButton.Left) =>
+        ExecuteEvents.Execute(go, new PointerEventData(EventSystem.current) { button = button }, ExecuteEvents.pointerClickHandler);
+
+    private static void Frame(KeyCode key)
+    {
+        StandInEngine.Press(key);
+        StandInEngine.Tick();
+        StandInEngine.Release(key);
+        StandInEngine.Tick();
+    }
+
+    [Fact]
+    public void AKeyCaptureBindsThePressedKeyAndRefusesWhatItMust()
+    {
+        var file = new ConfigFile(Path.Combine(_fx.GameRoot, "kit.cfg"), true);
+        var plain = file.Bind("Keys", "Plain", KeyCode.F1, "");
+        var chord = file.Bind("Keys", "Chord", KeyChord.Parse("F2"), "");
+        var window = new GameObject("Window", typeof(RectTransform));
+        window.transform.SetParent(FabricUI.RootCanvas.transform, false);
+        window.AddComponent<CaptureDriver>();
+        var a = KitKeyCapture.Create(window.transform, window.transform, window.transform, plain, "Open", _ => null);
+        var b = KitKeyCapture.Create(window.transform, window.transform, window.transform, chord, "Pick", _ => null);
+
+        Click(a.gameObject);
+        Assert.True(KitKeyCapture.Listening);
+        Frame(KeyCode.Escape);                     // Escape is never taken
+        Assert.True(KitKeyCapture.Listening);
+        Frame(KeyCode.F5);
+        Assert.False(KitKeyCapture.Listening);
+        Assert.Equal(KeyCode.F5, plain.Value);
+
+        // A chorded entry waits past a bare modifier for the key held with it.
+        Click(b.gameObject);
+        StandInEngine.Press(KeyCode.LeftControl);
+        StandInEngine.Tick();
+        Assert.True(KitKeyCapture.Listening);
+        Frame(KeyCode.G);
+        StandInEngine.Release(KeyCode.LeftControl);
+        Assert.Equal("Ctrl+G", chord.Value.ToString());
+
+        // A right click puts the default back; while listening it only cancels.
+        Click(a.gameObject, PointerEventData.InputButton.Right);
+        Assert.Equal(KeyCode.F1, plain.Value);
+        Click(a.gameObject);
+        Click(b.gameObject, PointerEventData.InputButton.Right);
+        Assert.False(KitKeyCapture.Listening);
+        Assert.Equal("Ctrl+G", chord.Value.ToString());
+        Object.DestroyImmediate(window);
+    }
+
+    [Fact]
+    public void SwitchesSlidersAndSegmentsChangeTheirValueAndCallBack()
+    {
+        var host = new GameObject("Host", typeof(RectTransform));
+        host.transform.SetParent(FabricUI.RootCanvas.transform, false);
+        var seen = new List<object>();
+
+        var sw = KitSwitch.Create(host.transform, false, on => seen.Add(on));
+        Click(sw.Root);
+        Assert.True(sw.On);
+        sw.Set(false);                              // Set does not report
+        Assert.Equal(new object[] { true }, seen);
+
+        var slider = KitSlider.Create(host.transform, 0f, 10f, 2f, v => seen.Add(v));
+        Assert.Equal(2f, slider.value);
+        slider.value = 25f;                          // kept within its range
+        Assert.Equal(10f, seen[^1]);
+
+        var seg = KitSegmented.Create(host.transform, new[] { "A", "B", "C" }, 0, i => seen.Add(i));
+        Click(seg.Root.transform.GetChild(2).gameObject);
+        Assert.Equal(2, seg.Selected);
+        Assert.Equal(2, seen[^1]);
+        seg.Interactable = false;
+        Click(seg.Root.transform.GetChild(1).gameObject);
+        Assert.Equal(2, seg.Selected);
+        Object.DestroyImmediate(host);
+    }
+}
