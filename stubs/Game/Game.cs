@@ -72,7 +72,56 @@ public class InputHandler : MonoBehaviour
     public void SetCursorVisible(bool value) { Cursor.visible = value; }
 }
 
-public class HeroActions : InControl.PlayerActionSet { }
+public class HeroActions : InControl.PlayerActionSet
+{
+    public InControl.PlayerAction Attack;
+    public InControl.PlayerAction Cast;
+    public InControl.PlayerAction Dash;
+    public InControl.PlayerAction Down;
+    public InControl.PlayerAction DreamNail;
+    public InControl.PlayerAction Jump;
+    public InControl.PlayerAction Left;
+    public InControl.PlayerAction MenuSubmit;
+    public InControl.PlayerAction OpenInventory;
+    public InControl.PlayerAction OpenInventoryJournal;
+    public InControl.PlayerAction OpenInventoryMap;
+    public InControl.PlayerAction OpenInventoryQuests;
+    public InControl.PlayerAction OpenInventoryTools;
+    public InControl.PlayerAction PaneLeft;
+    public InControl.PlayerAction PaneRight;
+    public InControl.PlayerAction Pause;
+    public InControl.PlayerAction QuickCast;
+    public InControl.PlayerAction QuickMap;
+    public InControl.PlayerAction Right;
+    public InControl.PlayerAction SuperDash;
+    public InControl.PlayerAction Taunt;
+    public InControl.PlayerAction Up;
+    public HeroActions()
+    {
+        Attack = CreatePlayerAction("Attack");
+        Cast = CreatePlayerAction("Cast");
+        Dash = CreatePlayerAction("Dash");
+        Down = CreatePlayerAction("Down");
+        DreamNail = CreatePlayerAction("DreamNail");
+        Jump = CreatePlayerAction("Jump");
+        Left = CreatePlayerAction("Left");
+        MenuSubmit = CreatePlayerAction("MenuSubmit");
+        OpenInventory = CreatePlayerAction("OpenInventory");
+        OpenInventoryJournal = CreatePlayerAction("OpenInventoryJournal");
+        OpenInventoryMap = CreatePlayerAction("OpenInventoryMap");
+        OpenInventoryQuests = CreatePlayerAction("OpenInventoryQuests");
+        OpenInventoryTools = CreatePlayerAction("OpenInventoryTools");
+        PaneLeft = CreatePlayerAction("PaneLeft");
+        PaneRight = CreatePlayerAction("PaneRight");
+        Pause = CreatePlayerAction("Pause");
+        QuickCast = CreatePlayerAction("QuickCast");
+        QuickMap = CreatePlayerAction("QuickMap");
+        Right = CreatePlayerAction("Right");
+        SuperDash = CreatePlayerAction("SuperDash");
+        Taunt = CreatePlayerAction("Taunt");
+        Up = CreatePlayerAction("Up");
+    }
+}
 
 public class GameCameras : MonoBehaviour
 {

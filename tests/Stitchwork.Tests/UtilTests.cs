@@ -118,4 +118,31 @@ public class UtilTests
 
         Assert.Null(FileCache.ReadBytes(Path.Combine(_fx.GameRoot, "missing.txt")));
     }
+
+    [Fact]
+    public void GameKeysNameTheGameActionsAKeyAlreadyTriggers()
+    {
+        var handler = new GameObject("InputHandler").AddComponent<InputHandler>();
+        var a = handler.inputActions;
+        a.Jump.AddDefaultBinding(InControl.Key.Z);
+        a.Attack.AddDefaultBinding(InControl.Key.Z);
+        a.Dash.AddDefaultBinding(InControl.Mouse.RightButton);
+        a.Left.AddDefaultBinding(InControl.Key.A);
+        a.Left.AddDefaultBinding(InControl.Key.LeftArrow);
+        a.Left.AddDefaultBinding(InControl.Key.Shift, InControl.Key.A);   // a combination is not a movement key
+        TeamCherry.Localization.Language.Set("MainMenu", "BUTTON_JUMP", "Jump");
+        TeamCherry.Localization.Language.Set("MainMenu", "BUTTON_ATTACK", "Attack");
+        TeamCherry.Localization.Language.Set("MainMenu", "BUTTON_DASH", "Dash");
+        try
+        {
+            Assert.Equal("Jump, Attack", GameKeys.Describe(KeyCode.Z));
+            Assert.Equal("Dash", GameKeys.Describe(KeyCode.Mouse1));
+            Assert.Null(GameKeys.Describe(KeyCode.Q));
+            Assert.Null(GameKeys.Describe(KeyCode.None));
+            var moves = GameKeys.SilksongMovement();
+            Assert.Equal(new[] { KeyCode.A, KeyCode.LeftArrow }, moves.Left);
+        }
+        finally { UnityEngine.Object.DestroyImmediate(handler.gameObject); InputHandler.UnsafeInstance = null; }
+        Assert.Null(GameKeys.Describe(KeyCode.Z));
+    }
 }
