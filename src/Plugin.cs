@@ -55,6 +55,7 @@ namespace Stitchwork
             HarmonyInstance.PatchAll(typeof(Plugin).Assembly);
             Handlers.SceneLoadGuard.ApplyPatches(HarmonyInstance);
             Util.DumpSaveGuard.ApplyPatches(HarmonyInstance);
+            Handlers.DialogueFlagTracker.ApplyPatches(HarmonyInstance);
             SceneManager.sceneLoaded += (scene, _) => Util.DumpSaveGuard.OnSceneLoaded(scene.name);
             Packs.PackManager.ReloadAll("start");
             Util.WorkingRootMigration.Detect();

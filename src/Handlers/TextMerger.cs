@@ -371,7 +371,7 @@ namespace Stitchwork.Handlers
 
         private static string EscapeValue(string v) => DialogueHandler.QuoteValue(v);
 
-        private static void CopyTree(string src, string dst)
+        internal static void CopyTree(string src, string dst)
         {
             Directory.CreateDirectory(dst);
             // Each destination path is made by replacing src with dst in the source path. Existing

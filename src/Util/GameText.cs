@@ -380,7 +380,7 @@ namespace Stitchwork.Util
                             out SheetLine.Review kind);
                         switch (kind)
                         {
-                            case SheetLine.Review.Draft: result.ToReview++; break;
+                            case SheetLine.Review.ToReview: result.ToReview++; break;
                             case SheetLine.Review.Passed: result.Passed++; break;
                             case SheetLine.Review.SentBack: result.SentBack++; break;
                             default: result.OwnEdits++; break;

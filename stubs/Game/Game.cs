@@ -42,17 +42,18 @@ public class PlayerData
     public static bool HasInstance => _instance != null;
     public bool isInvincible;
     private readonly Dictionary<string, object> _vars = new Dictionary<string, object>();
-    public static event Action<string> OnUpdatedVariable;
+    /// <summary>The game's notice that a variable changed; every setter calls it.</summary>
+    public void OnUpdatedVariable(string variableName) { }
     public bool GetBool(string name) => _vars.TryGetValue(name, out var v) && v is bool b && b;
-    public void SetBool(string name, bool value) { _vars[name] = value; OnUpdatedVariable?.Invoke(name); }
+    public void SetBool(string boolName, bool value) { _vars[boolName] = value; OnUpdatedVariable(boolName); }
     public int GetInt(string name) => _vars.TryGetValue(name, out var v) && v is int i ? i : 0;
-    public void SetInt(string name, int value) { _vars[name] = value; OnUpdatedVariable?.Invoke(name); }
-    public void IncrementInt(string name) => SetInt(name, GetInt(name) + 1);
-    public void DecrementInt(string name) => SetInt(name, GetInt(name) - 1);
+    public void SetInt(string intName, int value) { _vars[intName] = value; OnUpdatedVariable(intName); }
+    public void IncrementInt(string intName) => SetInt(intName, GetInt(intName) + 1);
+    public void DecrementInt(string intName) => SetInt(intName, GetInt(intName) - 1);
     public string GetString(string name) => _vars.TryGetValue(name, out var v) ? v as string : null;
-    public void SetString(string name, string value) { _vars[name] = value; OnUpdatedVariable?.Invoke(name); }
+    public void SetString(string stringName, string value) { _vars[stringName] = value; OnUpdatedVariable(stringName); }
     public float GetFloat(string name) => _vars.TryGetValue(name, out var v) && v is float f ? f : 0f;
-    public void SetFloat(string name, float value) { _vars[name] = value; OnUpdatedVariable?.Invoke(name); }
+    public void SetFloat(string name, float value) { _vars[name] = value; OnUpdatedVariable(name); }
 }
 
 public class HeroController : MonoBehaviour
@@ -254,8 +255,8 @@ namespace TeamCherry.Localization
         private static readonly Dictionary<string, Dictionary<string, string>> Sheets = new Dictionary<string, Dictionary<string, string>>();
         public static LanguageCode CurrentLanguage() => _current;
         public static void SwitchLanguage(LanguageCode code) { _current = code; }
-        public static IEnumerable<string> GetLanguages() => Enum.GetNames(typeof(LanguageCode));
-        public static IEnumerable<string> GetSheets() => Sheets.Keys;
+        public static string[] GetLanguages() => Enum.GetNames(typeof(LanguageCode));
+        public static string[] GetSheets() => new List<string>(Sheets.Keys).ToArray();
         public static IEnumerable<string> GetKeys(string sheet) => Sheets.TryGetValue(sheet, out var s) ? s.Keys : (IEnumerable<string>)new string[0];
         public static bool Has(string key, string sheet) => Sheets.TryGetValue(sheet, out var s) && s.ContainsKey(key);
         public static string Get(string key, string sheet) => Sheets.TryGetValue(sheet, out var s) && s.TryGetValue(key, out var v) ? v : "#!#" + key + "#!#";

@@ -223,6 +223,14 @@ namespace UnityEngine.Events
 
 namespace UnityEngine
 {
+    public class TextAsset : Object
+    {
+        public TextAsset() { }
+        public TextAsset(string text) { this.text = text; }
+        public string text { get; } = "";
+        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
+    }
+
     public sealed class AudioClip : Object
     {
         private float[] _data;

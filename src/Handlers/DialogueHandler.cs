@@ -1,0 +1,126 @@
+/*
+ * Replaces the game's text. The working folder's Text/<Sheet>/<LANG>.yml files (where text packs
+ * are merged, see TextMerger) hold lines of the form KEY: "value"  # comment; for the game's
+ * current language, a postfix on the game's Language.Get answers with the file's value instead of
+ * the game's. Sheets are read once and cached per language and sheet; InvalidateCache drops one,
+ * and ReloadIfChanged drops those whose file changed on disk. Every answered text is reported to
+ * OnTextAccessed.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using HarmonyLib;
+using Stitchwork.Util;
+using TeamCherry.Localization;
+
+namespace Stitchwork.Handlers
+{
+    [HarmonyPatch]
+    internal static class DialogueHandler
+    {
+        /// <summary>Sheet overrides by "LANG|Sheet", with the file's write time when read.</summary>
+        private static readonly Dictionary<string, (DateTime Stamp, Dictionary<string, string> Lines)> _cache =
+            new Dictionary<string, (DateTime, Dictionary<string, string>)>(StringComparer.Ordinal);
+
+        /// <summary>Called with the sheet, the key and the text shown for every text the game asks for.</summary>
+        public static event Action<string, string, string> OnTextAccessed;
+
+        public static string TextLoadPath => Path.Combine(Plugin.BasePath, "Text");
+
+        /// <summary>The game's language system answers; false before it has started.</summary>
+        public static bool GameLanguageAlive
+        {
+            get
+            {
+                try { Language.CurrentLanguage(); return true; }
+                catch (Exception) { return false; }
+            }
+        }
+
+        public static string CurrentLangCode => GameLanguageAlive ? Language.CurrentLanguage().ToString() : "EN";
+
+        /// <summary>{ key → value } of a sheet file; empty when the file is missing or unreadable.</summary>
+        public static Dictionary<string, string> ParseSheetFile(string path)
+        {
+            var result = new Dictionary<string, string>(StringComparer.Ordinal);
+            foreach (var (key, rest) in Entries(path)) result[key] = SheetLine.Unquote(rest);
+            return result;
+        }
+
+        /// <summary>{ key → trailing comment } of a sheet file, for the lines that carry one.</summary>
+        public static Dictionary<string, string> ParseSheetComments(string path)
+        {
+            var result = new Dictionary<string, string>(StringComparer.Ordinal);
+            foreach (var (key, rest) in Entries(path))
+            {
+                string c = SheetLine.Comment(rest);
+                if (c.Length > 0) result[key] = c;
+            }
+            return result;
+        }
+
+        private static IEnumerable<(string, string)> Entries(string path)
+        {
+            string[] lines;
+            try { lines = File.Exists(path) ? File.ReadAllLines(path) : Array.Empty<string>(); }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                Plugin.Logger.LogWarning($"[Text] Cannot read {path}: {e.Message}");
+                yield break;
+            }
+            foreach (string raw in lines)
+                if (SheetLine.TryEntry(raw, out string key, out string rest) && key.Length > 0)
+                    yield return (key, rest);
+        }
+
+        public static string QuoteValue(string v) => SheetLine.Quote(v);
+        public static string UnquoteValue(string raw) => SheetLine.Unquote(raw);
+
+        /// <summary>The game's own text for a key, without any override.</summary>
+        public static string GameText(string sheet, string key)
+        {
+            _bypass = true;
+            try { return Language.Get(key, sheet); }
+            finally { _bypass = false; }
+        }
+
+        [ThreadStatic] private static bool _bypass;
+
+        public static void InvalidateCache(string sheet, string lang) => _cache.Remove(lang + "|" + sheet);
+
+        /// <summary>Drops every cached sheet whose file changed or went; true when any did.</summary>
+        public static bool ReloadIfChanged()
+        {
+            var stale = new List<string>();
+            foreach (var kv in _cache)
+            {
+                string[] parts = kv.Key.Split('|');
+                string file = Path.Combine(TextLoadPath, parts[1], parts[0] + ".yml");
+                if (Stamp(file) != kv.Value.Stamp) stale.Add(kv.Key);
+            }
+            foreach (string k in stale) _cache.Remove(k);
+            return stale.Count > 0;
+        }
+
+        private static DateTime Stamp(string file) => File.Exists(file) ? File.GetLastWriteTimeUtc(file) : DateTime.MinValue;
+
+        private static Dictionary<string, string> Overrides(string lang, string sheet)
+        {
+            string cacheKey = lang + "|" + sheet;
+            if (_cache.TryGetValue(cacheKey, out var hit)) return hit.Lines;
+            string file = Path.Combine(TextLoadPath, sheet, lang + ".yml");
+            var read = (Stamp(file), ParseSheetFile(file));
+            _cache[cacheKey] = read;
+            return read.Item2;
+        }
+
+        [HarmonyPatch(typeof(Language), nameof(Language.Get), new[] { typeof(string), typeof(string) })]
+        [HarmonyPostfix]
+        private static void GetPostfix(string key, string sheet, ref string __result)
+        {
+            if (_bypass || key == null || sheet == null) return;
+            if (Overrides(CurrentLangCode, sheet).TryGetValue(key, out string value)) __result = value;
+            OnTextAccessed?.Invoke(sheet, key, __result);
+        }
+    }
+}

@@ -1,0 +1,52 @@
+using System.IO;
+using Stitchwork.Handlers;
+using TeamCherry.Localization;
+using Xunit;
+
+namespace Stitchwork.Tests;
+
+[Collection("Plugin")]
+public class TextTests
+{
+    [Fact]
+    public void AWorkingTextFileReplacesAGameStringUntilItChanges()
+    {
+        Language.Set("Prompts", "DOOR_OPEN", "Open the door");
+        string file = Path.Combine(DialogueHandler.TextLoadPath, "Prompts", "EN.yml");
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllText(file, "# a translator's note\nDOOR_OPEN: \"Push the \\\"door\\\"\"  # passed\n");
+        DialogueHandler.InvalidateCache("Prompts", "EN");
+
+        Assert.Equal("Push the \"door\"", Language.Get("DOOR_OPEN", "Prompts"));
+        Assert.Equal("Open the door", DialogueHandler.GameText("Prompts", "DOOR_OPEN"));
+        Assert.Equal("#!#NOPE#!#", Language.Get("NOPE", "Prompts"));    // keys the file lacks stay the game's
+
+        File.WriteAllText(file, "DOOR_OPEN: \"Shove it\"\n");
+        File.SetLastWriteTimeUtc(file, System.DateTime.UtcNow.AddMinutes(1));
+        Assert.True(DialogueHandler.ReloadIfChanged());
+        Assert.Equal("Shove it", Language.Get("DOOR_OPEN", "Prompts"));
+        Assert.False(DialogueHandler.ReloadIfChanged());
+        File.Delete(file);
+        DialogueHandler.InvalidateCache("Prompts", "EN");
+    }
+
+    [Fact]
+    public void FlagChangesAreRecordedWithTheirFirstValue()
+    {
+        var pd = PlayerData.instance;
+        pd.SetBool("metTheSmith", false);
+        DialogueFlagTracker.ClearLog();
+        pd.SetBool("metTheSmith", true);
+        pd.SetInt("rosaries", 5);
+        pd.IncrementInt("rosaries");
+        pd.SetString("lastBench", "Bone");
+
+        Assert.True(DialogueFlagTracker.Changes.TryGetValue("metTheSmith", out var met));
+        Assert.Equal((FlagKind.Bool, (object)false, (object)true), (met.Kind, met.Original, met.Current));
+        var ros = DialogueFlagTracker.Changes["rosaries"];
+        Assert.Equal((FlagKind.Int, (object)0, (object)6), (ros.Kind, ros.Original, ros.Current));
+        Assert.Equal((object)"Bone", DialogueFlagTracker.Changes["lastBench"].Current);
+        pd.SetBool("sameAgain", false);           // a write that changes nothing is not recorded
+        Assert.False(DialogueFlagTracker.Changes.ContainsKey("sameAgain"));
+    }
+}
