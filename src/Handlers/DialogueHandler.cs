@@ -86,6 +86,48 @@ namespace Stitchwork.Handlers
 
         [ThreadStatic] private static bool _bypass;
 
+        /// <summary>What a text dump wrote, and the error that stopped it, if any.</summary>
+        public struct TextDumpResult { public int Languages, Sheets, Entries; public long Ms; public string Error; }
+
+        /// <summary>Writes every sheet of every language the game ships, as vanilla text, to
+        /// Dumps/Text/&lt;sheet&gt;/&lt;lang&gt;.yml in the working folder. The game's language
+        /// flips while it runs, then comes back.</summary>
+        public static TextDumpResult DumpText()
+        {
+            var r = new TextDumpResult();
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            LanguageCode before = Language.CurrentLanguage();
+            try
+            {
+                var sheets = Util.GameText.Sheets();
+                foreach (string lang in Util.GameText.Languages())
+                {
+                    if (!Enum.TryParse(lang, out LanguageCode code)) continue;
+                    Language.SwitchLanguage(code);
+                    r.Languages++;
+                    foreach (string sheet in sheets)
+                    {
+                        var lines = new List<string>();
+                        foreach (string key in Language.GetKeys(sheet))
+                            lines.Add(key + ": " + QuoteValue(GameText(sheet, key)));
+                        string dir = Path.Combine(Plugin.BasePath, "Dumps", "Text", sheet);
+                        Directory.CreateDirectory(dir);
+                        File.WriteAllLines(Path.Combine(dir, lang + ".yml"), lines);
+                        r.Entries += lines.Count;
+                    }
+                }
+                r.Sheets = sheets.Count;
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                r.Error = e.Message;
+                Plugin.Logger.LogWarning($"[Text] Dump stopped: {e.Message}");
+            }
+            finally { Language.SwitchLanguage(before); }
+            r.Ms = clock.ElapsedMilliseconds;
+            return r;
+        }
+
         public static void InvalidateCache(string sheet, string lang) => _cache.Remove(lang + "|" + sheet);
 
         /// <summary>Drops every cached sheet whose file changed or went; true when any did.</summary>
