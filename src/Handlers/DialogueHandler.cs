@@ -111,7 +111,7 @@ namespace Stitchwork.Handlers
                         foreach (string key in Language.GetKeys(sheet))
                             lines.Add(key + ": " + QuoteValue(GameText(sheet, key)));
                         string dir = Path.Combine(Plugin.BasePath, "Dumps", "Text", sheet);
-                        Directory.CreateDirectory(dir);
+                        IOUtil.EnsureDirectoryExists(dir);
                         File.WriteAllLines(Path.Combine(dir, lang + ".yml"), lines);
                         r.Entries += lines.Count;
                     }

@@ -84,12 +84,7 @@ namespace Stitchwork.Util
                 if (fs.Read(head, 0, head.Length) < head.Length) return false;
             }
             catch (IOException) { return false; }
-            byte[] sig = { 137, 80, 78, 71, 13, 10, 26, 10 };
-            for (int i = 0; i < sig.Length; i++)
-                if (head[i] != sig[i]) return false;
-            width = (head[16] << 24) | (head[17] << 16) | (head[18] << 8) | head[19];
-            height = (head[20] << 24) | (head[21] << 16) | (head[22] << 8) | head[23];
-            return width > 0 && height > 0;
+            return SpritePad.TryReadPngSize(head, out width, out height);
         }
     }
 }

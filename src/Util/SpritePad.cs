@@ -217,7 +217,7 @@ internal static class SpritePad
         return MinBorder + (b % (MaxBorder - MinBorder + 1));
     }
 
-    private static bool TryReadPngSize(byte[] data, out int width, out int height)
+    internal static bool TryReadPngSize(byte[] data, out int width, out int height)
     {
         width = height = 0;
         if (data == null || data.Length < 8 + 16)
