@@ -57,19 +57,30 @@ namespace Stitchwork
             Util.DumpSaveGuard.ApplyPatches(HarmonyInstance);
             Handlers.DialogueFlagTracker.ApplyPatches(HarmonyInstance);
             SceneManager.sceneLoaded += (scene, _) => Util.DumpSaveGuard.OnSceneLoaded(scene.name);
+            SceneManager.sceneLoaded += (_, _) => Handlers.RecolourHandler.ApplyToScene();
+            SceneManager.sceneUnloaded += _ => Handlers.RecolourHandler.OnSceneUnloaded();
             Packs.PackManager.ReloadAll("start");
             Util.WorkingRootMigration.Detect();
             RulesWatcher = new Watchers.RulesFileWatcher();
+            RecolorWatcher = new Watchers.RecolorFileWatcher();
             Logger.LogInfo("[Stitchwork] " + Version + " loaded.");
         }
 
         /// <summary>Watches the enabled packs' conditions.json and Sets folders.</summary>
         internal static Watchers.RulesFileWatcher RulesWatcher { get; private set; }
+        /// <summary>Watches the Recolor folders of the working root and the enabled packs.</summary>
+        internal static Watchers.RecolorFileWatcher RecolorWatcher { get; private set; }
 
         private void Update()
         {
             Util.WorkingRootMigration.PollReloadRequest();
             Watchers.RulesFileWatcher.Tick();
+            Watchers.RecolorFileWatcher.Tick();
+            if (Handlers.RecolourHandler.ReloadRequested)
+            {
+                Handlers.RecolourHandler.ReloadRequested = false;
+                Handlers.RecolourHandler.Reload();
+            }
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using Stitchwork.Handlers;
 using Stitchwork.Util;
 
 namespace Stitchwork.Packs

@@ -276,10 +276,11 @@ namespace UnityEngine
     {
         public struct MinMaxGradient
         {
-            public Color color; public Color colorMin, colorMax; public Gradient gradient; public ParticleSystemGradientMode mode;
-            public MinMaxGradient(Color c) { color = c; colorMin = c; colorMax = c; gradient = null; mode = ParticleSystemGradientMode.Color; }
-            public MinMaxGradient(Color a, Color b) { color = a; colorMin = a; colorMax = b; gradient = null; mode = ParticleSystemGradientMode.TwoColors; }
-            public MinMaxGradient(Gradient g) { color = Color.white; colorMin = color; colorMax = color; gradient = g; mode = ParticleSystemGradientMode.Gradient; }
+            public Color color; public Color colorMin, colorMax; public Gradient gradient, gradientMin, gradientMax; public ParticleSystemGradientMode mode;
+            public MinMaxGradient(Color c) : this() { color = c; colorMin = c; colorMax = c; mode = ParticleSystemGradientMode.Color; }
+            public MinMaxGradient(Color a, Color b) : this() { color = a; colorMin = a; colorMax = b; mode = ParticleSystemGradientMode.TwoColors; }
+            public MinMaxGradient(Gradient g) : this() { color = Color.white; colorMin = color; colorMax = color; gradient = g; mode = ParticleSystemGradientMode.Gradient; }
+            public MinMaxGradient(Gradient a, Gradient b) : this() { color = Color.white; colorMin = color; colorMax = color; gradientMin = a; gradientMax = b; mode = ParticleSystemGradientMode.TwoGradients; }
             public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c);
         }
         public class MainModule { public MinMaxGradient startColor { get; set; } = new MinMaxGradient(Color.white); public float duration { get; set; } = 1; public bool loop { get; set; } }
@@ -302,8 +303,10 @@ namespace UnityEngine
 
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color c, float t) { color = c; time = t; } }
     public struct GradientAlphaKey { public float alpha; public float time; public GradientAlphaKey(float a, float t) { alpha = a; time = t; } }
+    public enum GradientMode { Blend, Fixed }
     public class Gradient
     {
+        public GradientMode mode { get; set; }
         public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0), new GradientColorKey(Color.white, 1) };
         public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) };
         public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { colorKeys = c; alphaKeys = a; }
@@ -321,6 +324,14 @@ namespace UnityEngine
                 if (t <= time(keys[i])) return Color.Lerp(col(keys[i - 1]), col(keys[i]), (t - time(keys[i - 1])) / Math.Max(1e-6f, time(keys[i]) - time(keys[i - 1])));
             return col(keys[keys.Length - 1]);
         }
+    }
+    /// <summary>Stand-in for the engine's scene lighting settings: plain values.</summary>
+    public static class RenderSettings
+    {
+        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f);
+        public static Color ambientSkyColor { get; set; } = new Color(0.2f, 0.2f, 0.2f);
+        public static Color ambientEquatorColor { get; set; } = new Color(0.2f, 0.2f, 0.2f);
+        public static Color ambientGroundColor { get; set; } = new Color(0.2f, 0.2f, 0.2f);
     }
     public class AnimationCurve
     {
