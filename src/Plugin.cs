@@ -56,6 +56,7 @@ namespace Stitchwork
             Handlers.SceneLoadGuard.ApplyPatches(HarmonyInstance);
             Util.DumpSaveGuard.ApplyPatches(HarmonyInstance);
             Handlers.DialogueFlagTracker.ApplyPatches(HarmonyInstance);
+            Handlers.AudioClipSites.ApplyPatches(HarmonyInstance);
             SceneManager.sceneLoaded += (scene, _) => Util.DumpSaveGuard.OnSceneLoaded(scene.name);
             SceneManager.sceneLoaded += (_, _) => Handlers.RecolourHandler.ApplyToScene();
             SceneManager.sceneUnloaded += _ => Handlers.RecolourHandler.OnSceneUnloaded();

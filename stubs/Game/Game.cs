@@ -153,18 +153,24 @@ public class DialogueBox : MonoBehaviour
 }
 public class ChangeFontByLanguage : MonoBehaviour { public void SetFont() { } }
 public class CollectableRelic : ScriptableObject { public AudioClip gramaphoneClip; }
-public class CollectionGramaphone : MonoBehaviour { public void Play(CollectableRelic relic) { } }
-public class AudioSourceMovingClips : MonoBehaviour { public AudioClip[] clips = new AudioClip[0]; protected void LateUpdate() { } }
+public class CollectionGramaphone : MonoBehaviour { public void Play(CollectableRelic playingRelicAudio) { } }
+public class AudioSourceMovingClips : MonoBehaviour
+{
+    [Serializable] public class ClipInfo { public AudioClip AudioClip; }
+    public ClipInfo[] clips = new ClipInfo[0];
+    protected void LateUpdate() { }
+}
 public class AtmosCue : ScriptableObject
 {
     [Serializable] public class AtmosChannelInfo { public AudioClip clip; }
     public AtmosChannelInfo[] channelInfos = new AtmosChannelInfo[0];
 }
-public class AudioManager : MonoBehaviour { public void BeginApplyAtmosCue(AtmosCue cue, float transitionTime) { } }
+public class AudioManager : MonoBehaviour { public void BeginApplyAtmosCue(AtmosCue atmosCue, float transitionTime) { } }
 public class OverrideNeedolinLoop : MonoBehaviour
 {
     private static OverrideNeedolinLoop _current;
     public static bool IsOverridden => _current != null;
+    public AudioClip NeedolinClip { get; set; }
     public static void StartSyncedAudio(AudioSource source, AudioClip clip) { source.clip = clip; source.Play(); }
 }
 public class StagTravel : MonoBehaviour
@@ -199,7 +205,7 @@ public class SceneAdditiveLoadConditional : MonoBehaviour
 }
 public class HeroExtraNailSlash : MonoBehaviour { protected void OnEnable() { } }
 public class NailAttackBase : MonoBehaviour { protected virtual void OnSlashStarting() { } }
-public class InventoryPaneFollowAudio : MonoBehaviour { public void FadeTo(float volume, float duration) { } }
+public class InventoryPaneFollowAudio : MonoBehaviour { public void FadeTo(AudioClip newClip) { } }
 public class InventoryToolCrestSlot : MonoBehaviour { public void UpdateSlotDisplay(bool isOn) { } }
 public class LightBlurredBackground : MonoBehaviour { protected void OnCameraFovChanged(float fov) { } }
 public class MenuStyleUnlock : MonoBehaviour { public void Unlock() { } }
@@ -208,7 +214,7 @@ public class PoisonTintBase : MonoBehaviour
     public void UpdatePoison() { }
     protected virtual void SetFloat(int id, float value) { }
 }
-public class SplineRunner : MonoBehaviour { public void PlayLoop() { } }
+public class SplineRunner : MonoBehaviour { public void PlayLoop(AudioClip clip) { } }
 public static class GlobalSettings
 {
     public class Gameplay : ScriptableObject

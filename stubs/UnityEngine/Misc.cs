@@ -263,8 +263,8 @@ namespace UnityEngine
         public bool playOnAwake { get; set; }
         public void Play() { isPlaying = true; LastPlayed = clip; }
         public void Play(ulong delay) => Play();
-        public void PlayOneShot(AudioClip c) { LastPlayed = c; }
-        public void PlayOneShot(AudioClip c, float volumeScale) { LastPlayed = c; }
+        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
+        public void PlayOneShot(AudioClip clip, float volumeScale) { LastPlayed = clip; }
         public void Stop() { isPlaying = false; }
         public void Pause() { isPlaying = false; }
         public void UnPause() { isPlaying = true; }

@@ -1,0 +1,55 @@
+using System.IO;
+using Stitchwork.Handlers;
+using UnityEngine;
+using Xunit;
+
+namespace Stitchwork.Tests;
+
+[Collection("Plugin")]
+public class AudioTests
+{
+    static byte[] Wav16(short[] samples, int channels, int rate)
+    {
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write("RIFF"u8.ToArray()); w.Write(36 + samples.Length * 2); w.Write("WAVE"u8.ToArray());
+        w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)channels);
+        w.Write(rate); w.Write(rate * channels * 2); w.Write((short)(channels * 2)); w.Write((short)16);
+        w.Write("LIST"u8.ToArray()); w.Write(3); w.Write(new byte[] { 1, 2, 3, 0 });   // an odd chunk, padded
+        w.Write("data"u8.ToArray()); w.Write(samples.Length * 2);
+        foreach (short s in samples) w.Write(s);
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public void APlayedClipIsReplacedByItsWavFileAndAMutedClipIsSilent()
+    {
+        Directory.CreateDirectory(AudioHandler.SoundFolder);
+        File.WriteAllBytes(Path.Combine(AudioHandler.SoundFolder, "hornet_jump.wav"), Wav16(new short[] { 16384, -16384, 0, 32767 }, 2, 22050));
+        File.WriteAllText(Path.Combine(AudioHandler.SoundFolder, "mute.txt"), "# too loud\nbell_toll  # the bell\n");
+        AudioHandler.Reload();
+
+        var source = new GameObject("Hornet").AddComponent<AudioSource>();
+        source.clip = AudioClip.Create("hornet_jump", 100, 1, 44100, false);
+        source.Play();
+        AudioClip heard = source.LastPlayed;
+        Assert.Equal("PATCHWORK_hornet_jump", heard.name);
+        Assert.Equal((2, 22050, 2), (heard.channels, heard.frequency, heard.samples));
+        var data = new float[4];
+        heard.GetData(data, 0);
+        Assert.Equal(new[] { 0.5f, -0.5f, 0f, 32767 / 32768f }, data);
+
+        source.PlayOneShot(AudioClip.Create("bell_toll", 100, 1, 44100, false));
+        Assert.Equal(("PATCHWORK_bell_toll", 1), (source.LastPlayed.name, source.LastPlayed.samples));   // a one-sample silence
+        Assert.True(AudioHandler.IsRootMuted("bell_toll"));
+        AudioHandler.SetRootMute("bell_toll", false);
+        Assert.False(AudioHandler.IsMuted("bell_toll"));
+        Assert.Equal("# too loud", File.ReadAllText(Path.Combine(AudioHandler.SoundFolder, "mute.txt")).Trim());
+
+        var fine = AudioClip.Create("needle", 10, 1, 44100, false);
+        Assert.Same(fine, AudioHandler.Heard(fine));                  // no file, no mute: the game's own clip
+        Assert.Contains(AudioHandler.GetClipInventory(), e => e.ClipName == "hornet_jump" && e.HasReplacement);
+        Directory.Delete(AudioHandler.SoundFolder, true);
+        AudioHandler.Reload();
+    }
+}
