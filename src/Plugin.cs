@@ -64,6 +64,8 @@ namespace Stitchwork
             Util.WorkingRootMigration.Detect();
             RulesWatcher = new Watchers.RulesFileWatcher();
             RecolorWatcher = new Watchers.RecolorFileWatcher();
+            AudioWatcher = new Watchers.AudioFileWatcher();
+            TextWatcher = new Watchers.TextFileWatcher();
             Logger.LogInfo("[Stitchwork] " + Version + " loaded.");
         }
 
@@ -71,6 +73,8 @@ namespace Stitchwork
         internal static Watchers.RulesFileWatcher RulesWatcher { get; private set; }
         /// <summary>Watches the Recolor folders of the working root and the enabled packs.</summary>
         internal static Watchers.RecolorFileWatcher RecolorWatcher { get; private set; }
+        internal static Watchers.AudioFileWatcher AudioWatcher { get; private set; }
+        internal static Watchers.TextFileWatcher TextWatcher { get; private set; }
 
         private void Update()
         {
@@ -81,6 +85,16 @@ namespace Stitchwork
             {
                 Handlers.RecolourHandler.ReloadRequested = false;
                 Handlers.RecolourHandler.Reload();
+            }
+            if (Watchers.AudioFileWatcher.ReloadAudio)
+            {
+                Watchers.AudioFileWatcher.ReloadAudio = false;
+                Handlers.AudioHandler.Reload();
+            }
+            if (Watchers.TextFileWatcher.ReloadText)
+            {
+                Watchers.TextFileWatcher.ReloadText = false;
+                Handlers.DialogueHandler.ReloadIfChanged();
             }
         }
 

@@ -46,6 +46,15 @@ public class AudioTests
         Assert.False(AudioHandler.IsMuted("bell_toll"));
         Assert.Equal("# too loud", File.ReadAllText(Path.Combine(AudioHandler.SoundFolder, "mute.txt")).Trim());
 
+        File.AppendAllText(Path.Combine(AudioHandler.SoundFolder, "mute.txt"), "needle\n");
+        for (int i = 0; i < 40 && !AudioHandler.IsMuted("needle"); i++)     // the watcher sees the edit
+        {
+            System.Threading.Thread.Sleep(50);
+            StandInEngine.Tick();
+        }
+        Assert.True(AudioHandler.IsMuted("needle"));
+        AudioHandler.SetRootMute("needle", false);
+
         var fine = AudioClip.Create("needle", 10, 1, 44100, false);
         Assert.Same(fine, AudioHandler.Heard(fine));                  // no file, no mute: the game's own clip
         Assert.Contains(AudioHandler.GetClipInventory(), e => e.ClipName == "hornet_jump" && e.HasReplacement);
