@@ -24,13 +24,13 @@ namespace UnityEngine
         }
 
         /// <summary>Calls a message method (Awake, Update, OnEnable…) if the component has one.</summary>
-        internal static void Call(Component c, string method, object arg = null)
+        internal static void Call(Component c, string method, object arg = null, params object[] args)
         {
             for (var t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
                 var m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
                 if (m == null) continue;
-                try { m.Invoke(c, m.GetParameters().Length == 1 ? new[] { arg } : null); }
+                try { m.Invoke(c, args.Length > 0 ? args : m.GetParameters().Length == 1 ? new[] { arg } : null); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
                 return;
             }
@@ -48,6 +48,7 @@ namespace UnityEngine
             foreach (var b in behaviours.Where(b => !b._destroyed && b.isActiveAndEnabled))
                 foreach (var c in b._routines.ToList()) { c.Step(); if (c.Done) b._routines.Remove(c); }
             foreach (var b in behaviours.Where(b => !b._destroyed && b.isActiveAndEnabled)) Call(b, "LateUpdate");
+            foreach (var s in Roots().SelectMany(r => r.Descendants()).SelectMany(g => g.components.OfType<AudioSource>()).ToList()) s.MixFrame(Time.unscaledDeltaTime);
             foreach (var b in behaviours.Where(b => !b._destroyed && b.isActiveAndEnabled)) Call(b, "OnGUI");
             List<Object> doomed;
             lock (_pendingDestroy) { doomed = _pendingDestroy.ToList(); _pendingDestroy.Clear(); }

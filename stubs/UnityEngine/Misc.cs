@@ -248,6 +248,7 @@ namespace UnityEngine
         public bool LoadAudioData() => true;
         public bool UnloadAudioData() => true;
     }
+    public static class AudioSettings { public static int outputSampleRate { get; set; } = 48000; }
     public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
     public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
     public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14, WAV = 20, MPEG = 13 }
@@ -261,7 +262,32 @@ namespace UnityEngine
         public float time { get; set; }
         public bool isPlaying { get; private set; }
         public bool playOnAwake { get; set; }
-        public void Play() { isPlaying = true; LastPlayed = clip; }
+        public float spatialBlend { get; set; }
+        public void Play() { isPlaying = true; LastPlayed = clip; _position = 0; }
+        private double _position;
+        /// <summary>
+        /// The stand-in mixer: one frame of the playing clip at the output rate, in stereo,
+        /// nearest-sample, handed to the filters that come after this source on its object.
+        /// </summary>
+        internal void MixFrame(float seconds)
+        {
+            if (!isPlaying || clip == null || clip.samples == 0 || !isActiveAndEnabled) return;
+            int rate = AudioSettings.outputSampleRate, frames = Math.Max(1, (int)(seconds * rate));
+            var data = new float[frames * 2];
+            var one = new float[clip.channels];
+            for (int i = 0; i < frames; i++)
+            {
+                int at = (int)_position;
+                if (at >= clip.samples) { if (!loop) { isPlaying = false; break; } _position = at = 0; }
+                clip.GetData(one, at);
+                data[2 * i] = one[0] * volume;
+                data[2 * i + 1] = one[Math.Min(1, one.Length - 1)] * volume;
+                _position += (double)clip.frequency / rate;
+            }
+            var comps = gameObject.components;
+            for (int i = comps.IndexOf(this) + 1; i < comps.Count; i++)
+                if (comps[i] is MonoBehaviour b && b.enabled) StandInEngine.Call(b, "OnAudioFilterRead", null, data, 2);
+        }
         public void Play(ulong delay) => Play();
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale) { LastPlayed = clip; }

@@ -61,4 +61,31 @@ public class AudioTests
         Directory.Delete(AudioHandler.SoundFolder, true);
         AudioHandler.Reload();
     }
+
+    [Fact]
+    public void ADumpedClipIsRecordedAsAWavThatLoadsBackAsItsReplacement()
+    {
+        var clip = AudioClip.Create("PATCHWORK_lace_laugh", 4800, 1, 48000, false);   // the dump drops the prefix
+        var tone = new float[4800];
+        for (int i = 0; i < tone.Length; i++) tone[i] = i % 100 / 100f - 0.5f;
+        clip.SetData(tone, 0);
+        bool? ok = null;
+        string message = null;
+        Plugin.Instance.StartCoroutine(AudioDumper.CaptureClipAsync(clip, (o, m) => { ok = o; message = m; }));
+        for (int i = 0; i < 200 && ok == null; i++) { StandInEngine.Tick(); System.Threading.Thread.Sleep(1); }
+        Assert.True(ok, message);
+
+        string dumped = Path.Combine(AudioDumper.DumpPath, "lace_laugh.wav");
+        Directory.CreateDirectory(AudioHandler.SoundFolder);
+        File.Copy(dumped, Path.Combine(AudioHandler.SoundFolder, "lace_laugh.wav"), true);
+        AudioHandler.Reload();
+        AudioClip back = AudioHandler.Heard(AudioClip.Create("lace_laugh", 1, 1, 48000, false));
+        Assert.Equal((1, 48000), (back.channels, back.frequency));      // the stereo capture folds back to mono
+        var got = new float[back.samples];
+        back.GetData(got, 0);
+        Assert.True(got.Length >= 4800, got.Length.ToString());
+        for (int i = 0; i < 4800; i++) Assert.Equal(tone[i], got[i], 3);
+        Directory.Delete(AudioHandler.SoundFolder, true);
+        AudioHandler.Reload();
+    }
 }
