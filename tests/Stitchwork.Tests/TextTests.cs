@@ -31,6 +31,29 @@ public class TextTests
     }
 
     [Fact]
+    public void TheTextDumpWritesTheGamesOwnStringsForEveryLanguage()
+    {
+        Language.Set("Lore", "BELL_1", "The bell \"rings\"");
+        string over = Path.Combine(DialogueHandler.TextLoadPath, "Lore", "EN.yml");
+        Directory.CreateDirectory(Path.GetDirectoryName(over));
+        File.WriteAllText(over, "BELL_1: \"Modded\"\n");
+        DialogueHandler.InvalidateCache("Lore", "EN");
+        Language.SwitchLanguage(LanguageCode.FR);
+
+        var r = DialogueHandler.DumpText();
+
+        Assert.Null(r.Error);
+        Assert.Equal(LanguageCode.FR, Language.CurrentLanguage());   // the player's language comes back
+        Assert.Equal(System.Enum.GetNames(typeof(LanguageCode)).Length, r.Languages);
+        string dump = Path.Combine(Plugin.BasePath, "Dumps", "Text", "Lore");
+        Assert.Contains("BELL_1: \"The bell \\\"rings\\\"\"", File.ReadAllLines(Path.Combine(dump, "EN.yml")));
+        Assert.True(File.Exists(Path.Combine(dump, "JA.yml")));
+        Language.SwitchLanguage(LanguageCode.EN);
+        File.Delete(over);
+        DialogueHandler.InvalidateCache("Lore", "EN");
+    }
+
+    [Fact]
     public void FlagChangesAreRecordedWithTheirFirstValue()
     {
         var pd = PlayerData.instance;
