@@ -57,6 +57,7 @@ namespace Stitchwork
             Util.DumpSaveGuard.ApplyPatches(HarmonyInstance);
             Handlers.DialogueFlagTracker.ApplyPatches(HarmonyInstance);
             Handlers.AudioClipSites.ApplyPatches(HarmonyInstance);
+            Handlers.PoisonTintHandler.ApplyPatches(HarmonyInstance);
             SceneManager.sceneLoaded += (scene, _) => Util.DumpSaveGuard.OnSceneLoaded(scene.name);
             SceneManager.sceneLoaded += (_, _) => Handlers.RecolourHandler.ApplyToScene();
             SceneManager.sceneUnloaded += _ => Handlers.RecolourHandler.OnSceneUnloaded();
@@ -85,6 +86,7 @@ namespace Stitchwork
             {
                 Handlers.RecolourHandler.ReloadRequested = false;
                 Handlers.RecolourHandler.Reload();
+                Handlers.PoisonTintHandler.Reload();
             }
             if (Watchers.AudioFileWatcher.ReloadAudio)
             {

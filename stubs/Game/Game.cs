@@ -179,7 +179,11 @@ public class StagTravel : MonoBehaviour
     public CinematicVideoReference GetVideoReference() => normalVideo;
 }
 public class CinematicVideoReference : ScriptableObject { public string VideoFileName; }
-public class ToolItem : ScriptableObject { public float PoisonHueShift => 0f; }
+public class ToolItem : ScriptableObject
+{
+    public float poisonHueShift;
+    public float PoisonHueShift { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => poisonHueShift; }
+}
 public class TextMeshProFontFallback : MonoBehaviour { protected void OnChangedLanguage(TeamCherry.Localization.LanguageCode code) { } }
 public class SceneLoad
 {
@@ -211,9 +215,16 @@ public class LightBlurredBackground : MonoBehaviour { protected void OnCameraFov
 public class MenuStyleUnlock : MonoBehaviour { public void Unlock() { } }
 public class PoisonTintBase : MonoBehaviour
 {
-    public void UpdatePoison() { }
-    protected virtual void SetFloat(int id, float value) { }
+    public static readonly int HueShiftPropId = Shader.PropertyToID("_HueShift");
+    [SerializeField] protected bool doHueShift = true;
+    public float LastHueShift { get; private set; }
+    public ToolItem Tool;
+    public void UpdatePoison() { SetFloat(HueShiftPropId, Tool != null ? Tool.PoisonHueShift : 0f); }
+    public virtual void SetFloat(int propId, float value) { if (propId == HueShiftPropId && doHueShift) LastHueShift = value; }
 }
+public class PoisonTintSpriteRenderer : PoisonTintBase { public override void SetFloat(int propId, float value) => base.SetFloat(propId, value); }
+public class PoisonTintTk2dSprite : PoisonTintBase { public override void SetFloat(int propId, float value) => base.SetFloat(propId, value); }
+public class ToolHudIcon : MonoBehaviour { public void UpdateDisplayInstant() { } }
 public class SplineRunner : MonoBehaviour { public void PlayLoop(AudioClip clip) { } }
 public static class GlobalSettings
 {
