@@ -81,13 +81,17 @@ namespace Stitchwork.Handlers
             if (!File.Exists(path)) yield break;
             foreach (string raw in File.ReadAllLines(path))
             {
-                int hash = raw.IndexOf('#');
-                string line = (hash >= 0 ? raw.Substring(0, hash) : raw).Trim();
+                string line = MuteLine(raw);
                 if (line.Length > 0) yield return line;
             }
         }
 
-        private static string Clean(string name) => name.StartsWith(Prefix, StringComparison.Ordinal) ? name.Substring(Prefix.Length) : name;
+        /// <summary>The clip name a mute.txt line holds: the text before any '#', trimmed.</summary>
+        private static string MuteLine(string raw)
+        {
+            int hash = raw.IndexOf('#');
+            return (hash >= 0 ? raw.Substring(0, hash) : raw).Trim();
+        }
 
         public static bool TryReplacementFile(string clipName, out string file)
         {
@@ -107,7 +111,7 @@ namespace Stitchwork.Handlers
             EnsureIndexed();
             string path = Path.Combine(SoundFolder, MuteFile);
             var lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
-            lines.RemoveAll(l => (l.IndexOf('#') >= 0 ? l.Substring(0, l.IndexOf('#')) : l).Trim() == clipName);
+            lines.RemoveAll(l => MuteLine(l) == clipName);
             if (mute) lines.Add(clipName);
             IOUtil.EnsureDirectoryExists(SoundFolder);
             File.WriteAllLines(path, lines);

@@ -9,23 +9,18 @@ namespace Stitchwork.Handlers
     /// </summary>
     public static class ConflictTracker
     {
-        public sealed class Conflict
-        {
-            public string Type, Key, Winner, Loser, Detail, WinnerIdentityPath, LoserIdentityPath;
-        }
-
         static readonly object _lock = new object();
-        // One entry per kind and key: a reload that meets the same clash again replaces it.
-        static readonly Dictionary<(string, string), Conflict> _conflicts = new Dictionary<(string, string), Conflict>();
+        // One entry per kind and key: a reload that meets the same clash again counts it once.
+        static readonly HashSet<(string Type, string Key)> _conflicts = new HashSet<(string, string)>();
 
         public static int Total { get { lock (_lock) return _conflicts.Count; } }
 
+        /// <summary>Counts the clash and logs who won. The identity paths are taken as callers pass
+        /// them; nothing reads them yet.</summary>
         public static void Record(string type, string key, string winner, string loser, string detail = null,
             string winnerIdentityPath = null, string loserIdentityPath = null)
         {
-            var c = new Conflict { Type = type, Key = key, Winner = winner, Loser = loser, Detail = detail,
-                WinnerIdentityPath = winnerIdentityPath, LoserIdentityPath = loserIdentityPath };
-            lock (_lock) _conflicts[(type, key)] = c;
+            lock (_lock) _conflicts.Add((type, key));
             Plugin.Logger.LogDebug($"[Conflict] {type} '{key}': {winner ?? "working folder"} wins over {loser ?? "working folder"}"
                 + (detail != null ? " (" + detail + ")" : ""));
         }
@@ -33,13 +28,7 @@ namespace Stitchwork.Handlers
         /// <summary>Drops every conflict of the given kinds, before their handler loads again.</summary>
         public static void ClearTypes(params string[] types)
         {
-            lock (_lock)
-            {
-                var drop = new List<(string, string)>();
-                foreach (var k in _conflicts.Keys)
-                    if (System.Array.IndexOf(types, k.Item1) >= 0) drop.Add(k);
-                foreach (var k in drop) _conflicts.Remove(k);
-            }
+            lock (_lock) _conflicts.RemoveWhere(k => System.Array.IndexOf(types, k.Type) >= 0);
         }
     }
 }
