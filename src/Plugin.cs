@@ -61,12 +61,15 @@ namespace Stitchwork
             SceneManager.sceneLoaded += (scene, _) => Util.DumpSaveGuard.OnSceneLoaded(scene.name);
             SceneManager.sceneLoaded += (_, _) => Handlers.RecolourHandler.ApplyToScene();
             SceneManager.sceneUnloaded += _ => Handlers.RecolourHandler.OnSceneUnloaded();
+            SceneManager.sceneLoaded += (_, _) => Handlers.SpriteLoader.Reload();
             Packs.PackManager.ReloadAll("start");
             Util.WorkingRootMigration.Detect();
             RulesWatcher = new Watchers.RulesFileWatcher();
             RecolorWatcher = new Watchers.RecolorFileWatcher();
             AudioWatcher = new Watchers.AudioFileWatcher();
             TextWatcher = new Watchers.TextFileWatcher();
+            SpriteWatcher = new Handlers.SpriteFileWatcher();
+            Handlers.SpriteLoader.Reload();
             Logger.LogInfo("[Stitchwork] " + Version + " loaded.");
         }
 
@@ -76,6 +79,7 @@ namespace Stitchwork
         internal static Watchers.RecolorFileWatcher RecolorWatcher { get; private set; }
         internal static Watchers.AudioFileWatcher AudioWatcher { get; private set; }
         internal static Watchers.TextFileWatcher TextWatcher { get; private set; }
+        internal static Handlers.SpriteFileWatcher SpriteWatcher { get; private set; }
 
         private void Update()
         {
@@ -97,6 +101,11 @@ namespace Stitchwork
             {
                 Watchers.TextFileWatcher.ReloadText = false;
                 Handlers.DialogueHandler.ReloadIfChanged();
+            }
+            if (Handlers.SpriteFileWatcher.ReloadSprites)
+            {
+                Handlers.SpriteFileWatcher.ReloadSprites = false;
+                Handlers.SpriteLoader.Reload();
             }
         }
 
