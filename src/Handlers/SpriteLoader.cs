@@ -125,7 +125,8 @@ namespace Stitchwork.Handlers
                 if (mat == null) continue;
                 Texture vanilla = VanillaAtlas(coll, m);
                 Source sheetFile = SheetFile(coll, m);
-                var defs = coll.spriteDefinitions.Where(d => d != null && d.materialId == m && SpriteFile(coll, d) != null).ToList();
+                var defs = coll.spriteDefinitions.Where(d => d != null && d.materialId == m)
+                    .Select(d => (Def: d, File: SpriteFile(coll, d))).Where(p => p.File != null).ToList();
                 if (vanilla == null || (sheetFile == null && defs.Count == 0))
                 {
                     Restore(mat);
@@ -151,9 +152,9 @@ namespace Stitchwork.Handlers
                 RenderTexture.active = rt;
                 GL.PushMatrix();
                 GL.LoadPixelMatrix(0f, rt.width, rt.height, 0f);
-                foreach (var def in defs)
+                foreach (var (def, file) in defs)
                 {
-                    Texture2D art = Decode(SpriteFile(coll, def).Path);
+                    Texture2D art = Decode(file.Path);
                     if (art == null) continue;
                     DrawReplacement(rt, VanillaUvs(mat, def), def.flipped, art);
                     Object.Destroy(art);
@@ -267,15 +268,18 @@ namespace Stitchwork.Handlers
         /// it comes from a whole sheet. A sprite file wins over a sheet.</summary>
         public static bool TryWinningSource(tk2dSpriteCollectionData coll, tk2dSpriteDefinition def, out string source, out bool onSheet)
         {
-            Source s = coll != null ? SpriteFile(coll, def) ?? (def != null ? SheetFile(coll, def.materialId) : null) : null;
+            Source s = Winner(coll, def);
             source = s?.Root;
             onSheet = s != null && s.Sheet;
             return s != null;
         }
 
+        private static Source Winner(tk2dSpriteCollectionData coll, tk2dSpriteDefinition def) =>
+            coll != null ? SpriteFile(coll, def) ?? (def != null ? SheetFile(coll, def.materialId) : null) : null;
+
         public static ReplacementSource GetSpriteProvenance(tk2dSpriteCollectionData coll, tk2dSpriteDefinition def) =>
-            !TryWinningSource(coll, def, out _, out _) ? ReplacementSource.None
-            : (SpriteFile(coll, def) ?? SheetFile(coll, def.materialId)).FromPack ? ReplacementSource.Pack : ReplacementSource.Workspace;
+            Winner(coll, def) is not Source s ? ReplacementSource.None
+            : s.FromPack ? ReplacementSource.Pack : ReplacementSource.Workspace;
 
         /// <summary>A sheet from a pack that outranks the sprite's own pack covers the whole atlas,
         /// so the sprite's file does not show.</summary>
