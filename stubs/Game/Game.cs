@@ -13,7 +13,9 @@ public class GameManager : MonoBehaviour
     public PlayerData playerData => PlayerData.instance;
     public class SceneLoadInfo { public string SceneName; public string EntryGateName; public bool IsFirstLevelForPlayer; public bool EntrySkip; }
     public SceneLoad LastSceneLoad { get; set; }
-    public event Action<SceneLoadInfo> SceneTransitionBegan;
+    public static event Action<SceneLoad> SceneTransitionBegan;
+    public bool IsInSceneTransition { get; set; }
+    public string sceneName { get; set; } = "";
     protected void Awake() { if (instance == null) instance = this; }
     /// <summary>Stand-in only: how many writes reached the save, so a run can see one was made or blocked.</summary>
     public int SaveWrites;
@@ -41,6 +43,9 @@ public class PlayerData
     public static PlayerData instance { get => _instance ??= new PlayerData(); set => _instance = value; }
     public static bool HasInstance => _instance != null;
     public bool isInvincible;
+    public bool isInventoryOpen;
+    public int silk;
+    public int SilkSkillCost => 9;
     private readonly Dictionary<string, object> _vars = new Dictionary<string, object>();
     /// <summary>The game's notice that a variable changed; every setter calls it.</summary>
     public void OnUpdatedVariable(string variableName) { }
@@ -61,8 +66,14 @@ public class HeroController : MonoBehaviour
     public static HeroController instance { get; set; }
     public static HeroController UnsafeInstance => instance;
     public PlayerData playerData => PlayerData.instance;
+    public GlobalEnums.HeroTransitionState transitionState { get; set; }
+    public HeroControllerStates cState { get; } = new HeroControllerStates();
+    public HeroNailImbuement NailImbuement => GetComponent<HeroNailImbuement>();
+    public Rigidbody2D Body => GetComponent<Rigidbody2D>();
+    public void ResetVelocity() { var b = Body; if (b != null) b.linearVelocity = Vector2.zero; }
     protected void Awake() { if (instance == null) instance = this; }
 }
+public class HeroControllerStates { public bool dead, hazardDeath, hazardRespawning; }
 
 public class InputHandler : MonoBehaviour
 {
@@ -132,6 +143,8 @@ public class GameCameras : MonoBehaviour
     public CameraController cameraController { get; set; }
     public Camera mainCamera { get; set; }
     public Camera hudCamera { get; set; }
+    public tk2dCamera tk2dCam { get; set; }
+    public bool IsInCinematic { get; set; }
     protected void Awake() { if (instance == null) instance = this; }
 }
 public class SceneColorManager : MonoBehaviour { }
@@ -151,7 +164,11 @@ public class DialogueBox : MonoBehaviour
         return r;
     }
 }
-public class ChangeFontByLanguage : MonoBehaviour { public void SetFont() { } }
+public class ChangeFontByLanguage : MonoBehaviour
+{
+    public TMProOld.TMP_FontAsset defaultFont, fontJA, fontRU, fontZH, fontZH_TW, fontKO;
+    public void SetFont() { }
+}
 public class CollectableRelic : ScriptableObject { public AudioClip gramaphoneClip; }
 public class CollectionGramaphone : MonoBehaviour { public void Play(CollectableRelic playingRelicAudio) { } }
 public class AudioSourceMovingClips : MonoBehaviour
@@ -162,8 +179,17 @@ public class AudioSourceMovingClips : MonoBehaviour
 }
 public class AtmosCue : ScriptableObject
 {
-    [Serializable] public class AtmosChannelInfo { public AudioClip clip; }
+    [Serializable] public class AtmosChannelInfo { public AudioClip clip; public AudioClip Clip => clip; }
     public AtmosChannelInfo[] channelInfos = new AtmosChannelInfo[0];
+    public AtmosChannelInfo GetChannelInfo(AtmosChannels channel) => (int)channel < channelInfos.Length ? channelInfos[(int)channel] : null;
+}
+public enum AtmosChannels { Layer1, Layer2, Layer3, Layer4 }
+public enum MusicChannels { Main, MainAlt, Action, Extra }
+public class MusicCue : ScriptableObject
+{
+    [Serializable] public class MusicChannelInfo { public AudioClip clip; public AudioClip Clip => clip; }
+    public MusicChannelInfo[] channelInfos = new MusicChannelInfo[0];
+    public MusicChannelInfo GetChannelInfo(MusicChannels channel) => (int)channel < channelInfos.Length ? channelInfos[(int)channel] : null;
 }
 public class AudioManager : MonoBehaviour { public void BeginApplyAtmosCue(AtmosCue atmosCue, float transitionTime) { } }
 public class OverrideNeedolinLoop : MonoBehaviour
@@ -184,15 +210,25 @@ public class ToolItem : ScriptableObject
     public float poisonHueShift;
     public float PoisonHueShift { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] get => poisonHueShift; }
 }
-public class TextMeshProFontFallback : MonoBehaviour { protected void OnChangedLanguage(TeamCherry.Localization.LanguageCode code) { } }
+public class TextMeshProFontFallback : MonoBehaviour { public TMProOld.TMP_FontAsset font;  protected void OnChangedLanguage(TeamCherry.Localization.LanguageCode code) { } }
 public class SceneLoad
 {
     public string TargetSceneName;
+    public event Action ActivationComplete;
+    /// <summary>Stand-in only: the game raising ActivationComplete once the room's objects are active.</summary>
+    public void CompleteActivation() => ActivationComplete?.Invoke();
     public static bool IsClearMemoryRequired() => false;
     public static System.Collections.IEnumerator TryClearMemory(bool revertGlobalPool, bool unloadUnused) { yield break; }
 }
 public class NailImbuementConfig : ScriptableObject { public Color NailTintColor = Color.white; public Color ExtraSlashTintColor = Color.white; }
-public class HeroNailImbuement : MonoBehaviour { public NailImbuementConfig[] nailConfigs = new NailImbuementConfig[0]; }
+public enum NailElements { None, Fire, Poison }
+public class HeroNailImbuement : MonoBehaviour
+{
+    public NailImbuementConfig[] nailConfigs = new NailImbuementConfig[0];
+    public NailElements CurrentElement { get; set; }
+    public NailElements GetCurrentElement(bool includeFake) => CurrentElement;
+    public NailImbuementConfig GetConfig(NailElements element) => (int)element < nailConfigs.Length ? nailConfigs[(int)element] : null;
+}
 public class HeroAnimationController : MonoBehaviour { public tk2dSpriteAnimation windyAnimLib; }
 public class RandomAudioClipTable : ScriptableObject { public AudioClip[] clips = new AudioClip[0]; public int type; }
 public class SceneAdditiveLoadConditional : MonoBehaviour
@@ -228,6 +264,7 @@ public class ToolHudIcon : MonoBehaviour { public void UpdateDisplayInstant() { 
 public class SplineRunner : MonoBehaviour { public void PlayLoop(AudioClip clip) { } }
 public static class GlobalSettings
 {
+    public class Audio : ScriptableObject { public static AudioSource DefaultUIAudioSourcePrefab { get; set; } }
     public class Gameplay : ScriptableObject
     {
         public static Color PoisonPouchTintColour => new Color(0.6f, 0.2f, 0.9f);
@@ -255,7 +292,14 @@ namespace HutongGames.PlayMaker
 }
 namespace UnityStandardAssets.ImageEffects
 {
-    public class ColorCorrectionCurves : MonoBehaviour { public float saturation = 1f; }
+    public class ColorCorrectionCurves : MonoBehaviour
+    {
+        public float saturation = 1f;
+        public AnimationCurve redChannel, greenChannel, blueChannel;
+        public int Updates { get; private set; }
+        public void UpdateParameters() => Updates++;
+        public void UpdateMaterial() { }
+    }
     public class ColorCorrectionCurvesAnimator : MonoBehaviour
     {
         public ColorCorrectionCurves curves;
@@ -319,3 +363,28 @@ public static class ObjectPoolExtensions
 {
     public static void Recycle(this GameObject obj) { if (obj != null) obj.SetActive(false); }
 }
+
+public class CinematicPlayer : MonoBehaviour { public CinematicVideoReference videoClip; }
+public class UIManager : MonoBehaviour
+{
+    public static UIManager instance { get; set; }
+    public HollowKnightInputModule inputModule { get; set; }
+}
+public class HollowKnightInputModule : UnityEngine.EventSystems.BaseInputModule { public bool allowMouseInput { get; set; } }
+/// <summary>The game's collector of the managed heap: a collect here is a plain GC.Collect.</summary>
+public static class GCManager { public static void Collect() => GC.Collect(); }
+public class ManagerSingleton<T> : MonoBehaviour where T : ManagerSingleton<T>
+{
+    public static T UnsafeInstance { get; set; }
+}
+public enum CurrencyType { Money, Shard }
+public class CurrencyManager : ManagerSingleton<CurrencyManager>
+{
+    public static int GetCurrencyAmount(CurrencyType type) => PlayerData.instance.GetInt(type == CurrencyType.Money ? "geo" : "ShellShards");
+    public static void TakeCurrency(int amount, CurrencyType type, bool showCounter)
+    {
+        string key = type == CurrencyType.Money ? "geo" : "ShellShards";
+        PlayerData.instance.SetInt(key, PlayerData.instance.GetInt(key) - amount);
+    }
+}
+public static class CurrencyCounter { public static int Fails { get; private set; } public static void ReportFail(CurrencyType type) => Fails++; }

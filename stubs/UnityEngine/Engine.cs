@@ -181,7 +181,8 @@ namespace UnityEngine
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
 
-    public struct Resolution { public int width, height; public int refreshRate; }
+    public struct Resolution { public int width, height; public int refreshRate; public RefreshRate refreshRateRatio => new RefreshRate { numerator = (uint)refreshRate, denominator = 1 }; }
+    public struct RefreshRate { public uint numerator, denominator; public double value => denominator == 0 ? 0 : (double)numerator / denominator; }
 
     public static class Screen
     {

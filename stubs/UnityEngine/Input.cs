@@ -51,6 +51,7 @@ namespace UnityEngine
         }
         internal static void EndFrame() { }
 
+        public static string[] GetJoystickNames() => new string[0];
         public static bool GetKey(KeyCode key) { lock (_held) return _held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { lock (_held) return _down.Contains(key); }
         public static bool GetKeyUp(KeyCode key) { lock (_held) return _up.Contains(key); }

@@ -12,6 +12,7 @@ namespace UnityEngine.Rendering
     public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Metal = 16, Vulkan = 21 }
     public enum BuiltinRenderTextureType { None = 0, CurrentActive = 1, CameraTarget = 2 }
     public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
     public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
     public struct RenderTargetIdentifier
     {
@@ -82,6 +83,12 @@ namespace UnityEngine.Experimental.Rendering
     public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 8, R8G8B8A8_SRGB = 12, B8G8R8A8_UNorm = 56, B8G8R8A8_SRGB = 60, R16G16B16A16_SFloat = 48 }
     [Flags] public enum TextureCreationFlags { None = 0, MipChain = 1 }
     public enum FormatUsage { Sample, Linear, Render, Blend, ReadPixels, GetPixels }
+    [Flags] public enum GraphicsFormatUsage { None = 0, Sample = 1, Linear = 2, Render = 16, Blend = 32, ReadPixels = 512, GetPixels = 1024 }
+    public static class GraphicsFormatUtility
+    {
+        public static bool IsCompressedFormat(GraphicsFormat format) => false;
+        public static bool HasAlphaChannel(GraphicsFormat format) => format != GraphicsFormat.None;
+    }
 }
 
 namespace Unity.Collections
@@ -100,6 +107,7 @@ namespace Unity.Collections
         public void CopyTo(T[] dst) => Array.Copy(_a, dst, _a.Length);
         public void CopyFrom(T[] src) => Array.Copy(src, _a, Math.Min(src.Length, _a.Length));
         public void Dispose() { }
+        public static void Copy(NativeArray<T> src, int srcIndex, NativeArray<T> dst, int dstIndex, int length) => Array.Copy(src._a, srcIndex, dst._a, dstIndex, length);
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_a).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _a.GetEnumerator();
     }
@@ -151,6 +159,59 @@ namespace UnityEngine.Networking
         public void Dispose() { }
     }
     public sealed class DownloadHandlerBuffer : DownloadHandler { }
+    /// <summary>Decodes the downloaded bytes into a texture (PNG), as the engine's texture download does.</summary>
+    public sealed class DownloadHandlerTexture : DownloadHandler
+    {
+        private Texture2D _tex;
+        internal override void Receive(byte[] d)
+        {
+            base.Receive(d);
+            var t = new Texture2D(2, 2);
+            _tex = t.LoadImage(d) ? t : null;
+        }
+        public static Texture2D GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerTexture)?._tex;
+    }
+    public static class UnityWebRequestTexture
+    {
+        public static UnityWebRequest GetTexture(string uri, DownloadedTextureParams parameters) => new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerTexture() };
+    }
+}
+namespace UnityEngine
+{
+    public struct DownloadedTextureParams
+    {
+        public bool readable, mipmapChain, linearColorSpace;
+        public static DownloadedTextureParams Default => new DownloadedTextureParams { readable = false, mipmapChain = true };
+    }
+    /// <summary>The engine's asset bundle format is not read here: loading a bundle gives none.</summary>
+    public sealed class AssetBundle : Object
+    {
+        public static AssetBundle LoadFromFile(string path) => null;
+        public static AssetBundle LoadFromMemory(byte[] binary) => null;
+        public T LoadAsset<T>(string name) where T : Object => null;
+        public void Unload(bool unloadAllLoadedObjects) { }
+    }
+    public static class QualitySettings { public static int antiAliasing { get; set; } = 0; public static int vSyncCount { get; set; } = 1; }
+    public static class SortingLayer { public static int GetLayerValueFromID(int id) => id; }
+    public struct LayerMask
+    {
+        public static string LayerToName(int layer) => layer == 0 ? "Default" : layer == 5 ? "UI" : "";
+        public static int NameToLayer(string name) => name == "Default" ? 0 : name == "UI" ? 5 : -1;
+    }
+    public static class GUIUtility { public static string systemCopyBuffer { get; set; } = ""; }
+    /// <summary>Immediate-mode GUI: draws nothing here; the colour is kept.</summary>
+    public static class GUI
+    {
+        public static Color color { get; set; } = Color.white;
+        public static void DrawTexture(Rect position, Texture image) { }
+    }
+    public class Collider2D : Behaviour { }
+    public sealed class Rigidbody2D : Component
+    {
+        public bool simulated { get; set; } = true;
+        public Vector2 position { get => transform.position; set => transform.position = new Vector3(value.x, value.y, transform.position.z); }
+        public Vector2 linearVelocity { get; set; }
+    }
 }
 
 namespace UnityEngine.Scripting
@@ -179,13 +240,30 @@ namespace UnityEngine.TextCore
         public float scale { get; set; } = 1f;
         public int atlasIndex { get; set; }
     }
-    public struct FaceInfo { public string familyName, styleName; public int pointSize; public float scale, lineHeight, ascentLine, descentLine, baseline; }
+    public struct FaceInfo { public string familyName, styleName; public int pointSize; public float scale, lineHeight, ascentLine, descentLine, baseline, capLine, tabWidth, underlineOffset, underlineThickness; }
 }
 namespace UnityEngine.TextCore.LowLevel
 {
     public enum GlyphRenderMode { SMOOTH_HINTED = 4121, SMOOTH = 4117, RASTER_HINTED = 4105, RASTER = 4101, SDF = 4118, SDFAA = 4169 }
     public enum GlyphLoadFlags { LOAD_DEFAULT = 0, LOAD_NO_SCALE = 1, LOAD_RENDER = 4, LOAD_NO_HINTING = 2 }
     public enum FontEngineError { Success = 0, Invalid_File_Path = 1, Invalid_File = 3 }
+    public enum GlyphPackingMode { BestShortSideFit = 0, BestLongSideFit = 1, BestAreaFit = 2, BottomLeftRule = 3, ContactPointRule = 4 }
+    /// <summary>The engine's native font rasteriser is not rebuilt: a face loads from any non-empty bytes
+    /// at the asked size, but no glyph is found in it, and the internal glyph baker is absent.</summary>
+    public static class FontEngine
+    {
+        private static FaceInfo _face;
+        public static FontEngineError InitializeFontEngine() => FontEngineError.Success;
+        public static FontEngineError LoadFontFace(byte[] sourceFontFile, int pointSize)
+        {
+            if (sourceFontFile == null || sourceFontFile.Length == 0) return FontEngineError.Invalid_File;
+            _face = new FaceInfo { pointSize = pointSize, scale = 1f, lineHeight = pointSize * 1.2f, ascentLine = pointSize * 0.8f, descentLine = -pointSize * 0.2f, capLine = pointSize * 0.7f, tabWidth = pointSize * 0.25f };
+            return FontEngineError.Success;
+        }
+        public static FaceInfo GetFaceInfo() => _face;
+        public static bool TryGetGlyphIndex(uint unicode, out uint glyphIndex) { glyphIndex = 0; return false; }
+        public static void UnloadAllFontFaces() => _face = default;
+    }
 }
 
 namespace UnityEngine.Events
@@ -256,6 +334,8 @@ namespace UnityEngine
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
+        public bool ignoreListenerPause { get; set; }
+        public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool mute { get; set; }
@@ -311,7 +391,10 @@ namespace UnityEngine
         }
         public class MainModule { public MinMaxGradient startColor { get; set; } = new MinMaxGradient(Color.white); public float duration { get; set; } = 1; public bool loop { get; set; } }
         public class ColorOverLifetimeModule { public bool enabled { get; set; } public MinMaxGradient color { get; set; } = new MinMaxGradient(Color.white); }
-        public class TrailModule { public bool enabled { get; set; } public MinMaxGradient colorOverLifetime { get; set; } = new MinMaxGradient(Color.white); }
+        public class TrailModule { public bool enabled { get; set; } public MinMaxGradient colorOverLifetime { get; set; } = new MinMaxGradient(Color.white); public MinMaxGradient colorOverTrail { get; set; } = new MinMaxGradient(Color.white); }
+        public class ColorBySpeedModule { public bool enabled { get; set; } public MinMaxGradient color { get; set; } = new MinMaxGradient(Color.white); }
+        private readonly ColorBySpeedModule _speed = new ColorBySpeedModule();
+        public ColorBySpeedModule colorBySpeed => _speed;
         private readonly MainModule _main = new MainModule();
         private readonly ColorOverLifetimeModule _col = new ColorOverLifetimeModule();
         private readonly TrailModule _trails = new TrailModule();
@@ -429,3 +512,5 @@ namespace UnityEngine
         }
     }
 }
+
+namespace UnityEngine.Audio { public class AudioMixerGroup : Object { } }

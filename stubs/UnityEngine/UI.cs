@@ -43,6 +43,8 @@ namespace UnityEngine
     {
         public bool cull { get; set; }
         public void SetAlpha(float a) { }
+        public Mesh Mesh { get; private set; }
+        public void SetMesh(Mesh mesh) => Mesh = mesh;
         public float GetAlpha() => 1f;
         public void SetColor(Color c) { }
         public int materialCount { get; set; }
@@ -300,6 +302,20 @@ namespace UnityEngine.EventSystems
         }
         public static bool CanHandleEvent<T>(GameObject go) where T : IEventSystemHandler => go != null && go.GetComponents<T>().Length > 0;
     }
+}
+
+namespace UnityEngine.InputSystem
+{
+    /// <summary>The new input system's mouse, read from the stand-in's UnityEngine.Input buttons.</summary>
+    public class Mouse
+    {
+        public static Mouse current { get; } = new Mouse();
+        public Controls.ButtonControl leftButton { get; } = new Controls.ButtonControl(0);
+    }
+}
+namespace UnityEngine.InputSystem.Controls
+{
+    public class ButtonControl { private readonly int _button; public ButtonControl(int button) { _button = button; } public bool isPressed => Input.GetMouseButton(_button); }
 }
 
 namespace UnityEngine.InputSystem.UI
