@@ -313,6 +313,38 @@ namespace Stitchwork.Util
         }
 
         /// <summary>
+        /// The size a sprite PNG decodes to once its padding border (SpritePad) is taken off, read
+        /// from its header. False when the data is not a PNG or carries a damaged padding chunk;
+        /// the latter is logged under <paramref name="name"/>.
+        /// </summary>
+        internal static bool TryReadSpriteSize(byte[] png, out int width, out int height, out SpritePad.Border border, string name)
+        {
+            var kind = SpritePad.Read(png, out width, out height, out border);
+            if (kind == SpritePad.Kind.Unusable)
+                Plugin.Logger.LogWarning($"[IO] '{name ?? "?"}' carries a damaged padding chunk; skipped.");
+            return kind == SpritePad.Kind.Plain || kind == SpritePad.Kind.Padded;
+        }
+
+        /// <summary>TryReadSpriteSize on the first SpritePad.HeaderBytes bytes of a file.</summary>
+        internal static bool ReadSpriteSize(string path, out int width, out int height, out SpritePad.Border border)
+        {
+            width = height = 0;
+            border = default;
+            var head = new byte[SpritePad.HeaderBytes];
+            int total = 0;
+            try
+            {
+                using var stream = File.OpenRead(LongSafe(path));
+                int n;
+                while (total < head.Length && (n = stream.Read(head, total, head.Length - total)) > 0) total += n;
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException
+                                          || e is ArgumentException || e is NotSupportedException) { return false; }
+            if (total < head.Length) Array.Resize(ref head, total);
+            return TryReadSpriteSize(head, out width, out height, out border, Path.GetFileName(path));
+        }
+
+        /// <summary>
         /// Bytes 0-7 are the signature, 8-15 are the IHDR length and type, and 16-23 are the width
         /// and height as big-endian 32-bit values.
         /// </summary>

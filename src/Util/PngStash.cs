@@ -131,7 +131,7 @@ internal sealed class PngStash(bool unpad = false) {
 			if (tex == null) continue;
 			// Border removal reads the pixels back, which is why Request asked for a readable
 			// texture only when a border exists.
-			if (p.Border.Any) tex = TexUtil.RemoveBorder(tex, p.Border, readable: true);
+			if (p.Border.Any) tex = TexUtil.RemoveBorder(tex, p.Border, markNonReadable: false);
 			tex.wrapMode = TextureWrapMode.Clamp;
 			// DontUnloadUnusedAsset keeps Unity's unused-asset sweep from freeing a texture
 			// referenced only by this cache.
@@ -253,7 +253,7 @@ internal sealed class PngStash(bool unpad = false) {
 	internal static Texture2D DecodeNow(string path, bool readable = false, bool unpad = false) {
 		// Unpadding happens inside this decode, while the background path removes borders after
 		// the texture arrives.
-		var tex = TexUtil.LoadFromPNG(path, nonReadable: !readable, unpad: unpad);
+		var tex = TexUtil.LoadFromPNG(path, markNonReadable: !readable, unpad: unpad);
 		TexUtil.CleanEdges(tex);
 		return tex;
 	}
