@@ -298,18 +298,27 @@ namespace Stitchwork.Util
         /// Width/height of a PNG file from its 24-byte header, 0,0 on any failure.</summary>
         public static (int width, int height) ReadPngDimensions(string path)
         {
+            var buf = ReadHead(path, 24);
+            if (buf == null || buf.Length < 24) return (0, 0);
+            return TryReadPngDimensions(buf, out int w, out int h) ? (w, h) : (0, 0);
+        }
+
+        /// <summary>Up to <paramref name="count"/> leading bytes of a file, fewer when it is
+        /// shorter; null when it cannot be opened or read.</summary>
+        private static byte[] ReadHead(string path, int count)
+        {
             try
             {
                 using var stream = File.OpenRead(path);
-                var buf = new byte[24];
+                var buf = new byte[count];
                 int total = 0, n;
-                while (total < 24 && (n = stream.Read(buf, total, 24 - total)) > 0) total += n;
-                if (total < 24) return (0, 0);
-                return TryReadPngDimensions(buf, out int w, out int h) ? (w, h) : (0, 0);
+                while (total < count && (n = stream.Read(buf, total, count - total)) > 0) total += n;
+                if (total < count) Array.Resize(ref buf, total);
+                return buf;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException
                                           || e is ArgumentException || e is NotSupportedException) { }
-            return (0, 0);
+            return null;
         }
 
         /// <summary>
@@ -328,19 +337,13 @@ namespace Stitchwork.Util
         /// <summary>TryReadSpriteSize on the first SpritePad.HeaderBytes bytes of a file.</summary>
         internal static bool ReadSpriteSize(string path, out int width, out int height, out SpritePad.Border border)
         {
-            width = height = 0;
-            border = default;
-            var head = new byte[SpritePad.HeaderBytes];
-            int total = 0;
-            try
+            var head = ReadHead(LongSafe(path), SpritePad.HeaderBytes);
+            if (head == null)
             {
-                using var stream = File.OpenRead(LongSafe(path));
-                int n;
-                while (total < head.Length && (n = stream.Read(head, total, head.Length - total)) > 0) total += n;
+                width = height = 0;
+                border = default;
+                return false;
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException
-                                          || e is ArgumentException || e is NotSupportedException) { return false; }
-            if (total < head.Length) Array.Resize(ref head, total);
             return TryReadSpriteSize(head, out width, out height, out border, Path.GetFileName(path));
         }
 

@@ -66,7 +66,7 @@ namespace UnityEngine.Rendering
     {
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null)
         {
-            Color32[] px = src is Texture2D t ? t._px : (src as RenderTexture)?._px;
+            Color32[] px = Texture.PixelsOf(src);
             var req = new AsyncGPUReadbackRequest { width = src.width, height = src.height };
             if (px != null) { req.Data = new byte[px.Length * 4]; for (int i = 0; i < px.Length; i++) { req.Data[i * 4] = px[i].r; req.Data[i * 4 + 1] = px[i].g; req.Data[i * 4 + 2] = px[i].b; req.Data[i * 4 + 3] = px[i].a; } }
             callback?.Invoke(req);
