@@ -18,7 +18,7 @@ using Stitchwork.Util;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace Stitchwork
+namespace Stitchwork.Handlers
 {
     public static partial class AnimationController
     {

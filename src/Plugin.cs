@@ -70,6 +70,7 @@ namespace Stitchwork
             TextWatcher = new Watchers.TextFileWatcher();
             SpriteWatcher = new Handlers.SpriteFileWatcher();
             Handlers.SpriteLoader.Reload();
+            Util.TextLog.Start();
             Logger.LogInfo("[Stitchwork] " + Version + " loaded.");
         }
 
@@ -83,6 +84,8 @@ namespace Stitchwork
 
         private void Update()
         {
+            GUI.DevProfiler.FrameStart();
+            Util.T2DLog.Scan();
             Util.WorkingRootMigration.PollReloadRequest();
             Watchers.RulesFileWatcher.Tick();
             Watchers.RecolorFileWatcher.Tick();
@@ -107,6 +110,7 @@ namespace Stitchwork
                 Handlers.SpriteFileWatcher.ReloadSprites = false;
                 Handlers.SpriteLoader.Reload();
             }
+            GUI.DevProfiler.UpdateDone();
         }
 
         /// <summary>

@@ -886,4 +886,7 @@ namespace Stitchwork.GUI
             Log("Blur: on again.");
         }
     }
+
+    /// <summary>The effect groups Clear view hides, in the order of its buttons and of its flag arrays.</summary>
+    internal enum ClearEffect { Hud, Vignette, Blur, Masks, Weather }
 }

@@ -243,13 +243,13 @@ namespace Stitchwork.Handlers
         [HarmonyPatch(typeof(AudioSource), nameof(AudioSource.Play), new Type[0])]
         private static class PlayPatch
         {
-            private static void Prefix(AudioSource __instance) { if (HasAudioReplacements) __instance.clip = Heard(__instance.clip); }
+            private static void Prefix(AudioSource __instance) { Util.AudioLog.Record(__instance, __instance.clip); if (HasAudioReplacements) __instance.clip = Heard(__instance.clip); }
         }
 
         [HarmonyPatch(typeof(AudioSource), nameof(AudioSource.PlayOneShot), new[] { typeof(AudioClip), typeof(float) })]
         private static class PlayOneShotPatch
         {
-            private static void Prefix(ref AudioClip clip) { if (HasAudioReplacements) clip = Heard(clip); }
+            private static void Prefix(AudioSource __instance, ref AudioClip clip) { Util.AudioLog.Record(__instance, clip); if (HasAudioReplacements) clip = Heard(clip); }
         }
     }
 }

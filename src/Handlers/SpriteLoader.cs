@@ -21,6 +21,8 @@ namespace Stitchwork.Handlers
 {
     internal static class SpriteLoader
     {
+        internal sealed class AtlasExpansionPlan { }
+
         internal enum ReplacementSource { None, Workspace, Pack }
 
         /// <summary>One indexed file: its path, the folder that holds it (the working folder or a

@@ -141,6 +141,7 @@ public class GameCameras : MonoBehaviour
     public static GameCameras SilentInstance => instance;
     public SceneColorManager sceneColorManager { get; set; }
     public CameraController cameraController { get; set; }
+    public CameraTarget cameraTarget { get; set; }
     public Camera mainCamera { get; set; }
     public Camera hudCamera { get; set; }
     public tk2dCamera tk2dCam { get; set; }
@@ -152,6 +153,19 @@ public class CameraController : MonoBehaviour
 {
     public enum CameraMode { FROZEN, FOLLOWING, LOCKED, PANNING, FADEOUT, FADEIN, PREVIOUS }
     public CameraMode mode { get; set; }
+    public bool AllowExitingSceneBounds { get; private set; }
+    public void SetAllowExitingSceneBounds(bool allow) => AllowExitingSceneBounds = allow;
+    /// <summary>Moves the camera straight to a point, keeping its depth.</summary>
+    public void SnapTo(float x, float y) => transform.position = new Vector3(x, y, transform.position.z);
+}
+
+/// <summary>Stand-in for the game's camera target: the point the camera controller follows, and how.</summary>
+public class CameraTarget : MonoBehaviour
+{
+    public enum TargetMode { FOLLOW_HERO, LOCK_ZONE, BOSS, FREE }
+    public TargetMode mode;
+    public CameraController cameraCtrl;
+    public bool IsFreeModeManual { get; set; }
 }
 
 public class DialogueBox : MonoBehaviour

@@ -9,7 +9,7 @@ using TeamCherry.Localization;
 using UnityEngine;
 using UnityEngine.UI;
 using static Stitchwork.GUI.Kit.KitAssets;
-using static Stitchwork.GUI.Pillars.FabricUI;
+using static Stitchwork.GUI.FabricUI;
 using static Stitchwork.Util.Loc;
 using Entry = Stitchwork.Util.LocFile.Entry;
 using State = Stitchwork.Util.LocFile.State;
