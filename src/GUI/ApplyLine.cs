@@ -158,14 +158,14 @@ internal sealed class ApplyLine : MonoBehaviour
 		float farSize = FabricUI.S(farPad);
 		// The glow layers reach beyond the parent on every side (24 scaled units for the fill), so
 		// they stay visible even when the parent is very narrow.
-		FabricUI.SetStretch(KitParts.Layer(parent, "Far", KitSprites.Glow(FabricUI.SI(farPad * 2f + 1f)), far, bright: true).rectTransform, -farSize, -farSize, -farSize, -farSize);
-		FabricUI.SetStretch(KitParts.Layer(parent, "Near", KitSprites.Glow(FabricUI.SI(nearPad * 2f + 1f)), near, bright: true).rectTransform, -nearSize, -nearSize, -nearSize, -nearSize);
-		KitParts.Layer(parent, "Core", FabricUI.CreateRoundedSprite(FabricUI.SI(2f), FabricUI.SI(8f)), GUIHelper.ColLampCore, bright: true);
+		FabricUI.SetStretch(KitParts.Layer(parent, "Far", KitSprites.Glow(FabricUI.SI(farPad * 2f + 1f)), far).rectTransform, -farSize, -farSize, -farSize, -farSize);
+		FabricUI.SetStretch(KitParts.Layer(parent, "Near", KitSprites.Glow(FabricUI.SI(nearPad * 2f + 1f)), near).rectTransform, -nearSize, -nearSize, -nearSize, -nearSize);
+		KitParts.Layer(parent, "Core", FabricUI.CreateRoundedSprite(FabricUI.SI(2f), FabricUI.SI(8f)), GUIHelper.ColLampCore);
 	}
 
 	private static Text Words(Transform parent, string text, int size, Color color)
 	{
-		Text label = KitParts.Label(parent, text, size, color, mono: false);
+		Text label = KitParts.Label(parent, text, size, color);
 		label.alignment = TextAnchor.LowerCenter;
 		label.horizontalOverflow = HorizontalWrapMode.Overflow;
 		label.verticalOverflow = VerticalWrapMode.Overflow;

@@ -75,14 +75,14 @@ namespace Stitchwork.GUI {
             KitParts.Icon(_whenRow.transform, "refresh-16", GUIHelper.TabIdentity[0].Item1, 16);
             _whenText = KitParts.Label(_whenRow.transform, "", 14, GUIHelper.ColText);
             _whenText.fontStyle = FontStyle.Bold;
-            FabricUI.AddLayout(_whenText.gameObject, 0f, flexW: 1);
+            FabricUI.AddLayout(_whenText.gameObject, 0f, flexibleWidth: 1);
 
             _optText = KitParts.Label(r, "", 12, GUIHelper.ColFaint);
 
             Transform row = KitParts.Row(r, "Foot", 8);
             GameObject spacer = new GameObject("Spacer", typeof(RectTransform));
             spacer.transform.SetParent(row, false);
-            FabricUI.AddLayout(spacer, flexW: 1);
+            FabricUI.AddLayout(spacer, flexibleWidth: 1);
             // Clearing the title dismisses the notice until the next Queue, and the input is
             // handed back at once.
             KitButton.Create(row, "GotIt", Loc.T("Got it"), () => { _title = null; Hold(false); });

@@ -256,7 +256,7 @@ namespace Stitchwork.GUI
             _plate.Title.text = t.Title;
             _plate.Title.color = t.Verdict;
             _plate.Tag.text = t.Tag;
-            _plate.SetLamp(t.Lamp, inverted: true);
+            _plate.SetLamp(t.Lamp);
             _drainImg.color = new Color(t.Verdict.r, t.Verdict.g, t.Verdict.b, .5f);
 
             Transform body = _body;

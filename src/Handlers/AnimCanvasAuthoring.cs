@@ -1,6 +1,9 @@
 namespace Stitchwork.Handlers;
 
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Text;
 using Stitchwork.Util;
 using UnityEngine;

@@ -1,6 +1,8 @@
 namespace Stitchwork.Handlers;
 
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Collections;
 using Stitchwork.Util;
 using UnityEngine;

@@ -70,6 +70,7 @@ public class HeroController : MonoBehaviour
     public HeroControllerStates cState { get; } = new HeroControllerStates();
     public HeroNailImbuement NailImbuement => GetComponent<HeroNailImbuement>();
     public Rigidbody2D Body => GetComponent<Rigidbody2D>();
+    public SpriteRenderer vignette;
     public void ResetVelocity() { var b = Body; if (b != null) b.linearVelocity = Vector2.zero; }
     protected void Awake() { if (instance == null) instance = this; }
 }
@@ -142,6 +143,10 @@ public class GameCameras : MonoBehaviour
     public SceneColorManager sceneColorManager { get; set; }
     public CameraController cameraController { get; set; }
     public CameraTarget cameraTarget { get; set; }
+    public PlayMakerFSM hudCanvasSlideOut { get; set; }
+    public bool IsHudVisible { get; private set; } = true;
+    public void HUDOut() => IsHudVisible = false;
+    public void HUDIn() => IsHudVisible = true;
     public Camera mainCamera { get; set; }
     public Camera hudCamera { get; set; }
     public tk2dCamera tk2dCam { get; set; }
@@ -166,6 +171,10 @@ public class CameraTarget : MonoBehaviour
     public TargetMode mode;
     public CameraController cameraCtrl;
     public bool IsFreeModeManual { get; set; }
+    public HeroController hero_ctrl;
+    public void EndFreeMode() { IsFreeModeManual = false; if (mode == TargetMode.FREE) mode = TargetMode.FOLLOW_HERO; }
+    /// <summary>Puts the target on the hero, where a room's camera starts.</summary>
+    public void PositionToStart() { if (hero_ctrl != null) transform.position = hero_ctrl.transform.position; }
 }
 
 public class DialogueBox : MonoBehaviour
@@ -228,6 +237,8 @@ public class TextMeshProFontFallback : MonoBehaviour { public TMProOld.TMP_FontA
 public class SceneLoad
 {
     public string TargetSceneName;
+    public bool IsUnloadAssetsRequired { get; set; }
+    public bool IsGarbageCollectRequired { get; set; }
     public event Action ActivationComplete;
     /// <summary>Stand-in only: the game raising ActivationComplete once the room's objects are active.</summary>
     public void CompleteActivation() => ActivationComplete?.Invoke();

@@ -12,6 +12,10 @@ public class tk2dSpriteDefinition
     public Vector3[] positions = new Vector3[4];
     public Vector2[] uvs = new Vector2[4];
     public Vector3 boundsData0, boundsData1;
+    public Vector3[] boundsData = new Vector3[2];
+    public Vector3[] normals;
+    public Vector4[] tangents;
+    public bool complexGeometry;
     public Vector3[] untrimmedBoundsData = new Vector3[2];
     public Vector2 texelSize;
     public FlipMode flipped;
@@ -34,6 +38,7 @@ public class tk2dSpriteCollectionData : MonoBehaviour
     public string spriteCollectionName = "";
     public string assetName = "";
     public bool allowMultipleAtlases;
+    public bool premultipliedAlpha;
     public tk2dSpriteCollectionData inst => this;
     public int Count => spriteDefinitions.Length;
     public int GetSpriteIdByName(string name) { for (int i = 0; i < spriteDefinitions.Length; i++) if (spriteDefinitions[i].name == name) return i; return -1; }
@@ -63,7 +68,17 @@ public class tk2dBaseSprite : MonoBehaviour
     public Bounds GetBounds() => new Bounds(transform.position, Vector3.one);
     public Bounds GetUntrimmedBounds() => GetBounds();
 }
-public class tk2dSprite : tk2dBaseSprite { }
+/// <summary>Keeps the shader keywords and float properties set on the sprite's own material values.</summary>
+public class tk2dSprite : tk2dBaseSprite
+{
+    private readonly HashSet<string> _keywords = new HashSet<string>();
+    private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
+    public void EnableKeyword(string keyword) => _keywords.Add(keyword);
+    public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
+    public bool HasKeyword(string keyword) => _keywords.Contains(keyword);
+    public void SetFloat(int id, float value) => _floats[id] = value;
+    public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0f;
+}
 public class tk2dSlicedSprite : tk2dBaseSprite { }
 public class tk2dTiledSprite : tk2dBaseSprite { }
 public class tk2dClippedSprite : tk2dBaseSprite { }
@@ -140,10 +155,12 @@ public class tk2dSpriteAnimator : MonoBehaviour
         var s = Sprite;
         if (s != null) s.SetSprite(f.spriteCollection ?? s.Collection, f.spriteId);
     }
-    protected void LateUpdate()
+    protected void LateUpdate() => UpdateAnimation(Time.deltaTime);
+    /// <summary>Advances the clip by deltaTime and sets the frame's sprite.</summary>
+    public void UpdateAnimation(float deltaTime)
     {
         if (!Playing || Paused || CurrentClip == null || CurrentClip.Empty) return;
-        ClipTimeSeconds += Time.deltaTime;
+        ClipTimeSeconds += deltaTime;
         int n = CurrentClip.frames.Length, frame = (int)(ClipTimeSeconds * ClipFps);
         if (frame >= n)
         {
@@ -158,5 +175,11 @@ public class tk2dCamera : MonoBehaviour
     public static tk2dCamera Instance { get; set; }
     public Camera ScreenCamera => GetComponent<Camera>();
     public float ZoomFactor { get; set; } = 1f;
+    /// <summary>The camera whose settings this one inherits; null when it has its own.</summary>
+    public tk2dCamera SettingsRoot { get; set; }
+    public tk2dCameraSettings CameraSettings { get; } = new tk2dCameraSettings();
 }
+public class tk2dCameraSettings { public float fieldOfView = 60f; }
+/// <summary>A tile map; its tiles are MeshRenderers under renderData.</summary>
+public class tk2dTileMap : MonoBehaviour { public GameObject renderData; }
 namespace tk2dRuntime.TileMap { public class RenderMeshBuilder { } public class TileMap : MonoBehaviour { } }

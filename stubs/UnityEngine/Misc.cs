@@ -191,7 +191,8 @@ namespace UnityEngine
         public T LoadAsset<T>(string name) where T : Object => null;
         public void Unload(bool unloadAllLoadedObjects) { }
     }
-    public static class QualitySettings { public static int antiAliasing { get; set; } = 0; public static int vSyncCount { get; set; } = 1; }
+    public static class QualitySettings { public static int antiAliasing { get; set; } = 0; public static int vSyncCount { get; set; } = 1; public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear; }
+    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
     public static class SortingLayer { public static int GetLayerValueFromID(int id) => id; }
     public struct LayerMask
     {
@@ -205,7 +206,7 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static void DrawTexture(Rect position, Texture image) { }
     }
-    public class Collider2D : Behaviour { }
+    public class Collider2D : Behaviour { public Bounds bounds => new Bounds(transform.position, Vector3.zero); }
     public sealed class Rigidbody2D : Component
     {
         public bool simulated { get; set; } = true;

@@ -311,10 +311,12 @@ namespace UnityEngine.InputSystem
     {
         public static Mouse current { get; } = new Mouse();
         public Controls.ButtonControl leftButton { get; } = new Controls.ButtonControl(0);
+        public Controls.Vector2Control position { get; } = new Controls.Vector2Control();
     }
 }
 namespace UnityEngine.InputSystem.Controls
 {
+    public class Vector2Control { public Vector2 ReadValue() => Input.mousePosition; }
     public class ButtonControl { private readonly int _button; public ButtonControl(int button) { _button = button; } public bool isPressed => Input.GetMouseButton(_button); }
 }
 

@@ -150,7 +150,7 @@ public sealed class KitFold
     public GameObject Root { get; private set; }
     public bool Open { get; private set; }
 
-    public static KitFold Create(Transform parent, string name, System.Action onToggle)
+    public static KitFold Create(Transform parent, string name, System.Action onToggle = null)
     {
         var f = new KitFold();
         f.Root = FabricUI.CreateHorizontalGroup(parent, name, 8f);
@@ -190,7 +190,7 @@ public sealed class KitFold
         return f;
     }
 
-    public void Set(string title, string right, Color rightColor, Sprite icon, bool open, bool enabled)
+    public void Set(string title, string right, Color rightColor, Sprite icon, bool open, bool enabled = true)
     {
         _enabled = enabled;
         // A disabled section always shows as shut, whatever open says.

@@ -8,18 +8,18 @@ namespace Stitchwork.GUI.Kit;
 /// </summary>
 public static class KitLegend
 {
-    public static Text Inline(Transform row, KitHint hint, int size, Color color, float gap = 6f)
+    public static Text Inline(Transform row, KitHint hint, int size, Color color, float gap = 6f, float capGap = 4f)
     {
         var legend = FabricUI.CreateHorizontalGroup(row, "Legend", gap);
         legend.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.MiddleLeft;
         // Caps are added before the label, so the verb follows its keys in the row.
-        Caps(legend.transform, hint.Keys);
+        Caps(legend.transform, hint.Keys, capGap);
         return KitParts.Label(legend.transform, hint.Verb, size, color, false);
     }
 
-    public static RectTransform Caps(Transform parent, KitInput[] keys)
+    public static RectTransform Caps(Transform parent, KitInput[] keys, float gap = 4f)
     {
-        var caps = FabricUI.CreateHorizontalGroup(parent, "Caps", 4f);
+        var caps = FabricUI.CreateHorizontalGroup(parent, "Caps", gap);
         caps.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.MiddleLeft;
         // Null keys give an empty caps group. The group is still created so the row keeps its
         // shape.

@@ -206,7 +206,7 @@ namespace Stitchwork.GUI.Kit
         /// Set the range, the neutral value and the reset's label and tip. The value itself is
         /// installed with <see cref="Set"/>.
         /// </summary>
-        public void Configure(float min, float max, float neutral, string resetLabel, string resetTip, bool zeroNotch)
+        public void Configure(float min, float max, float neutral, string resetLabel, string resetTip, bool zeroNotch = false)
         {
             // Until this runs the range is 0..0, so Set clamps every value to 0.
             _lo = min; _hi = max; _neutral = neutral;

@@ -13,9 +13,11 @@ namespace Stitchwork.GUI.Kit
 		/// </summary>
 		private static readonly Regex PathLike = new Regex("\\S*/\\S*", RegexOptions.Compiled);
 
-		public static Text Label(Transform parent, string text, int size, Color color, bool wrap = false)
+		public static Text Label(Transform parent, string text, int size, Color color, bool wrap = false, bool ink = true)
 		{
 			Text component = FabricUI.CreateText(parent, "Text", text, size, color, TextAnchor.MiddleLeft).GetComponent<Text>();
+			// Without ink, markup characters show as they are.
+			component.supportRichText = ink;
 			// Wrapped labels anchor at the upper left so added lines run downward.
 			if (wrap)
 			{
@@ -137,7 +139,7 @@ namespace Stitchwork.GUI.Kit
 			return image;
 		}
 
-		public static void Share(KitButton b, float weight)
+		public static void Share(KitButton b, float weight = 1f)
 		{
 			b.Share(weight);
 		}

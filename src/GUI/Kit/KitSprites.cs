@@ -129,7 +129,7 @@ internal static class KitSprites
     }
 
     /// <summary>1D gradient strip. Stops are (position 0..1, colour), linearly interpolated.</summary>
-    public static Sprite Gradient(string id, (float, Color)[] stops, bool vertical, int length = 256)
+    public static Sprite Gradient(string id, (float, Color)[] stops, bool vertical = true, int length = 256)
     {
         // The key holds the caller's id but not the stops, so one id returns the sprite built from
         // the stops of its first request; length enters the key before it is clamped.

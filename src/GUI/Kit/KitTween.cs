@@ -30,7 +30,7 @@ namespace Stitchwork.GUI.Kit
         public bool Moving => _active;
 
         /// <param name="apply">Pushes the current value onto whatever it drives - a scale, a blend, a colour channel.</param>
-        public KitValue(float initial, System.Action<float> apply)
+        public KitValue(float initial, System.Action<float> apply = null)
         {
             Value = Target = initial;
             _apply = apply;
@@ -40,6 +40,8 @@ namespace Stitchwork.GUI.Kit
         /// <summary>Head for <paramref name="target"/> over <paramref name="seconds"/>.</summary>
         /// <param name="seconds">0 (or less) snaps, as does reduced motion.</param>
         /// <param name="delay">Seconds to hold before moving at all.</param>
+        public void To(float target, float seconds) => To(target, seconds, KitEase.Out);
+
         public void To(float target, float seconds, KitEase ease, float delay = 0f)
         {
             // Skips a call that changes nothing: the same target while already moving toward it

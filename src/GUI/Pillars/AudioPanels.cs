@@ -272,7 +272,7 @@ internal static class AudioPanels
         var head = KitParts.Row(_well.transform, "Head");
         _selName = KitParts.Label(head, "", 16, GUIHelper.ColPackBlue);
         KitParts.Clip(_selName);
-        FabricUI.AddLayout(_selName.gameObject, flexible: 1f);
+        FabricUI.AddLayout(_selName.gameObject, flexibleWidth: 1f);
         _selInfo = KitParts.Label(head, "", 14, GUIHelper.ColFaint, false);
         _selSources = KitLines.Create(_well.transform, "Sources", 14, 2f);
         _status = KitParts.Label(_well.transform, "", 14, GUIHelper.ColFaint, true);
@@ -582,7 +582,7 @@ internal static class AudioPanels
         var name = KitParts.Label(row.transform, "", 16, GUIHelper.ColText, false);
         name.name = "Name";
         KitParts.Clip(name);
-        FabricUI.AddLayout(name.gameObject, flexible: 1f);
+        FabricUI.AddLayout(name.gameObject, flexibleWidth: 1f);
 
         var duration = KitParts.Label(row.transform, "", 14, GUIHelper.ColFaint, false);
         duration.name = "Duration";
