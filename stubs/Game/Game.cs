@@ -15,6 +15,9 @@ public class GameManager : MonoBehaviour
     public SceneLoad LastSceneLoad { get; set; }
     public static event Action<SceneLoad> SceneTransitionBegan;
     public bool IsInSceneTransition { get; set; }
+    /// <summary>Stand-in: loads the scene at once, as the game's transition does at its end.</summary>
+    public void ReturnToMainMenuNoSave() { sceneName = "Menu_Title"; UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title"); }
+    public void BeginSceneTransition(SceneLoadInfo info) { sceneName = info.SceneName; UnityEngine.SceneManagement.SceneManager.LoadScene(info.SceneName); }
     public string sceneName { get; set; } = "";
     protected void Awake() { if (instance == null) instance = this; }
     /// <summary>Stand-in only: how many writes reached the save, so a run can see one was made or blocked.</summary>

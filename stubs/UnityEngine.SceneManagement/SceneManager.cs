@@ -32,6 +32,11 @@ namespace UnityEngine.SceneManagement
         public override int GetHashCode() => _handle;
     }
 
+    public static class SceneUtility
+    {
+        public static string GetScenePathByBuildIndex(int buildIndex) => "Assets/Scenes/" + SceneManager.BuildName(buildIndex) + ".unity";
+    }
+
     public static class SceneManager
     {
         private static int _nextHandle = 1;
@@ -47,6 +52,7 @@ namespace UnityEngine.SceneManagement
         public static int sceneCountInBuildSettings => _build.Count;
 
         internal static int BuildIndex(string name) => _build.IndexOf(name);
+        internal static string BuildName(int index) => _build[index];
         internal static bool IsLoaded(Scene s) => _loaded.Contains(s);
         internal static void ResetScenes() { _loaded.Clear(); _active = default; }
 

@@ -74,7 +74,7 @@ namespace Stitchwork.GUI.Kit
         private const float PadX = 10f;
         private const float PadY = 8f;
 
-        public InputField Field { get; private set; }
+        public KitInputField Field { get; private set; }
         public ScrollRect Scroll { get; private set; }
         /// <summary>
         /// Raised with the new text for each change the field reports, except the one SetText
