@@ -62,6 +62,7 @@ namespace Stitchwork
             SceneManager.sceneLoaded += (_, _) => Handlers.RecolourHandler.ApplyToScene();
             SceneManager.sceneUnloaded += _ => Handlers.RecolourHandler.OnSceneUnloaded();
             SceneManager.sceneLoaded += (_, _) => Handlers.SpriteLoader.Reload();
+            SceneManager.sceneLoaded += (_, _) => { Handlers.T2DLoader.ReloadSpritesInScene(); Handlers.T2DLoader.OnSceneLoaded(); };
             Packs.PackManager.ReloadAll("start");
             Util.WorkingRootMigration.Detect();
             RulesWatcher = new Watchers.RulesFileWatcher();
@@ -104,6 +105,13 @@ namespace Stitchwork
             {
                 Watchers.TextFileWatcher.ReloadText = false;
                 Handlers.DialogueHandler.ReloadIfChanged();
+            }
+            Handlers.SpriteFileWatcher.Tick();
+            if (Handlers.SpriteFileWatcher.ReloadT2DSprites)
+            {
+                Handlers.SpriteFileWatcher.ReloadT2DSprites = false;
+                if (!Handlers.T2DLoader.TryTargetedReload(Handlers.SpriteFileWatcher.TakeT2DChanges()))
+                    Handlers.T2DLoader.ReloadSpritesInScene();
             }
             if (Handlers.SpriteFileWatcher.ReloadSprites)
             {

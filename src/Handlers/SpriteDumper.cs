@@ -12,5 +12,8 @@ namespace Stitchwork.Handlers
         public static string DumpPath => Path.Combine(Plugin.BasePath, "Dumps");
 
         public static string SpriteDumpPath => Path.Combine(DumpPath, "Sprites");
+
+        /// <summary>Where sheet replacements are cut into loose files by the dev hub's conversion.</summary>
+        public static string ConvertPath => Path.Combine(DumpPath, "Converted");
     }
 }

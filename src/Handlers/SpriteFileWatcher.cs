@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Stitchwork.Watchers;
 
@@ -6,12 +7,21 @@ namespace Stitchwork.Handlers
 {
     /// <summary>
     /// Watches the Sprites and Spritesheets folders of the working folder and of each enabled pack
-    /// for PNG files, and flags a sprite reload.
+    /// for PNG files, and flags a sprite reload; a file under a T2D folder flags the Unity sprite
+    /// reload instead, and is kept for a targeted one. Files handed to an image editor are
+    /// registered as hot: Tick polls their write times, which catches editors that save by
+    /// replacing the file.
     /// </summary>
     public class SpriteFileWatcher : IDisposable
     {
         /// <summary>Set from the watcher threads, read and cleared by the main thread.</summary>
         public static volatile bool ReloadSprites = false;
+        public static volatile bool ReloadT2DSprites = false;
+        /// <summary>The next sprite reload may be spread over frames.</summary>
+        public static volatile bool ReloadSpritesSliced = false;
+        private static readonly List<string> _t2dChanges = new List<string>();
+        private static readonly Dictionary<string, (bool IsT2D, DateTime Stamp)> _hot =
+            new Dictionary<string, (bool, DateTime)>(StringComparer.OrdinalIgnoreCase);
         private readonly PackFolderWatch _sprites, _sheets;
 
         public SpriteFileWatcher()
@@ -33,7 +43,44 @@ namespace Stitchwork.Handlers
         {
             if (!string.Equals(Path.GetExtension(e.FullPath), ".png", StringComparison.OrdinalIgnoreCase)) return;
             Plugin.Logger.LogDebug($"[FileWatcher] Sprite file event: {e.ChangeType} — {e.FullPath}");
-            ReloadSprites = true;
+            Flag(e.FullPath, IsT2DPath(e.FullPath));
+        }
+
+        private static bool IsT2DPath(string path) =>
+            Array.Exists(path.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), p => p.Equals("T2D", StringComparison.OrdinalIgnoreCase));
+
+        private static void Flag(string path, bool isT2D)
+        {
+            if (!isT2D) { ReloadSprites = true; return; }
+            lock (_t2dChanges) if (!_t2dChanges.Contains(path)) _t2dChanges.Add(path);
+            ReloadT2DSprites = true;
+        }
+
+        /// <summary>The T2D files changed since the last call.</summary>
+        public static List<string> TakeT2DChanges()
+        {
+            lock (_t2dChanges)
+            {
+                var taken = new List<string>(_t2dChanges);
+                _t2dChanges.Clear();
+                return taken;
+            }
+        }
+
+        /// <summary>A file handed to an editor; a later save of it flags its reload.</summary>
+        public static void RegisterHotFile(string path, bool isT2D = false) =>
+            _hot[path] = (isT2D, File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.MinValue);
+
+        /// <summary>Each frame: a hot file written since its last look flags its reload.</summary>
+        public static void Tick()
+        {
+            foreach (var kv in new List<KeyValuePair<string, (bool IsT2D, DateTime Stamp)>>(_hot))
+            {
+                DateTime now = File.Exists(kv.Key) ? File.GetLastWriteTimeUtc(kv.Key) : DateTime.MinValue;
+                if (now == kv.Value.Stamp) continue;
+                _hot[kv.Key] = (kv.Value.IsT2D, now);
+                Flag(kv.Key, kv.Value.IsT2D);
+            }
         }
     }
 }
