@@ -205,7 +205,7 @@ internal sealed class ApplyLine : MonoBehaviour
 			}
 			Build();
 		}
-		base.transform.KeepOnTop();
+		base.transform.SetAsLastSibling();
 		bool lineStyle = Plugin.Config.ApplyProgress == ApplyProgressStyle.Line;
 		bool applyRuns = JobProgress.ApplyRuns;
 		float now = Time.realtimeSinceStartup;

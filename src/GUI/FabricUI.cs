@@ -195,7 +195,7 @@ internal static class FabricUI
     }
 
     /// <summary>The object's layout entry, added when missing; -1 leaves a value unset.</summary>
-    public static LayoutElement AddLayout(GameObject go, float minWidth = -1f, float minHeight = -1f, float preferredWidth = -1f,
+    public static LayoutElement AddLayout(this GameObject go, float minWidth = -1f, float minHeight = -1f, float preferredWidth = -1f,
         float preferredHeight = -1f, float flexibleWidth = -1f, float flexibleHeight = -1f, bool ignoreLayout = false)
     {
         var le = go.GetComponent<LayoutElement>() ?? go.AddComponent<LayoutElement>();

@@ -157,7 +157,7 @@ namespace Stitchwork.GUI {
             frame.gameObject.AddComponent<Mask>().showMaskGraphic = true;
             KitParts.Layer(frame.transform, "Inset", KitSprites.InnerShadow(FabricUI.SI(3f), 1, Mathf.Max(1, FabricUI.SI(3f))), new Color(0f, 0f, 0f, 0.7f));
             _guide = StitchRow(frame.transform, "Guide", FabricUI.S(StitchInset), FabricUI.S(StitchInset));
-            var fillGo = KitParts.Layer(frame.transform, "Fill", sprite: null, Color.white, raycast: false);
+            var fillGo = KitParts.Layer(frame.transform, "Fill", sprite: null, Color.white);
             _fillShade = fillGo.gameObject.AddComponent<KitVerticalGradient>();
             _fill = fillGo.rectTransform;
             _fill.anchorMin = Vector2.zero;
@@ -170,7 +170,7 @@ namespace Stitchwork.GUI {
             stitchRect.anchorMin = stitchRect.anchorMax = stitchRect.pivot = new Vector2(0f, 1f);
             stitchRect.anchoredPosition = new Vector2(FabricUI.S(StitchInset), -FabricUI.S(StitchTop));
             // The cut edge over the fill's end
-            var cut = KitParts.Layer(_fill, "Cut", sprite: null, new Color(0f, 0f, 0f, 0.35f), raycast: false);
+            var cut = KitParts.Layer(_fill, "Cut", sprite: null, new Color(0f, 0f, 0f, 0.35f));
             var cutRect = cut.rectTransform;
             cutRect.anchorMin = new Vector2(1f, 0f);
             cutRect.anchorMax = Vector2.one;
@@ -231,7 +231,8 @@ namespace Stitchwork.GUI {
             _hintBefore = KitParts.Label(hint, "", 13, GUIHelper.ColFaint);
             _keyText = KitKeycap.Create(hint, "", faint: false);
             _keycap = _keyText.transform.parent.gameObject;
-            _hintAfter = KitParts.Label(hint, "", 13, GUIHelper.ColFaint, right: true);
+            _hintAfter = KitParts.Label(hint, "", 13, GUIHelper.ColFaint);
+            _hintAfter.alignment = TextAnchor.MiddleRight;
             FabricUI.AddLayout(_hintAfter.gameObject, minWidth: 0f, flexibleWidth: 1);
             // Last sibling draws last, over the rows.
             if (_needle) _needle.SetAsLastSibling();   // above the rows
@@ -342,7 +343,7 @@ namespace Stitchwork.GUI {
             if (tab == _tab) return;
             _tab = tab;
             var c = GUIHelper.TabIdentity[tab];
-            _lamp = c.accent;
+            _lamp = c.ink;
             // Fill shades from the tab ink lightened 7% at one end to ink darkened 14% at the
             // other.
             _fillShade.Set(Color.Lerp(c.ink, Color.white, 0.07f), Color.Lerp(c.ink, Color.black, 0.14f));

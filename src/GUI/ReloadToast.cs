@@ -34,6 +34,7 @@ namespace Stitchwork.GUI
       NotDrawn,  // the name is wrong, or the folder is not the one the pack uses: nothing changed on screen
       Added,     // a pack folder a rescan found
       Removed,   // a pack folder gone since the last scan
+      Clear,     // no mark: the row keeps the mark's empty slot
     }
 
     /// <summary>

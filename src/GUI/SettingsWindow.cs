@@ -304,7 +304,7 @@ internal static class SettingsWindow
         var page = FabricUI.CreateScrollView(content, "Page");
         // flexH 1 lets the page fill the remaining height. minH 240 design pixels keeps it usable
         // when the chip block grows.
-        FabricUI.AddLayout(page, minH: FabricUI.S(240f), prefH: FabricUI.S(120f), flexH: 1f);
+        FabricUI.AddLayout(page, minHeight: FabricUI.S(240f), preferredHeight: FabricUI.S(120f), flexibleHeight: 1f);
         _scroll = page.GetComponent<ScrollRect>();
         var pageContent = _scroll.content;
         var pageLayout = (HorizontalOrVerticalLayoutGroup)pageContent.GetComponent<VerticalLayoutGroup>();
@@ -332,15 +332,15 @@ internal static class SettingsWindow
         // button.
         var body = NewSection(page, Loc.T("General"), out var title);
         var languageRow = FabricUI.CreateHorizontalGroup(body, "Language", spacing: 10f);
-        FabricUI.AddLayout(languageRow, prefH: FabricUI.S(32f));
+        FabricUI.AddLayout(languageRow, preferredHeight: FabricUI.S(32f));
         var languageName = KitParts.Row(languageRow.transform, "Name", spacing: 6f);
-        FabricUI.AddLayout(languageName.gameObject, minW: 0f, flexW: 1f);
+        FabricUI.AddLayout(languageName.gameObject, minWidth: 0f, flexibleWidth: 1f);
         KitParts.Icon(languageName, "language", GUIHelper.ColMuted, 16f);
         var languageText = Loc.T("Language");
         if (Loc.ActiveCode != "zh") languageText += " · 语言";   // a Chinese reader finds the menu in any other language
         var languageLabel = KitParts.Label(languageName, languageText, 15, GUIHelper.ColText, false);
         KitParts.Clip(languageLabel);
-        FabricUI.AddLayout(languageLabel.gameObject, minW: 0f, flexW: 1f);
+        FabricUI.AddLayout(languageLabel.gameObject, minWidth: 0f, flexibleWidth: 1f);
         // Declared before it is assigned so the click lambda can refer to the pick it is attached
         // to, for the drop list's anchor rect.
         KitPick language = null;
@@ -594,9 +594,9 @@ internal static class SettingsWindow
         var body = NewSection(page, Loc.T("Advanced"), out _);
         // BepInEx's log file, for bug reports.
         var log = FabricUI.CreateHorizontalGroup(body, "LogFile", spacing: 8f);
-        FabricUI.AddLayout(log, prefH: FabricUI.S(36f));
+        FabricUI.AddLayout(log, preferredHeight: FabricUI.S(36f));
         var logTexts = FabricUI.CreateVerticalGroup(log.transform, "Texts", spacing: 2f);
-        FabricUI.AddLayout(logTexts, minW: 0f, flexW: 1f);
+        FabricUI.AddLayout(logTexts, minWidth: 0f, flexibleWidth: 1f);
         KitParts.Label(logTexts.transform, Loc.T("Log file"), 15, GUIHelper.ColText, false);
         KitParts.Label(logTexts.transform, Loc.T("LogOutput.log, for bug reports"), 13, GUIHelper.ColFaint, true);
         // The tip sits on the whole row, so hovering the texts or the free space shows it.
@@ -635,22 +635,22 @@ internal static class SettingsWindow
     {
         // The same row shape as SwitchRow, with a segmented control in place of the switch.
         var row = FabricUI.CreateHorizontalGroup(parent, name, spacing: 10f);
-        FabricUI.AddLayout(row, prefH: FabricUI.S(32f));
+        FabricUI.AddLayout(row, preferredHeight: FabricUI.S(32f));
         // A clear Image gives the row a surface that catches the pointer, so its tip can show.
         row.AddComponent<Image>().color = UnityEngine.Color.clear;
         var texts = FabricUI.CreateVerticalGroup(row.transform, "Texts", spacing: 2f);
-        FabricUI.AddLayout(texts, minW: 0f, flexW: 1f);
+        FabricUI.AddLayout(texts, minWidth: 0f, flexibleWidth: 1f);
         var labelRow = KitParts.Row(texts.transform, "Top", spacing: 6f);
         KitParts.Clip(KitParts.Label(labelRow, label, 15, GUIHelper.ColText, false));
         if (tag != null) Tag(labelRow, tag);
         KitParts.Spacer(labelRow);
         var lineRow = KitParts.Row(texts.transform, "Line", spacing: 4f);
         line = KitParts.Label(lineRow, "", 13, GUIHelper.ColFaint, true);
-        FabricUI.AddLayout(line.gameObject, minW: 0f, flexW: 1f);
+        FabricUI.AddLayout(line.gameObject, minWidth: 0f, flexibleWidth: 1f);
         // A pick passes the chosen segment's index to pick, which writes the config.
         var sw = KitSegmented.Create(row.transform, options, selected, pick);
         // Its natural width, without stretching.
-        FabricUI.AddLayout(sw.Root, minW: sw.NaturalWidth, prefW: sw.NaturalWidth, flexW: 0f);
+        FabricUI.AddLayout(sw.Root, minWidth: sw.NaturalWidth, preferredWidth: sw.NaturalWidth, flexibleWidth: 0f);
         KitTip.Set(row, tip);
         // Returned so the caller's refresh can move the selection when the entry changes
         // elsewhere.
@@ -718,7 +718,7 @@ internal static class SettingsWindow
         KitParts.Label(foot, "Stitchwork 0.9.2", 13, GUIHelper.ColFaint, false);
         var note = KitParts.Label(foot, "· " + Loc.T("Changes apply at once."), 13, GUIHelper.ColFaint, false);
         KitParts.Clip(note);
-        FabricUI.AddLayout(note.gameObject, minW: 0f, flexW: 1f);
+        FabricUI.AddLayout(note.gameObject, minWidth: 0f, flexibleWidth: 1f);
         // Opens the config file that every row here writes to.
         KitButton.Create(foot, "OpenConfig", Loc.T("Open config file"),
             () => IOUtil.OpenPath(Plugin.Config.File.ConfigFilePath),
@@ -735,7 +735,7 @@ internal static class SettingsWindow
         // rows to the returned well.
         var section = FabricUI.CreateVerticalGroup(page, "Section", spacing: 6f);
         titleRow = KitParts.Row(section.transform, "Title");
-        FabricUI.AddLayout(KitParts.QuietHeader(titleRow, title).gameObject, minW: 0f, flexW: 1f);
+        FabricUI.AddLayout(KitParts.QuietHeader(titleRow, title).gameObject, minWidth: 0f, flexibleWidth: 1f);
         var body = KitWell.Create(section.transform, "Well", 4f, 10f);
 
         var sec = new Section { Rect = (RectTransform)section.transform };
@@ -748,7 +748,7 @@ internal static class SettingsWindow
             padding: new RectOffset(FabricUI.SI(6f), FabricUI.SI(6f), 0, 0));
         sec.Chip = chip.transform;
         chip.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.MiddleCenter;
-        FabricUI.AddLayout(chip, minW: 0f, minH: FabricUI.S(26f), prefH: FabricUI.S(26f), flexW: 1f);
+        FabricUI.AddLayout(chip, minWidth: 0f, minHeight: FabricUI.S(26f), preferredHeight: FabricUI.S(26f), flexibleWidth: 1f);
         sec.ChipFill = chip.AddComponent<Image>();
         // A rounded sprite drawn sliced, so the corners keep their size at any chip width.
         sec.ChipFill.sprite = FabricUI.CreateRoundedSprite(FabricUI.SI(4f), FabricUI.SI(12f));
@@ -757,7 +757,7 @@ internal static class SettingsWindow
         sec.ChipLabel = KitParts.Label(chip.transform, title, 13, GUIHelper.ColMuted, false);
         sec.ChipLabel.alignment = TextAnchor.MiddleCenter;
         KitParts.Clip(sec.ChipLabel);
-        FabricUI.AddLayout(sec.ChipLabel.gameObject, minW: 0f, flexW: 1f);
+        FabricUI.AddLayout(sec.ChipLabel.gameObject, minWidth: 0f, flexibleWidth: 1f);
         // The click only scrolls the page; the chip is lit by LightChip.
         chip.AddComponent<KitClickable>().Click = () => JumpTo(index);
         _sections.Add(sec);
@@ -789,7 +789,7 @@ internal static class SettingsWindow
             sec.Chip.SetParent(row, false);
             // min and preferred are both set to w, so each chip keeps the width that the wrapping
             // counted.
-            FabricUI.AddLayout(sec.Chip.gameObject, minW: w, prefW: w, flexW: -1f);
+            FabricUI.AddLayout(sec.Chip.gameObject, minWidth: w, preferredWidth: w, flexibleWidth: -1f);
         }
     }
 
@@ -877,11 +877,11 @@ internal static class SettingsWindow
         // no check of their own.
         if (!Plugin.Config.File.TryGetEntry<bool>(section, key, out var entry)) { Missing(section, key); return; }
         var row = FabricUI.CreateHorizontalGroup(parent, key, spacing: 10f);
-        FabricUI.AddLayout(row, prefH: FabricUI.S(32f));
+        FabricUI.AddLayout(row, preferredHeight: FabricUI.S(32f));
         row.AddComponent<Image>().color = UnityEngine.Color.clear;   // the click target's own surface
 
         var texts = FabricUI.CreateVerticalGroup(row.transform, "Texts", spacing: 2f);
-        FabricUI.AddLayout(texts, minW: 0f, flexW: 1f);         // the texts take the free width
+        FabricUI.AddLayout(texts, minWidth: 0f, flexibleWidth: 1f);         // the texts take the free width
         var labelRow = KitParts.Row(texts.transform, "Top", spacing: 6f);
         KitParts.Clip(KitParts.Label(labelRow, label, 15, GUIHelper.ColText, false));
         if (tag != null) Tag(labelRow, tag);
@@ -889,7 +889,7 @@ internal static class SettingsWindow
         new GameObject("Spacer", typeof(RectTransform)).transform.SetParent(labelRow, false);
         // Found by its name under the label row. A tag is named "Tag", so this finds the spacer
         // just created.
-        FabricUI.AddLayout(labelRow.Find("Spacer").gameObject, minW: 0f, flexW: 1f);
+        FabricUI.AddLayout(labelRow.Find("Spacer").gameObject, minWidth: 0f, flexibleWidth: 1f);
 
         // The value line, for rows that have one.
         Text lineText = null;
@@ -902,7 +902,7 @@ internal static class SettingsWindow
             // afterwards.
             if (lineIcon != null) icon = KitParts.Icon(lineRow, lineIcon(), GUIHelper.ColFaint, 14f);
             lineText = KitParts.Label(lineRow, "", 13, GUIHelper.ColFaint, true);
-            FabricUI.AddLayout(lineText.gameObject, minW: 0f, flexW: 1f);
+            FabricUI.AddLayout(lineText.gameObject, minWidth: 0f, flexibleWidth: 1f);
         }
 
         // The whole row is the click target; the switch shows the row's hover.
@@ -940,7 +940,7 @@ internal static class SettingsWindow
         // label.
         var tag = FabricUI.CreateHorizontalGroup(parent, "Tag", spacing: 0f,
             padding: new RectOffset(FabricUI.SI(5f), FabricUI.SI(5f), 0, 0));
-        FabricUI.AddLayout(tag, minH: FabricUI.S(16f));
+        FabricUI.AddLayout(tag, minHeight: FabricUI.S(16f));
         FabricUI.AddBorder(tag, GUIHelper.ColFaint, 3, 1);
         KitParts.Label(tag.transform, text, 11, GUIHelper.ColFaint, false);
     }
@@ -1069,13 +1069,13 @@ internal static class SettingsWindow
                 ((HorizontalOrVerticalLayoutGroup)pair.GetComponent<HorizontalLayoutGroup>()).childForceExpandWidth = true;
                 // Each pair is a fixed-height line, so the two cells line up across the whole
                 // group.
-                FabricUI.AddLayout(pair, prefH: FabricUI.S(34f));
+                FabricUI.AddLayout(pair, preferredHeight: FabricUI.S(34f));
                 for (int j = i; j < i + 2; j++)
                 {
                     var cell = FabricUI.CreateHorizontalGroup(pair.transform, "Cell", spacing: 8f);
                     // Both cells have a preferred width of 0 and flex 1, so they split the pair
                     // evenly whatever they hold.
-                    FabricUI.AddLayout(cell, minW: 0f, prefW: 0f, flexW: 1f);
+                    FabricUI.AddLayout(cell, minWidth: 0f, preferredWidth: 0f, flexibleWidth: 1f);
                     // The empty cell is still created, which keeps a lone shortcut at half width.
                     if (j >= rows.Length) continue;
                     var capture = KeyCell(cell.transform, pair.transform, body, rows[j]);
@@ -1102,7 +1102,7 @@ internal static class SettingsWindow
             : Plugin.Config.File.TryGetEntry(row.Section, row.Key, out single)))
         { Missing(row.Section, row.Key); return null; }
         var texts = FabricUI.CreateVerticalGroup(cell, "Texts", spacing: 0f);
-        FabricUI.AddLayout(texts, minW: 0f, flexW: 1f);
+        FabricUI.AddLayout(texts, minWidth: 0f, flexibleWidth: 1f);
         if (row.Tip != null)
         {
             // The texts are the hit target for the tip.

@@ -33,7 +33,7 @@ namespace Stitchwork.GUI
         /// T2DLog.UpdateEntryLifecycle.
         /// </summary>
         const int MaxVisible = 20;
-        const double FadeSeconds = 8.0;
+        const float FadeSeconds = 8f;
 
         static UnityEngine.UI.Text _count;
         static UnityEngine.UI.Text _empty;

@@ -347,7 +347,7 @@ namespace Stitchwork.GUI
             // SetVariant is called only when the lit state differs, so LateUpdate can call this
             // every frame. For example, a button already On with on true is left alone.
             if ((button.Variant == KitVariant.On) != on)
-                button.SetVariant(on ? KitVariant.On : KitVariant.Default, mute: false);
+                button.SetVariant(on ? KitVariant.On : KitVariant.Default);
         }
 
         // A row of fixed height, its children centred vertically.
@@ -397,7 +397,7 @@ namespace Stitchwork.GUI
             _panLever = SpeedLever(normal, 2f, 1f, CameraTracker.PanSpeedEdit);
             // The lever starts at the tracker's current value. After that, LateUpdate keeps it in
             // step.
-            _panLever.Set(CameraTracker.PanFactor, announce: false);
+            _panLever.Set(CameraTracker.PanFactor);
 
             Transform fast = Row(_panRows.transform, "Fast", 10f);
             Transform fastName = SpeedName(fast);
@@ -410,7 +410,7 @@ namespace Stitchwork.GUI
             _fastCap = Cap(fastName, _capFast != KeyCode.None, KitInput.Key(_capFast));
             // The fast speed runs from 0.05 to 4, with 2 as the mark to go back to.
             _fastLever = SpeedLever(fast, 4f, 2f, CameraTracker.FastSpeedEdit);
-            _fastLever.Set(CameraTracker.FastSpeed, announce: false);
+            _fastLever.Set(CameraTracker.FastSpeed);
 
             // Unset, so the first LateUpdate writes the head: the folded line has to say the speeds as they are now.
             _panShown = _fastShown = -1;
@@ -440,10 +440,10 @@ namespace Stitchwork.GUI
             FabricUI.AddLayout(_depthLever.Root, minWidth: FabricUI.S(192f), preferredWidth: FabricUI.S(192f), flexibleWidth: 1f);
             string back = Loc.T("Back to 1.00, the game's picture");
             // The range is 0 to 1, and 1, the game's picture, is the value to go back to.
-            _depthLever.Configure(0f, 1f, 1f, back, back, withMark: false);
+            _depthLever.Configure(0f, 1f, 1f, back, back, zeroNotch: false);
             _depthLever.Changed  = CameraDepth.Edit;
             _depthLever.Released = CameraDepth.Released;
-            _depthLever.Set(CameraDepth.Value, announce: false);
+            _depthLever.Set(CameraDepth.Value);
 
             // A key that is not bound earns no cap.
             List<KitInput> depthKeys = new List<KitInput>(2);
@@ -475,7 +475,7 @@ namespace Stitchwork.GUI
             float value = CameraDepth.Value;
             // The lever is moved only when it is more than kSlider away, so a value the player is
             // dragging is not fought by this frame.
-            if (Mathf.Abs(_depthLever.Value - value) > kSlider) _depthLever.Set(value, announce: false);
+            if (Mathf.Abs(_depthLever.Value - value) > kSlider) _depthLever.Set(value);
 
             // Thousandths of the depth, read as 1 outside a use. For example, Shown 0.4567 gives
             // 457, and no use gives 1000.
@@ -523,7 +523,7 @@ namespace Stitchwork.GUI
             // The neutral value is shown in SpeedText form, e.g. 1 gives "Back to 1.00x".
             string back = string.Format(Loc.T("Back to {0}"), SpeedText(Mathf.RoundToInt(neutral * 100f)));
             // Every speed lever bottoms out at 0.05.
-            lever.Configure(0.05f, max, neutral, back, back, withMark: false);
+            lever.Configure(0.05f, max, neutral, back, back, zeroNotch: false);
             lever.Changed  = changed;
             // Releasing any speed lever calls CameraTracker.SpeedReleased, the same call Build
             // makes before a rebuild.
@@ -611,7 +611,7 @@ namespace Stitchwork.GUI
             FabricUI.AddLayout(slot, preferredWidth: FabricUI.S(150f), minWidth: FabricUI.S(150f),
                 preferredHeight: FabricUI.S(24f), minHeight: FabricUI.S(24f), flexibleWidth: 1f);
 
-            RectTransform mark = KitParts.Layer(slot.transform, "Mark", null, GUIHelper.ColFaint, mute: false).rectTransform;
+            RectTransform mark = KitParts.Layer(slot.transform, "Mark", null, GUIHelper.ColFaint).rectTransform;
             mark.anchorMin = new Vector2(0f, 0.15f);
             mark.anchorMax = new Vector2(0f, 0.85f);
             mark.pivot     = new Vector2(0.5f, 0.5f);
@@ -772,8 +772,8 @@ namespace Stitchwork.GUI
 
                 float panFactor = CameraTracker.PanFactor;
                 float fastSpeed = CameraTracker.FastSpeed;
-                if (Mathf.Abs(_panLever.Value - panFactor) > kSlider) _panLever.Set(panFactor, announce: false);
-                if (Mathf.Abs(_fastLever.Value - fastSpeed) > kSlider) _fastLever.Set(fastSpeed, announce: false);
+                if (Mathf.Abs(_panLever.Value - panFactor) > kSlider) _panLever.Set(panFactor);
+                if (Mathf.Abs(_fastLever.Value - fastSpeed) > kSlider) _fastLever.Set(fastSpeed);
 
                 int pan  = Mathf.RoundToInt(panFactor * 100f);
                 int fast = Mathf.RoundToInt(fastSpeed * 100f);
@@ -809,7 +809,7 @@ namespace Stitchwork.GUI
                         // The eye open where the effect shows, crossed out where it is hidden.
                         effect.SetIcon(shown ? "eye" : "eye-off");
                         // A hidden effect also switches its button to the Undo variant.
-                        effect.SetVariant(shown ? KitVariant.Default : KitVariant.Undo, mute: false);
+                        effect.SetVariant(shown ? KitVariant.Default : KitVariant.Undo);
                     }
                 }
             }

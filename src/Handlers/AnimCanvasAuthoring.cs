@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Object = UnityEngine.Object;
 using System.Text;
 using Stitchwork.Util;
 using UnityEngine;

@@ -451,7 +451,7 @@ public static partial class AnimationController
         // Rows may be null, and those get an empty position label.
         _lbClips.PositionLabel = i => i < _lbClipRows.Count && _lbClipRows[i] != null ? KitList.Prefix(_lbClipRows[i].name) : "";
         // The clip list keeps a fixed scaled height and does not stretch with the column.
-        FabricUI.AddLayout(_lbClips.gameObject, minHeight: FabricUI.S(ClipListH), prefH: FabricUI.S(ClipListH), flexibleWidth: 0);
+        FabricUI.AddLayout(_lbClips.gameObject, minHeight: FabricUI.S(ClipListH), preferredHeight: FabricUI.S(ClipListH), flexibleWidth: 0);
         _lbClipsEmpty = KitParts.Label(_lbStage2.transform, Loc.T("No clips match."), 14, GUIHelper.ColFaint);
 
         FabricUI.CreateSeparator(_lbStage2.transform);
@@ -466,7 +466,7 @@ public static partial class AnimationController
         // A tinted, bordered row holding the chosen object's name and collection with the Change
         // and Pick buttons.
         GameObject row = FabricUI.CreateHorizontalGroup(parent, "Picked", 8f, new RectOffset(FabricUI.SI(10), FabricUI.SI(6), 0, 0));
-        FabricUI.AddLayout(row, minHeight: FabricUI.S(ThumbSlot), prefH: FabricUI.S(ThumbSlot));
+        FabricUI.AddLayout(row, minHeight: FabricUI.S(ThumbSlot), preferredHeight: FabricUI.S(ThumbSlot));
         Image bg = row.AddComponent<Image>();
         bg.sprite = FabricUI.CreateRoundedSprite(FabricUI.SI(6), FabricUI.SI(16));
         bg.type = Image.Type.Sliced;

@@ -24,7 +24,7 @@ namespace Stitchwork.Util
         /// file APIs take the \\?\ form of the fully-normalized path, which lifts most of the limit.
         /// No-op off Windows, on already-prefixed paths, and on paths that are short once normalized.
         /// </summary>
-        public static string LongSafe(string path)
+        public static string LongSafe(this string path)
         {
             // Null, empty and anything under 240 chars come back untouched. The check is on the
             // raw input, before normalization.

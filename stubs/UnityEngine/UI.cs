@@ -233,6 +233,7 @@ namespace UnityEngine.EventSystems
     {
         private static readonly List<EventSystem> Systems = new List<EventSystem>();
         public static EventSystem current { get; set; }
+        protected virtual void OnApplicationFocus(bool hasFocus) => isFocused = hasFocus;
         public GameObject currentSelectedGameObject { get; private set; }
         public GameObject firstSelectedGameObject { get; set; }
         public bool sendNavigationEvents { get; set; } = true;

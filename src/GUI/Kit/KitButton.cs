@@ -78,6 +78,9 @@ namespace Stitchwork.GUI.Kit
 
         // -------- Construction --------
 
+        /// <summary>The left button is down on it now.</summary>
+        public bool Held => _down;
+
         public static KitButton Create(Transform parent, string name, string label,
                                        Action onClick, KitVariant variant = KitVariant.Default,
                                        KitSize size = KitSize.Normal, string icon = null,

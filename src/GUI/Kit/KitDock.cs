@@ -60,7 +60,7 @@ namespace Stitchwork.GUI.Kit
                   : inner.y + z.Y * p;
             return new Rect(inner.x + z.X * p, y, z.W * p, z.H * p);
         }
-        public static Rect KeepClearRect(int i) => Zone(i, StageW, StageH);
+        public static Rect KeepClearRect(int i = 0) => Zone(i, StageW, StageH);
 
         /// <summary>
         /// Indices follow the KeepClear order, and any index past 3 reads as the flourish.

@@ -20,6 +20,9 @@ public sealed class KitFit : MonoBehaviour
     }
 
     private readonly List<Item> _items = new();
+    private readonly List<GameObject> _optional = new();
+    /// <summary>Width kept free beyond what the row's children ask, before optional pieces drop.</summary>
+    public float Reserve;
     private float _width = -1f;
     private bool  _dirty = true;
 
@@ -43,6 +46,14 @@ public sealed class KitFit : MonoBehaviour
             Full = text.text ?? "",
             Layout = FabricUI.AddLayout(text.gameObject, -1, -1, -1, -1, -1f),
         });
+        _dirty = true;
+        return this;
+    }
+
+    /// <summary>A piece hidden whole when the row is short of room; pieces drop in the order they were added.</summary>
+    public KitFit AddOptional(GameObject piece)
+    {
+        _optional.Add(piece);
         _dirty = true;
         return this;
     }
@@ -82,7 +93,18 @@ public sealed class KitFit : MonoBehaviour
         // Full text goes back first so preferredWidth below measures the whole string. Before
         // layout, labels keep their full text.
         foreach (var it in _items) it.Text.text = it.Full;
+        foreach (var piece in _optional) piece.SetActive(true);
         if (w <= 1f) return;   // not laid out yet
+        var horizontalGroup = GetComponent<HorizontalLayoutGroup>();
+        foreach (var piece in _optional)
+        {
+            var need = horizontalGroup != null ? horizontalGroup.padding.horizontal : 0f;
+            foreach (Transform child in transform)
+                if (child.gameObject.activeSelf && !IsItem(child))
+                    need += LayoutUtility.GetPreferredWidth((RectTransform)child) + (horizontalGroup != null ? horizontalGroup.spacing : 0f);
+            if (need + Reserve <= w) break;
+            piece.SetActive(false);
+        }
 
         // Width the other children ask for.
         var horizontal = GetComponent<HorizontalLayoutGroup>();

@@ -13,9 +13,9 @@ namespace Stitchwork.GUI.Kit
 		/// </summary>
 		private static readonly Regex PathLike = new Regex("\\S*/\\S*", RegexOptions.Compiled);
 
-		public static Text Label(Transform parent, string text, int size, Color color, bool wrap = false, bool ink = true)
+		public static Text Label(Transform parent, string text, int size, Color color, bool wrap = false, bool ink = true, bool center = false)
 		{
-			Text component = FabricUI.CreateText(parent, "Text", text, size, color, TextAnchor.MiddleLeft).GetComponent<Text>();
+			Text component = FabricUI.CreateText(parent, "Text", text, size, color, center ? TextAnchor.MiddleCenter : TextAnchor.MiddleLeft).GetComponent<Text>();
 			// Without ink, markup characters show as they are.
 			component.supportRichText = ink;
 			// Wrapped labels anchor at the upper left so added lines run downward.
@@ -76,7 +76,7 @@ namespace Stitchwork.GUI.Kit
 			return component;
 		}
 
-		public static Image Icon(Transform parent, string icon, Color color, float size)
+		public static Image Icon(Transform parent, string icon, Color color, float size = 16f)
 		{
 			GameObject gameObject = new GameObject("Icon", new Type[1] { typeof(RectTransform) });
 			gameObject.transform.SetParent(parent, false);

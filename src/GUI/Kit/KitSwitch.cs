@@ -23,7 +23,7 @@ public sealed class KitSwitch
     /// </summary>
     KitValue _t;
 
-    public static KitSwitch Create(Transform parent, bool on, Action<bool> changed)
+    public static KitSwitch Create(Transform parent, bool on, Action<bool> changed = null)
     {
         KitSwitch s = new KitSwitch { Changed = changed };
         s.Root = new GameObject("Switch", typeof(RectTransform));

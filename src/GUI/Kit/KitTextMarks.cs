@@ -96,7 +96,7 @@ public sealed class KitTextMarks : MaskableGraphic
         return km;
     }
 
-    public void Set(string text, List<Vector2Int> marks)
+    public void Set(string text, List<Vector2Int> marks = null)
     {
         Target.text = text ?? "";
 

@@ -510,7 +510,7 @@ namespace Stitchwork.GUI.Pillars
                 if (Plugin.Config != null) Plugin.Config.TargetPackSkipped = true;
                 _tList.IsOpen = false;
                 Refresh();
-            }, KitVariant.Ghost, tip: Loc.T("Push and Pull stay off until you pick a pack."));
+            }, KitVariant.Ghost, tooltip: Loc.T("Push and Pull stay off until you pick a pack."));
 
             // With a target: a bordered box holding the name and the Push/Pull row.
             _tSet = FabricUI.CreateVerticalGroup(_col, "TargetSet", HealthSeconds,
@@ -550,7 +550,7 @@ namespace Stitchwork.GUI.Pillars
             });
 
             _pullReplace = KitButton.Create(bTarget, "PullReplace", Loc.T("Pull (replace)"),
-                null, KitVariant.Danger, tip: Loc.T("Overwrites the working folder with the pack's files"));
+                null, KitVariant.Danger, tooltip: Loc.T("Overwrites the working folder with the pack's files"));
             // The button is created with no click action, so Pull (replace) runs only through the
             // armed confirm, with 3 as its timeout.
             _pullReplace.Arm(Loc.T("Click to replace"), 3f, () =>
@@ -624,7 +624,7 @@ namespace Stitchwork.GUI.Pillars
             creator.onEndEdit.AddListener(t => { if (Plugin.Config != null) Plugin.Config.CreatorName = (t ?? "").Trim(); });
             KitTip.Set(creator.gameObject, Loc.T("New pack writes it into pack.json as the author."));
 
-            KitButton.Create(row, "NewPack", Loc.T("New pack"), () => NewPackDialog(null, "", Plugin.Config?.CreatorName ?? ""), icon: "plus", tip: null);
+            KitButton.Create(row, "NewPack", Loc.T("New pack"), () => NewPackDialog(null, "", Plugin.Config?.CreatorName ?? ""), icon: "plus", tooltip: null);
         }
 
         private static void NewPackDialog(string error, string name, string author)
@@ -681,7 +681,7 @@ namespace Stitchwork.GUI.Pillars
             var row = KitParts.Row(_col, "Merge");
             FabricUI.AddLayout(KitParts.Label(row, Loc.T("Turn conditional packs into one pack with sets."),
                 14, GUIHelper.ColMuted).gameObject, 0f, -1f, -1f, -1f, 1f);
-            KitButton.Create(row, "MergePacks", Loc.T("Merge packs…"), CanvasPackManager.ShowMerge, icon: "package", tip: Loc.T("Each chosen pack becomes a set of a new pack"));
+            KitButton.Create(row, "MergePacks", Loc.T("Merge packs…"), CanvasPackManager.ShowMerge, icon: "package", tooltip: Loc.T("Each chosen pack becomes a set of a new pack"));
         }
 
         // --- Self-test --------------------------------------------------------------------

@@ -481,7 +481,7 @@ namespace Stitchwork.GUI.Pillars
             // at the top.
             var colSpacer = new GameObject("Spacer", typeof(RectTransform));
             colSpacer.transform.SetParent(col, false);
-            FabricUI.AddLayout(colSpacer, flexWidth: -1, flexHeight: 1f);
+            FabricUI.AddLayout(colSpacer, flexibleWidth: -1, flexHeight: 1f);
             RefreshScenePanel();
         }
 
@@ -632,7 +632,7 @@ namespace Stitchwork.GUI.Pillars
             // Rows are pooled: MakeTargetRow builds one per kind and BindTargetRow fills it for a
             // given row index.
             _cvList = KitList.Create(col, "Targets", MakeTargetRow, BindTargetRow);
-            FabricUI.AddLayout(_cvList.gameObject, flexWidth: -1f,
+            FabricUI.AddLayout(_cvList.gameObject, flexibleWidth: -1f,
                 preferredHeight: FabricUI.S(ListH), minHeight: FabricUI.S(ListMinH), flexHeight: 1f);
 
             // Holds the Hornet hint text; shown only on the Hornet family.
@@ -724,7 +724,7 @@ namespace Stitchwork.GUI.Pillars
                         : cardOn ? ListHCard : ListH;
             // Flexible height is dropped here so the list keeps the chosen preferred height
             // instead of stretching.
-            FabricUI.AddLayout(_cvList.gameObject, flexWidth: -1f,
+            FabricUI.AddLayout(_cvList.gameObject, flexibleWidth: -1f,
                 preferredHeight: FabricUI.S(listH), minHeight: FabricUI.S(ListMinH), flexHeight: -1f);
             _cvHintBox.SetActive(_family == FamHornet);
             if (_family == FamHornet)
@@ -1202,7 +1202,7 @@ namespace Stitchwork.GUI.Pillars
             // Flexible spacer keeps the footer at the editor's bottom.
             var spacer = new GameObject("Spacer", typeof(RectTransform));
             spacer.transform.SetParent(editor.transform, false);
-            FabricUI.AddLayout(spacer, flexWidth: -1, flexHeight: 1f);
+            FabricUI.AddLayout(spacer, flexibleWidth: -1, flexHeight: 1f);
 
             var footer = KitParts.Row(editor.transform, "Footer", 8f);
             _edRemove = KitButton.Create(footer, "Remove", Loc.T("Remove rule"), null, KitVariant.Danger, KitSize.Small, "trash", null);
@@ -1767,7 +1767,7 @@ namespace Stitchwork.GUI.Pillars
             // this scene's palette.
             if (_paletteScene != scene) ScanPalette(scene);
             // The scan may have left this colour out; the pick adds it at the top.
-            int i = _palette.FindIndex(p => RecolourHandler.Match(p.Color, col, rgb: 0.05f));
+            int i = _palette.FindIndex(p => RecolourHandler.Match(p.Color, col, tol: 0.05f));
             if (i < 0)
             {
                 // Inserting at 0 moves every existing row down one; _members gets the same insert
@@ -1823,7 +1823,7 @@ namespace Stitchwork.GUI.Pillars
             // within about half a step; the first matching rule wins.
             foreach (var (oc, nc) in _rootRules)
             {
-                if (!RecolourHandler.Match(oc, oldC, rgb: 0.002f)) continue;
+                if (!RecolourHandler.Match(oc, oldC, tol: 0.002f)) continue;
                 newC = nc;
                 return true;
             }
@@ -1949,7 +1949,7 @@ namespace Stitchwork.GUI.Pillars
             // Same 0.002 tolerance and first-match rule as TryRootRule, over the particle rules.
             foreach (var (oc, nc) in _rootParticleRules)
             {
-                if (!RecolourHandler.Match(oc, oldC, rgb: 0.002f)) continue;
+                if (!RecolourHandler.Match(oc, oldC, tol: 0.002f)) continue;
                 newC = nc;
                 return true;
             }
@@ -2001,7 +2001,7 @@ namespace Stitchwork.GUI.Pillars
             {
                 // Not in the scan: fold it in by color, or add a row of its own at the top.
                 var col = RecolourHandler.ParticleColours(ps)[0];
-                i = _pPalette.FindIndex(p => RecolourHandler.Match(p.Color, col, rgb: 0.05f));
+                i = _pPalette.FindIndex(p => RecolourHandler.Match(p.Color, col, tol: 0.05f));
                 if (i < 0)
                 {
                     // Inserting at 0 moves every particle row down one, with _pMembers kept
@@ -2074,7 +2074,7 @@ namespace Stitchwork.GUI.Pillars
                     // The first renderer of a group sets its colour and later ones join within
                     // 0.05 tolerance; with unsorted find results, which colour leads a group can
                     // vary.
-                    if (RecolourHandler.Match(orig, groups[i].Color, rgb: 0.05f)) { idx = i; break; }
+                    if (RecolourHandler.Match(orig, groups[i].Color, tol: 0.05f)) { idx = i; break; }
                 }
                 if (idx >= 0) groups[idx].R.Add(sr);
                 else groups.Add((orig, new List<SpriteRenderer> { sr }, sr.name));
@@ -2098,7 +2098,7 @@ namespace Stitchwork.GUI.Pillars
                 {
                     // A row within 0.05 of a rule's old colour takes that exact colour, so
                     // TryRootRule's 0.002 lookup finds the rule.
-                    if (!RecolourHandler.Match(oldC, _palette[i].Color, rgb: 0.05f)) continue;
+                    if (!RecolourHandler.Match(oldC, _palette[i].Color, tol: 0.05f)) continue;
                     _palette[i] = (oldC, _palette[i].Count, _palette[i].Sub);
                     break;
                 }
@@ -2114,7 +2114,7 @@ namespace Stitchwork.GUI.Pillars
                 foreach (var c0 in RecolourHandler.ParticleColours(ps))
                 {
                     if (c0.a <= 0.02f) continue;
-                    int pIdx = pGroups.FindIndex(p => RecolourHandler.Match(c0, p.Color, rgb: 0.05f));
+                    int pIdx = pGroups.FindIndex(p => RecolourHandler.Match(c0, p.Color, tol: 0.05f));
                     if (pIdx >= 0)
                     {
                         // A system is counted once per group even when several of its colours fold
@@ -2134,7 +2134,7 @@ namespace Stitchwork.GUI.Pillars
                 var shown = col;
                 foreach (var (oldC, newC) in _rootParticleRules)
                 {
-                    if (!RecolourHandler.Match(oldC, col, rgb: 0.05f)) continue;
+                    if (!RecolourHandler.Match(oldC, col, tol: 0.05f)) continue;
                     shown = oldC; // the root rule shows its old side, like the renderer rows
                     break;
                 }

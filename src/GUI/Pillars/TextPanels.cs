@@ -81,7 +81,7 @@ internal static class TextPanels
     private static GameObject Mode(Transform col, string name, float gap)
     {
         var g = FabricUI.CreateColumn(col, name, gap);
-        FabricUI.AddLayout(g, flexH: 1);
+        FabricUI.AddLayout(g, flexibleHeight: 1);
         return g;
     }
 
@@ -437,13 +437,13 @@ internal static class TextPanels
         var bodyH = body.GetComponent<HorizontalLayoutGroup>();
         bodyH.childAlignment = TextAnchor.UpperLeft;
         bodyH.childForceExpandHeight = true;
-        FabricUI.AddLayout(body, -1, -1, -1, FabricUI.S(120f), flexH: 1);
+        FabricUI.AddLayout(body, -1, -1, -1, FabricUI.S(120f), flexibleHeight: 1);
 
         var work = FabricUI.CreateColumn(body.transform, "Work", 10f);
-        FabricUI.AddLayout(work, 0, -1, flexW: 1);
+        FabricUI.AddLayout(work, 0, -1, flexibleWidth: 1);
         BuildEditing(work.transform);
         _reviewCol = FabricUI.CreateColumn(work.transform, "Review", 10f);
-        FabricUI.AddLayout(_reviewCol, flexH: 1);
+        FabricUI.AddLayout(_reviewCol, flexibleHeight: 1);
         // Hidden until RefreshEditor finds a review running; TextReview builds into this column
         // through the transform handed to it on the next line.
         _reviewCol.SetActive(false);
@@ -507,7 +507,7 @@ internal static class TextPanels
         _packEmptyEdge.raycastTarget = false;
         // Without the frame sprite the edge image is turned off instead of drawing a blank image.
         if (_packEmptyEdge.sprite == null) _packEmptyEdge.enabled = false;
-        FabricUI.AddLayout(edge, flexIgnore: true);
+        FabricUI.AddLayout(edge, ignoreLayout: true);
         FabricUI.SetStretch((RectTransform)edge.transform, 0, 0, 0, 0);
 
         var emptyIcon = KitParts.Icon(_packEmpty.transform, "box", GUIHelper.ColMuted);
@@ -515,7 +515,7 @@ internal static class TextPanels
         emptyIcon.gameObject.SetActive(KitAssets.ButtonIcon("box") != null);
         var emptyLabel = KitParts.Label(_packEmpty.transform, Loc.T("Choose a pack for your text"), 15, GUIHelper.ColMuted);
         KitParts.Clip(emptyLabel);
-        FabricUI.AddLayout(emptyLabel.gameObject, 0, -1, flexW: 1);
+        FabricUI.AddLayout(emptyLabel.gameObject, 0, -1, flexibleWidth: 1);
         KitParts.Icon(_packEmpty.transform, "chevron-down", GUIHelper.ColMuted);
 
         _packChip = FabricUI.CreateHorizontalGroup(header.transform, "PackChip", 8f,
@@ -539,7 +539,7 @@ internal static class TextPanels
         _packName = KitParts.Label(_packChip.transform, "", 15, GUIHelper.ColText);
         _packName.fontStyle = FontStyle.Bold;
         KitParts.Clip(_packName);
-        FabricUI.AddLayout(_packName.gameObject, 0, -1, flexW: 1);
+        FabricUI.AddLayout(_packName.gameObject, 0, -1, flexibleWidth: 1);
         KitParts.Icon(_packChip.transform, "chevron-down", GUIHelper.ColMuted);
 
         _compare = KitButton.Create(header.transform, "Compare", Loc.T("Compare with working folder"), Compare,
@@ -549,7 +549,7 @@ internal static class TextPanels
 
         var spacer = new GameObject("Spacer", typeof(RectTransform));
         spacer.transform.SetParent(header.transform, false);
-        FabricUI.AddLayout(spacer, flexW: 1);
+        FabricUI.AddLayout(spacer, flexibleWidth: 1);
         KitParts.Label(header.transform, Loc.T("Sheet"), 14, GUIHelper.ColMuted);
         _sheetField = KitParts.Field(header.transform, "Sheet", "", "");
         Narrow(_sheetField, 120f);
@@ -674,7 +674,7 @@ internal static class TextPanels
     private static void BuildEditing(Transform work)
     {
         _editCol = FabricUI.CreateColumn(work, "Editing", 10f);
-        FabricUI.AddLayout(_editCol, flexH: 1);
+        FabricUI.AddLayout(_editCol, flexibleHeight: 1);
         var col = _editCol.transform;
 
         // Last run's outcome, kept after the review closes.
@@ -686,7 +686,7 @@ internal static class TextPanels
         FabricUI.AddBorder(_result, new Color(GUIHelper.ColConfirm.r, GUIHelper.ColConfirm.g, GUIHelper.ColConfirm.b, 0.35f));
         _resultText = KitParts.Label(_result.transform, "", 14, GUIHelper.ColConfirmText);
         KitParts.Clip(_resultText);
-        FabricUI.AddLayout(_resultText.gameObject, 0, -1, flexW: 1);
+        FabricUI.AddLayout(_resultText.gameObject, 0, -1, flexibleWidth: 1);
         _resultOpen = KitButton.Create(_result.transform, "OpenFolder", "", () =>
         {
             var r = TextMergePanel.LastResult;
@@ -716,7 +716,7 @@ internal static class TextPanels
         _status = KitParts.Label(_idRow.transform, "", 14, GUIHelper.ColConfirmText);
         KitParts.Clip(_status);
         _status.alignment = TextAnchor.MiddleRight;
-        FabricUI.AddLayout(_status.gameObject, 0, FabricUI.S(18f), flexW: 1);
+        FabricUI.AddLayout(_status.gameObject, 0, FabricUI.S(18f), flexibleWidth: 1);
 
         _area = KitTextArea.Create(col, "Draft", "");
         // Each edit in the field is passed on as the editor's draft, and the Save and Revert
@@ -778,7 +778,7 @@ internal static class TextPanels
         hint.name = "Hint";
         KitParts.Clip(hint);
         hint.text = Loc.T("Tags start a new line · line breaks are stripped on save");
-        FabricUI.AddLayout(hint.gameObject, flexW: 1);
+        FabricUI.AddLayout(hint.gameObject, flexibleWidth: 1);
         KitFit.On(_tagBar).Add(hint, 60f, false);
         // Labels normally pass clicks through; this one is made raycastable so its tooltip
         // receives hover.
@@ -797,7 +797,7 @@ internal static class TextPanels
 
         var spacer = new GameObject("Spacer", typeof(RectTransform));
         spacer.transform.SetParent(_actions.transform, false);
-        FabricUI.AddLayout(spacer, flexW: 1);
+        FabricUI.AddLayout(spacer, flexibleWidth: 1);
         // Legends are created in display order between the spacer and the Revert and Save buttons.
         // The save legend is not given to KitFit, so it never drops out.
         var ctrl = KitInput.Key(Loc.T("Ctrl"));
@@ -830,7 +830,7 @@ internal static class TextPanels
             Loc.T("Pick a line in Recent, or open a sheet and key above."),
             14, GUIHelper.ColFaint, center: true).gameObject;
         _emptyLine.GetComponent<Text>().alignment = TextAnchor.MiddleCenter;
-        FabricUI.AddLayout(_emptyLine, flexW: -1, h: -1, flexH: 1);
+        FabricUI.AddLayout(_emptyLine, flexibleWidth: -1, flexibleHeight: 1);
     }
 
     /// <summary>A shortcut legend in the actions row, with a little left padding.</summary>
@@ -838,7 +838,7 @@ internal static class TextPanels
     {
         // Inline returns the legend's label; its parent is the whole legend group, which is
         // returned so KitFit can hide the legend as one piece.
-        var group = KitLegend.Inline(_actions.transform, hint, 13, GUIHelper.ColFaint, spacing: 4f, desc: 2f).transform.parent.gameObject;
+        var group = KitLegend.Inline(_actions.transform, hint, 13, GUIHelper.ColFaint, gap: 2f, capGap: 4f).transform.parent.gameObject;
         group.GetComponent<HorizontalLayoutGroup>().padding.left = FabricUI.SI(4f);
         return group;
     }
@@ -1212,7 +1212,7 @@ internal static class TextPanels
 
             var nm = KitParts.Label(row.transform, pick.Name, 14, isSelected ? GUIHelper.ColAccent : GUIHelper.ColText);
             KitParts.Clip(nm);
-            FabricUI.AddLayout(nm.gameObject, 0, -1, flexW: 1);
+            FabricUI.AddLayout(nm.gameObject, 0, -1, flexibleWidth: 1);
 
             var bits = new List<string>();
             // Notes after the name: the dashboard's target, a disabled pack, a pack with no Text
@@ -1402,7 +1402,7 @@ internal static class TextPanels
         KitTip.Set(_flagStrip, Loc.T("Flags changed by dialogue"));
 
         var icon = KitParts.Icon(_flagStrip.transform, "flag", GUIHelper.ColMuted, 18f);
-        FabricUI.AddLayout(icon.gameObject, flexIgnore: true);
+        FabricUI.AddLayout(icon.gameObject, ignoreLayout: true);
         Place(icon.rectTransform, 12f, 18f);
         icon.gameObject.SetActive(icon.sprite != null);
 
@@ -1423,7 +1423,7 @@ internal static class TextPanels
         // Bottom-centred chip counting flags whose value differs from their original; RefreshFlags
         // hides it at zero.
         _flagChip = KitChip.Create(_flagStrip.transform, "", KitChipTone.Warn).gameObject;
-        FabricUI.AddLayout(_flagChip, flexIgnore: true);
+        FabricUI.AddLayout(_flagChip, ignoreLayout: true);
         var chipRt = (RectTransform)_flagChip.transform;
         var bottom = new Vector2(0.5f, 0f);
         chipRt.pivot = bottom;
@@ -1443,7 +1443,7 @@ internal static class TextPanels
         var line = new GameObject("Line", typeof(RectTransform));
         line.transform.SetParent(_flagDrawer.transform, false);
         line.AddComponent<Image>().color = GUIHelper.ColBorder;
-        FabricUI.AddLayout(line, flexIgnore: true);
+        FabricUI.AddLayout(line, ignoreLayout: true);
         var lineRt = (RectTransform)line.transform;
         lineRt.anchorMin = Vector2.zero;
         lineRt.anchorMax = new Vector2(0f, 1f);
@@ -1462,7 +1462,7 @@ internal static class TextPanels
         _flagFilter.onValueChanged.AddListener(_ => RefreshFlags());
         var storyOnly = KitSwitchRow.Create(filter, Loc.T("Story only"), _storyOnly,
             on => { _storyOnly = on; RefreshFlags(); }, null, 0f);
-        FabricUI.AddLayout(storyOnly.Root.transform.parent.gameObject, FabricUI.S(130f), -1, flexW: 0);
+        FabricUI.AddLayout(storyOnly.Root.transform.parent.gameObject, FabricUI.S(130f), -1, flexibleWidth: 0);
 
         _flagList = KitList.Create(_flagDrawer.transform, "Flags", MakeFlagRow, BindFlagRow);
         _flagsEmpty = KitParts.Label(_flagDrawer.transform, "", 14, GUIHelper.ColFaint, center: true);
@@ -1567,7 +1567,7 @@ internal static class TextPanels
         var r = row.AddComponent<FlagRowRef>();
         var top = KitParts.Row(row.transform, "Top", 8f);
         var left = FabricUI.CreateVerticalGroup(top, "Left", 2f, null);
-        FabricUI.AddLayout(left, 0, -1, flexW: 1);
+        FabricUI.AddLayout(left, 0, -1, flexibleWidth: 1);
         r.Name = KitParts.Label(left.transform, "", 14, GUIHelper.ColMuted);
         KitParts.Clip(r.Name);
         r.Orig = KitParts.Label(left.transform, "", 13, GUIHelper.ColFaint);
@@ -1606,7 +1606,7 @@ internal static class TextPanels
         var rule = new GameObject("Rule", typeof(RectTransform));
         rule.transform.SetParent(row.transform, false);
         rule.AddComponent<Image>().color = new Color(GUIHelper.ColBorder.r, GUIHelper.ColBorder.g, GUIHelper.ColBorder.b, 0.6f);
-        FabricUI.AddLayout(rule, flexIgnore: true);
+        FabricUI.AddLayout(rule, ignoreLayout: true);
         var ruleRt = (RectTransform)rule.transform;
         ruleRt.anchorMin = Vector2.zero;
         ruleRt.anchorMax = new Vector2(1f, 0f);

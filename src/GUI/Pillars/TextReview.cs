@@ -178,7 +178,7 @@ internal static class TextReview
         _list.gameObject.AddLayout(minHeight: FabricUI.S(80f));
         _list.gameObject.AddComponent<TextReviewDriver>();
 
-        _breakdown = KitParts.Label(col, "", 14, GUIHelper.ColFaint, parseTags: true);
+        _breakdown = KitParts.Label(col, "", 14, GUIHelper.ColFaint, ink: true);
 
         // Resolved status sits beside Discard / Pull / Push
         var foot = KitParts.Row(col, "Foot", 8f);
@@ -395,7 +395,7 @@ internal static class TextReview
 
                 break;
             case FoldRefs f:
-                f.Kit.Set("A", "", GUIHelper.ColFaint, open: false, expandedBg: true);
+                f.Kit.Set("A", "", GUIHelper.ColFaint, open: false);
                 f.Sub.text = "A";
                 break;
             case CardRefs cr:
@@ -841,7 +841,7 @@ internal static class TextReview
         {
             var on = c.Choice == ch;
             r.Fill[ch].color = on ? GUIHelper.ColPressedFill : Color.clear;
-            r.Dot[ch].Set(on ? KitDotState.On : KitDotState.Ringed, on ? GUIHelper.ColText : GUIHelper.ColFaint);
+            r.Dot[ch].Set(on ? KitDotState.Full : KitDotState.Ringed, on ? GUIHelper.ColText : GUIHelper.ColFaint);
             r.Label[ch].color = on ? GUIHelper.ColText : GUIHelper.ColMuted;
             if (ch < 2)
             {
