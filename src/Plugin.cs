@@ -72,6 +72,7 @@ namespace Stitchwork
             SpriteWatcher = new Handlers.SpriteFileWatcher();
             Handlers.SpriteLoader.Reload();
             Util.TextLog.Start();
+            Util.MenuReturnWatch.Start();
             Logger.LogInfo("[Stitchwork] " + Version + " loaded.");
         }
 

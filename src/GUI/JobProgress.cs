@@ -274,7 +274,7 @@ namespace Stitchwork.GUI {
             else if (EdgeCleaner.Running && now - EdgeCleaner.StartedAt >= CleanDelay) ShowClean(now);
             else if (PackConverter.Running && now - PackConverter.StartedAt >= CleanDelay) ShowConvert(now);
             else if (PackMerger.Running && now - PackMerger.StartedAt >= CleanDelay) ShowMerge(now);
-            else if (ApplyRuns && (SpriteCullApply.Deferral)Plugin.Config.ApplyProgress == SpriteCullApply.Deferral.BlockingCard
+            else if (ApplyRuns && Plugin.Config.ApplyProgress == ApplyProgressStyle.Plate
                 && now - ApplyStartedAt >= ApplyDelay) ShowApply(now);
             else if (!string.IsNullOrEmpty(SceneTraverser.TerminalTitle) && now - SceneTraverser.TerminalAt < DumpLinger + Fade)
                 ShowEnd(TabDebug, SceneTraverser.TerminalTitle, SceneTraverser.TerminalDetail, SceneTraverser.TerminalFrac,
@@ -514,12 +514,12 @@ namespace Stitchwork.GUI {
         }
 
         // Any part of the sprite reload is running
-        internal static bool ApplyRuns => ReloadCoordinator.Stage != ReloadCoordinator.ApplyStage.Idle || SpriteLoader.IsReloadingSliced;
+        internal static bool ApplyRuns => ReloadCoordinator.Stage != ReloadCoordinator.ApplyStage.None || SpriteLoader.IsReloadingSliced;
         // Start of whichever part is running
-        private static float ApplyStartedAt => ReloadCoordinator.Stage == ReloadCoordinator.ApplyStage.Idle ? SpriteLoader.SlicedStartedAt : ReloadCoordinator.ApplyStartedAt;
+        private static float ApplyStartedAt => ReloadCoordinator.Stage == ReloadCoordinator.ApplyStage.None ? SpriteLoader.SlicedStartedAt : ReloadCoordinator.ApplyStartedAt;
         // The sliced sweep's file counts while the coordinator is idle, else the coordinator's
-        private static int ApplyDone => ReloadCoordinator.Stage == ReloadCoordinator.ApplyStage.Idle ? SpriteLoader.SlicedFilesDone : ReloadCoordinator.ImagesDone;
-        private static int ApplyTotal => ReloadCoordinator.Stage == ReloadCoordinator.ApplyStage.Idle ? SpriteLoader.SlicedFilesTotal : ReloadCoordinator.ImagesTotal;
+        private static int ApplyDone => ReloadCoordinator.Stage == ReloadCoordinator.ApplyStage.None ? SpriteLoader.SlicedFilesDone : ReloadCoordinator.ImagesDone;
+        private static int ApplyTotal => ReloadCoordinator.Stage == ReloadCoordinator.ApplyStage.None ? SpriteLoader.SlicedFilesTotal : ReloadCoordinator.ImagesTotal;
         // Full while the reload is finishing
         internal static float ApplyFraction => ReloadCoordinator.Stage == ReloadCoordinator.ApplyStage.Finishing ? 1f : ApplyTotal <= 0 ? 0f : (float)ApplyDone / ApplyTotal;
 

@@ -327,6 +327,12 @@ namespace Stitchwork.GUI
                        Tag = Loc.T("DUMP"), Lamp = Lamp(6), Line = why });
     }
 
+    /// <summary>The camera tools started, stopped or could not start: say so, and why.</summary>
+    public static void ShowCamera(string title, string line)
+    {
+      Show(new Toast { Title = title, Verdict = GUIHelper.ColMuted, Tag = Loc.T("CAMERA"), Lamp = Lamp(1), Line = line });
+    }
+
     /// <summary>The screen is a size the layout was not made for: say so, and what still works.</summary>
     public static void ShowScreenSize(string size)
     {

@@ -465,14 +465,14 @@ internal static class SettingsWindow
         // warning is logged and the deepest folder that does exist is opened instead.
         KitButton.Create(folderButtons, "Open", "",
             () => { try { Directory.CreateDirectory(PackLayout.GlobalPacksRoot); } catch (Exception e) when (e is UnauthorizedAccessException or IOException) { Plugin.Logger.LogWarning($"[Settings] Cannot create the global packs folder: {e.Message}"); } IOUtil.OpenDeepestExisting(PackLayout.GlobalPacksRoot); },
-            variant: KitVariant.Ghost, size: KitSize.Small, icon: "folder", tip: Loc.T("Opens the folder"));
+            variant: KitVariant.Ghost, size: KitSize.Small, icon: "folder", tooltip: Loc.T("Opens the folder"));
         // Commits an empty string, which CommitPacksFolder treats as the default folder.
         var useDefault = KitButton.Create(folderButtons, "UseDefault", Loc.T("Use the default"),
             () => CommitPacksFolder(globalEntry, ""), variant: KitVariant.Ghost, size: KitSize.Small);
         var note = KitParts.Label(body, "", 13, GUIHelper.ColFaint, true);
         var link = KitParts.Row(body, "Pointer");
         FabricUI.AddLayout(KitParts.Label(link, Loc.T("The working folder and the image editor are in Overview."),
-            13, GUIHelper.ColFaint, true).gameObject, minW: 0f, flexW: 1f);
+            13, GUIHelper.ColFaint, true).gameObject, minWidth: 0f, flexibleWidth: 1f);
         var dashboard = KitButton.Create(link, "OpenDashboard", Loc.T("Open"), () => DevHub.OpenAt(0),
             variant: KitVariant.Ghost, size: KitSize.Small);
         _refresh.Add(() =>
@@ -603,11 +603,11 @@ internal static class SettingsWindow
         KitTip.Set(log, Loc.T("BepInEx's log: LogOutput.log in the BepInEx folder. Send it with a bug report."));
         KitButton.Create(log.transform, "OpenLog", Loc.T("Open log"),
             () => IOUtil.OpenPath(LogPath),
-            variant: KitVariant.Ghost, size: KitSize.Small, tip: Loc.T("Opens LogOutput.log in your text editor"));
+            variant: KitVariant.Ghost, size: KitSize.Small, tooltip: Loc.T("Opens LogOutput.log in your text editor"));
         KitButton.Create(log.transform, "ShowLog", Loc.T("Show in folder"),
             () => IOUtil.RevealPath(LogPath),
             size: KitSize.Small, icon: "folder",
-            tip: Loc.T("Opens the BepInEx folder with LogOutput.log selected, ready to drag into a message"));
+            tooltip: Loc.T("Opens the BepInEx folder with LogOutput.log selected, ready to drag into a message"));
         // The line always returns text, so it is always shown.
         SwitchRow(body, "Logging", "VerboseLogging",
             Loc.T("Verbose logging"),
@@ -723,7 +723,7 @@ internal static class SettingsWindow
         KitButton.Create(foot, "OpenConfig", Loc.T("Open config file"),
             () => IOUtil.OpenPath(Plugin.Config.File.ConfigFilePath),
             variant: KitVariant.Ghost, size: KitSize.Small, icon: "file-settings",
-            tip: Loc.T("Every setting here, and the tuning values. Changes you save in it apply at once."));
+            tooltip: Loc.T("Every setting here, and the tuning values. Changes you save in it apply at once."));
     }
 
     // ---- section chips: each one is a shortcut, never a second record of where the scroll is ----

@@ -5,6 +5,8 @@ using System.Reflection;
 using System.Text;
 using BepInEx.Configuration;
 using HarmonyLib;
+using Stitchwork.Handlers;
+using Stitchwork.Util;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;

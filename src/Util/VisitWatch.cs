@@ -83,7 +83,7 @@ namespace Stitchwork.Util
             // counts as entry.
             var part = Part.Room;
             if (!focused || !_hadFocus) part = Part.NoFocus;
-            else if (ReloadCoordinator.Stage != ReloadStage.Idle) part = Part.Apply;
+            else if (ReloadCoordinator.Stage != ReloadCoordinator.ApplyStage.None) part = Part.Apply;
             else if (Time.unscaledTime < _entryUntil) part = Part.Entry;
             else if (game != null && game.IsInSceneTransition) part = Part.Load;
             _hadFocus = focused;

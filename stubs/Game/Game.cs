@@ -167,6 +167,9 @@ public class CameraController : MonoBehaviour
     public void SnapTo(float x, float y) => transform.position = new Vector3(x, y, transform.position.z);
 }
 
+/// <summary>Stand-in for the game's camera aspect keeper: the field of view it gives the main camera.</summary>
+public class ForceCameraAspect : MonoBehaviour { public static float CurrentMainCamFov { get; set; } = 60f; }
+
 /// <summary>Stand-in for the game's camera target: the point the camera controller follows, and how.</summary>
 public class CameraTarget : MonoBehaviour
 {
@@ -416,3 +419,36 @@ public class CurrencyManager : ManagerSingleton<CurrencyManager>
     }
 }
 public static class CurrencyCounter { public static int Fails { get; private set; } public static void ReportFail(CurrencyType type) => Fails++; }
+
+/// <summary>Stand-in for the game's room masks: the alpha a tester can force on every masker, and the refresh that applies it.</summary>
+public class MaskerBase : MonoBehaviour
+{
+    public static bool UseTestingAlphaInPlayMode { get; set; }
+    public static float EditorTestingAlpha { get; set; } = 1f;
+    public float Alpha { get; private set; } = 1f;
+    public static void RefreshAll() { foreach (var m in FindObjectsOfType<MaskerBase>()) m.Alpha = UseTestingAlphaInPlayMode ? EditorTestingAlpha : 1f; }
+}
+public class MaskerBlackout : MaskerBase { }
+public class OverMaskerBase : MaskerBase { }
+
+/// <summary>Stand-in for the game's background blur planes: a registry of them, told when it changes.</summary>
+public class BlurPlane : MonoBehaviour
+{
+    private static readonly List<BlurPlane> _planes = new List<BlurPlane>();
+    public static event Action BlurPlanesChanged;
+    public static int BlurPlaneCount => _planes.Count;
+    public static BlurPlane GetBlurPlane(int i) => _planes[i];
+    public bool Visible { get; private set; } = true;
+    public void SetPlaneVisibility(bool visible) => Visible = visible;
+    protected void OnEnable() { _planes.Add(this); BlurPlanesChanged?.Invoke(); }
+    protected void OnDisable() { _planes.Remove(this); BlurPlanesChanged?.Invoke(); }
+}
+
+/// <summary>Stand-in for the game camera's screen blur and its global settings.</summary>
+public class CameraBlurPlane : MonoBehaviour
+{
+    public static float Spacing { get; set; }
+    public static float Vibrancy { get; set; }
+    public static float MaskLerp { get; set; }
+    public static float MaskScale { get; set; } = 1f;
+}

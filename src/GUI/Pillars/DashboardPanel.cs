@@ -989,7 +989,7 @@ namespace Stitchwork.GUI.Pillars
             if (_askRole)
             {
                 _askRole = false;
-                if (Plugin.Config != null && Plugin.Config.Role == UserRole.Unset
+                if (Plugin.Config != null && Plugin.Config.Role == StitchworkConfig.Persona.Unset
                     && !KitDialog.Open)
                     AskRole();
             }
@@ -1058,7 +1058,7 @@ namespace Stitchwork.GUI.Pillars
         {
             var cfg = Plugin.Config;
             if (cfg == null) return;
-            cfg.Role = creator ? UserRole.Creator : UserRole.Player;
+            cfg.Role = creator ? StitchworkConfig.Persona.Creator : StitchworkConfig.Persona.Player;
             cfg.CreatorTabs = creator;
             // Choosing player also makes the pack manager close after apply. The hub is then
             // hidden instead of this panel being refreshed.

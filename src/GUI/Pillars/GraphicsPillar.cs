@@ -481,7 +481,7 @@ namespace Stitchwork.GUI.Pillars
             // at the top.
             var colSpacer = new GameObject("Spacer", typeof(RectTransform));
             colSpacer.transform.SetParent(col, false);
-            FabricUI.AddLayout(colSpacer, flexibleWidth: -1, flexHeight: 1f);
+            FabricUI.AddLayout(colSpacer, flexibleWidth: -1, flexibleHeight: 1f);
             RefreshScenePanel();
         }
 
@@ -633,7 +633,7 @@ namespace Stitchwork.GUI.Pillars
             // given row index.
             _cvList = KitList.Create(col, "Targets", MakeTargetRow, BindTargetRow);
             FabricUI.AddLayout(_cvList.gameObject, flexibleWidth: -1f,
-                preferredHeight: FabricUI.S(ListH), minHeight: FabricUI.S(ListMinH), flexHeight: 1f);
+                preferredHeight: FabricUI.S(ListH), minHeight: FabricUI.S(ListMinH), flexibleHeight: 1f);
 
             // Holds the Hornet hint text; shown only on the Hornet family.
             _cvHintBox = FabricUI.CreateVerticalGroup(col, "Hint", 0f,
@@ -725,7 +725,7 @@ namespace Stitchwork.GUI.Pillars
             // Flexible height is dropped here so the list keeps the chosen preferred height
             // instead of stretching.
             FabricUI.AddLayout(_cvList.gameObject, flexibleWidth: -1f,
-                preferredHeight: FabricUI.S(listH), minHeight: FabricUI.S(ListMinH), flexHeight: -1f);
+                preferredHeight: FabricUI.S(listH), minHeight: FabricUI.S(ListMinH), flexibleHeight: -1f);
             _cvHintBox.SetActive(_family == FamHornet);
             if (_family == FamHornet)
             {
@@ -875,7 +875,7 @@ namespace Stitchwork.GUI.Pillars
             // The icon ignores layout and is centred by its anchors, so it overlays the swatch's
             // place instead of adding width.
             FabricUI.AddLayout(lIcon.gameObject, preferredWidth: -1f, preferredHeight: -1f,
-                minWidth: -1f, minHeight: -1f, flexWidth: -1f, flexHeight: -1f, ignoreLayout: true);
+                minWidth: -1f, minHeight: -1f, flexibleWidth: -1f, flexibleHeight: -1f, ignoreLayout: true);
             lIcon.rectTransform.anchorMin = lIcon.rectTransform.anchorMax = lIcon.rectTransform.pivot = new Vector2(0.5f, 0.5f);
             lIcon.rectTransform.sizeDelta = new Vector2(FabricUI.S(18), FabricUI.S(18));
 
@@ -1202,7 +1202,7 @@ namespace Stitchwork.GUI.Pillars
             // Flexible spacer keeps the footer at the editor's bottom.
             var spacer = new GameObject("Spacer", typeof(RectTransform));
             spacer.transform.SetParent(editor.transform, false);
-            FabricUI.AddLayout(spacer, flexibleWidth: -1, flexHeight: 1f);
+            FabricUI.AddLayout(spacer, flexibleWidth: -1, flexibleHeight: 1f);
 
             var footer = KitParts.Row(editor.transform, "Footer", 8f);
             _edRemove = KitButton.Create(footer, "Remove", Loc.T("Remove rule"), null, KitVariant.Danger, KitSize.Small, "trash", null);

@@ -964,7 +964,7 @@ internal static class TextPanels
         var shift = KitInput.Key(Loc.T("Shift"));
         var styles = new KitHint(Loc.T("format"), ctrl, KitInput.Plus,
             KitInput.Key("B"), KitInput.Key("I"), KitInput.Key("U"));
-        var label = KitLegend.Inline(_actions.transform, styles, 13, GUIHelper.ColFaint, spacing: 4f, desc: 2f);
+        var label = KitLegend.Inline(_actions.transform, styles, 13, GUIHelper.ColFaint, gap: 2f, capGap: 4f);
         var group = label.transform.parent.gameObject;
         group.GetComponent<HorizontalLayoutGroup>().padding.left = FabricUI.SI(4f);
 

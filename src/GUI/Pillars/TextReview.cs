@@ -196,7 +196,7 @@ internal static class TextReview
         {
             TextMergePanel.Pull();
             TextPanels.RefreshEditor();
-        }, size: KitSize.Normal, tip: Loc.T("Copies the pack's text into the working folder: keys only in the pack, and changes set to Pack or Custom. Undecided keys stay."));
+        }, size: KitSize.Normal, tooltip: Loc.T("Copies the pack's text into the working folder: keys only in the pack, and changes set to Pack or Custom. Undecided keys stay."));
         _pull.FixedHeight = 32f;
         _pull.SetVariant(KitVariant.Default, true);
         _push = KitButton.Create(foot, "Push", "", () =>
@@ -395,7 +395,7 @@ internal static class TextReview
 
                 break;
             case FoldRefs f:
-                f.Kit.Set("A", "", GUIHelper.ColFaint, open: false);
+                f.Kit.Set("A", "", GUIHelper.ColFaint, null, open: false);
                 f.Sub.text = "A";
                 break;
             case CardRefs cr:
@@ -706,7 +706,7 @@ internal static class TextReview
                 Top(f.Block, it.First);
                 f.Bound = it.Index;
                 var fold = _folds[it.Index];
-                f.Kit.Set(fold.Title, "", GUIHelper.ColFaint, open: fold.Open, expandedBg: true);
+                f.Kit.Set(fold.Title, "", GUIHelper.ColFaint, null, open: fold.Open);
                 f.Sub.text = fold.Sub;
                 break;
             case CardRefs cr:
