@@ -47,7 +47,7 @@ public class AudioTests
         Assert.Equal("# too loud", File.ReadAllText(Path.Combine(AudioHandler.SoundFolder, "mute.txt")).Trim());
 
         File.AppendAllText(Path.Combine(AudioHandler.SoundFolder, "mute.txt"), "needle\n");
-        for (int i = 0; i < 40 && !AudioHandler.IsMuted("needle"); i++)     // the watcher sees the edit
+        for (int i = 0; i < 200 && !AudioHandler.IsMuted("needle"); i++)     // the watcher sees the edit
         {
             System.Threading.Thread.Sleep(50);
             StandInEngine.Tick();

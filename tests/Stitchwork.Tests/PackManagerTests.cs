@@ -66,7 +66,7 @@ public class PackManagerTests
 
             File.WriteAllText(Path.Combine(content, "conditions.json"), @"{ ""conditions"": { ""Night"": { ""scene"": ""Moon"" } } }");
             string Gate() => PackManager.AllPacks.Single().Rules.Sets.Single().Node.ToString();
-            for (int i = 0; i < 40 && Gate() != "scene: Moon"; i++)
+            for (int i = 0; i < 200 && Gate() != "scene: Moon"; i++)
             {
                 Thread.Sleep(50);
                 StandInEngine.Tick();

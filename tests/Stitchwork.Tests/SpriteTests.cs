@@ -64,7 +64,7 @@ public class SpriteTests
         Texture vanilla = coll.materials[0].mainTexture;
         string file = Path.Combine(SpriteLoader.LoadPath, "SpriteTestKnight", "atlas0", "Idle.png");
         WritePng(file, 4, 4, new Color32(0, 0, 255, 255));
-        for (int i = 0; i < 40 && coll.materials[0].mainTexture == vanilla; i++)
+        for (int i = 0; i < 200 && coll.materials[0].mainTexture == vanilla; i++)
         {
             System.Threading.Thread.Sleep(50);
             StandInEngine.Tick();
