@@ -51,6 +51,7 @@ namespace Stitchwork
             BasePath = ResolveWorkingRoot();
             Logger.LogInfo("[Stitchwork] " + Version + " working folder: " + BasePath);
 
+            Util.GameBridge.InitBridge();
             HarmonyInstance = new Harmony(Guid);
             HarmonyInstance.PatchAll(typeof(Plugin).Assembly);
             Handlers.SceneLoadGuard.ApplyPatches(HarmonyInstance);

@@ -1,0 +1,132 @@
+using System.IO;
+using Stitchwork.Handlers;
+using Stitchwork.Util;
+using TeamCherry.Localization;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Stitchwork.Tests;
+
+[Collection("Plugin")]
+public class DevToolTests
+{
+    private static Texture2D Solid(int w, int h, Color32 c)
+    {
+        var t = new Texture2D(w, h);
+        var px = new Color32[w * h];
+        for (int i = 0; i < px.Length; i++) px[i] = c;
+        t.SetPixels32(px);
+        return t;
+    }
+
+    private static void Tick(System.Func<bool> until)
+    {
+        for (int i = 0; i < 200 && !until(); i++) { System.Threading.Thread.Sleep(50); StandInEngine.Tick(); }
+    }
+
+    [Fact]
+    public void AT2DFileReplacesItsUnitySpriteWhenSavedAndItsRemovalGivesTheVanillaBack()
+    {
+        var sheet = Solid(8, 8, new Color32(255, 0, 0, 255));
+        sheet.name = "TestBench (Instance)";
+        var vanilla = Sprite.Create(sheet, new Rect(4, 0, 4, 4), new Vector2(0.5f, 0f), 64f);
+        vanilla.name = "seat";
+        var r = new GameObject("Bench").AddComponent<SpriteRenderer>();
+        r.sprite = vanilla;
+        // A watcher of its own: another test may have moved the working folder's Sprites folder
+        // away from under the plug-in's.
+        using var watcher = new SpriteFileWatcher();
+        string file = Path.Combine(SpriteLoader.LoadPath, "T2D", "TestBench", "seat.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        System.Threading.Thread.Sleep(300);       // the watcher takes up the new folder before the file comes
+        File.WriteAllBytes(file, Solid(6, 2, new Color32(0, 0, 255, 255)).EncodeToPNG());
+
+        Tick(() => r.sprite != vanilla);
+
+        Assert.True(T2DLoader.IsOurSprite(r.sprite));
+        Assert.Equal((6f, 2f, 64f), (r.sprite.rect.width, r.sprite.rect.height, r.sprite.pixelsPerUnit));
+        Assert.Equal(new Vector2(3f, 0f), r.sprite.pivot);            // the vanilla pivot, as a fraction
+        Assert.Same(vanilla, T2DLoader.FindSceneSprite(sheet.name, "seat"));
+        var entry = Assert.Single(T2DLoader.GetSceneTextureEntries(), e => e.RawName == sheet.name);
+        Assert.Equal(("TestBench", true, 1), (entry.CleanName, entry.IsT2D, entry.LoadedIndividualCount));
+
+        File.Delete(file);
+        Tick(() => r.sprite == vanilla);
+        Assert.Same(vanilla, r.sprite);
+        Object.Destroy(r.gameObject);
+    }
+
+    [Fact]
+    public void TheLineEditorSavesADraftTheGameThenShowsAndDeletingItGivesTheGameTextBack()
+    {
+        Language.Set("Signs", "BENCH", "Rest here");
+        DialogueEditor.SelectEntry("Signs", "BENCH", "Rest here");
+        Assert.False(DialogueEditor.DraftDirty);
+        var (text, caret) = DialogueEditor.InsertTag("Rest here", 4, "<br>");
+        DialogueEditor.SetDraft(text + "\n");
+        Assert.True(DialogueEditor.DraftDirty);
+
+        DialogueEditor.SaveDraft();
+
+        Assert.Equal(8, caret);
+        Assert.False(DialogueEditor.DraftDirty);
+        Assert.Equal("Rest<br> here", Language.Get("BENCH", "Signs"));      // the typed line break is dropped
+        Assert.Contains("BENCH: \"Rest<br> here\"", File.ReadAllLines(GameText.OverrideFile("Signs", "EN")));
+        DialogueEditor.DeleteSelected();
+        Assert.Equal("Rest here", Language.Get("BENCH", "Signs"));
+        Assert.Equal("Rest here", DialogueEditor.Draft);
+    }
+
+    [Fact]
+    public void TheFullDumpVisitsEveryGameSceneWithTheSaveGuardOnAndEndsAtTheTitle()
+    {
+        foreach (string s in new[] { "Menu_Title", "Cave_01", "Cave_02" }) SceneManager.LoadScene(s);
+        var gm = new GameObject("GM").AddComponent<GameManager>();
+        GameManager.instance = gm;
+        Object.DontDestroyOnLoad(gm.gameObject);
+        Plugin.Config.DumpSprites = true;
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(SpriteDumper.DumpPath).FullName, "fulldump-progress.txt"), "Cave_01\n");
+        var seen = new System.Collections.Generic.List<string>();
+        SceneManager.sceneLoaded += (s, _) => seen.Add(s.name + (DumpSaveGuard.Active ? "+guard" : ""));
+        try
+        {
+            SceneTraverser.TraverseAllScenes();
+            Assert.True(SceneTraverser.IsTraversing);
+            Tick(() => !SceneTraverser.IsTraversing);
+
+            Assert.Contains("Cave_02+guard", seen);
+            Assert.DoesNotContain(seen, s => s.StartsWith("Cave_01"));     // done in the run before
+            Assert.Equal("Menu_Title", seen[seen.Count - 1]);
+            Assert.True(SceneTraverser.TerminalWhole);
+            Assert.False(File.Exists(SceneTraverser.ProgressFile));
+        }
+        finally
+        {
+            Plugin.Config.DumpSprites = false;
+            GameManager.instance = null;
+            Object.Destroy(gm.gameObject);
+        }
+    }
+
+    [Fact]
+    public void ThePlaysOfAClipAreLoggedNewestFirstAndOlderOnesFadeOutPastTheVisibleOnes()
+    {
+        AudioLog.ClearLog();
+        var src = new GameObject("Bell").AddComponent<AudioSource>();
+        foreach (string n in new[] { "ding", "dong", "dang" })
+        {
+            src.clip = AudioClip.Create(n, 10, 1, 44100, false);
+            src.Play();
+        }
+        Assert.Equal(3, AudioLog.Count);
+        Assert.Equal(("dang", "Bell"), (AudioLog.Entry(0).ClipName, AudioLog.Entry(0).SourcePath));
+
+        AudioLog.UpdateEntryLifecycle(2, 0f);     // "ding" falls past the two visible and starts fading
+        Assert.Equal(0f, AudioLog.Entry(2).GetFadeOpacity(0f));
+        Assert.Equal(1f, AudioLog.Entry(1).GetFadeOpacity(0f));
+        AudioLog.UpdateEntryLifecycle(2, 0f);     // its fade is over: it goes
+        Assert.Equal(2, AudioLog.Count);
+        Object.Destroy(src.gameObject);
+    }
+}
