@@ -144,6 +144,40 @@ namespace Stitchwork.Handlers
             return stale.Count > 0;
         }
 
+        /// <summary>The sheets read so far, by language and sheet: each key's replacement text.</summary>
+        public static Dictionary<string, Dictionary<string, Dictionary<string, string>>> TextCache
+        {
+            get
+            {
+                var byLang = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>(StringComparer.Ordinal);
+                foreach (var kv in _cache)
+                {
+                    int bar = kv.Key.IndexOf('|');
+                    string lang = kv.Key.Substring(0, bar), sheet = kv.Key.Substring(bar + 1);
+                    if (!byLang.TryGetValue(lang, out var sheets)) byLang[lang] = sheets = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
+                    sheets[sheet] = kv.Value.Lines;
+                }
+                return byLang;
+            }
+        }
+
+        /// <summary>
+        /// The replacement lines read so far in the current language whose sheet, key or text holds
+        /// <paramref name="query"/>, ignoring case, leaving out the "sheet|key" pairs in <paramref name="skip"/>.
+        /// </summary>
+        public static IEnumerable<(string, string, string)> SearchCache(string query, ICollection<string> skip)
+        {
+            if (!TextCache.TryGetValue(CurrentLangCode, out var sheets)) yield break;
+            foreach (var sheet in sheets)
+                foreach (var line in sheet.Value)
+                {
+                    if (skip.Contains(sheet.Key + "|" + line.Key)) continue;
+                    if (sheet.Key.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 || line.Key.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0
+                        || (line.Value ?? "").IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)
+                        yield return (sheet.Key, line.Key, line.Value);
+                }
+        }
+
         private static DateTime Stamp(string file) => File.Exists(file) ? File.GetLastWriteTimeUtc(file) : DateTime.MinValue;
 
         private static Dictionary<string, string> Overrides(string lang, string sheet)

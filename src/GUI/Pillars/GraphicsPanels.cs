@@ -40,8 +40,8 @@ namespace Stitchwork.GUI.Pillars
         /// </summary>
         private static bool _wasRunning;
 
-        private static bool T2DMode => GraphicsPillar.Mode == GraphicsPillar.ModeT2D
-            || GraphicsPillar.Mode == GraphicsPillar.ModeT2DLog;
+        private static bool T2DMode => GraphicsPillar.Mode == GraphicsPillar.TabT2D
+            || GraphicsPillar.Mode == GraphicsPillar.TabT2DLog;
 
         // Whether the library window is up in a T2D mode.
         internal static bool T2DShown => _library != null && _library.gameObject.activeInHierarchy && T2DMode;
@@ -110,7 +110,7 @@ namespace Stitchwork.GUI.Pillars
                 return;
             }
             _shownMode = mode;
-            bool anim = mode == GraphicsPillar.ModeAnimation, scene = mode == GraphicsPillar.ModeColors;
+            bool anim = mode == GraphicsPillar.TabAnimation, scene = mode == GraphicsPillar.TabMaterials;
             // The three preview parts are built together, so one null check covers them; the same
             // holds for the four library parts.
             if (_pvAnim != null)
@@ -124,8 +124,8 @@ namespace Stitchwork.GUI.Pillars
             if (_lbAnim != null)
             {
                 _lbAnim.SetActive(anim);
-                _lbT2D.SetActive(mode == GraphicsPillar.ModeT2D);
-                _lbLog.SetActive(mode == GraphicsPillar.ModeT2DLog);
+                _lbT2D.SetActive(mode == GraphicsPillar.TabT2D);
+                _lbLog.SetActive(mode == GraphicsPillar.TabT2DLog);
                 _lbColors.SetActive(scene);
             }
             if (_preview != null)
@@ -145,7 +145,7 @@ namespace Stitchwork.GUI.Pillars
                 T2DTextureController.RefreshLibrary();
                 T2DTextureController.RefreshPreview();
             }
-            if (mode == GraphicsPillar.ModeT2DLog)
+            if (mode == GraphicsPillar.TabT2DLog)
             {
                 T2DLogPanel.Refresh();
             }
@@ -166,10 +166,10 @@ namespace Stitchwork.GUI.Pillars
             // A mode outside the four refreshes nothing.
             switch (GraphicsPillar.Mode)
             {
-                case GraphicsPillar.ModeAnimation: AnimationController.RefreshLibrary(); break;
-                case GraphicsPillar.ModeT2D: T2DTextureController.RefreshLibrary(); break;
-                case GraphicsPillar.ModeT2DLog: T2DLogPanel.Refresh(); break;
-                case GraphicsPillar.ModeColors: GraphicsPillar.RefreshColors(); break;
+                case GraphicsPillar.TabAnimation: AnimationController.RefreshLibrary(); break;
+                case GraphicsPillar.TabT2D: T2DTextureController.RefreshLibrary(); break;
+                case GraphicsPillar.TabT2DLog: T2DLogPanel.Refresh(); break;
+                case GraphicsPillar.TabMaterials: GraphicsPillar.RefreshColors(); break;
             }
         }
 
@@ -177,7 +177,7 @@ namespace Stitchwork.GUI.Pillars
         {
             // The animation preview refreshes on every call; T2D and scene refresh only on the
             // slow tick.
-            if (GraphicsPillar.Mode == GraphicsPillar.ModeAnimation)
+            if (GraphicsPillar.Mode == GraphicsPillar.TabAnimation)
             {
                 AnimationController.RefreshPreview();
             }
@@ -185,7 +185,7 @@ namespace Stitchwork.GUI.Pillars
             {
                 T2DTextureController.RefreshPreview();
             }
-            else if (slowTick && GraphicsPillar.Mode == GraphicsPillar.ModeColors)
+            else if (slowTick && GraphicsPillar.Mode == GraphicsPillar.TabMaterials)
             {
                 GraphicsPillar.RefreshScenePanel();
             }
@@ -267,7 +267,7 @@ namespace Stitchwork.GUI.Pillars
                 _next = Time.unscaledTime + 0.25f;
             }
             GraphicsPanels.RefreshPreview(slow);
-            FrameSections.AddOutside(FrameSections.SectionGraphicsPreview, mark);
+            FrameSections.AddOutside(FrameSections.OutGraphicsPreview, mark);
         }
     }
 
@@ -291,13 +291,13 @@ namespace Stitchwork.GUI.Pillars
             long mark = FrameSections.Stamp();
             GraphicsPanels.ShowMode();
             // In the Colors mode the colour previews are fed every frame.
-            if (GraphicsPillar.Mode == GraphicsPillar.ModeColors)
+            if (GraphicsPillar.Mode == GraphicsPillar.TabMaterials)
             {
                 GraphicsPillar.PumpPreviews();
             }
             // AddOutside returns a new mark, so the library section below is timed from here,
             // apart from the pumps.
-            mark = FrameSections.AddOutside(FrameSections.SectionGraphicsPreviewPumps, mark);
+            mark = FrameSections.AddOutside(FrameSections.OutGraphicsPump, mark);
             if (Time.unscaledTime < _next)
             {
                 // Between ticks the frame ends here and adds nothing to the library section.
@@ -305,7 +305,7 @@ namespace Stitchwork.GUI.Pillars
             }
             _next = Time.unscaledTime + 0.25f;      // four times a second
             GraphicsPanels.RefreshLibrary();
-            FrameSections.AddOutside(FrameSections.SectionGraphicsLibrary, mark);
+            FrameSections.AddOutside(FrameSections.OutGraphicsLibrary, mark);
         }
     }
 }
