@@ -34,6 +34,14 @@ namespace Stitchwork.Handlers
         }
 
         public static string LoadPath => Path.Combine(Plugin.BasePath, "Sprites");
+        /// <summary>Whole sheets: Spritesheets/&lt;collection&gt;/&lt;atlas&gt;.png, and Spritesheets/T2D/ for Unity sprites.</summary>
+        public static string AtlasLoadPath => Path.Combine(Plugin.BasePath, "Spritesheets");
+
+        /// <summary>The progress of the reload asked for by RequestSlicedReload: files drawn of all, the one last drawn, its start.</summary>
+        public static int SlicedFilesDone { get; private set; }
+        public static int SlicedFilesTotal { get; private set; }
+        public static string SlicedCurrent { get; private set; } = "";
+        public static float SlicedStartedAt { get; private set; }
 
         /// <summary>Bumped each time the files are indexed again, so caches keyed on it retire.</summary>
         public static int FileIndexVersion { get; private set; }
@@ -71,6 +79,29 @@ namespace Stitchwork.Handlers
             }
             finally { IsReloadingSliced = false; }
         }
+
+        /// <summary>A reload that reports its progress; it runs within the call, so it is done when this returns.</summary>
+        public static void RequestSlicedReload()
+        {
+            SlicedStartedAt = UnityEngine.Time.realtimeSinceStartup;
+            Reload();
+            SlicedFilesTotal = SlicedFilesDone = _sprites.Count + _sheets.Count;
+            SlicedCurrent = "";
+        }
+
+        public static void ResetSlicedProgress()
+        {
+            SlicedFilesDone = SlicedFilesTotal = 0;
+            SlicedCurrent = "";
+        }
+
+        /// <summary>Sheets are decoded on each pass and not kept, so after a rewrite of their files there is no copy to drop.</summary>
+        public static void ClearSheetCache() { }
+
+        /// <summary>No decoded sheets are kept between passes, so there is nothing to trim.</summary>
+        public static void TrimSheetCache() { }
+
+        public static string VramReport() => $"sprites: {AtlasRTCount} atlas RT(s) ~{AtlasVramBytes >> 20} MB";
 
         private static void Index(string root, bool fromPack)
         {
