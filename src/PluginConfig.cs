@@ -34,10 +34,11 @@ namespace Stitchwork
             _videoSkipColorGrading, _videoAudioDirect, _verboseLogging, _hideModdedAudioInLog, _dialogueFormatTags,
             _applyReloadsScene, _convertOnlyChanged, _slicedSpriteReload, _roomWaitsForReloads, _dumpSprites, _targetPackSkipped,
             _workingFolderConfirmed, _workingFolderFallbackKept, _autoEnableIncrementalGC, _disableUninitCheck, _devMode,
-            _imageEditorConfirmed, _canvasMirror, _teleportToCursor, _cameraFastOwnSpeed, _previewBackdropWhite;
+            _imageEditorConfirmed, _canvasMirror, _teleportToCursor, _cameraFastOwnSpeed, _previewBackdropWhite,
+            _packManagerCloseAfterApply;
         readonly ConfigEntry<float> _panelOpacityFocused, _panelOpacityUnfocused, _panelGlass, _seeThroughCut, _seeThroughRadius,
             _seeThroughFeather, _seeThroughStrength, _fontFallbackScale, _textLogDuration, _logAudioDuration,
-            _uninitCheckCacheRefreshSeconds, _cameraPanSpeed, _cameraFastSpeed, _previewBackdropOpacity;
+            _uninitCheckCacheRefreshSeconds, _cameraPanSpeed, _cameraFastSpeed, _previewBackdropOpacity, _canvasPMX, _canvasPMY;
         readonly ConfigEntry<int> _fontFallbackPointSize, _textLogMaxVisible, _audioLogMaxVisible, _slicedReloadBudgetMs,
             _incrementalGCTimeSliceMs, _heapReserveMB, _vramWarnPercent, _canvasRoom, _animCompileAlphaThreshold;
         readonly ConfigEntry<string> _uiLanguage, _globalPacksPath, _workingRootPath, _creatorName, _externalImageEditor,
@@ -95,6 +96,9 @@ namespace Stitchwork
             _panelGlass = file.Bind("GUI", "PanelGlass", 0.5f, new ConfigDescription("How much a panel blurs what lies behind it.", new AcceptableValueRange<float>(0f, 1f)));
             _role = file.Bind("GUI", "Role", Persona.Unset, "Player or creator, as chosen on the dashboard.");
             _devHubPanels = file.Bind("GUI", "DevHubPanels", "", "The dev hub's open panels, separated by ';'.");
+            _canvasPMX = file.Bind("GUI", "CanvasPMX", 0f, "Where the pack manager was left, across (0: its home place).");
+            _canvasPMY = file.Bind("GUI", "CanvasPMY", 0f, "Where the pack manager was left, down (0: its home place).");
+            _packManagerCloseAfterApply = file.Bind("GUI", "PackManagerCloseAfterApply", false, "The pack manager closes once its changes are applied.");
             _previewBackdropWhite = file.Bind("GUI", "PreviewBackdropWhite", false, "Previews stand on a white backdrop instead of a black one.");
             _previewBackdropOpacity = file.Bind("GUI", "PreviewBackdropOpacity", 1f, new ConfigDescription("The preview backdrop's opacity.", new AcceptableValueRange<float>(0f, 1f)));
 
@@ -203,6 +207,9 @@ namespace Stitchwork
         public float PanelGlass { get => _panelGlass.Value; set => _panelGlass.Value = value; }
         public Persona Role { get => _role.Value; set => _role.Value = value; }
         public string DevHubPanels { get => _devHubPanels.Value; set => _devHubPanels.Value = value; }
+        public float CanvasPMX { get => _canvasPMX.Value; set => _canvasPMX.Value = value; }
+        public float CanvasPMY { get => _canvasPMY.Value; set => _canvasPMY.Value = value; }
+        public bool PackManagerCloseAfterApply { get => _packManagerCloseAfterApply.Value; set => _packManagerCloseAfterApply.Value = value; }
         public bool PreviewBackdropWhite { get => _previewBackdropWhite.Value; set => _previewBackdropWhite.Value = value; }
         public float PreviewBackdropOpacity { get => _previewBackdropOpacity.Value; set => _previewBackdropOpacity.Value = value; }
 

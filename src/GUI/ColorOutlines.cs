@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using Stitchwork.GUI.Kit;
 using Stitchwork.GUI.Pillars;
 using Stitchwork.Handlers;
-using Stitchwork.Target;
 using Stitchwork.Util;
 using UnityEngine;
 using UI = UnityEngine.UI;

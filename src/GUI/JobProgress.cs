@@ -4,7 +4,6 @@ using Stitchwork.Packs;
 using Stitchwork.Util;
 using UnityEngine;
 using UnityEngine.UI;
-using static Stitchwork.Behaviours.UINavButtons;
 using Image = UnityEngine.UI.Image;
 
 namespace Stitchwork.GUI {
