@@ -459,7 +459,7 @@ internal static class SettingsWindow
         var folderButtons = KitParts.Row(body, "Buttons");
         // Only a Picked result commits; a cancelled dialog changes nothing.
         KitButton.Create(folderButtons, "Browse", Loc.T("Browse…"),
-            () => { if (NativeFileDialog.TryPickFolder(Loc.T("Global packs folder"), out var f) == DialogResult.Picked) CommitPacksFolder(globalEntry, f); },
+            () => { if (NativeFileDialog.TryPickFolder(Loc.T("Global packs folder"), out var f) == NativeFileDialog.PickResult.Chosen) CommitPacksFolder(globalEntry, f); },
             size: KitSize.Small);
         // Tries to create the folder first so the open can land in it. If creating it fails, a
         // warning is logged and the deepest folder that does exist is opened instead.
