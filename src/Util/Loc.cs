@@ -25,6 +25,25 @@ internal static class Loc
     /// <summary>The folder of the shipped tables.</summary>
     public static string LangDir => Path.Combine(Plugin.InstallPath ?? "", "lang");
 
+    /// <summary>The player's own tables and review records, in the working folder.</summary>
+    public static string UserLangDir => Path.Combine(Plugin.BasePath ?? "", "lang");
+
+    /// <summary>The table files of a language that exist: the shipped one, then the player's own.</summary>
+    public static IEnumerable<string> TableFiles(string code)
+    {
+        foreach (string dir in new[] { LangDir, UserLangDir })
+        {
+            string f = Path.Combine(dir, code + ".yml");
+            if (File.Exists(f)) yield return f;
+        }
+    }
+
+    /// <summary>The active language's table: each English text or id and its translation.</summary>
+    public static IReadOnlyDictionary<string, string> Glossary
+    {
+        get { Refresh(); return _table; }
+    }
+
     /// <summary>The language in use: the setting, or the game's language for "auto"; lower case.</summary>
     public static string ActiveCode
     {
