@@ -74,6 +74,7 @@ namespace Stitchwork.Handlers
         /// <summary>Each frame: a hot file written since its last look flags its reload.</summary>
         public static void Tick()
         {
+            if (_hot.Count == 0) return;
             foreach (var kv in new List<KeyValuePair<string, (bool IsT2D, DateTime Stamp)>>(_hot))
             {
                 DateTime now = File.Exists(kv.Key) ? File.GetLastWriteTimeUtc(kv.Key) : DateTime.MinValue;

@@ -208,7 +208,8 @@ namespace Stitchwork.Handlers
             if (_atlases.Remove(mat, out var rt) && rt != null) { rt.Release(); Object.Destroy(rt); }
         }
 
-        private static Texture2D Decode(string path)
+        /// <summary>A PNG file decoded into a new texture; null, with a warning, when it cannot be read or decoded.</summary>
+        internal static Texture2D Decode(string path)
         {
             var t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             try { if (t.LoadImage(File.ReadAllBytes(path))) return t; }

@@ -65,13 +65,9 @@ namespace Stitchwork.Handlers
         private static Texture2D Decode(string file)
         {
             if (_decoded.TryGetValue(file, out Texture2D t) && t != null) return t;
-            t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = Path.GetFileNameWithoutExtension(file) };
-            if (!t.LoadImage(File.ReadAllBytes(file)))
-            {
-                Plugin.Logger.LogWarning("[T2D] Not a PNG: " + file);
-                Object.Destroy(t);
-                return null;
-            }
+            t = SpriteLoader.Decode(file);
+            if (t == null) return null;
+            t.name = Path.GetFileNameWithoutExtension(file);
             return _decoded[file] = t;
         }
 

@@ -34,6 +34,7 @@ namespace Stitchwork.GUI.Pillars
             if (_lastScanTime >= 0f && _scannedFiles != null) return;
             string root = Plugin.BasePath;
             string t2d = Path.Combine(SpriteLoader.LoadPath, "T2D"), t2dSheets = Path.Combine(SpriteLoader.AtlasLoadPath, "T2D");
+            var textCache = DialogueHandler.TextCache;
             bool InT2D(string f) => f.StartsWith(t2d + Path.DirectorySeparatorChar) || f.StartsWith(t2dSheets + Path.DirectorySeparatorChar);
             var sprites = Files(SpriteLoader.LoadPath, "*.png").Concat(Files(SpriteLoader.AtlasLoadPath, "*.png")).Where(f => !InT2D(f));
             var scan = new Dictionary<string, List<FileEntry>>
@@ -44,7 +45,7 @@ namespace Stitchwork.GUI.Pillars
                     f => AudioHandler.HasReplacementFor(Path.GetFileNameWithoutExtension(f))),
                 ["videos"] = Entries(Files(VideoHandler.VideoLoadPath, "*.*").Where(f => VideoHandler.SupportedExtensions.Contains(Path.GetExtension(f).ToLowerInvariant())),
                     f => VideoHandler.HasReplacement(Path.GetFileNameWithoutExtension(f))),
-                ["text"] = Entries(Files(DialogueHandler.TextLoadPath, "*.yml"), f => TextCached(f)),
+                ["text"] = Entries(Files(DialogueHandler.TextLoadPath, "*.yml"), f => TextCached(textCache, f)),
             };
             _scannedFiles = scan;
             _scanUtc = DateTime.UtcNow;
@@ -65,10 +66,10 @@ namespace Stitchwork.GUI.Pillars
                     : FileStatus.OnDisk,
             }).ToList();
 
-        private static bool TextCached(string file)
+        private static bool TextCached(Dictionary<string, Dictionary<string, Dictionary<string, string>>> cache, string file)
         {
             string lang = System.IO.Path.GetFileNameWithoutExtension(file), sheet = System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(file));
-            return DialogueHandler.TextCache.TryGetValue(lang, out var sheets) && sheets.ContainsKey(sheet);
+            return cache.TryGetValue(lang, out var sheets) && sheets.ContainsKey(sheet);
         }
     }
 
