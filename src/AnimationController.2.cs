@@ -24,12 +24,12 @@ using Loc = Stitchwork.Util.Loc;
 using KitButton = Stitchwork.GUI.Kit.KitButton;
 using KitTip = Stitchwork.GUI.Kit.KitTip;
 
-namespace Stitchwork;
+namespace Stitchwork.Handlers;
 
 /// <summary>The Sprites console's Animation tab: the rig library, the selected rig's
 /// detail (clips with Preview + GIF, Details, Uses, Open folder), and the three workspace
 /// steps run on the whole clip at once.</summary>
-static internal partial class AnimationController
+public static partial class AnimationController
 {
     /// <summary>The sprite the console aims at for a clip: its current sprite while it
     /// plays, else its first frame. Never Tk2dSnapshot.active, so same-path rigs on other
@@ -246,7 +246,7 @@ static internal partial class AnimationController
         {
             if (b == null) continue;
             b.SetLabel(shownIsFile ? Loc.T("Edit (opens your file)") : Loc.T("Edit (new from vanilla)"));
-            Style(b, shownIsFile ? KitVariant.Positive : KitVariant.Accent);
+            Style(b, shownIsFile ? KitVariant.Positive : KitVariant.Accent, b.FixedHeight);
             KitTip.Set(b.gameObject, tip);
         }
 
@@ -651,5 +651,93 @@ static internal partial class AnimationController
         string s = string.Format(Loc.T("Took {0} new frames from {1}, in the order of their numbers."), r.Taken, where);
         if (r.Shelf != null) s += " " + string.Format(Loc.T("The canvases they replaced are in {0}/."), r.Shelf);
         return s + " ";
+    }
+
+    /// <summary>A canvas room as the room lever shows it: a share of the art's size, two decimals.</summary>
+    static private string RoomText(float room) => room.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>The compile's own account for the card: written, unchanged and skipped frames,
+    /// where they went, and the first reason a frame was skipped.</summary>
+    static private string CompileNote(List<AnimCanvasCompile.FrameOutcome> outcomes, bool forClipOnly)
+    {
+        if (outcomes == null || outcomes.Count == 0)
+            return Loc.T("Not compiled: no workspace or sidecar for this clip. The log has the details.");
+        if (AnimCanvasCompile.IsRefused(outcomes))
+            return string.Format(Loc.T("Not compiled: {0}"), outcomes[0].Detail);
+        int written = 0, unchanged = 0, skipped = 0;
+        string why = null;
+        foreach (var o in outcomes)
+        {
+            if (o.Kind == "inbounds" || o.Kind == "spill") written++;
+            else if (o.Kind == "unchanged") unchanged++;
+            else { skipped++; why ??= o.Detail; }
+        }
+        string s = string.Format(Loc.T("{0} written · {1} unchanged · {2} skipped"), written, unchanged, skipped) + " " +
+            (forClipOnly ? string.Format(Loc.T("into Clips/{0}/."), _wcClip.name) : Loc.T("into the shared sprites."));
+        return why != null ? s + " " + why : s;
+    }
+
+    /// <summary>A shared compile changes every clip that draws the written sprites: the other
+    /// listed clips that do, named, or empty when none does.</summary>
+    static private string SharedNote(tk2dSpriteAnimationClip clip, List<AnimCanvasCompile.FrameOutcome> outcomes)
+    {
+        var written = new HashSet<(string, string)>();
+        foreach (var o in outcomes ?? new List<AnimCanvasCompile.FrameOutcome>())
+            if (o.Kind == "inbounds" || o.Kind == "spill") written.Add((o.Collection, o.Sprite));
+        var others = new List<string>();
+        foreach (var other in _listedClips ?? new List<tk2dSpriteAnimationClip>())
+        {
+            if (other == clip || other?.frames == null) continue;
+            foreach (var f in other.frames)
+            {
+                var coll = f.spriteCollection;
+                if (coll?.spriteDefinitions == null || f.spriteId < 0 || f.spriteId >= coll.spriteDefinitions.Length) continue;
+                if (!written.Contains((coll.name, coll.spriteDefinitions[f.spriteId].name))) continue;
+                others.Add(other.name);
+                break;
+            }
+        }
+        return others.Count == 0 ? "" : " " + string.Format(Loc.T("The same sprites also draw {0}."), string.Join(", ", others));
+    }
+
+    /// <summary>Frame by frame: copies the clip's sprites into their atlas folders and says how many.</summary>
+    static private void ReadyHere()
+    {
+        var clip = _wcClip;
+        if (clip == null || AnimCanvasBatch.IsRunning) return;
+        var r = ReadyAllForEdit(clip);
+        _wcReadyNote = string.Format(Loc.T("{0} sprites ready, {1} of them already there, in {2} folders."),
+            r.Sprites, r.Existed, r.Folders?.Count ?? 0);
+        _cnKey = null;
+        RefreshLibrary();
+    }
+
+    /// <summary>Exports the clip's showcase GIF; the card shows its path, or why it failed.</summary>
+    static private void GifHere()
+    {
+        var clip = _wcClip;
+        if (clip == null) return;
+        string path = ExportGif(clip, out string error);
+        _wcGifFailed = path == null;
+        _wcGifNote = path ?? error;
+        RefreshLibrary();
+    }
+
+    /// <summary>Batch extract over the listed clips; those with a workspace are kept.</summary>
+    static private void BatchExtract(bool asRendered)
+    {
+        if (AnimCanvasBatch.IsRunning) return;
+        AnimCanvasBatch.ExtractAll(_listedClips, asRendered);
+        _btWs = null;
+        RefreshLibrary();
+    }
+
+    /// <summary>Batch compile over the listed clips that have a workspace.</summary>
+    static private void BatchCompile()
+    {
+        if (AnimCanvasBatch.IsRunning) return;
+        AnimCanvasBatch.CompileAll(AnimCanvasBatch.WithWorkspace(_listedClips));
+        _btWs = null;
+        RefreshLibrary();
     }
 }

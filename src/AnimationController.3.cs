@@ -13,7 +13,7 @@ using UnityEngine.UI;
 using Object = UnityEngine.Object;
 using Time = UnityEngine.Time;
 
-namespace Stitchwork;
+namespace Stitchwork.Handlers;
 
 public static partial class AnimationController
 {
@@ -388,90 +388,4 @@ public static partial class AnimationController
         return (RectTransform)root.transform;
     }
 
-    static void BindClipRow(RectTransform row, int i)
-    {
-        var ent = SelectedEntry();
-        if (ent == null || ent.Library == null || i >= _lbClipRows.Count) return;
-        var clip = _lbClipRows[i];
-        var lib = ent.Library;
-
-        var cov = GetCoverage(lib, clip);
-
-        // Once a clip is marked current, only that exact clip object is highlighted. Before that,
-        // the match is by name, which can highlight every same-named row.
-        var own = _lbCurrent != null ? ReferenceEquals(clip, _lbCurrent) : clip.name == ent.ClipName;
-
-        var aObj = row.Find("A").gameObject;
-        aObj.SetActive(cov.PerClip > 0);
-        if (cov.PerClip > 0)
-            KitTip.Set(aObj, string.Format(Loc.T("Per-clip (Appliqué) frames on hand: {0}/{1}"), cov.PerClip,
-                cov.Frames));
-
-        var collTxt = row.Find("Coll").GetComponent<Text>();
-        // The column is shown or hidden for all rows at once, so the names stay aligned.
-        collTxt.gameObject.SetActive(_lbReserveColl);
-        string collFull = null;
-        if (_lbReserveColl)
-        {
-            var coll = PrimaryCollectionName(clip);
-            var dup = _lbDupNames.Contains(clip.name);
-            var showColl = coll != null && (dup || !string.Equals(coll, GetDominantCollection(lib), StringComparison.Ordinal));
-            // A duplicated name with a twin is told apart by the library it comes from.
-            var libName = dup && AnimClipIdentity.HasTwin(clip) ? AnimClipIdentity.LibraryName(clip) : null;
-            // The column shows the short form, while the tooltip carries the collection together
-            // with the library name.
-            var shown = !showColl ? "" : libName != null ? "· " + libName : "· " + coll;
-            collFull = !showColl ? null : libName != null ? coll + " · " + libName : coll;
-            FitOrSet(collTxt, shown, FabricUI.S(CollColW));
-            collTxt.color = own ? GUIHelper.ColText : GUIHelper.ColFaint;
-            KitTip.Set(collTxt.gameObject, collFull);
-        }
-
-        var refs = row.GetComponent<ClipRowRefs>();
-        refs.Coverage.Set(cov.Shared, cov.Frames);
-        var covTip = cov.Frames > 0 && cov.Shared >= cov.Frames
-            ? string.Format(Loc.T("Every frame has a replacement ({0})"), cov.Frames)
-            : string.Format(Loc.T("{0} of {1} frames have a replacement"), cov.Shared, cov.Frames);
-        if (cov.SharedFromPack > 0) covTip += " · " + string.Format(Loc.T("{0} from a pack"), cov.SharedFromPack);
-        // Missing names are listed only for partly covered clips. An ellipsis is added when more
-        // frames are missing than names listed. For example, 10 frames with 4 covered and 3 names
-        // listed leaves 6 missing, so the ellipsis is shown.
-        if (cov.Shared > 0 && cov.Shared < cov.Frames && cov.MissingShared.Count > 0)
-            covTip += "\n" + Loc.T("not found") + ": " + string.Join(", ", cov.MissingShared) +
-                      (cov.Frames - cov.Shared > cov.MissingShared.Count ? ", …" : "");
-        KitTip.Set(refs.Coverage.Root, covTip);
-
-        // The room the columns beside the name take.
-        var columns = FabricUI.S(118f)
-                      + (cov.PerClip > 0 ? FabricUI.S(26f) : 0f)
-                      + (_lbReserveColl ? FabricUI.S(104f) : 0f);
-        var nameTxt = row.Find("Name").GetComponent<Text>();
-        FitOrSet(nameTxt, clip.name, row.rect.width - columns);
-        // The tooltip appears only when the fitted name was shortened.
-        KitTip.Set(nameTxt.gameObject, nameTxt.text != clip.name ? clip.name : null);
-
-        KitParts.MarkSelected(row, own);
-        // Unity's object truth test also treats an animator that has been destroyed as not live.
-        var live = !ent.Stale && ent.Live != null && ent.Live;
-        row.GetComponent<KitClickable>().Click = () =>
-        {
-            PlayClip(ent, clip, live);
-            _lbCurrent = clip; // highlight follows the click even when the game isn't playing an animator right now
-            if (_lbClips != null) _lbClips.Rebind();
-            RefreshPreview();
-            // This is cleared before RefreshLibrary, so the console recomputes for the new
-            // selection.
-            _cnKey = null; // the console's greyout and marks are this selection's, which a click can now change
-            RefreshLibrary();
-        };
-    }
-
-    /// <summary>Scrolls the clip list to the current clip, when it is listed.</summary>
-    internal static void RevealCurrentClip()
-    {
-        if (_lbClips == null || _lbCurrent == null) return;
-        var i = _lbClipRows.IndexOf(_lbCurrent);
-        // A clip that has been filtered out of the list leaves the scroll where it is.
-        if (i >= 0) _lbClips.ScrollTo(i);
-    }
 }

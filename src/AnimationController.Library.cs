@@ -9,120 +9,17 @@ using TeamCherry.Localization;
 using TeamCherry.NestedFadeGroup;
 using Stitchwork.GUI;
 using Stitchwork.GUI.Kit;
-using Stitchwork.Unity;
 using Stitchwork.Util;
 using Stitchwork.Handlers;
 using static Stitchwork.GUI.FabricUI;
 using static Stitchwork.GUI.GUIHelper;
 using static Stitchwork.Log;
 
-namespace Stitchwork;
+namespace Stitchwork.Handlers;
 
 public static partial class AnimationController
 {
     // --- The clip library + console (Build) ---
-
-    internal static void BuildLibrary(Transform col)
-    {
-        // The console key is cleared with the list signatures, so the console also rebuilds in
-        // full.
-        _lbClipsSig = null; // a rebuild needs one full refresh
-        _lbObjectsSig = null;
-        _cnKey = null;
-
-        // Stage 1 — nothing is browsed: one button to pick, and the cast the game has animated.
-        _lbStage1 = CreateColumn(col, "Objects", 10f);
-        AddLayout(_lbStage1, -1f, -1f, -1f, -1f, -1f, 1f);
-        WorldPickMode.KeyTip(KitButton.Create(_lbStage1.transform, "Pick", Loc.T("Pick object in world"),
-            () => WorldPickMode.Enter(WorldPickMode.Preset.Tk2d),
-            KitVariant.World, KitSize.Normal, "target").gameObject);
-        _lbHint = KitParts.Label(_lbStage1.transform, Loc.T("Or choose one the game has animated this session:"), 14, ColFaint, true).gameObject;
-
-        _lbObjects = KitList.Create(_lbStage1.transform, "ObjectList", MakeObjectRow, BindObjectRow);
-        // An index past the rows gets an empty label.
-        _lbObjects.PositionLabel = i => i < _lbObjectRows.Count ? KitList.Prefix(_lbObjectRows[i].Name) : "";
-        _lbObjectsEmpty = KitParts.Label(_lbStage1.transform, Loc.T("No animators registered."), 14, ColFaint, true);
-        HudRedraw.Button(_lbStage1.transform); // object list only; the clip stage never shows it
-
-        // Stage 2 — one object browsed: its header row, then its clip list with the console.
-        _lbStage2 = CreateColumn(col, "Clips", PreviewFallbackFps);
-        AddLayout(_lbStage2, -1f, -1f, -1f, -1f, -1f, 1f);
-
-        BuildPickedRow(_lbStage2.transform);
-        _pkStopped = KitParts.Label(_lbStage2.transform, Loc.T("(stopped — inspecting the snapshot)"), 13, ColFaint, true);
-
-        _lbNoLib = KitParts.Label(_lbStage2.transform, Loc.T("No clip library on this object."), 14, ColFaint, true);
-
-        // The search row, the lens and sort controls, then the clip list.
-        var searchRow = KitParts.Row(_lbStage2.transform, "Search", 8f);
-        _lbSearch = KitParts.Field(searchRow, "ClipSearch", (Loc.T("Search clips")), _clipSearch ?? "");
-        // Each keystroke stores the query and refreshes the list at once.
-        _lbSearch.onValueChanged.AddListener(q => { _clipSearch = q; RefreshLibrary(); });
-        _lbCount = KitParts.Label(searchRow, "", 13, ColFaint, false);
-        _lbCount.raycastTarget = true; // carries the overflow tooltip; a Text opts out of raycasts
-        _lbLens = KitButton.Create(_lbStage2.transform, "Lens", "", () => { ClearLens(); RefreshLibrary(); },
-            KitVariant.Amber, KitSize.Small);
-        _lbSort = KitSegmented.Create(_lbStage2.transform,
-            new[] { Loc.T("Recent"), Loc.T("A–Z"), Loc.T("To-do"), Loc.T("Frames") }, (int)_sort, i =>
-            {
-                _sort = (ClipSort)i;
-                RefreshLibrary();
-            });
-        _lbClips = KitList.Create(_lbStage2.transform, "ClipList", MakeClipRow, BindClipRow);
-        // A null row gets an empty label.
-        _lbClips.PositionLabel = i => i < _lbClipRows.Count && _lbClipRows[i] != null
-            ? KitList.Prefix(_lbClipRows[i].name) : "";
-        // The clip list keeps a fixed height.
-        AddLayout(((Component)_lbClips).gameObject, -1f, S(ClipListH), -1f, S(ClipListH), -1f, 0f);
-        _lbClipsEmpty = KitParts.Label(_lbStage2.transform, Loc.T("No clips match."), 14, ColFaint, true);
-
-        CreateSeparator(_lbStage2.transform, "Separator");
-        _lbConsole = BuildConsole(_lbStage2.transform);
-
-        RefreshLibrary();
-    }
-
-    /// <summary>The picked row: icon + name + the rig's home collection + Change + Pick.</summary>
-    private static void BuildPickedRow(Transform parent)
-    {
-        var row = CreateHorizontalGroup(parent, "Picked", 8f, new RectOffset(SI(10f), SI(6f), 0, 0));
-        // The row's height is fixed at ThumbSlot.
-        AddLayout(row, -1f, S(ThumbSlot), -1f, S(ThumbSlot));
-        // A rounded, tinted box with a border.
-        var border = row.AddComponent<Image>();
-        border.sprite = FabricUI.CreateRoundedSprite(SI(6f), SI(16f));
-        border.type = Image.Type.Sliced;
-        var worldFill = GUIHelper.ColWorldFill;
-        border.color = new Color(worldFill.r, worldFill.g, worldFill.b, 0.12f);
-        FabricUI.AddBorder(row, new Color(worldFill.r, worldFill.g, worldFill.b, 0.55f), 6, 1);
-        // FitPickedRow measures this row.
-        _pkRow = (RectTransform)row.transform;
-
-        var icon = KitParts.Icon(row.transform, "target", GUIHelper.ColWorldText, 16f);
-        AddLayout(icon.gameObject, S(16f), S(16f));
-        _pkName = KitParts.Label(row.transform, "", 16, ColText, false);
-        _pkName.fontStyle = FontStyle.Bold;
-        _pkName.raycastTarget = true;
-        KitParts.Clip(_pkName);
-        _pkSel = KitParts.Label(row.transform, " " + Loc.T("selected"), 16, ColMuted, false);
-        _pkColl = KitParts.Label(row.transform, "", 13, ColFaint, false);
-        _pkColl.raycastTarget = true; // carries the home-collection tooltip
-        KitParts.Clip(_pkColl);
-        KitTip.Set(_pkColl.gameObject, Loc.T("Rig collection: most of this object's frames draw from it"));
-
-        var spacer = new GameObject("Spacer", typeof(RectTransform));
-        spacer.transform.SetParent(row.transform, false);
-        // Zero minimum width with flexible width 1: the spacer absorbs spare width and pushes both
-        // buttons to the right edge.
-        AddLayout(spacer, 0f, -1f, -1f, -1f, 1f);
-        // Back to the object list, or pick another object in the world.
-        _pkChange = KitButton.Create(row.transform, "Change", Loc.T("Change"), () => { _browseClips = false; RefreshLibrary(); },
-            KitVariant.Ghost, KitSize.Small, null, Loc.T("Back to the objects the game has animated this session"));
-        _pkPick = KitButton.Create(row.transform, "Pick", Loc.T("Pick"),
-            () => WorldPickMode.Enter(WorldPickMode.Preset.Tk2d),
-            KitVariant.WorldSmall, KitSize.Small, "target", Loc.T("Pick another object in the world"));
-    }
-
     /// <summary>
     /// Refits the picked row's two shrinkable texts to the row's width: the name keeps what it needs
     /// up to its preferred width, the collection text yields first and shows only when the rest fits.

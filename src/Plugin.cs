@@ -46,6 +46,7 @@ namespace Stitchwork
             Instance = this;
             Logger = base.Logger;
             Config = new StitchworkConfig(base.Config);
+            ConfigFileWatcher = new Watchers.ConfigFileWatcher(base.Config);
 
             InstallPath = Path.GetDirectoryName(Info.Location);
             BasePath = ResolveWorkingRoot();
@@ -84,6 +85,30 @@ namespace Stitchwork
         internal static Watchers.AudioFileWatcher AudioWatcher { get; private set; }
         internal static Watchers.TextFileWatcher TextWatcher { get; private set; }
         internal static Handlers.SpriteFileWatcher SpriteWatcher { get; private set; }
+        /// <summary>Watches Stitchwork.cfg, so an edit made while the game runs takes effect.</summary>
+        internal static Watchers.ConfigFileWatcher ConfigFileWatcher { get; private set; }
+
+        /// <summary>After a full sprite reload, runs the scene passes again a little later, for the
+        /// objects the room spawns after it has loaded.</summary>
+        internal static void ScheduleDeferredApplyPasses()
+        {
+            if (Instance == null) return;
+            if (_deferredPasses != null) Instance.StopCoroutine(_deferredPasses);
+            _deferredPasses = Instance.StartCoroutine(DeferredApplyPasses());
+        }
+
+        private static Coroutine _deferredPasses;
+
+        private static System.Collections.IEnumerator DeferredApplyPasses()
+        {
+            foreach (float wait in new[] { 0.5f, 2f })
+            {
+                yield return new WaitForSecondsRealtime(wait);
+                Handlers.T2DLoader.ReloadSpritesInScene();
+                Handlers.RecolourHandler.ApplyToScene();
+            }
+            _deferredPasses = null;
+        }
 
         private void Update()
         {

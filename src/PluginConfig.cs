@@ -38,9 +38,9 @@ namespace Stitchwork
             _packManagerCloseAfterApply;
         readonly ConfigEntry<float> _panelOpacityFocused, _panelOpacityUnfocused, _panelGlass, _seeThroughCut, _seeThroughRadius,
             _seeThroughFeather, _seeThroughStrength, _fontFallbackScale, _textLogDuration, _logAudioDuration,
-            _uninitCheckCacheRefreshSeconds, _cameraPanSpeed, _cameraFastSpeed, _previewBackdropOpacity, _canvasPMX, _canvasPMY;
+            _uninitCheckCacheRefreshSeconds, _cameraPanSpeed, _cameraFastSpeed, _previewBackdropOpacity, _canvasPMX, _canvasPMY, _canvasRoom;
         readonly ConfigEntry<int> _fontFallbackPointSize, _textLogMaxVisible, _audioLogMaxVisible, _slicedReloadBudgetMs,
-            _incrementalGCTimeSliceMs, _heapReserveMB, _vramWarnPercent, _canvasRoom, _animCompileAlphaThreshold;
+            _incrementalGCTimeSliceMs, _heapReserveMB, _vramWarnPercent, _animCompileAlphaThreshold;
         readonly ConfigEntry<string> _uiLanguage, _globalPacksPath, _workingRootPath, _creatorName, _externalImageEditor,
             _devHubPanels, _gifMatteColor;
         readonly ConfigEntry<Persona> _role;
@@ -163,7 +163,7 @@ namespace Stitchwork
             _creatorName = file.Bind("Creator", "CreatorName", "", "The name written into new packs.");
             _externalImageEditor = file.Bind("Creator", "ExternalImageEditor", "", "The program that opens images for editing; empty for the system's.");
             _imageEditorConfirmed = file.Bind("Creator", "ImageEditorConfirmed", false, "The image editor was confirmed.");
-            _canvasRoom = file.Bind("Creator", "CanvasRoom", 16, "Room in pixels around an extracted animation canvas.");
+            _canvasRoom = file.Bind("Creator", "CanvasRoom", 0.5f, "Room around the art on each side of an extracted animation canvas, as a share of its size.");
             _canvasMirror = file.Bind("Creator", "CanvasMirror", false, "Extracted animation canvases are mirrored.");
             _gifMatteColor = file.Bind("Creator", "GifMatteColor", "#000000", "The colour that GIF exports are flattened onto.");
             _animCompileAlphaThreshold = file.Bind("Creator", "AnimCompileAlphaThreshold", 16, new ConfigDescription("Pixels fainter than this alpha count as empty when a canvas is compiled.", new AcceptableValueRange<int>(1, 255)));
@@ -273,7 +273,7 @@ namespace Stitchwork
         public string CreatorName { get => _creatorName.Value; set => _creatorName.Value = value; }
         public string ExternalImageEditor { get => _externalImageEditor.Value; set => _externalImageEditor.Value = value; }
         public bool ImageEditorConfirmed { get => _imageEditorConfirmed.Value; set => _imageEditorConfirmed.Value = value; }
-        public int CanvasRoom { get => _canvasRoom.Value; set => _canvasRoom.Value = value; }
+        public float CanvasRoom { get => _canvasRoom.Value; set => _canvasRoom.Value = value; }
         public bool CanvasMirror { get => _canvasMirror.Value; set => _canvasMirror.Value = value; }
         public int AnimCompileAlphaThreshold { get => _animCompileAlphaThreshold.Value; set => _animCompileAlphaThreshold.Value = value; }
 

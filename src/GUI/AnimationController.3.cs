@@ -9,6 +9,7 @@
  */
 using System;
 using System.IO;
+using Stitchwork.GUI;
 using Stitchwork.GUI.Kit;
 using Stitchwork.Handlers;
 using Stitchwork.Util;
@@ -17,9 +18,9 @@ using UnityEngine;
 using UnityEngine.UI;
 using static Stitchwork.GUI.FabricUI;
 
-namespace Stitchwork.GUI;
+namespace Stitchwork.Handlers;
 
-internal static partial class AnimationController
+public static partial class AnimationController
 {
     /// <summary>
     /// Fills one list row from `_lbClipRows[i]` and its coverage: the per-clip badge, the
@@ -373,7 +374,7 @@ internal static partial class AnimationController
         // Two rects in a masked well: the well clips what is not done yet.
         var track = new GameObject("Progress", typeof(RectTransform));
         track.transform.SetParent(_btRunning.transform, false);
-        FabricUI.AddLayout(track, minH: S(6), prefH: S(6));
+        FabricUI.AddLayout(track, minHeight: S(6), preferredHeight: S(6));
         var trackImg = track.AddComponent<Image>();
         trackImg.sprite = FabricUI.CreateRoundedSprite(SI(3), SI(6));
         trackImg.type = Image.Type.Sliced;
@@ -400,7 +401,7 @@ internal static partial class AnimationController
     {
         var go = FabricUI.CreateHorizontalGroup(parent, "Badge", 0);
         go.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.MiddleCenter;
-        FabricUI.AddLayout(go, minW: S(26), prefW: S(26), minH: S(26), prefH: S(26));
+        FabricUI.AddLayout(go, minWidth: S(26), preferredWidth: S(26), minHeight: S(26), preferredHeight: S(26));
         var rim = go.AddComponent<Image>();
         rim.color = Color.clear;
         rim.raycastTarget = false;

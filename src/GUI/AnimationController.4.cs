@@ -9,7 +9,7 @@ using Stitchwork.Handlers;
 using Stitchwork.GUI;
 using Stitchwork.GUI.Kit;
 
-namespace Stitchwork.GUI;
+namespace Stitchwork.Handlers;
 
 public static partial class AnimationController
 {
@@ -638,53 +638,4 @@ public static partial class AnimationController
     /// anchor-tagged. Null when none exists.</summary>
     static string FindTaggedOrPlain(string dir, string spriteName) =>
         SpriteLoader.WorkspaceFileIn(dir, spriteName);
-
-    /// <summary>Retag the sprite's loose file to <paramref name="anchor"/> (null / <c>center</c> /
-    /// <c>top-center</c> / <c>left-center</c> / <c>right-center</c>) and hot-reload it.
-    /// Null on success, else why.</summary>
-    static string SetAnchorByRename(string anchor)
-    {
-        // No loose workspace file, including when a pack supplies the sprite, returns null with no
-        // change.
-        if (_anchorFilePath == null)
-            return null;
-
-        string dir = Path.GetDirectoryName(_anchorFilePath);
-        string stem = IOUtil.ParseAnchorTag(Path.GetFileNameWithoutExtension(_anchorFilePath)).Item1;
-        // Null or an unrecognised anchor maps to no tag, which is the default bottom anchor.
-        string tag = anchor switch { "top-center" => "@t", "left-center" => "@l",
-            "right-center" => "@r", "center" => "@c", _ => "" };
-        var newFile = Path.Combine(dir, stem + tag + ".png");
-        // Names that differ only in case count as already set, so no rename happens.
-        if (string.Equals(newFile, _anchorFilePath, StringComparison.OrdinalIgnoreCase))
-            return null;
-        if (File.Exists(newFile))
-        {
-            // never overwrite blindly — a duplicate means two tagged files for one sprite
-            Plugin.Logger.LogWarning($"[Anchor] Can't set anchor: '{Path.GetFileName(newFile)}' already exists" +
-                                     " - remove the duplicate first (multiple anchor-tagged files for one sprite).");
-            return string.Format(Loc.T("Can't set the anchor: {0} already exists. Remove the duplicate first."),
-                Path.GetFileName(newFile));
-        }
-
-        try
-        {
-            File.Move(_anchorFilePath, newFile);
-            // State is updated only after the move succeeds, so a failed rename leaves the cached
-            // path pointing at the file that still exists.
-            _anchorFilePath = newFile;
-            _anchorCurrent = anchor;
-            _anchorCacheKey = null;
-            ReloadToast.Record(ReloadToast.Kind.Sprite, newFile, stem);
-            SpriteFileWatcher.ReloadSprites = true;
-            SpriteFileWatcher.RegisterHotFile(newFile, false);
-            Plugin.Logger.LogInfo($"[Anchor] {Path.GetFileName(newFile)} anchor set to {anchor ?? "bottom (default)"}");
-            return null;
-        }
-        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
-        {
-            Plugin.Logger.LogWarning($"[Anchor] rename failed: {ex.Message}");
-            return string.Format(Loc.T("Can't set the anchor: {0}"), ex.Message);
-        }
-    }
 }

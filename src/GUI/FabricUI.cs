@@ -195,7 +195,7 @@ internal static class FabricUI
     }
 
     /// <summary>The object's layout entry, added when missing; -1 leaves a value unset.</summary>
-    public static LayoutElement AddLayout(this GameObject go, float minWidth = -1f, float minHeight = -1f, float preferredWidth = -1f,
+    public static LayoutElement AddLayout(GameObject go, float minWidth = -1f, float minHeight = -1f, float preferredWidth = -1f,
         float preferredHeight = -1f, float flexibleWidth = -1f, float flexibleHeight = -1f, bool ignoreLayout = false)
     {
         var le = go.GetComponent<LayoutElement>() ?? go.AddComponent<LayoutElement>();
@@ -284,4 +284,12 @@ internal static class FabricUI
         go.transform.SetParent(parent, false);
         return go;
     }
+}
+
+/// <summary><see cref="FabricUI.AddLayout"/> as an extension, for the callers that write <c>go.AddLayout(...)</c>.</summary>
+public static class FabricLayoutExtensions
+{
+    public static LayoutElement AddLayout(this GameObject go, float minWidth = -1f, float minHeight = -1f, float preferredWidth = -1f,
+        float preferredHeight = -1f, float flexibleWidth = -1f, float flexibleHeight = -1f, bool ignoreLayout = false) =>
+        FabricUI.AddLayout(go, minWidth, minHeight, preferredWidth, preferredHeight, flexibleWidth, flexibleHeight, ignoreLayout);
 }

@@ -149,6 +149,7 @@ public static partial class AnimationController
     private static Text _cnAnchorLabel;
     private static Text _cnAnchorHint;
     private static Text _cnSpriteStatus;
+    private static Text _cnSpot;
     private static KitSegmented _cnAnchors;
 
     // Workspace compile controls
@@ -173,6 +174,7 @@ public static partial class AnimationController
     private static GameObject _wcStep1NoteRow;
     private static GameObject _wcGifRow;
     private static KitLever _wcRoom;
+    private static bool _pivotShown;
     private static AnimCanvasCompile.WorkspaceFacts _wcFacts;
     private static tk2dSpriteAnimationClip _wcClip;
     private static string _wcReadyNote;

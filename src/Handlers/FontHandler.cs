@@ -79,7 +79,7 @@ namespace Stitchwork.Handlers
         private const float SeenDebounceSec = 1.5f;
         private const int SeenCharsCap = 20_000;
 
-        public static void NoteRenderedText(string text)
+        public static void NoteTaggedText(string text)
         {
             if (string.IsNullOrEmpty(text)) return;
             if (!Plugin.Config.FontFallbackEnabled && !Plugin.Config.FontReplaceEnabled) return;
@@ -105,6 +105,83 @@ namespace Stitchwork.Handlers
             _seenDirtyAt = Time.realtimeSinceStartup;
         }
 
+        // ── Charset growth from reloaded text ──
+        // A text reload may bring characters the baked fonts lack; the coordinator first tries
+        // to add them to the replaced assets in place (ExtendCharset), else rebuilds.
+        private static bool _charsetPending;
+
+        public static bool CharsetPending => _charsetPending;
+
+        public static void NoteCharsetGrew()
+        {
+            if (Plugin.Config.FontFallbackEnabled || Plugin.Config.FontReplaceEnabled) _charsetPending = true;
+        }
+
+        /// <summary>
+        /// Adds the wanted characters to the replaced assets' atlases in place. False when the
+        /// fallback assets lack some of them: those are baked whole, so only a rebuild adds them.
+        /// </summary>
+        public static bool ExtendCharset()
+        {
+            _charsetPending = false;
+            var wanted = WantedCharset();
+            if (_ourAssets.Count > 0 && (_bakedCharset == null || !_bakedCharset.IsSupersetOf(wanted))) return false;
+            foreach (var rec in _targets.Values.ToList()) ExtendTarget(rec, wanted);
+            return true;
+        }
+
+        // ── Font tags ──
+        // <font="Name"> names a font asset by name; TMP refuses names it does not know.
+        private static readonly HashSet<string> _unknownFontTags = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>True when the tag at <paramref name="start"/> (just after '&lt;') is font=.</summary>
+        public static bool IsFontTag(int[] chars, int start)
+        {
+            const string Font = "font=";
+            if (chars == null || start < 0 || start + Font.Length > chars.Length) return false;
+            for (int i = 0; i < Font.Length; i++)
+                if (char.ToLowerInvariant((char)chars[start + i]) != Font[i]) return false;
+            return true;
+        }
+
+        /// <summary>Notes the font a refused font tag names, logging each name once.</summary>
+        public static void NoteUnknownFontTag(int[] chars, int start, int end)
+        {
+            var name = new System.Text.StringBuilder();
+            for (int i = start + 5; i < end && i < chars.Length; i++) name.Append((char)chars[i]);
+            string font = name.ToString().Trim('"', '\'', ' ');
+            if (font.Length > 0 && _unknownFontTags.Add(font))
+                Plugin.Logger.LogInfo($"[Font] Text names font '{font}', which the game does not know; it is let through.");
+        }
+
+        // ── Named fonts (StitchworkApi.Fonts) ──
+        // "owner:name" → font file; baked with the fallback fonts.
+        private static readonly Dictionary<string, string> _named = new(StringComparer.Ordinal);
+
+        /// <summary>The named-font register is part of this build.</summary>
+        public static bool RegisterBuilt => true;
+
+        public static void RegisterNamed(string owner, string name, string path)
+        {
+            _named[owner + ":" + name] = path;
+            FontFileWatcher.ReloadFonts = true;
+        }
+
+        public static bool UnregisterNamed(string owner, string name)
+        {
+            if (!_named.Remove(owner + ":" + name)) return false;
+            FontFileWatcher.ReloadFonts = true;
+            return true;
+        }
+
+        public static int UnregisterAllNamed(string owner)
+        {
+            var keys = _named.Keys.Where(k => k.StartsWith(owner + ":", StringComparison.Ordinal)).ToList();
+            foreach (var k in keys) _named.Remove(k);
+            if (keys.Count > 0) FontFileWatcher.ReloadFonts = true;
+            return keys.Count;
+        }
+
         public static void Tick()
         {
             // Only the reload flag is raised here. Reloading is left to the watcher.
@@ -121,7 +198,7 @@ namespace Stitchwork.Handlers
         {
             // A live target or injected asset always means work, because deleting the last font
             // file must still restore or remove it.
-            if (_targets.Count > 0 || _ourAssets.Count > 0) return false;
+            if (_targets.Count > 0 || _ourAssets.Count > 0 || _named.Count > 0) return false;
             foreach (var packPath in PackManager.ActivePackPaths)
                 if (HasFontFile(Path.Combine(packPath, "Fonts"))) return false;
             return !HasFontFile(Path.Combine(Plugin.BasePath, "Fonts"));
@@ -1007,6 +1084,8 @@ namespace Stitchwork.Handlers
             foreach (var packPath in PackManager.ActivePackPaths)
                 AddFontsFrom(Path.Combine(packPath, "Fonts", "_fallback"), result);
             AddFontsFrom(Path.Combine(Plugin.BasePath, "Fonts", "_fallback"), result);
+            foreach (var path in _named.Values)
+                if (!result.Contains(path)) result.Add(path);
             return result;
         }
 

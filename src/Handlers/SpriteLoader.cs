@@ -6,7 +6,9 @@
  * atlas of every loaded collection that has a replacement: a render texture filled from the
  * sheet or the vanilla atlas, with each sprite file drawn into its definition's slot, set on the
  * material in place of the vanilla texture, which is kept and put back when nothing replaces it.
- * Written from its callers; the atlas expansion and the sliced reload are not part of it.
+ * Written from its callers. The atlas expansion (a plan that gives enlarged sprites their own
+ * rectangles beside the vanilla atlas) serves the collection compiler and the pack portraits;
+ * sprites that share one spot on the atlas (equal vanilla UVs) are drawn in order, the last file wins.
  */
 using System;
 using System.Collections.Generic;
@@ -21,7 +23,26 @@ namespace Stitchwork.Handlers
 {
     internal static class SpriteLoader
     {
-        internal sealed class AtlasExpansionPlan { }
+        /// <summary>An atlas grown to hold enlarged sprites: the vanilla atlas stays at its own size in
+        /// the bottom-left corner, each enlarged sprite gets its own rectangle (pixels, y up) above it.</summary>
+        internal sealed class AtlasExpansionPlan
+        {
+            public int Width, Height, VanillaWidth, VanillaHeight;
+            public readonly Dictionary<string, RectInt> AllocatedRects = new(StringComparer.Ordinal);
+            // Per enlarged sprite: its replacement's upright size over its vanilla slot's, and its anchor tag.
+            public readonly Dictionary<string, (float X, float Y, string Anchor, int PixelWidth)> Growth = new(StringComparer.Ordinal);
+        }
+
+        /// <summary>The size of sprite d's replacement, false where it has none.</summary>
+        internal delegate bool ReplacementSize(int d, out int width, out int height);
+
+        /// <summary>What a spot merge did: sets left with one file, files moved, the backup folder,
+        /// sets whose files differ, sets left alone (a pack's file or a tagged file).</summary>
+        internal struct SpotMerge
+        {
+            public int Sets, Moved, Differ, Skipped;
+            public string Backup;
+        }
 
         internal enum ReplacementSource { None, Workspace, Pack }
 
@@ -59,6 +80,10 @@ namespace Stitchwork.Handlers
         private static readonly Dictionary<Material, RenderTexture> _atlases = new();
         private static readonly Dictionary<tk2dSpriteDefinition, (Vector2[] Uvs, Vector3[] Positions)> _vanillaGeometry = new();
         private static readonly HashSet<string> _drawn = new(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<Material, string> _atlasOwners = new();
+        // Files the index passed over because another file already supplies the same sprite.
+        private static readonly List<(string Kept, string Dropped)> _duplicates = new();
+        private static bool _duplicatesDue, _spotReportDue;
 
         /// <summary>Indexes the files again and redraws the atlas of every loaded collection.</summary>
         public static void Reload()
@@ -68,9 +93,11 @@ namespace Stitchwork.Handlers
             {
                 _sprites.Clear();
                 _sheets.Clear();
+                _duplicates.Clear();
                 Index(Plugin.BasePath, false);
                 foreach (string pack in PackManager.ActivePackPaths) Index(pack, true);
                 FileIndexVersion++;
+                _duplicatesDue = _spotReportDue = true;
                 _drawn.Clear();
                 LoadedSpriteCount = LoadedCollectionCount = 0;
                 foreach (var coll in Object.FindObjectsOfType<tk2dSpriteCollectionData>(true)) Apply(coll);
@@ -112,7 +139,9 @@ namespace Stitchwork.Handlers
                     string[] segs = Path.GetRelativePath(sprites, file).Split(Path.DirectorySeparatorChar);
                     if (segs.Length != 3) continue;
                     string name = IOUtil.ParseAnchorTag(Path.GetFileNameWithoutExtension(file)).Name;
-                    _sprites.TryAdd(segs[0] + "\n" + segs[1] + "\n" + name, new Source { Path = file, Root = root, FromPack = fromPack });
+                    string key = segs[0] + "\n" + segs[1] + "\n" + name;
+                    if (!_sprites.TryAdd(key, new Source { Path = file, Root = root, FromPack = fromPack }) && _sprites[key].Root == root)
+                        _duplicates.Add((_sprites[key].Path, file));
                 }
             if (Directory.Exists(sheets))
                 foreach (string dir in Directory.GetDirectories(sheets))
@@ -197,6 +226,7 @@ namespace Stitchwork.Handlers
                 GL.PopMatrix();
                 RenderTexture.active = saved;
                 mat.mainTexture = rt;
+                _atlasOwners[mat] = coll.name;
                 any = true;
             }
             if (any) LoadedCollectionCount++;
@@ -342,6 +372,248 @@ namespace Stitchwork.Handlers
                 if (file != null && VanillaUvs(mat, other).SequenceEqual(spot))
                     yield return (Path.GetFileName(file.Path), file.Path);
             }
+        }
+
+        // ── Spots: sprites of one material whose vanilla UVs are equal draw into one place ──
+
+        private static List<int> Spot(tk2dSpriteCollectionData coll, int spriteId)
+        {
+            var ids = new List<int>();
+            if (coll == null || !coll.IsValidSpriteId(spriteId)) return ids;
+            tk2dSpriteDefinition mine = coll.spriteDefinitions[spriteId];
+            Material mat = mine.materialId >= 0 && mine.materialId < coll.materials.Length ? coll.materials[mine.materialId] : null;
+            Vector2[] spot = VanillaUvs(mat, mine);
+            for (int d = 0; d < coll.spriteDefinitions.Length; d++)
+            {
+                tk2dSpriteDefinition other = coll.spriteDefinitions[d];
+                if (other != null && other.materialId == mine.materialId && !string.IsNullOrEmpty(other.name) && VanillaUvs(mat, other).SequenceEqual(spot))
+                    ids.Add(d);
+            }
+            return ids;
+        }
+
+        /// <summary>The other sprites at this sprite's spot, by name.</summary>
+        public static List<(string Name, int SpriteId)> SpotMates(tk2dSpriteCollectionData coll, int spriteId) =>
+            Spot(coll, spriteId).Where(d => d != spriteId && coll.spriteDefinitions[d].name != coll.spriteDefinitions[spriteId].name)
+                .Select(d => (coll.spriteDefinitions[d].name, d)).ToList();
+
+        // The sprites at this spot that have a file, with it, in the order they draw.
+        private static List<(tk2dSpriteDefinition Def, Source File)> SpotSources(tk2dSpriteCollectionData coll, int spriteId) =>
+            Spot(coll, spriteId).Select(d => (Def: coll.spriteDefinitions[d], File: SpriteFile(coll, coll.spriteDefinitions[d])))
+                .Where(p => p.File != null).ToList();
+
+        /// <summary>The files of the sprites at this spot, in the order they draw.</summary>
+        public static List<(string Sprite, string File)> SpotFiles(tk2dSpriteCollectionData coll, int spriteId) =>
+            SpotSources(coll, spriteId).Select(p => (p.Def.name, p.File.Path)).ToList();
+
+        /// <summary>The file that shows at this spot: the one drawn last. Nulls when none.</summary>
+        public static (string Sprite, string File) ShownFile(tk2dSpriteCollectionData coll, int spriteId)
+        {
+            var files = SpotFiles(coll, spriteId);
+            return files.Count > 0 ? files[files.Count - 1] : (null, null);
+        }
+
+        /// <summary>The working folder's file that shows at this spot, null when the spot shows
+        /// vanilla art or a pack's file.</summary>
+        public static string WorkspaceFileShown(tk2dSpriteCollectionData coll, int spriteId)
+        {
+            var files = SpotSources(coll, spriteId);
+            return files.Count > 0 && !files[files.Count - 1].File.FromPack ? files[files.Count - 1].File.Path : null;
+        }
+
+        /// <summary>The sprite's own file in the working folder, plain or anchor-tagged, under
+        /// either folder name of its material.</summary>
+        public static string FindWorkspaceSpriteFile(tk2dSpriteCollectionData coll, tk2dSpriteDefinition def)
+        {
+            if (coll == null || def == null || def.materialId < 0 || def.materialId >= coll.materials.Length) return null;
+            foreach (string folder in Folders(coll, def.materialId))
+                if (WorkspaceFileIn(Path.Combine(LoadPath, coll.name, folder), def.name) is string file) return file;
+            return null;
+        }
+
+        /// <summary>The file for a sprite in one folder: sprite.png, else sprite@tag.png.</summary>
+        public static string WorkspaceFileIn(string dir, string spriteName)
+        {
+            if (!Directory.Exists(dir)) return null;
+            string plain = Path.Combine(dir, spriteName + ".png");
+            if (File.Exists(plain)) return plain;
+            return Sorted(dir, SearchOption.TopDirectoryOnly).FirstOrDefault(f =>
+                string.Equals(IOUtil.ParseAnchorTag(Path.GetFileNameWithoutExtension(f)).Name, spriteName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>Every indexed sheet: "collection/atlas.png", its file, and the folder it came from.</summary>
+        public static IEnumerable<(string Name, string File, string Root)> SheetFiles() =>
+            _sheets.Select(kv => (kv.Key.Replace('\n', '/') + ".png", kv.Value.Path, kv.Value.Root)).ToList();
+
+        /// <summary>The winning sheet file for material m, null when none.</summary>
+        internal static string SheetPath(tk2dSpriteCollectionData coll, int m) => SheetFile(coll, m)?.Path;
+
+        /// <summary>Where a spot's working-folder files are all equal, keeps the one that draws and
+        /// moves the others to a backup folder under Sprites/. Sets with a pack's or a tagged file stay.</summary>
+        public static SpotMerge MergeEqualSpotFiles()
+        {
+            var result = new SpotMerge { Backup = "_merged-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") };
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var coll in Object.FindObjectsOfType<tk2dSpriteCollectionData>(true))
+                for (int d = 0; d < coll.spriteDefinitions.Length; d++)
+                {
+                    var sources = SpotSources(coll, d);
+                    if (sources.Count < 2 || !seen.Add(sources[sources.Count - 1].File.Path)) continue;
+                    var files = sources.Select(p => (Sprite: p.Def.name, File: p.File.Path)).ToList();
+                    if (sources.Any(p => p.File.FromPack || IOUtil.ParseAnchorTag(Path.GetFileNameWithoutExtension(p.File.Path)).Anchor != null))
+                    {
+                        result.Skipped++;
+                        continue;
+                    }
+                    byte[] kept = File.ReadAllBytes(files[files.Count - 1].File);
+                    if (files.Any(f => !File.ReadAllBytes(f.File).AsSpan().SequenceEqual(kept)))
+                    {
+                        result.Differ++;
+                        continue;
+                    }
+                    foreach (var f in files.Take(files.Count - 1))
+                    {
+                        string dest = Path.Combine(LoadPath, result.Backup, Path.GetRelativePath(LoadPath, f.File));
+                        Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                        File.Move(f.File, dest);
+                        result.Moved++;
+                    }
+                    result.Sets++;
+                }
+            if (result.Moved > 0) Reload();
+            return result;
+        }
+
+        /// <summary>After a reload, names the files the index passed over for a file of the same sprite.</summary>
+        public static void PollDuplicateTest()
+        {
+            if (!_duplicatesDue) return;
+            _duplicatesDue = false;
+            foreach (var (kept, dropped) in _duplicates)
+                Plugin.Logger.LogWarning($"[Sprites] Two files for one sprite: {dropped} is not used, {kept} is. Remove one of them.");
+        }
+
+        /// <summary>After a reload, names the files another sprite's file covers at a shared spot.</summary>
+        public static void PollSpotReport()
+        {
+            if (!_spotReportDue) return;
+            _spotReportDue = false;
+            var told = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var coll in Object.FindObjectsOfType<tk2dSpriteCollectionData>(true))
+                for (int d = 0; d < coll.spriteDefinitions.Length; d++)
+                {
+                    var files = SpotFiles(coll, d);
+                    for (int i = 0; i < files.Count - 1; i++)
+                        if (told.Add(files[i].File))
+                            Plugin.Logger.LogInfo($"[Sprites] COVERED: {files[i].File} does not show, {Path.GetFileName(files[files.Count - 1].File)} draws later at the same spot.");
+                }
+        }
+
+        /// <summary>Each replaced atlas with the vanilla texture it stands for.</summary>
+        public static List<(string Collection, string Atlas, Texture Composite, Texture Backup)> GetCompositePairsForDiagnostics() =>
+            _atlases.Where(kv => kv.Value != null && _vanilla.ContainsKey(kv.Key))
+                .Select(kv => (_atlasOwners.TryGetValue(kv.Key, out var c) ? c : "", kv.Key.name.Split(' ')[0], (Texture)kv.Value, _vanilla[kv.Key]))
+                .ToList();
+
+        // ── Atlas expansion ──
+
+        /// <summary>Plans an expanded atlas for material m when some replacement is larger than its
+        /// vanilla slot: null when none is. Only sizes are read, no image.</summary>
+        public static AtlasExpansionPlan PlanExpansion(tk2dSpriteDefinition[] defs, int m, Texture vanilla,
+            Func<int, Vector2[]> uvsOf, ReplacementSize sizeOf, Func<int, string> anchorOf, string label)
+        {
+            if (defs == null || vanilla == null) return null;
+            var plan = new AtlasExpansionPlan { VanillaWidth = vanilla.width, VanillaHeight = vanilla.height };
+            var wanted = new List<(string Name, int W, int H)>();
+            for (int d = 0; d < defs.Length; d++)
+            {
+                tk2dSpriteDefinition def = defs[d];
+                if (def == null || def.materialId != m || string.IsNullOrEmpty(def.name) || plan.Growth.ContainsKey(def.name)) continue;
+                Vector2[] uvs = uvsOf(d);
+                if (uvs == null || uvs.Length == 0 || !sizeOf(d, out int w, out int h)) continue;
+                Rect slot = Util.SpriteUtil.GetSpriteRect(uvs, vanilla);
+                bool turned = def.flipped != tk2dSpriteDefinition.FlipMode.None;
+                // The slot lies transposed in the atlas for a flipped sprite; the file is upright.
+                float slotW = turned ? slot.height : slot.width, slotH = turned ? slot.width : slot.height;
+                if (slotW < 1f || slotH < 1f || (w <= slotW && h <= slotH)) continue;
+                plan.Growth[def.name] = (w / slotW, h / slotH, anchorOf(d), w);
+                wanted.Add((def.name, turned ? h : w, turned ? w : h));
+            }
+            if (wanted.Count == 0) return null;
+            // Shelves above the vanilla atlas, tallest first, as wide as the vanilla atlas or the widest sprite.
+            const int Gap = 2;
+            int shelfW = Math.Max(plan.VanillaWidth, wanted.Max(r => r.W));
+            int x = 0, y = plan.VanillaHeight + Gap, shelfH = 0;
+            foreach (var r in wanted.OrderByDescending(r => r.H))
+            {
+                if (x > 0 && x + r.W > shelfW) { x = 0; y += shelfH + Gap; shelfH = 0; }
+                plan.AllocatedRects[r.Name] = new RectInt(x, y, r.W, r.H);
+                x += r.W + Gap;
+                shelfH = Math.Max(shelfH, r.H);
+            }
+            plan.Width = shelfW;
+            plan.Height = y + shelfH;
+            Plugin.Logger.LogInfo($"[Sprites] {label}: {wanted.Count} enlarged sprite(s), atlas {plan.VanillaWidth}x{plan.VanillaHeight} -> {plan.Width}x{plan.Height}");
+            return plan;
+        }
+
+        /// <summary>Whether an expansion can be used on this atlas: not beside an upscaled sheet,
+        /// and not past the largest texture. Else why not.</summary>
+        public static bool PlanUsable(AtlasExpansionPlan plan, int sheetW, int sheetH, int vanillaW, int vanillaH, out string denial)
+        {
+            denial = null;
+            if (sheetW > 0 && (sheetW != vanillaW || sheetH != vanillaH))
+                denial = $"an upscaled sheet ({sheetW}x{sheetH}) and enlarged sprites cannot share one atlas.";
+            else if (plan.Width > SystemInfo.maxTextureSize || plan.Height > SystemInfo.maxTextureSize)
+                denial = $"the expanded atlas ({plan.Width}x{plan.Height}) is larger than {SystemInfo.maxTextureSize} px.";
+            return denial == null;
+        }
+
+        /// <summary>A sprite's UVs in the expanded atlas: its own rectangle when it has one, else its
+        /// vanilla place, which keeps its pixel position in the bottom-left corner.</summary>
+        public static void ExpandedUvs(Vector2[] vanillaUvs, Vector2[] uvs, AtlasExpansionPlan plan, string name, int width, int height)
+        {
+            if (!plan.AllocatedRects.TryGetValue(name, out RectInt r))
+            {
+                for (int i = 0; i < vanillaUvs.Length; i++)
+                    uvs[i] = new Vector2(vanillaUvs[i].x * plan.VanillaWidth / width, vanillaUvs[i].y * plan.VanillaHeight / height);
+                return;
+            }
+            float u0 = vanillaUvs.Min(v => v.x), u1 = vanillaUvs.Max(v => v.x), v0 = vanillaUvs.Min(v => v.y), v1 = vanillaUvs.Max(v => v.y);
+            for (int i = 0; i < vanillaUvs.Length; i++)
+            {
+                float fu = u1 > u0 ? (vanillaUvs[i].x - u0) / (u1 - u0) : 0f, fv = v1 > v0 ? (vanillaUvs[i].y - v0) / (v1 - v0) : 0f;
+                uvs[i] = new Vector2((r.x + fu * r.width) / width, (r.y + fv * r.height) / height);
+            }
+        }
+
+        /// <summary>An enlarged sprite's corners, grown by its replacement's size about its anchor
+        /// (bottom centre unless tagged). False when it was not enlarged or its quad is flat.</summary>
+        public static bool ExpandedPositions(Vector3[] vanilla, Vector3[] positions, AtlasExpansionPlan plan, string name, bool flipped)
+        {
+            if (!plan.Growth.TryGetValue(name, out var g)) return false;
+            float x0 = vanilla.Min(p => p.x), x1 = vanilla.Max(p => p.x), y0 = vanilla.Min(p => p.y), y1 = vanilla.Max(p => p.y);
+            if (x1 <= x0 || y1 <= y0) return false;
+            float w = (x1 - x0) * g.X, h = (y1 - y0) * g.Y, cx = (x0 + x1) / 2f, cy = (y0 + y1) / 2f;
+            float nx0, ny0;
+            if (IOUtil.TryParsePivotAnchor(g.Anchor, out int px, out int py))
+            {
+                // The tag names the pixel of the file the sprite's origin sits on, from its top left.
+                float perPixel = w / g.PixelWidth;
+                nx0 = -px * perPixel;
+                ny0 = py * perPixel - h;
+            }
+            else switch (g.Anchor)
+            {
+                case "top-center": nx0 = cx - w / 2f; ny0 = y1 - h; break;
+                case "left-center": nx0 = x0; ny0 = cy - h / 2f; break;
+                case "right-center": nx0 = x1 - w; ny0 = cy - h / 2f; break;
+                case "center": nx0 = cx - w / 2f; ny0 = cy - h / 2f; break;
+                default: nx0 = cx - w / 2f; ny0 = y0; break;
+            }
+            for (int i = 0; i < vanilla.Length; i++)
+                positions[i] = new Vector3(nx0 + (vanilla[i].x - x0) / (x1 - x0) * w, ny0 + (vanilla[i].y - y0) / (y1 - y0) * h, vanilla[i].z);
+            return true;
         }
 
         /// <summary>The key a collection's cached results are filed under.</summary>

@@ -3,7 +3,8 @@
  * code; T looks it up in the table of the active language and falls back to the English. A key
  * starting with '#' is an id whose English comes as the second argument. Key marks a string for
  * translation without translating it, for text that is stored and translated when shown.
- * Tables are lang/<code>.yml beside the plug-in, read by LocFile. The active language is the
+ * Tables are lang/<code>.yml beside the plug-in and, written by the translate tab, in the working
+ * folder (the player's lines over the shipped ones), read by LocFile. The active language is the
  * GUI/UILanguage setting, or the game's language for "auto"; a change of it, seen by the next T,
  * reloads the table and bumps Generation so that built windows know to rebuild their text.
  */
@@ -18,6 +19,8 @@ internal static class Loc
 {
     private static Dictionary<string, string> _table = new(StringComparer.Ordinal);
     private static string _loadedCode;
+    // Every string T was asked for this session, with its English (an id's second argument).
+    private static readonly Dictionary<string, string> _asked = new(StringComparer.Ordinal);
 
     /// <summary>Counts language changes; starts at 1 so a window built under 0 is stale.</summary>
     public static int Generation { get; private set; } = 1;
@@ -28,15 +31,45 @@ internal static class Loc
     /// <summary>The player's own tables and review records, in the working folder.</summary>
     public static string UserLangDir => Path.Combine(Plugin.BasePath ?? "", "lang");
 
+    /// <summary>The folder the translate tab writes tables to: the player's own.</summary>
+    public static string TablesDir => UserLangDir;
+
+    /// <summary>The table file a language's translations are saved to.</summary>
+    public static string TableFile(string code) => Path.Combine(TablesDir, code + ".yml");
+
     /// <summary>The table files of a language that exist: the shipped one, then the player's own.</summary>
-    public static IEnumerable<string> TableFiles(string code)
+    public static List<string> TableFiles(string code)
     {
+        var files = new List<string>();
         foreach (string dir in new[] { LangDir, UserLangDir })
         {
             string f = Path.Combine(dir, code + ".yml");
-            if (File.Exists(f)) yield return f;
+            if (File.Exists(f)) files.Add(f);
         }
+        return files;
     }
+
+    /// <summary>The English strings the interface knows: those of the shipped tables and every
+    /// one asked for this session, each with its English.</summary>
+    public static IReadOnlyDictionary<string, string> EnglishStrings()
+    {
+        var all = new Dictionary<string, string>(StringComparer.Ordinal);
+        if (Directory.Exists(LangDir))
+            foreach (string f in Directory.GetFiles(LangDir, "*.yml"))
+                try { foreach (var e in LocFile.ReadFile(f)) all[e.Key] = e.Key; }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { }
+        foreach (var kv in _asked) all[kv.Key] = kv.Value;
+        return all;
+    }
+
+    /// <summary>A saved translation, taken into the table of the language in use; shown once published.</summary>
+    public static void Put(string code, string key, string value)
+    {
+        if (code == _loadedCode) _table[key] = value;
+    }
+
+    /// <summary>Has the built windows show the translations put since the last publish.</summary>
+    public static void Publish() => Generation++;
 
     /// <summary>The active language's table: each English text or id and its translation.</summary>
     public static IReadOnlyDictionary<string, string> Glossary
@@ -69,6 +102,7 @@ internal static class Loc
     public static string T(string text, string english)
     {
         if (text == null) return null;
+        if (!_asked.ContainsKey(text)) _asked[text] = text.StartsWith("#", StringComparison.Ordinal) && english != null ? english : text;
         Refresh();
         if (_table.TryGetValue(text, out string s) && s.Length > 0) return s;
         return text.StartsWith("#", StringComparison.Ordinal) && english != null ? english : text;
@@ -94,8 +128,9 @@ internal static class Loc
     public static List<string> DiscoverLanguages()
     {
         var codes = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
-        if (Directory.Exists(LangDir))
-            foreach (string f in Directory.GetFiles(LangDir, "*.yml")) codes.Add(Path.GetFileNameWithoutExtension(f).ToLowerInvariant());
+        foreach (string dir in new[] { LangDir, UserLangDir })
+            if (Directory.Exists(dir))
+                foreach (string f in Directory.GetFiles(dir, "*.yml")) codes.Add(Path.GetFileNameWithoutExtension(f).ToLowerInvariant());
         codes.Remove("en");
         var all = new List<string> { "en" };
         all.AddRange(codes);
@@ -108,13 +143,13 @@ internal static class Loc
         if (code == _loadedCode) return;
         _loadedCode = code;
         var table = new Dictionary<string, string>(StringComparer.Ordinal);
-        string file = Path.Combine(LangDir, code + ".yml");
-        if (code != "en" && File.Exists(file))
-        {
-            try { foreach (var e in LocFile.Read(file)) table[e.Key] = e.Value; }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
-            { Plugin.Logger.LogWarning("[Loc] Cannot read " + file + ": " + ex.Message); }
-        }
+        if (code != "en")
+            foreach (string file in TableFiles(code))
+            {
+                try { foreach (var e in LocFile.ReadFile(file)) table[e.Key] = e.Value; }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                { Plugin.Logger.LogWarning("[Loc] Cannot read " + file + ": " + ex.Message); }
+            }
         _table = table;
         Generation++;
     }

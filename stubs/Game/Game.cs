@@ -347,6 +347,7 @@ namespace TeamCherry.Localization
         private static readonly Dictionary<string, Dictionary<string, string>> Sheets = new Dictionary<string, Dictionary<string, string>>();
         public static LanguageCode CurrentLanguage() => _current;
         public static void SwitchLanguage(LanguageCode code) { _current = code; }
+        public static void SwitchLanguage(string code) { if (Enum.TryParse(code, true, out LanguageCode c)) _current = c; }
         public static string[] GetLanguages() => Enum.GetNames(typeof(LanguageCode));
         public static string[] GetSheets() => new List<string>(Sheets.Keys).ToArray();
         public static IEnumerable<string> GetKeys(string sheet) => Sheets.TryGetValue(sheet, out var s) ? s.Keys : (IEnumerable<string>)new string[0];

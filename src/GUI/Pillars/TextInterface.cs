@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using Stitchwork.GUI.Kit;
+using Stitchwork.Handlers;
 using Stitchwork.Util;
 using Stitchwork;
 using TeamCherry.Localization;
