@@ -60,6 +60,31 @@ namespace Stitchwork
             Handlers.DialogueFlagTracker.ApplyPatches(HarmonyInstance);
             Handlers.AudioClipSites.ApplyPatches(HarmonyInstance);
             Handlers.PoisonTintHandler.ApplyPatches(HarmonyInstance);
+            Handlers.SlashColourHandler.ApplyPatches(HarmonyInstance);
+            Handlers.ObjectSkinBinding.ApplyPatches(HarmonyInstance);
+            Handlers.SceneEntryGate.ApplyPatches(HarmonyInstance);
+            Handlers.DialogueTags.ApplyPatches(HarmonyInstance);
+            Handlers.AnimationController.ApplyPatches(HarmonyInstance);
+            Util.GCUtil.ApplyPatches(HarmonyInstance);
+            GUI.Kit.KitInputField.ApplyPatches(HarmonyInstance);
+            if (!Util.GameBridge.IsHK1)
+            {
+                Handlers.VideoGradeSkip.Patch(HarmonyInstance);
+                Handlers.VideoTwins.Patch(HarmonyInstance);
+            }
+            // A unit whose hook cannot go in stands aside for the session instead of stopping the start.
+            try { GUI.CameraDepth.ApplyPatches(HarmonyInstance); }
+            catch (Exception e) { Util.PatchGuard.TurnOff(GUI.CameraDepth.Unit, e.Message); }
+            Util.TexUtil.Initialize();
+            StitchworkApi.BindMainThread();
+            StitchworkApi.Conditions.ReadyInternal = StitchworkApi.Fonts.ReadyInternal = StitchworkApi.ObjectSkins.ReadyInternal = true;
+            SceneManager.sceneLoaded += (scene, _) =>
+            {
+                Util.FrameWatch.OnSceneLoaded(scene.name);
+                Util.VisitWatch.OnSceneLoaded(scene.name);
+                Util.SceneEntryWatch.OnSceneLoaded(scene.name);
+                Handlers.FontHandler.OnSceneLoaded();
+            };
             SceneManager.sceneLoaded += (scene, _) => Util.DumpSaveGuard.OnSceneLoaded(scene.name);
             SceneManager.sceneLoaded += (_, _) => Handlers.RecolourHandler.ApplyToScene();
             SceneManager.sceneUnloaded += _ => Handlers.RecolourHandler.OnSceneUnloaded();
@@ -72,6 +97,7 @@ namespace Stitchwork
             AudioWatcher = new Watchers.AudioFileWatcher();
             TextWatcher = new Watchers.TextFileWatcher();
             SpriteWatcher = new Handlers.SpriteFileWatcher();
+            FontWatcher = new Watchers.FontFileWatcher();
             Handlers.SpriteLoader.Reload();
             Util.TextLog.Start();
             Util.MenuReturnWatch.Start();
@@ -85,6 +111,7 @@ namespace Stitchwork
         internal static Watchers.AudioFileWatcher AudioWatcher { get; private set; }
         internal static Watchers.TextFileWatcher TextWatcher { get; private set; }
         internal static Handlers.SpriteFileWatcher SpriteWatcher { get; private set; }
+        internal static Watchers.FontFileWatcher FontWatcher { get; private set; }
         /// <summary>Watches Stitchwork.cfg, so an edit made while the game runs takes effect.</summary>
         internal static Watchers.ConfigFileWatcher ConfigFileWatcher { get; private set; }
 
@@ -115,36 +142,19 @@ namespace Stitchwork
             GUI.DevProfiler.FrameStart();
             Util.T2DLog.Scan();
             Util.WorkingRootMigration.PollReloadRequest();
-            Watchers.RulesFileWatcher.Tick();
-            Watchers.RecolorFileWatcher.Tick();
-            if (Handlers.RecolourHandler.ReloadRequested)
-            {
-                Handlers.RecolourHandler.ReloadRequested = false;
-                Handlers.RecolourHandler.Reload();
-                Handlers.PoisonTintHandler.Reload();
-            }
-            if (Watchers.AudioFileWatcher.ReloadAudio)
-            {
-                Watchers.AudioFileWatcher.ReloadAudio = false;
-                Handlers.AudioHandler.Reload();
-            }
-            if (Watchers.TextFileWatcher.ReloadText)
-            {
-                Watchers.TextFileWatcher.ReloadText = false;
-                Handlers.DialogueHandler.ReloadIfChanged();
-            }
-            Handlers.SpriteFileWatcher.Tick();
-            if (Handlers.SpriteFileWatcher.ReloadT2DSprites)
-            {
-                Handlers.SpriteFileWatcher.ReloadT2DSprites = false;
-                if (!Handlers.T2DLoader.TryTargetedReload(Handlers.SpriteFileWatcher.TakeT2DChanges()))
-                    Handlers.T2DLoader.ReloadSpritesInScene();
-            }
-            if (Handlers.SpriteFileWatcher.ReloadSprites)
-            {
-                Handlers.SpriteFileWatcher.ReloadSprites = false;
-                Handlers.SpriteLoader.Reload();
-            }
+            // The watchers' flags and the reloads they ask for, in order.
+            Handlers.ReloadCoordinator.Poll();
+            GUI.HotkeyController.Poll();
+            Handlers.RecolourHandler.TickGlobal();
+            Handlers.CollectionCompiler.Tick();
+            Util.FrameWatch.Tick();
+            Util.VisitWatch.Tick();
+            Util.SceneEntryWatch.Tick();
+            GUI.ScreenSizeWatch.Tick();
+            GUI.EventSystemWatch.Tick();
+            GUI.StatusBadge.Ensure();
+            GUI.ApplyLine.Ensure();
+            GUI.MenuNotice.Ensure();
             GUI.DevProfiler.UpdateDone();
         }
 

@@ -66,7 +66,7 @@ internal static class FabricUI
             if (_own != null) return _own;
             var go = new GameObject("Stitchwork_EventSystem");
             UnityEngine.Object.DontDestroyOnLoad(go);
-            _own = go.AddComponent<EventSystem>();
+            _own = go.AddComponent<StitchworkEventSystem>();
             _own.sendNavigationEvents = false;
             _own.enabled = false;
             return _own;

@@ -274,8 +274,18 @@ public class SceneAdditiveLoadConditional : MonoBehaviour
             if (c.gameObject.scene.name == sceneName || force) UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(c.SceneNameToLoad);
     }
 }
-public class HeroExtraNailSlash : MonoBehaviour { protected void OnEnable() { } }
-public class NailAttackBase : MonoBehaviour { protected virtual void OnSlashStarting() { } }
+public class HeroExtraNailSlash : MonoBehaviour
+{
+    protected SpriteRenderer[] tintSprites;
+    protected tk2dSprite[] tintTk2dSprites;
+    protected void OnEnable() { }
+}
+public class NailAttackBase : MonoBehaviour
+{
+    protected HeroController hc;
+    protected tk2dSprite slashSprite;
+    protected virtual void OnSlashStarting() { }
+}
 public class InventoryPaneFollowAudio : MonoBehaviour { public void FadeTo(AudioClip newClip) { } }
 public class InventoryToolCrestSlot : MonoBehaviour { public void UpdateSlotDisplay(bool isOn) { } }
 public class LightBlurredBackground : MonoBehaviour { protected void OnCameraFovChanged(float fov) { } }
