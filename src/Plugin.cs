@@ -145,6 +145,15 @@ namespace Stitchwork
             // The watchers' flags and the reloads they ask for, in order.
             Handlers.ReloadCoordinator.Poll();
             GUI.HotkeyController.Poll();
+            GUI.DevHub.Tick();
+            GUI.EdgeTabShell.Tick();
+            GUI.UiDiagnostics.Tick();
+            Handlers.AnimationController.Update();
+            Handlers.ForegroundWindow.Tick();
+            Handlers.HeroColourHandler.Tick();
+            Handlers.SceneGrade.Tick();
+            Packs.PackConverter.Poll();
+            Packs.PackMerger.Poll();
             Handlers.RecolourHandler.TickGlobal();
             Handlers.CollectionCompiler.Tick();
             Util.FrameWatch.Tick();

@@ -28,7 +28,9 @@ namespace UnityEngine
         {
             for (var t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
-                var m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                // Only a message's own shape is called: no parameters, or the ones handed in.
+                var m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .FirstOrDefault(x => x.Name == method && x.GetParameters().Length <= Math.Max(1, args.Length));
                 if (m == null) continue;
                 try { m.Invoke(c, args.Length > 0 ? args : m.GetParameters().Length == 1 ? new[] { arg } : null); }
                 catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }

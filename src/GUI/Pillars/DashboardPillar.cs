@@ -86,6 +86,7 @@ namespace Stitchwork.GUI.Pillars
 
         private void Update()
         {
+            DashboardPanel.TickList();
             if (ContentHidden || Time.unscaledTime < _next) return;
             _next = Time.unscaledTime + 0.5f;
             DashboardPanel.Refresh();
