@@ -53,6 +53,8 @@ namespace Stitchwork
             Logger.LogInfo("[Stitchwork] " + Version + " working folder: " + BasePath);
 
             Util.GameBridge.InitBridge();
+            Util.BootConfigGC.Sync(Config.AutoEnableIncrementalGC);
+            Util.GCUtil.InitBridge();
             HarmonyInstance = new Harmony(Guid);
             HarmonyInstance.PatchAll(typeof(Plugin).Assembly);
             Handlers.SceneLoadGuard.ApplyPatches(HarmonyInstance);
@@ -101,6 +103,7 @@ namespace Stitchwork
             Handlers.SpriteLoader.Reload();
             Util.TextLog.Start();
             Util.MenuReturnWatch.Start();
+            Util.HealthCheck.LogBootSummaryOnce();
             Logger.LogInfo("[Stitchwork] " + Version + " loaded.");
         }
 

@@ -52,7 +52,7 @@ public class tk2dBaseSprite : MonoBehaviour
 {
     private int _spriteId;
     public tk2dSpriteCollectionData Collection { get; set; }
-    public int spriteId { get => _spriteId; set { _spriteId = value; SpriteChanged?.Invoke(this); } }
+    public int spriteId { get => _spriteId; set { _spriteId = value; UpdateMaterial(); SpriteChanged?.Invoke(this); } }
     public Color color { get; set; } = Color.white;
     public Vector3 scale { get; set; } = Vector3.one;
     public bool FlipX { get; set; }
@@ -67,6 +67,14 @@ public class tk2dBaseSprite : MonoBehaviour
     public void ForceBuild() => Build();
     public Bounds GetBounds() => new Bounds(transform.position, Vector3.one);
     public Bounds GetUntrimmedBounds() => GetBounds();
+    /// <summary>Puts the current sprite's collection material on the renderer, as each sprite type does.</summary>
+    protected virtual void UpdateMaterial()
+    {
+        var r = GetComponent<MeshRenderer>();
+        var def = CurrentSprite;
+        if (r != null && def != null && def.materialId >= 0 && def.materialId < Collection.materials.Length)
+            r.sharedMaterial = Collection.materials[def.materialId];
+    }
 }
 /// <summary>Keeps the shader keywords and float properties set on the sprite's own material values.</summary>
 public class tk2dSprite : tk2dBaseSprite
@@ -78,10 +86,11 @@ public class tk2dSprite : tk2dBaseSprite
     public bool HasKeyword(string keyword) => _keywords.Contains(keyword);
     public void SetFloat(int id, float value) => _floats[id] = value;
     public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0f;
+    protected override void UpdateMaterial() => base.UpdateMaterial();
 }
-public class tk2dSlicedSprite : tk2dBaseSprite { }
-public class tk2dTiledSprite : tk2dBaseSprite { }
-public class tk2dClippedSprite : tk2dBaseSprite { }
+public class tk2dSlicedSprite : tk2dBaseSprite { protected override void UpdateMaterial() => base.UpdateMaterial(); }
+public class tk2dTiledSprite : tk2dBaseSprite { protected override void UpdateMaterial() => base.UpdateMaterial(); }
+public class tk2dClippedSprite : tk2dBaseSprite { protected override void UpdateMaterial() => base.UpdateMaterial(); }
 
 public class tk2dSpriteAnimationFrame
 {
@@ -172,6 +181,7 @@ public class tk2dSpriteAnimator : MonoBehaviour
 }
 public class tk2dCamera : MonoBehaviour
 {
+    private void OnPreCull() { }
     public static tk2dCamera Instance { get; set; }
     public Camera ScreenCamera => GetComponent<Camera>();
     public float ZoomFactor { get; set; } = 1f;
