@@ -1430,7 +1430,7 @@ internal static class TextPanels
         chipRt.anchorMin = chipRt.anchorMax = bottom;
         chipRt.anchoredPosition = new Vector2(0f, FabricUI.S(12f));
         chipRt.sizeDelta = new Vector2(FabricUI.S(32f), FabricUI.S(20f));
-        _flagChipText = _flagChip.GetComponentInChildren<Text>();
+        _flagChipText = _flagChip.GetComponentInChildren<Text>(true);
 
         var click = _flagStrip.AddComponent<KitClickable>();
         // The drawer cannot be opened during a review, which uses the same space.

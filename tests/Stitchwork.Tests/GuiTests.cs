@@ -1,0 +1,159 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Stitchwork.GUI;
+using Stitchwork.GUI.Kit;
+using Stitchwork.Packs;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Stitchwork.Tests;
+
+/// <summary>The windows and the public API, reached the way a player or another mod reaches them.</summary>
+[Collection("Plugin")]
+public class GuiTests
+{
+    private readonly PluginFixture _fx;
+    public GuiTests(PluginFixture fx) { _fx = fx; }
+
+    private static void Press(KeyCode key)
+    {
+        StandInEngine.Press(key);
+        StandInEngine.Tick();
+        StandInEngine.Release(key);
+        StandInEngine.Tick();
+    }
+
+    private static void Click(GameObject go) =>
+        ExecuteEvents.Execute(go, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
+
+    private static T Find<T>(string name) where T : Component =>
+        Object.FindObjectsOfType<T>(true).First(c => c.gameObject.name == name && c.gameObject.activeInHierarchy);
+
+    /// <summary>Collects what the engine reports as errors while the test runs.</summary>
+    private static List<string> Errors()
+    {
+        var errors = new List<string>();
+        Application.logMessageReceived += (text, stack, type) =>
+        {
+            if (type == LogType.Exception || type == LogType.Error) lock (errors) errors.Add(text + "\n" + stack);
+        };
+        return errors;
+    }
+
+    [Fact]
+    public void TheSettingsKeyOpensTheWindowWhichSavesAFolderAndRefusesAMissingOne()
+    {
+        var errors = Errors();
+        string before = Plugin.Config.GlobalPacksPath;
+        Press(Plugin.Config.ShowSettingsKey);
+        Assert.True(SettingsWindow.IsVisible);
+
+        var field = Find<InputField>("GlobalPacksPath");
+        string missing = Path.Combine(_fx.GameRoot, "NoSuchPacks");
+        field.text = missing;
+        field.onEndEdit.Invoke(missing);
+        StandInEngine.Tick();
+        Assert.Equal(before, Plugin.Config.GlobalPacksPath);
+        Assert.Contains(Object.FindObjectsOfType<Text>(true), t => t.text.Contains("Not found: " + missing));
+
+        string packs = Directory.CreateDirectory(Path.Combine(_fx.GameRoot, "SharedPacks")).FullName;
+        field.text = packs;
+        field.onEndEdit.Invoke(packs);
+        Assert.Contains(packs, File.ReadAllText(Plugin.Config.File.ConfigFilePath));
+        field.onEndEdit.Invoke("");
+        Click(Find<KitButton>("UseDefault").gameObject);
+        Assert.Equal("", Plugin.Config.GlobalPacksPath);
+
+        Press(Plugin.Config.ShowSettingsKey);
+        Assert.False(SettingsWindow.IsVisible);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void ThePackManagerListsThePacksAndApplySavesTheSwitchedState()
+    {
+        var errors = Errors();
+        string packs = Path.Combine(_fx.GameRoot, "WindowPacks");
+        Directory.CreateDirectory(packs);
+        Plugin.Config.GlobalPacksPath = packs;
+        PackCreator.Create("Alpha", "Ann", out _);
+        PackCreator.Create("Beta", null, out _);
+        PackManager.ReloadAll("test");
+        Press(Plugin.Config.ShowPackManagerKey);
+        Assert.True(CanvasPackManager.IsVisible);
+
+        var rows = Object.FindObjectsOfType<PackRowDrag>(true).Select(r => r.gameObject).ToList();
+        var names = rows.Select(r => r.GetComponentsInChildren<Text>(true).Select(t => t.text).First(t => t == "Alpha" || t == "Beta")).ToList();
+        Assert.Equal(new[] { "Alpha", "Beta" }, names.OrderBy(n => n));
+        var beta = rows[names.IndexOf("Beta")];
+        bool wasOn = PackManager.AllPacks.First(p => p.Name == "Beta").IsEnabled;
+        Click(beta.transform.Find("Switch").gameObject);
+        StandInEngine.Tick();
+        Assert.Equal(wasOn, PackManager.AllPacks.First(p => p.Name == "Beta").IsEnabled);   // staged, not yet applied
+        Click(Find<KitButton>("Apply").gameObject);
+        Assert.Equal(!wasOn, PackManager.AllPacks.First(p => p.Name == "Beta").IsEnabled);
+        Assert.Contains("Beta", File.ReadAllText(Path.Combine(Plugin.BasePath, "packs.json")));
+
+        if (CanvasPackManager.IsVisible) Press(Plugin.Config.ShowPackManagerKey);
+        Assert.False(CanvasPackManager.IsVisible);
+        Plugin.Config.GlobalPacksPath = "";
+        PackManager.ReloadAll("test");
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void TheDevHubKeysOpenEachTabWithItsPanelsStanding()
+    {
+        var errors = Errors();
+        var keys = new[] { Plugin.Config.DevHubDashboardKey, Plugin.Config.DevHubGraphicsKey, Plugin.Config.DevHubTextKey,
+            Plugin.Config.DevHubVideoKey, Plugin.Config.DevHubAudioKey, Plugin.Config.DevHubPerformanceKey };
+        for (int tab = 0; tab < keys.Length; tab++)
+        {
+            Press(keys[tab]);
+            StandInEngine.Tick(2);
+            if (tab == 0 && KitDialog.Open)
+            {
+                // The first opening asks how Stitchwork is used; holding key 1 answers "I make skins".
+                StandInEngine.Press(KeyCode.Alpha1);
+                for (int i = 0; i < 200 && KitDialog.Open; i++) StandInEngine.Tick();
+                StandInEngine.Release(KeyCode.Alpha1);
+                StandInEngine.Tick(2);
+                Assert.False(KitDialog.Open);
+                Assert.True(Plugin.Config.CreatorTabs);
+            }
+            Assert.True(Plugin.ShowDevHub);
+            Assert.Equal(tab, Plugin.DevHubTab);
+            Assert.Null(DevHub.MissingPanels());
+        }
+        Press(keys[keys.Length - 1]);
+        Assert.False(Plugin.ShowDevHub);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
+    public void AModsRegisteredConditionSwitchesThePackRuleThatNamesIt()
+    {
+        string pack = Path.Combine(_fx.GameRoot, "ModRulePack");
+        Directory.CreateDirectory(Path.Combine(pack, "Sets", "Night"));
+        File.WriteAllText(Path.Combine(pack, "conditions.json"), "{ \"conditions\": { \"Night\": { \"mod\": \"my.mod:night\" } } }");
+        var rules = PackRules.Load(pack);
+        Assert.Empty(rules.Findings);
+        rules.Bind(RuleScope.Build(null, new List<(string, RuleRegistry)>()), "ModRulePack");
+
+        bool night = false;
+        Assert.True(StitchworkApi.Conditions.Ready);
+        Assert.True(StitchworkApi.Conditions.Register("my.mod", "night", () => night));
+        var state = new GameRuleState();
+        Assert.Equal(new[] { false }, rules.Evaluate(state));
+        night = true;
+        StandInEngine.Tick();   // a predicate is read once a frame
+        Assert.Equal(new[] { true }, rules.Evaluate(state));
+        Assert.Equal(1, StitchworkApi.Conditions.RemoveAll("my.mod"));
+        StandInEngine.Tick();
+        Assert.Equal(new[] { false }, rules.Evaluate(state));
+    }
+}
+
