@@ -155,5 +155,60 @@ public class GuiTests
         StandInEngine.Tick();
         Assert.Equal(new[] { false }, rules.Evaluate(state));
     }
-}
 
+    [Fact]
+    public void TheAnimationKeysPauseStepAndFreezeThePickedAnimatorAndThePickKeyTogglesPickMode()
+    {
+        var errors = Errors();
+        var coll = new GameObject("HeroColl").AddComponent<tk2dSpriteCollectionData>();
+        coll.materials = new[] { new Material(Shader.Find("Sprites/Default")) { name = "hero material" } };
+        coll.spriteDefinitions = Enumerable.Range(0, 4).Select(i => new tk2dSpriteDefinition
+        {
+            name = "Run" + i, uvs = new[] { Vector2.zero, Vector2.right, Vector2.up, Vector2.one },
+            positions = new[] { Vector3.zero, Vector3.right, Vector3.up, Vector3.one },
+        }).ToArray();
+        var clip = new tk2dSpriteAnimationClip { name = "Run", fps = 12f,
+            frames = Enumerable.Range(0, 4).Select(i => new tk2dSpriteAnimationFrame { spriteCollection = coll, spriteId = i }).ToArray() };
+        var hero = new GameObject("Hornet");
+        hero.AddComponent<tk2dSprite>().Collection = coll;
+        var lib = hero.AddComponent<tk2dSpriteAnimation>();
+        lib.clips = new[] { clip };
+        var animator = hero.AddComponent<tk2dSpriteAnimator>();
+        animator.Library = lib;
+        animator.Play(clip);
+        StandInEngine.Tick();
+
+        // What a world pick of the hero does.
+        Press(Plugin.Config.WorldPickKey);
+        Assert.True(WorldPickMode.Active);
+        Press(Plugin.Config.WorldPickKey);
+        Assert.False(WorldPickMode.Active);
+        Stitchwork.Handlers.AnimationController.RegisterAnimator(animator);
+        Stitchwork.Handlers.AnimationController.SelectFromWorldPick("Hornet");
+
+        Press(Plugin.Config.AnimationControllerPauseKey);
+        Assert.True(animator.Paused);
+        int frame = animator.CurrentFrame;
+        Press(Plugin.Config.AnimationControllerNextFrameKey);
+        Assert.Equal((frame + 1) % 4, animator.CurrentFrame);
+        Press(Plugin.Config.AnimationControllerPrevFrameKey);
+        Press(Plugin.Config.AnimationControllerPrevFrameKey);
+        Assert.Equal((frame + 3) % 4, animator.CurrentFrame);
+        Press(Plugin.Config.AnimationControllerPauseKey);
+        Assert.False(animator.Paused);
+
+        hero.transform.position = new Vector3(1f, 2f, 0f);
+        Press(Plugin.Config.AnimationControllerFreezeKey);
+        hero.transform.position = new Vector3(9f, 9f, 0f);
+        StandInEngine.Tick();
+        Assert.Equal(new Vector3(1f, 2f, 0f), hero.transform.position);
+        Press(Plugin.Config.AnimationControllerFreezeKey);
+        hero.transform.position = new Vector3(9f, 9f, 0f);
+        StandInEngine.Tick();
+        Assert.Equal(new Vector3(9f, 9f, 0f), hero.transform.position);
+        Stitchwork.Handlers.AnimationController.ClearAnimators();
+        Assert.Empty(errors);
+        Object.Destroy(hero);
+        Object.Destroy(coll.gameObject);
+    }
+}
