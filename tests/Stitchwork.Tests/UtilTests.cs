@@ -145,4 +145,30 @@ public class UtilTests
         finally { UnityEngine.Object.DestroyImmediate(handler.gameObject); InputHandler.UnsafeInstance = null; }
         Assert.Null(GameKeys.Describe(KeyCode.Z));
     }
+
+    [Fact]
+    public void PngStashHoldsAWrittenPngUnderTheCapAndTexUtilReadsTheSamePixels()
+    {
+        string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "stash-" + System.Guid.NewGuid().ToString("N"))).FullName;
+        var tex = new Texture2D(3, 2);
+        var px = new Color32[6];
+        for (int i = 0; i < 6; i++) px[i] = new Color32((byte)(40 * i), 7, 9, 255);
+        tex.SetPixels32(px);
+        string a = Path.Combine(dir, "a.png"), b = Path.Combine(dir, "b.png");
+        File.WriteAllBytes(a, tex.EncodeToPNG());
+        File.WriteAllBytes(b, tex.EncodeToPNG());
+
+        var stash = new PngStash();
+        Assert.Equal(PngStash.Ask.Decoded, stash.Request(a, 24));
+        Assert.Equal(PngStash.Ask.Held, stash.Request(a, 24));
+        Assert.Equal(24, stash.Bytes);
+        Assert.Equal(PngStash.Ask.Full, stash.Request(b, 24));       // a second file passes the cap
+        Assert.True(stash.TryGetSize(b, out int w, out int h));
+        Assert.Equal((3, 2), (w, h));
+        Assert.Equal(px, TexUtil.LoadFromPNG(a, false).GetPixels32());
+        Assert.Equal(PngStash.Ask.Bad, stash.Request(Path.Combine(dir, "missing.png"), 1 << 20));
+        stash.Clear();
+        Assert.Equal(0, stash.Bytes);
+        Directory.Delete(dir, true);
+    }
 }

@@ -1,0 +1,149 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Stitchwork.Handlers;
+using Stitchwork.Packs;
+using Stitchwork.Util;
+using Stitchwork.Watchers;
+using UnityEngine;
+using Xunit;
+
+namespace Stitchwork.Tests;
+
+/// <summary>Jobs of the handlers, packs and watchers that the start joins: dumps, the atlas
+/// expansion, pack checking, the config and font watchers and the API's fonts.</summary>
+[Collection("Plugin")]
+public class HandlerJobTests
+{
+    private readonly PluginFixture _fx;
+    public HandlerJobTests(PluginFixture fx) { _fx = fx; }
+
+    // An 8x8 atlas whose every pixel names its place: red = x, green = y.
+    private static tk2dSpriteCollectionData Collection(string name, tk2dSpriteDefinition.FlipMode flip)
+    {
+        var atlas = new Texture2D(8, 8) { name = name + "_atlas" };
+        var px = new Color32[64];
+        for (int y = 0; y < 8; y++) for (int x = 0; x < 8; x++) px[y * 8 + x] = new Color32((byte)x, (byte)y, 0, 255);
+        atlas.SetPixels32(px);
+        atlas.Apply();
+        var coll = new GameObject(name).AddComponent<tk2dSpriteCollectionData>();
+        coll.materials = new[] { new Material(Shader.Find("Sprites/Default")) { name = name + "_mat", mainTexture = atlas } };
+        // One sprite on the 4x2 region at (2, 4).
+        coll.spriteDefinitions = new[] { new tk2dSpriteDefinition
+        {
+            name = "Wing", flipped = flip,
+            uvs = new[] { new Vector2(0.25f, 0.5f), new Vector2(0.75f, 0.5f), new Vector2(0.25f, 0.75f), new Vector2(0.75f, 0.75f) },
+            positions = new[] { Vector3.zero, Vector3.right, Vector3.up, new Vector3(1f, 1f, 0f) },
+        } };
+        coll.spriteDefinitions[0].material = coll.materials[0];
+        return coll;
+    }
+
+    [Fact]
+    public void ReadyForEditDumpsEachSpriteUprightOnceAndKeepsWhatIsThere()
+    {
+        var coll = Collection("WingColl", tk2dSpriteDefinition.FlipMode.Tk2d);
+        var clip = new tk2dSpriteAnimationClip { name = "Flap", frames = new[]
+        {
+            new tk2dSpriteAnimationFrame { spriteCollection = coll, spriteId = 0 },
+            new tk2dSpriteAnimationFrame { spriteCollection = coll, spriteId = 0 },
+        } };
+        var first = AnimationController.ReadyAllForEdit(clip);
+        Assert.Equal((2, 1, 0), (first.Frames, first.Sprites, first.Existed));
+        string file = Path.Combine(SpriteLoader.LoadPath, "WingColl", "WingColl_mat", "Wing.png");
+        Assert.Equal(Path.GetDirectoryName(file), Assert.Single(first.Folders));
+
+        // A sprite lying turned in the atlas comes out upright: 2 wide, 4 tall, its bottom-left
+        // the region's top-left.
+        var dumped = new Texture2D(2, 2);
+        dumped.LoadImage(File.ReadAllBytes(file));
+        Assert.Equal((2, 4), (dumped.width, dumped.height));
+        var c = dumped.GetPixels32()[0];
+        Assert.Equal((2, 5), (c.r, c.g));
+        Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(SpriteDumper.FindSpriteDump("WingColl", "WingColl_mat", "Wing")));
+
+        File.WriteAllBytes(file, new byte[] { 1, 2, 3 });     // the player's own edit stays
+        var again = AnimationController.ReadyAllForEdit(clip);
+        Assert.Equal((1, 1), (again.Sprites, again.Existed));
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(file));
+        Directory.Delete(Path.Combine(SpriteLoader.LoadPath, "WingColl"), true);
+        Object.Destroy(coll.gameObject);
+    }
+
+    [Fact]
+    public void AnEnlargedSpriteGetsItsOwnRectangleAboveTheVanillaAtlasAndGrowsFromItsAnchor()
+    {
+        var coll = Collection("BigColl", tk2dSpriteDefinition.FlipMode.None);
+        Texture vanilla = coll.materials[0].mainTexture;
+        var defs = coll.spriteDefinitions;
+        Vector2[] Uvs(int d) => defs[d].uvs;
+        bool Size(int d, out int w, out int h) { w = 8; h = 4; return true; }   // twice the 4x2 slot
+        var plan = SpriteLoader.PlanExpansion(defs, 0, vanilla, Uvs, Size, d => null, "test");
+        Assert.NotNull(plan);
+        RectInt r = plan.AllocatedRects["Wing"];
+        Assert.True(r.y >= 8 && r.width == 8 && r.height == 4);
+        Assert.True(plan.Width >= 8 && plan.Height >= r.yMax);
+
+        var uvs = new Vector2[4];
+        SpriteLoader.ExpandedUvs(defs[0].uvs, uvs, plan, "Wing", plan.Width, plan.Height);
+        Assert.Equal(new Vector2((float)r.x / plan.Width, (float)r.y / plan.Height), uvs[0]);
+        SpriteLoader.ExpandedUvs(defs[0].uvs, uvs, plan, "Other", plan.Width, plan.Height);   // no rectangle: its vanilla place
+        Assert.Equal(new Vector2(0.25f * 8 / plan.Width, 0.5f * 8 / plan.Height), uvs[0]);
+
+        var pos = new Vector3[4];
+        Assert.True(SpriteLoader.ExpandedPositions(defs[0].positions, pos, plan, "Wing", false));
+        Assert.Equal(new[] { new Vector3(-0.5f, 0f, 0f), new Vector3(1.5f, 0f, 0f), new Vector3(-0.5f, 2f, 0f), new Vector3(1.5f, 2f, 0f) }, pos);
+        Assert.False(SpriteLoader.ExpandedPositions(defs[0].positions, pos, plan, "Other", false));
+
+        Assert.True(SpriteLoader.PlanUsable(plan, 0, 0, 8, 8, out _));
+        Assert.False(SpriteLoader.PlanUsable(plan, 16, 16, 8, 8, out string denial));
+        Assert.Contains("upscaled sheet", denial);
+        bool Same(int d, out int w, out int h) { w = 4; h = 2; return true; }
+        Assert.Null(SpriteLoader.PlanExpansion(defs, 0, vanilla, Uvs, Same, d => null, "test"));
+        Object.Destroy(coll.gameObject);
+    }
+
+    [Fact]
+    public void PackDoctorReportsARuleMistakeAndAManifestWithoutAName()
+    {
+        string pack = Path.Combine(_fx.GameRoot, "DoctorPack");
+        Directory.CreateDirectory(Path.Combine(pack, "Sprites"));
+        File.WriteAllText(Path.Combine(pack, "pack.json"), "{ \"author\": \"Ann\" }");
+        File.WriteAllText(Path.Combine(pack, "conditions.json"), "{ not json");
+        var info = new PackInfo(pack, "DoctorPack", PackSource.Global);
+        string report = PackDoctor.ScanAndReport(info, out var findings);
+        Assert.Contains(findings, f => f.Severity == PackDoctor.Severity.Warn && f.Rule == "manifest" && f.RelPath == "pack.json");
+        Assert.Contains(findings, f => f.Severity == PackDoctor.Severity.Error && f.Rule == "rules" && f.RelPath == "conditions.json");
+        Assert.True(File.Exists(report));
+        Assert.Contains("conditions.json", File.ReadAllText(report));
+    }
+
+    [Fact]
+    public void AnEditOfTheConfigFileTakesEffectWhileTheGameRuns()
+    {
+        string path = Plugin.Config.File.ConfigFilePath;
+        bool before = Plugin.Config.CanvasMirror;
+        string text = File.ReadAllText(path);
+        File.WriteAllText(path, text.Replace("CanvasMirror = " + before.ToString().ToLowerInvariant(), "CanvasMirror = " + (!before).ToString().ToLowerInvariant()));
+        for (int i = 0; i < 200 && Plugin.Config.CanvasMirror == before; i++) { Thread.Sleep(50); StandInEngine.Tick(); }
+        Assert.Equal(!before, Plugin.Config.CanvasMirror);
+        Plugin.Config.CanvasMirror = before;
+    }
+
+    [Fact]
+    public void AModsFontReachesTheFontHandlerAndABadPathIsRefused()
+    {
+        Assert.True(StitchworkApi.Fonts.Ready);
+        string font = Path.Combine(_fx.GameRoot, "serif.ttf");
+        File.WriteAllBytes(font, new byte[] { 0, 1, 0, 0 });
+        Assert.False(StitchworkApi.Fonts.Register("my.mod", "serif", "serif.ttf"));    // not a full path
+        FontFileWatcher.ReloadFonts = false;
+        Assert.True(StitchworkApi.Fonts.Register("my.mod", "serif", font));
+        Assert.True(FontFileWatcher.ReloadFonts);                                        // the handler bakes it next
+        StandInEngine.Tick();
+        Assert.False(FontFileWatcher.ReloadFonts);
+        Assert.True(StitchworkApi.Fonts.Unregister("my.mod", "serif"));
+        Assert.False(StitchworkApi.Fonts.Unregister("my.mod", "serif"));
+    }
+}
