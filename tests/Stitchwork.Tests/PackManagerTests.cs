@@ -102,4 +102,70 @@ public class PackManagerTests
         WorkingRootMigration.Detect();
         Assert.False(WorkingRootMigration.LegacyContentPresent);
     }
+
+    [Fact]
+    public void TwoPacksMergeIntoOneWithTheOtherAsAnAlwaysOnSet()
+    {
+        string packs = NewPacksFolder("MergePacks");
+        try
+        {
+            string a = PackCreator.Create("Base", null, out _), b = PackCreator.Create("Extra", null, out _);
+            Directory.CreateDirectory(Path.Combine(a, "Sprites"));
+            File.WriteAllText(Path.Combine(a, "Sprites", "a.png"), "a");
+            Directory.CreateDirectory(Path.Combine(b, "Sprites", "Hornet_WIP"));
+            File.WriteAllText(Path.Combine(b, "Sprites", "b.png"), "b");
+            File.WriteAllText(Path.Combine(b, "Sprites", "Hornet_WIP", "draft.png"), "wip");
+            PackManager.ReloadAll("test");
+            var base_ = PackManager.AllPacks.First(p => p.Name == "Base");
+            var extra = PackManager.AllPacks.First(p => p.Name == "Extra");
+            var plan = PackMerger.MakePlan("Both", new PackMerger.Part { Pack = base_ },
+                new[] { new PackMerger.Part { Pack = extra, SetName = PackMerger.SetName("Extra", 1, new System.Collections.Generic.HashSet<string>()) } }, null);
+            PackMerger.Result result = null;
+            PackMerger.Start(plan, r => result = r);
+            for (int i = 0; i < 200 && result == null; i++) { Thread.Sleep(10); StandInEngine.Tick(); }   // Plugin.Update hands it back
+
+            Assert.NotNull(result);
+            Assert.Null(result.Error);
+            Assert.Equal((1, 1), (result.Sets, result.LeftOut));
+            string set = plan.Sets[0].SetName;
+            Assert.Equal("a", File.ReadAllText(Path.Combine(result.Root, "Sprites", "a.png")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(result.Root, "Sets", set, "Sprites", "b.png")));
+            Assert.False(Directory.Exists(Path.Combine(result.Root, "Sets", set, "Sprites", "Hornet_WIP")));
+            var rules = PackRules.Load(result.Root);
+            Assert.Empty(rules.Findings);
+            rules.Bind(PackManager.CurrentRuleScope(), "Both");
+            Assert.Equal(set, Assert.Single(rules.Sets).Name);
+
+            PackMerger.Result again = null;
+            PackMerger.Start(PackMerger.MakePlan("Both", new PackMerger.Part { Pack = base_ }, new PackMerger.Part[0], null), r => again = r);
+            Assert.NotNull(again?.Error);                      // never into an existing folder
+        }
+        finally { Plugin.Config.GlobalPacksPath = ""; PackManager.ReloadAll("test"); }
+    }
+
+    [Fact]
+    public void ACustomizerSkinIsCopiedIntoANewPackKeepingItsSheetFolders()
+    {
+        string packs = NewPacksFolder("ConvertPacks");
+        try
+        {
+            string skin = Path.Combine(_fx.GameRoot, "OldSkin");
+            Directory.CreateDirectory(Path.Combine(skin, "Hornet"));
+            File.WriteAllText(Path.Combine(skin, "Hornet", "run.png"), "run");
+            PackConverter.Result result = null;
+            PackConverter.Start(skin, "Old", PackConverter.Source.Customizer, r => result = r);
+            for (int i = 0; i < 200 && result == null; i++) { Thread.Sleep(10); StandInEngine.Tick(); }
+
+            Assert.NotNull(result);
+            Assert.Null(result.Error);
+            Assert.Equal(Path.Combine(packs, "Old (Stitchwork)"), result.Target);
+            Assert.Equal("run", File.ReadAllText(Path.Combine(result.Target, "Stitchwork", "Spritesheets", "Hornet", "run.png")));
+            Assert.True(File.Exists(Path.Combine(result.Target, "Stitchwork", "pack.json")));
+
+            PackConverter.Result empty = null;
+            PackConverter.Start(Directory.CreateDirectory(Path.Combine(_fx.GameRoot, "Blank")).FullName, "Blank", PackConverter.Source.Customizer, r => empty = r);
+            Assert.NotNull(empty.Error);
+        }
+        finally { Plugin.Config.GlobalPacksPath = ""; PackManager.ReloadAll("test"); }
+    }
 }
