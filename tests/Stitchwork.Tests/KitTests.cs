@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using Stitchwork.GUI;
 using Stitchwork.GUI.Kit;
@@ -94,6 +95,76 @@ public class KitTests
         seg.Interactable = false;
         Click(seg.Root.transform.GetChild(1).gameObject);
         Assert.Equal(2, seg.Selected);
+        Object.DestroyImmediate(host);
+    }
+
+    [Fact]
+    public void ADialogPicksByItsNumberKeyAndARightClickCancelsIt()
+    {
+        string ran = null;
+        bool cancelled = false;
+        KitDialog.Option[] Options() => new[]
+        {
+            new KitDialog.Option { Title = "Keep", Detail = "Opens it.", Run = () => ran = "keep" },
+            new KitDialog.Option { Title = "Start over", Detail = "Extracts again.", Run = () => ran = "over" },
+        };
+        KitDialog.Show("Workspace", "It has one already.", Options(), "Keep", () => cancelled = true);
+        Assert.True(KitDialog.Open);
+        Frame(KeyCode.Alpha1);                               // let go before the hold fills: nothing
+        Assert.Null(ran);
+        StandInEngine.Press(KeyCode.Alpha2);                 // an answer is held, not tapped
+        for (int i = 0; i < 200 && ran == null; i++) StandInEngine.Tick();
+        StandInEngine.Release(KeyCode.Alpha2);
+        StandInEngine.Tick();
+        Assert.Equal("over", ran);
+        Assert.False(KitDialog.Open);
+        Assert.False(cancelled);
+
+        KitDialog.Show("Workspace", "It has one already.", Options(), "Keep", () => cancelled = true);
+        Frame(KeyCode.Mouse1);
+        Assert.True(cancelled);
+        Assert.False(KitDialog.Open);
+        Assert.Equal("over", ran);
+    }
+
+    [Fact]
+    public void AListBindsOnlyTheRowsInViewAndScrollsToARow()
+    {
+        var host = new GameObject("ListHost", typeof(RectTransform));
+        host.transform.SetParent(FabricUI.RootCanvas.transform, false);
+        var bound = new HashSet<int>();
+        var list = KitList.Create(host.transform, "Rows",
+            (kind, parent) => { var row = new GameObject("Row", typeof(RectTransform)); row.transform.SetParent(parent, false); return (RectTransform)row.transform; },
+            (row, i) => bound.Add(i));
+        var rt = (RectTransform)list.transform;
+        rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
+        rt.sizeDelta = new Vector2(200f, 100f);
+        list.SetItems(Enumerable.Repeat(0, 40).ToList(), Enumerable.Repeat(25f, 40).ToList());
+        StandInEngine.Tick();
+        Assert.Contains(0, bound);
+        Assert.DoesNotContain(30, bound);
+        bound.Clear();
+        list.ScrollTo(30);
+        StandInEngine.Tick();
+        Assert.Contains(30, bound);
+        Assert.DoesNotContain(0, bound);
+        Object.DestroyImmediate(host);
+    }
+
+    [Fact]
+    public void ATooltipShowsItsTextAfterTheHoverDelayAndHidesOnExit()
+    {
+        var host = new GameObject("TipHost", typeof(RectTransform));
+        host.transform.SetParent(FabricUI.RootCanvas.transform, false);
+        var tip = KitTip.Set(host, "Opens the folder");
+        bool Shown() => Object.FindObjectsOfType<Text>().Any(t => t.text == "Opens the folder" && t.gameObject.activeInHierarchy);
+        ExecuteEvents.Execute(host, new PointerEventData(EventSystem.current), ExecuteEvents.pointerEnterHandler);
+        Assert.False(Shown());
+        for (int i = 0; i < 120 && !Shown(); i++) StandInEngine.Tick();
+        Assert.True(Shown());
+        ExecuteEvents.Execute(host, new PointerEventData(EventSystem.current), ExecuteEvents.pointerExitHandler);
+        StandInEngine.Tick();
+        Assert.False(Shown());
         Object.DestroyImmediate(host);
     }
 }
