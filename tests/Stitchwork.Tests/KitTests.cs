@@ -95,6 +95,19 @@ public class KitTests
         seg.Interactable = false;
         Click(seg.Root.transform.GetChild(1).gameObject);
         Assert.Equal(2, seg.Selected);
+
+        // A drop list picks a row, closes, and a second press on its anchor only closes.
+        var anchor = (RectTransform)new GameObject("Anchor", typeof(RectTransform)).transform;
+        anchor.SetParent(host.transform, false);
+        void Fill() { KitDropList.Item("Small", null, true, () => seen.Add("small")); KitDropList.Item("Large", "2x", false, () => seen.Add("large")); }
+        KitDropList.Toggle("size", anchor, host.transform, Fill);
+        Assert.True(KitDropList.IsOpen("size"));
+        Click(Object.FindObjectsOfType<KitClickable>().Where(c => c.gameObject.name == "Item").ElementAt(1).gameObject);
+        Assert.Equal("large", seen[^1]);
+        Assert.False(KitDropList.IsOpen("size"));
+        KitDropList.Toggle("size", anchor, host.transform, Fill);
+        KitDropList.Toggle("size", anchor, host.transform, Fill);
+        Assert.False(KitDropList.IsOpen("size"));
         Object.DestroyImmediate(host);
     }
 
