@@ -211,4 +211,42 @@ public class GuiTests
         Object.Destroy(hero);
         Object.Destroy(coll.gameObject);
     }
+
+    [Fact]
+    public void AModsObjectSkinDrawsOnThatObjectOnlyAndSurvivesTk2dsMaterialReset()
+    {
+        var vanilla = new Texture2D(4, 4) { name = "hero_atlas" };
+        var mat = new Material(Shader.Find("Sprites/Default")) { name = "hero_mat", mainTexture = vanilla };
+        var coll = new GameObject("SkinColl").AddComponent<tk2dSpriteCollectionData>();
+        coll.materials = new[] { mat };
+        coll.spriteDefinitions = new[] { new tk2dSpriteDefinition { name = "Idle", materialId = 0 } };
+        GameObject Make(string name)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<MeshRenderer>().sharedMaterial = mat;
+            go.AddComponent<tk2dSprite>().SetSprite(coll, 0);
+            return go;
+        }
+        GameObject mine = Make("Shade"), other = Make("Shade2");
+        Assert.True(StitchworkApi.ObjectSkins.SwapReady);
+        Assert.Equal(new[] { "SkinColl/hero_mat 4x4" }, StitchworkApi.ObjectSkins.Materials(mine, false));
+        const string slot = "SkinColl/hero_mat";
+        var alt = new Texture2D(4, 4) { name = "alt" };
+        Assert.Equal(1, StitchworkApi.ObjectSkins.SwapTexture("my.mod", mine, false, slot, "alt", alt));
+        Texture Drawn(GameObject go) => go.GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
+        Texture skin = Drawn(mine);                           // the sheet, drawn as this object's own atlas
+        Assert.NotSame(vanilla, skin);
+        Assert.Same(vanilla, Drawn(other));
+        Assert.Equal("ok", StitchworkApi.LastResult("my.mod"));
+
+        mine.GetComponent<tk2dSprite>().SetSprite(0);       // tk2d puts its material back; the skin stays
+        Assert.Same(skin, Drawn(mine));
+        Assert.Equal(1, StitchworkApi.ObjectSkins.RemoveSwap("my.mod", mine, slot));
+        Assert.Same(vanilla, Drawn(mine));
+        Assert.Equal(0, StitchworkApi.ObjectSkins.SwapTexture("my.mod", mine, false, "SkinColl/none", "alt", alt));
+        Assert.Equal("no-material", StitchworkApi.LastResult("my.mod"));
+        Object.Destroy(mine);
+        Object.Destroy(other);
+        Object.Destroy(coll.gameObject);
+    }
 }
