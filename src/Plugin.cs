@@ -170,6 +170,8 @@ namespace Stitchwork
             GUI.DevProfiler.UpdateDone();
         }
 
+        private void LateUpdate() => GUI.CameraTracker.LateUpdate();
+
         /// <summary>
         /// The folder a WorkingRootPath names: empty means the default beside the game, a relative
         /// path is taken from the game's folder.

@@ -249,4 +249,69 @@ public class GuiTests
         Object.Destroy(other);
         Object.Destroy(coll.gameObject);
     }
+
+    [Fact]
+    public void CameraControlMovesTheCameraWithTheGamesMovementKeysFasterWithItsFastKeyAndRefusesAClash()
+    {
+        var errors = Errors();
+        var handler = new GameObject("InputHandler").AddComponent<InputHandler>();
+        var keys = handler.inputActions;
+        keys.Left.AddDefaultBinding(InControl.Key.A);
+        keys.Right.AddDefaultBinding(InControl.Key.D);
+        keys.Up.AddDefaultBinding(InControl.Key.W);
+        keys.Down.AddDefaultBinding(InControl.Key.S);
+        var hero = new GameObject("Hero").AddComponent<HeroController>();
+        HeroController.instance = hero;
+        var cameras = new GameObject("GameCameras").AddComponent<GameCameras>();
+        GameCameras.instance = cameras;
+        var rig = new GameObject("CameraParent");
+        var ctrl = rig.AddComponent<CameraController>();
+        ctrl.mode = CameraController.CameraMode.FOLLOWING;
+        var target = new GameObject("CameraTarget").AddComponent<CameraTarget>();
+        target.cameraCtrl = ctrl;
+        target.hero_ctrl = hero;
+        cameras.cameraController = ctrl;
+        cameras.cameraTarget = target;
+        cameras.mainCamera = rig.AddComponent<Camera>();
+        void Toggle()
+        {
+            StandInEngine.Press(KeyCode.LeftControl);
+            Press(KeyCode.C);
+            StandInEngine.Release(KeyCode.LeftControl);
+        }
+        float Move(params KeyCode[] held)
+        {
+            float from = rig.transform.position.x;
+            foreach (var k in held) StandInEngine.Press(k);
+            StandInEngine.Tick(20);
+            foreach (var k in held) StandInEngine.Release(k);
+            StandInEngine.Tick();
+            return rig.transform.position.x - from;
+        }
+        try
+        {
+            Toggle();
+            Assert.True(CameraTracker.BlocksKeyboard);
+            float plain = Move(KeyCode.D);
+            Assert.True(plain > 0f);
+            Assert.True(Move(Plugin.Config.CameraFastKey, KeyCode.D) > plain * 1.5f);
+            Assert.True(Move(KeyCode.A) < 0f);
+            Toggle();
+            Assert.False(CameraTracker.BlocksKeyboard);
+            Assert.Equal(0f, Move(KeyCode.D));
+
+            keys.Up.AddDefaultBinding(InControl.Key.F1);        // the settings key: a clash
+            Toggle();
+            Assert.False(CameraTracker.BlocksKeyboard);
+            Assert.True(_fx.Logged("is a movement key in the game and a Stitchwork key"));
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            HeroController.instance = null;
+            GameCameras.instance = null;
+            InputHandler.UnsafeInstance = null;
+            foreach (var go in new[] { handler.gameObject, hero.gameObject, cameras.gameObject, rig, target.gameObject }) Object.DestroyImmediate(go);
+        }
+    }
 }
