@@ -314,4 +314,28 @@ public class GuiTests
             foreach (var go in new[] { handler.gameObject, hero.gameObject, cameras.gameObject, rig, target.gameObject }) Object.DestroyImmediate(go);
         }
     }
+
+    [Fact]
+    public void TheBadgeCountsTheEnabledPacksAndAChangedFontFileShowsTheReloadToast()
+    {
+        var errors = Errors();
+        bool Shows(string text) => Object.FindObjectsOfType<Text>().Any(t => t.text == text && t.gameObject.activeInHierarchy);
+        StandInEngine.Tick(2);
+        int packs = PackManager.AllPacks.Count(p => p.IsEnabled);
+        Assert.True(Shows(string.Format(packs == 1 ? "{0} pack" : "{0} packs", packs)));
+
+        string dir = Path.Combine(Plugin.BasePath, "Fonts", "_fallback");
+        Directory.CreateDirectory(dir);
+        System.Threading.Thread.Sleep(300);               // the new folder is watched before a file lands in it
+        StandInEngine.Tick();
+        int version = ReloadToast.Version;
+        File.WriteAllBytes(Path.Combine(dir, "serif.ttf"), new byte[] { 0, 1, 0, 0 });
+        for (int i = 0; i < 200 && ReloadToast.Version == version; i++) { System.Threading.Thread.Sleep(20); StandInEngine.Tick(); }
+        Assert.Equal("FONT", ReloadToast.Current.Tag);
+        Assert.Contains(ReloadToast.Current.Files, f => f.Name == "serif.ttf");
+        StandInEngine.Tick();
+        Assert.True(Shows("serif.ttf"));
+        Directory.Delete(dir, true);
+        Assert.Empty(errors);
+    }
 }
