@@ -157,7 +157,7 @@ public class GuiTests
     }
 
     [Fact]
-    public void TheAnimationKeysPauseStepAndFreezeThePickedAnimatorAndThePickKeyTogglesPickMode()
+    public void AWorldPickSelectsTheAnimatorThatTheAnimationKeysPauseStepAndFreeze()
     {
         var errors = Errors();
         var coll = new GameObject("HeroColl").AddComponent<tk2dSpriteCollectionData>();
@@ -170,21 +170,33 @@ public class GuiTests
         var clip = new tk2dSpriteAnimationClip { name = "Run", fps = 12f,
             frames = Enumerable.Range(0, 4).Select(i => new tk2dSpriteAnimationFrame { spriteCollection = coll, spriteId = i }).ToArray() };
         var hero = new GameObject("Hornet");
-        hero.AddComponent<tk2dSprite>().Collection = coll;
+        hero.AddComponent<MeshRenderer>().sharedMaterial = coll.materials[0];
+        hero.AddComponent<tk2dSprite>().SetSprite(coll, 0);
         var lib = hero.AddComponent<tk2dSpriteAnimation>();
         lib.clips = new[] { clip };
         var animator = hero.AddComponent<tk2dSpriteAnimator>();
         animator.Library = lib;
         animator.Play(clip);
+        var eye = new GameObject("Main");
+        eye.tag = "MainCamera";
+        var cam = eye.AddComponent<Camera>();
+        cam.orthographic = true;
+        cam.orthographicSize = 5f;
+        eye.transform.position = new Vector3(0f, 0f, -10f);
         StandInEngine.Tick();
 
-        // What a world pick of the hero does.
+        // The pick key, then a click on the hero: its animator is selected in the Graphics tab.
         Press(Plugin.Config.WorldPickKey);
         Assert.True(WorldPickMode.Active);
-        Press(Plugin.Config.WorldPickKey);
+        Press(KeyCode.Mouse1);                                   // a right click leaves pick mode
         Assert.False(WorldPickMode.Active);
-        Stitchwork.Handlers.AnimationController.RegisterAnimator(animator);
-        Stitchwork.Handlers.AnimationController.SelectFromWorldPick("Hornet");
+        Press(Plugin.Config.WorldPickKey);
+        Input.mousePosition = cam.WorldToScreenPoint(hero.transform.position);
+        StandInEngine.Tick(20);
+        Press(KeyCode.Mouse0);
+        Assert.False(WorldPickMode.Active);
+        Assert.True(Plugin.ShowDevHub);
+        Assert.Equal(1, Plugin.DevHubTab);
 
         Press(Plugin.Config.AnimationControllerPauseKey);
         Assert.True(animator.Paused);
@@ -207,7 +219,10 @@ public class GuiTests
         StandInEngine.Tick();
         Assert.Equal(new Vector3(9f, 9f, 0f), hero.transform.position);
         Stitchwork.Handlers.AnimationController.ClearAnimators();
+        Plugin.ShowDevHub = false;
+        StandInEngine.Tick();
         Assert.Empty(errors);
+        Object.Destroy(eye);
         Object.Destroy(hero);
         Object.Destroy(coll.gameObject);
     }
