@@ -38,6 +38,7 @@ namespace Stitchwork.Packs
             {
                 Directory.CreateDirectory(modfolder);
                 File.WriteAllText(Path.Combine(modfolder, "pack.json"), manifest.ToString());
+                PackGitIgnore.WriteBeside(modfolder);
             }
             catch (System.Exception e) when (e is IOException || e is System.UnauthorizedAccessException)
             { error = e.Message; return null; }

@@ -77,6 +77,9 @@ public class PackCreationAndGuardTests
             Assert.Equal("Ann", (string)json["author"]);
             Assert.Equal("0.1.0", (string)json["version"]);
             Assert.StartsWith(packs, made);
+            // The folder above the pack is a repository top: its .gitignore keeps only what Stitchwork reads.
+            string ignore = System.IO.File.ReadAllText(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(made), ".gitignore"));
+            Assert.Contains("!/Stitchwork/", ignore);
 
             Assert.Null(PackCreator.Create("My: Skin", null, out error));
             Assert.Contains("already has a folder", error);
