@@ -52,4 +52,37 @@ public class ColourJobTests
         }
         finally { HeroController.instance = null; Object.Destroy(hero); }
     }
+
+    [Fact]
+    public void TheHeroFileDesaturatesTheHeroAPreviewWinsAndRemovalGivesTheGameBack()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(HeroColourHandler.RootFile));
+        File.WriteAllText(HeroColourHandler.RootFile, "saturation: 0.5\n");
+        var hero = new GameObject("Hero");
+        var hc = hero.AddComponent<HeroController>();
+        var renderer = hero.AddComponent<MeshRenderer>();
+        hero.AddComponent<tk2dSprite>();
+        HeroController.instance = hc;
+        float Desaturation()
+        {
+            var block = new MaterialPropertyBlock();
+            renderer.GetPropertyBlock(block);
+            return block.GetFloat(Shader.PropertyToID("_HeroDesaturation"));
+        }
+        try
+        {
+            HeroColourHandler.Reload();
+            StandInEngine.Tick();                             // Plugin.Update ticks the levers
+            Assert.Equal(-0.5f, Desaturation());
+            HeroColourHandler.SetPreview(HeroLever.Saturation, 0.2f);
+            StandInEngine.Tick();
+            Assert.Equal(-0.2f, Desaturation());
+            HeroColourHandler.ClearPreview();
+            File.Delete(HeroColourHandler.RootFile);
+            HeroColourHandler.Reload();
+            StandInEngine.Tick();
+            Assert.Equal(Shader.GetGlobalFloat(Shader.PropertyToID("_HeroDesaturation")), Desaturation());
+        }
+        finally { HeroController.instance = null; Object.Destroy(hero); StandInEngine.Tick(); }
+    }
 }
