@@ -228,7 +228,7 @@ public class GuiTests
     }
 
     [Fact]
-    public void AModsObjectSkinDrawsOnThatObjectOnlyAndSurvivesTk2dsMaterialReset()
+    public void AModsObjectSkinAndParticleShiftDrawOnThatObjectOnlyAndAreTakenBack()
     {
         var vanilla = new Texture2D(4, 4) { name = "hero_atlas" };
         var mat = new Material(Shader.Find("Sprites/Default")) { name = "hero_mat", mainTexture = vanilla };
@@ -260,6 +260,16 @@ public class GuiTests
         Assert.Same(vanilla, Drawn(mine));
         Assert.Equal(0, StitchworkApi.ObjectSkins.SwapTexture("my.mod", mine, false, "SkinColl/none", "alt", alt));
         Assert.Equal("no-material", StitchworkApi.LastResult("my.mod"));
+
+        // The object's particles take a hue shift too, and give it back.
+        var sparks = mine.AddComponent<ParticleSystem>();
+        var main = sparks.main;
+        main.startColor = Color.red;
+        Assert.True(StitchworkApi.ObjectSkins.ParticleReady);
+        Assert.Equal(1, StitchworkApi.ObjectSkins.ShiftParticleColour("my.mod", mine, false, 120f, 0f, 0f));
+        Assert.NotEqual(Color.red, sparks.main.startColor.color);
+        Assert.Equal(1, StitchworkApi.ObjectSkins.RemoveParticleColour("my.mod", mine));
+        Assert.Equal(Color.red, sparks.main.startColor.color);
         Object.Destroy(mine);
         Object.Destroy(other);
         Object.Destroy(coll.gameObject);
