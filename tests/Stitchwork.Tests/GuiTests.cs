@@ -363,4 +363,52 @@ public class GuiTests
         Directory.Delete(dir, true);
         Assert.Empty(errors);
     }
+
+    [Fact]
+    public void AnAltClickInAGameSceneMovesTheHeroToTheCursorUnlessTheGameIsPaused()
+    {
+        var errors = Errors();
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Tut_01");
+        StandInEngine.Tick(2);
+        var gm = new GameObject("GameManager").AddComponent<GameManager>();
+        GameManager.instance = gm;
+        var eye = new GameObject("Main");
+        eye.tag = "MainCamera";
+        var cam = eye.AddComponent<Camera>();
+        cam.orthographic = true;
+        cam.orthographicSize = 5f;
+        eye.transform.position = new Vector3(0f, 0f, -10f);
+        var hero = new GameObject("Hero").AddComponent<HeroController>();
+        HeroController.instance = hero;
+        hero.transitionState = GlobalEnums.HeroTransitionState.WAITING_TO_TRANSITION;
+        void AltClick(Vector3 at)
+        {
+            Input.mousePosition = cam.WorldToScreenPoint(at);
+            StandInEngine.Press(KeyCode.LeftAlt);
+            Press(KeyCode.Mouse0);
+            StandInEngine.Release(KeyCode.LeftAlt);
+        }
+        Plugin.Config.TeleportToCursor = true;
+        try
+        {
+            AltClick(new Vector3(3f, 2f, 0f));
+            Assert.True(Vector3.Distance(new Vector3(3f, 2f, 0f), hero.transform.position) < 1e-3f);
+            Input.mousePosition = cam.WorldToScreenPoint(new Vector3(-1f, 0f, 0f));
+            Press(KeyCode.Mouse0);                                  // no Alt: no move
+            Assert.True(Vector3.Distance(new Vector3(3f, 2f, 0f), hero.transform.position) < 1e-3f);
+            gm.isPaused = true;
+            AltClick(new Vector3(-1f, 0f, 0f));
+            Assert.True(Vector3.Distance(new Vector3(3f, 2f, 0f), hero.transform.position) < 1e-3f);
+            Assert.True(_fx.Logged("Not moved: the game is paused"));
+            Assert.Empty(errors);
+        }
+        finally
+        {
+            Plugin.Config.TeleportToCursor = false;
+            GameManager.instance = null;
+            HeroController.instance = null;
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title");
+            StandInEngine.Tick(2);
+        }
+    }
 }
