@@ -167,6 +167,8 @@ namespace Stitchwork
             GUI.StatusBadge.Ensure();
             GUI.ApplyLine.Ensure();
             GUI.MenuNotice.Ensure();
+            GUI.JobProgress.Ensure();
+            GUI.TrackingPlate.Ensure();
             GUI.DevProfiler.UpdateDone();
         }
 

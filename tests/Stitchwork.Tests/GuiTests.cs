@@ -276,7 +276,7 @@ public class GuiTests
     }
 
     [Fact]
-    public void CameraControlMovesTheCameraWithTheGamesMovementKeysFasterWithItsFastKeyAndRefusesAClash()
+    public void CameraControlMovesTheCameraWithTheGamesMovementKeysClearsTheViewAndRefusesAClash()
     {
         var errors = Errors();
         var handler = new GameObject("InputHandler").AddComponent<InputHandler>();
@@ -298,6 +298,7 @@ public class GuiTests
         cameras.cameraController = ctrl;
         cameras.cameraTarget = target;
         cameras.mainCamera = rig.AddComponent<Camera>();
+        cameras.hudCanvasSlideOut = new GameObject("HudSlide").AddComponent<PlayMakerFSM>();
         void Toggle()
         {
             StandInEngine.Press(KeyCode.LeftControl);
@@ -321,6 +322,12 @@ public class GuiTests
             Assert.True(plain > 0f);
             Assert.True(Move(Plugin.Config.CameraFastKey, KeyCode.D) > plain * 1.5f);
             Assert.True(Move(KeyCode.A) < 0f);
+
+            // The tracking plate's Clear view takes the HUD out for the use, and gives it back.
+            Click(Find<KitButton>("ClearView").gameObject);
+            Assert.False(cameras.IsHudVisible);
+            Click(Find<KitButton>("ClearView").gameObject);
+            Assert.True(cameras.IsHudVisible);
             Toggle();
             Assert.False(CameraTracker.BlocksKeyboard);
             Assert.Equal(0f, Move(KeyCode.D));
@@ -336,7 +343,7 @@ public class GuiTests
             HeroController.instance = null;
             GameCameras.instance = null;
             InputHandler.UnsafeInstance = null;
-            foreach (var go in new[] { handler.gameObject, hero.gameObject, cameras.gameObject, rig, target.gameObject }) Object.DestroyImmediate(go);
+            foreach (var go in new[] { handler.gameObject, hero.gameObject, cameras.gameObject, rig, target.gameObject, cameras.hudCanvasSlideOut.gameObject }) Object.DestroyImmediate(go);
         }
     }
 
