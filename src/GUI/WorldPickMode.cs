@@ -227,6 +227,7 @@ namespace Stitchwork.GUI
             // record the panels as closed.
             if (Active) return;
             Active = true;
+            CameraTracker.OnPick();
             HidePanels();
             _colourMode = preset == Preset.SceneColour;
             // Particles and meshes always start off. Colour mode turns on only the T2D chip.

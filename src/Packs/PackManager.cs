@@ -89,6 +89,17 @@ namespace Stitchwork.Packs
             ReloadAll("full reload");
             SwitchPending = true;
             SwitchClock.Restart();
+            // Everything the packs bring is read again; the coordinator runs the reloads in order
+            // and, once they drain, reloads the room or says the packs are applied.
+            Handlers.ReloadCoordinator.NoteNewApply();
+            Handlers.ReloadCoordinator.RequestSpriteReload();
+            Watchers.AudioFileWatcher.ReloadAudio = true;
+            Watchers.TextFileWatcher.ReloadText = true;
+            Watchers.FontFileWatcher.ReloadFonts = true;
+            Handlers.VideoHandler.ReloadVideos = true;
+            Handlers.RecolourHandler.ReloadRequested = true;
+            if (GameBridge.IsInGameScene && GameBridge.CanReloadScene) Handlers.ReloadCoordinator.RequestSceneReloadAfterDrain();
+            else Handlers.ReloadCoordinator.RequestAppliedToastAfterDrain();
         }
 
         public static void RestartSwitchClock() => SwitchClock.Restart();

@@ -96,6 +96,10 @@ public class GuiTests
         Click(Find<KitButton>("Apply").gameObject);
         Assert.Equal(!wasOn, PackManager.AllPacks.First(p => p.Name == "Beta").IsEnabled);
         Assert.Contains("Beta", File.ReadAllText(Path.Combine(Plugin.BasePath, "packs.json")));
+        // The packs' content is read again; once the reloads drain, the toast says so.
+        for (int i = 0; i < 100 && PackManager.SwitchPending; i++) StandInEngine.Tick();
+        Assert.False(PackManager.SwitchPending);
+        Assert.Equal("Packs applied", ReloadToast.Current.Title);
 
         if (CanvasPackManager.IsVisible) Press(Plugin.Config.ShowPackManagerKey);
         Assert.False(CanvasPackManager.IsVisible);
