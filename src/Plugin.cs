@@ -150,6 +150,9 @@ namespace Stitchwork
             GUI.HotkeyController.Poll();
             GUI.DevHub.Tick();
             GUI.EdgeTabShell.Tick();
+            // Both compare with the language they saw last, so a change is taken the frame it lands.
+            GUI.UiDiagnostics.GameLanguageChanged();
+            Handlers.FontHandler.OnGameLanguageChanged();
             GUI.UiDiagnostics.Tick();
             Handlers.AnimationController.Update();
             Handlers.ForegroundWindow.Tick();
