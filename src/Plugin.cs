@@ -175,7 +175,15 @@ namespace Stitchwork
             GUI.DevProfiler.UpdateDone();
         }
 
-        private void LateUpdate() => GUI.CameraTracker.LateUpdate();
+        private void LateUpdate()
+        {
+            // The recolours are checked once a frame, after the game's own updates may have moved them.
+            var enforce = System.Diagnostics.Stopwatch.StartNew();
+            Handlers.RecolourHandler.EnforceGlobal();
+            Handlers.RecolourHandler.EnforceAmbient();
+            GUI.DevProfiler.NoteEnforce((float)enforce.Elapsed.TotalMilliseconds);
+            GUI.CameraTracker.LateUpdate();
+        }
 
         /// <summary>
         /// The folder a WorkingRootPath names: empty means the default beside the game, a relative

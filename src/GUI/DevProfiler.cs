@@ -30,6 +30,9 @@ namespace Stitchwork.GUI
         internal static float LastLateUpdateMs { get; private set; }
         internal static float LastUninitMs => (float)FrameSections.Last[FrameSections.Uninit];
         internal static float LastEnforceMs { get; private set; }
+
+        /// <summary>The time the frame's recolour enforcement took (Plugin.LateUpdate).</summary>
+        internal static void NoteEnforce(float ms) => LastEnforceMs = ms;
         internal static int LastFrameCollects { get; private set; }
         internal static string LastFrameCollectReason { get; private set; }
         internal static string LastFrameCollectNote { get; private set; }
