@@ -129,9 +129,14 @@ namespace Stitchwork.Handlers
         /// A sprite's atlas region turned the way it shows on screen: drawn through the dump basis
         /// of its flip mode, so that drawing it back through the composite basis gives the region.
         /// </summary>
-        public static Texture2D RotateToScreen(Texture2D src, tk2dSpriteDefinition.FlipMode flip)
+        public static Texture2D RotateToScreen(Texture2D src, tk2dSpriteDefinition.FlipMode flip) =>
+            Turn(src, SpriteUtil.DumpBasisFor(flip));
+
+        /// <summary>A texture drawn through a basis, as TexUtil.DrawRotated draws it: each pixel at
+        /// (u, v) takes the source's at (uB·(u, v), vB·(u, v)), shifted back into 0..1.</summary>
+        internal static Texture2D Turn(Texture2D src, (Vector2 uB, Vector2 vB) basis)
         {
-            var (uB, vB) = SpriteUtil.DumpBasisFor(flip);
+            var (uB, vB) = basis;
             bool turned = uB.x == 0f;
             int w = turned ? src.height : src.width, h = turned ? src.width : src.height;
             float uOff = uB.x + uB.y < 0f ? 1f : 0f, vOff = vB.x + vB.y < 0f ? 1f : 0f;

@@ -305,21 +305,15 @@ namespace Stitchwork.Handlers
         }
 
         /// <summary>Draws one sprite's art into its slot of the active atlas, under a top-down pixel
-        /// matrix; a flipped definition lies transposed in the atlas.</summary>
+        /// matrix; a flipped definition lies turned in the atlas.</summary>
         public static void DrawReplacement(RenderTexture rt, Vector2[] uvs, tk2dSpriteDefinition.FlipMode flipped, Texture2D art)
         {
             if (uvs == null || uvs.Length == 0 || art == null) return;
             float u0 = uvs.Min(v => v.x), u1 = uvs.Max(v => v.x), v0 = uvs.Min(v => v.y), v1 = uvs.Max(v => v.y);
-            Texture2D src = art;
-            if (flipped != tk2dSpriteDefinition.FlipMode.None)
-            {
-                src = new Texture2D(art.height, art.width, TextureFormat.RGBA32, false);
-                Color32[] from = art.GetPixels32(), to = new Color32[from.Length];
-                for (int y = 0; y < art.height; y++)
-                    for (int x = 0; x < art.width; x++) to[x * art.height + y] = from[y * art.width + x];
-                src.SetPixels32(to);
-                src.Apply();
-            }
+            // A flipped sprite lies turned in the atlas: the upright art goes in through the
+            // composite basis, the inverse of the dump's.
+            Texture2D src = flipped == tk2dSpriteDefinition.FlipMode.None ? art
+                : SpriteDumper.Turn(art, Util.SpriteUtil.CompositeBasisFor(flipped));
             Graphics.DrawTexture(new Rect(Mathf.Round(u0 * rt.width), Mathf.Round((1f - v1) * rt.height),
                 Mathf.Round((u1 - u0) * rt.width), Mathf.Round((v1 - v0) * rt.height)), src);
             if (src != art) Object.Destroy(src);

@@ -63,6 +63,19 @@ public class HandlerJobTests
         Assert.Equal((2, 5), (c.r, c.g));
         Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(SpriteDumper.FindSpriteDump("WingColl", "WingColl_mat", "Wing")));
 
+        // The dump, loaded back as the sprite's replacement, lands in its slot as it was.
+        SpriteLoader.Reload();
+        var atlas = (RenderTexture)coll.materials[0].mainTexture;
+        var saved = RenderTexture.active;
+        RenderTexture.active = atlas;
+        var read = new Texture2D(8, 8);
+        read.ReadPixels(new Rect(0, 0, 8, 8), 0, 0);
+        RenderTexture.active = saved;
+        var got = read.GetPixels32();
+        for (int y = 4; y < 6; y++)
+            for (int x = 2; x < 6; x++)
+                Assert.Equal(((byte)x, (byte)y), (got[y * 8 + x].r, got[y * 8 + x].g));
+
         File.WriteAllBytes(file, new byte[] { 1, 2, 3 });     // the player's own edit stays
         var again = AnimationController.ReadyAllForEdit(clip);
         Assert.Equal((1, 1), (again.Sprites, again.Existed));
