@@ -94,6 +94,7 @@ namespace Stitchwork.Handlers
                 _sprites.Clear();
                 _sheets.Clear();
                 _duplicates.Clear();
+                AppliqueLoader.ClearIndex();
                 Index(Plugin.BasePath, false);
                 foreach (string pack in PackManager.ActivePackPaths) Index(pack, true);
                 FileIndexVersion++;
@@ -101,6 +102,7 @@ namespace Stitchwork.Handlers
                 _drawn.Clear();
                 LoadedSpriteCount = LoadedCollectionCount = 0;
                 foreach (var coll in Object.FindObjectsOfType<tk2dSpriteCollectionData>(true)) Apply(coll);
+                AppliqueLoader.Apply();
                 Plugin.Logger.LogInfo($"[Sprites] {_sprites.Count} sprite file(s), {_sheets.Count} sheet(s); " +
                                       $"{LoadedSpriteCount} sprite(s) drawn in {LoadedCollectionCount} collection(s).");
             }
@@ -137,6 +139,12 @@ namespace Stitchwork.Handlers
                 foreach (string file in Sorted(sprites, SearchOption.AllDirectories))
                 {
                     string[] segs = Path.GetRelativePath(sprites, file).Split(Path.DirectorySeparatorChar);
+                    // Per-clip files (<collection>/Clips/<clip>/<sprite>.png) go to the applique loader.
+                    if (segs.Length > 2 && string.Equals(segs[1], "Clips", StringComparison.OrdinalIgnoreCase))
+                    {
+                        AppliqueLoader.IndexFile(string.Join("/", segs), file, fromPack ? Path.GetFileName(root) : null);
+                        continue;
+                    }
                     if (segs.Length != 3) continue;
                     string name = IOUtil.ParseAnchorTag(Path.GetFileNameWithoutExtension(file)).Name;
                     string key = segs[0] + "\n" + segs[1] + "\n" + name;

@@ -122,4 +122,46 @@ public class SpriteTests
             Object.Destroy(coll.gameObject);
         }
     }
+
+    [Fact]
+    public void AClipFileGivesOnlyThatClipItsOwnArtAndRemovalPutsTheFrameBack()
+    {
+        var coll = Collection("SpriteTestMoth");
+        var idle = coll.spriteDefinitions[0];
+        idle.material = coll.materials[0];
+        idle.positions = new[] { new Vector3(-0.5f, 0, 0), new Vector3(0.5f, 0, 0), new Vector3(-0.5f, 1, 0), new Vector3(0.5f, 1, 0) };
+        var anim = new GameObject("MothAnim").AddComponent<tk2dSpriteAnimation>();
+        tk2dSpriteAnimationClip Clip(string name) => new tk2dSpriteAnimationClip
+            { name = name, frames = new[] { new tk2dSpriteAnimationFrame { spriteCollection = coll, spriteId = 0 } } };
+        anim.clips = new[] { Clip("Walk"), Clip("Turn") };
+        string dir = Path.Combine(SpriteLoader.LoadPath, "SpriteTestMoth");
+        try
+        {
+            WritePng(Path.Combine(dir, "Clips", "Walk", "Idle.png"), 8, 4, new Color32(0, 0, 255, 255));
+            SpriteLoader.Reload();
+
+            var walk = anim.clips[0].frames[0];
+            Assert.True(AppliqueLoader.IsShadowCollection(walk.spriteCollection));
+            Assert.Same(coll, anim.clips[1].frames[0].spriteCollection);            // the other clip keeps the shared sprite
+            Assert.Same(coll.materials[0].mainTexture, idle.material.mainTexture); // and the atlas is untouched
+            var def = walk.spriteCollection.spriteDefinitions[walk.spriteId];
+            Assert.Equal((8, 4), (def.material.mainTexture.width, def.material.mainTexture.height));
+            Assert.Equal((-1f, 1f, 1f), (def.positions[0].x, def.positions[1].x, def.positions[2].y)); // twice as wide, grown from the bottom centre
+            Assert.True(AppliqueLoader.TryGetReplacedFrame(anim.clips[0], 0, out var vanilla, out int id));
+            Assert.Equal((coll, 0), (vanilla, id));
+            Assert.True(AppliqueLoader.HasClipOverride(coll, idle, "Walk"));
+            Assert.False(AppliqueLoader.HasClipOverride(coll, idle, "Turn"));
+
+            Directory.Delete(dir, true);
+            SpriteLoader.Reload();
+            Assert.Equal((coll, 0), (anim.clips[0].frames[0].spriteCollection, anim.clips[0].frames[0].spriteId));
+        }
+        finally
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            SpriteLoader.Reload();
+            Object.Destroy(anim.gameObject);
+            Object.Destroy(coll.gameObject);
+        }
+    }
 }
