@@ -1,15 +1,17 @@
 /*
- * Replaces the game's text. The working folder's Text/<Sheet>/<LANG>.yml files (where text packs
- * are merged, see TextMerger) hold lines of the form KEY: "value"  # comment; for the game's
- * current language, a postfix on the game's Language.Get answers with the file's value instead of
- * the game's. Sheets are read once and cached per language and sheet; InvalidateCache drops one,
- * and ReloadIfChanged drops those whose file changed on disk. Every answered text is reported to
+ * Replaces the game's text. The Text/<Sheet>/<LANG>.yml files of the working folder and of each
+ * enabled pack hold lines of the form KEY: "value"  # comment; for the game's current language, a
+ * postfix on the game's Language.Get answers with the file's value instead of the game's. The
+ * working folder wins over packs and an earlier pack over a later one (TextMerger moves lines
+ * between a pack and the working folder). Sheets are read once and cached per language and sheet;
+ * InvalidateCache drops one, and ReloadIfChanged drops those whose files changed on disk. Every answered text is reported to
  * OnTextAccessed.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using HarmonyLib;
+using Stitchwork.Packs;
 using Stitchwork.Util;
 using TeamCherry.Localization;
 
@@ -18,9 +20,9 @@ namespace Stitchwork.Handlers
     [HarmonyPatch]
     internal static class DialogueHandler
     {
-        /// <summary>Sheet overrides by "LANG|Sheet", with the file's write time when read.</summary>
-        private static readonly Dictionary<string, (DateTime Stamp, Dictionary<string, string> Lines)> _cache =
-            new Dictionary<string, (DateTime, Dictionary<string, string>)>(StringComparer.Ordinal);
+        /// <summary>Sheet overrides by "LANG|Sheet", with the stamp of the files when read.</summary>
+        private static readonly Dictionary<string, (long Stamp, Dictionary<string, string> Lines)> _cache =
+            new Dictionary<string, (long, Dictionary<string, string>)>(StringComparer.Ordinal);
 
         /// <summary>Called with the sheet, the key and the text shown for every text the game asks for.</summary>
         public static event Action<string, string, string> OnTextAccessed;
@@ -137,8 +139,7 @@ namespace Stitchwork.Handlers
             foreach (var kv in _cache)
             {
                 string[] parts = kv.Key.Split('|');
-                string file = Path.Combine(TextLoadPath, parts[1], parts[0] + ".yml");
-                if (Stamp(file) != kv.Value.Stamp) stale.Add(kv.Key);
+                if (Stamp(Files(parts[0], parts[1])) != kv.Value.Stamp) stale.Add(kv.Key);
             }
             foreach (string k in stale) _cache.Remove(k);
             return stale.Count > 0;
@@ -178,16 +179,33 @@ namespace Stitchwork.Handlers
                 }
         }
 
-        private static DateTime Stamp(string file) => File.Exists(file) ? File.GetLastWriteTimeUtc(file) : DateTime.MinValue;
+        // The sheet's file in the working folder, then in each enabled pack, in the order they win.
+        private static List<string> Files(string lang, string sheet)
+        {
+            var files = new List<string> { Path.Combine(TextLoadPath, sheet, lang + ".yml") };
+            foreach (string pack in PackManager.ActivePackPaths) files.Add(Path.Combine(pack, "Text", sheet, lang + ".yml"));
+            return files;
+        }
+
+        // Changes when any of the files is written, made, removed, or the packs change.
+        private static long Stamp(List<string> files)
+        {
+            long stamp = 17;
+            foreach (string file in files)
+                stamp = stamp * 31 + file.GetHashCode() + (File.Exists(file) ? File.GetLastWriteTimeUtc(file).Ticks : 0);
+            return stamp;
+        }
 
         private static Dictionary<string, string> Overrides(string lang, string sheet)
         {
             string cacheKey = lang + "|" + sheet;
             if (_cache.TryGetValue(cacheKey, out var hit)) return hit.Lines;
-            string file = Path.Combine(TextLoadPath, sheet, lang + ".yml");
-            var read = (Stamp(file), ParseSheetFile(file));
-            _cache[cacheKey] = read;
-            return read.Item2;
+            var files = Files(lang, sheet);
+            var lines = new Dictionary<string, string>(StringComparer.Ordinal);
+            foreach (string file in files)
+                foreach (var kv in ParseSheetFile(file)) lines.TryAdd(kv.Key, kv.Value);
+            _cache[cacheKey] = (Stamp(files), lines);
+            return lines;
         }
 
         [HarmonyPatch(typeof(Language), nameof(Language.Get), new[] { typeof(string), typeof(string) })]

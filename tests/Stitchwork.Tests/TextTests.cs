@@ -1,5 +1,7 @@
 using System.IO;
+using Stitchwork.GUI;
 using Stitchwork.Handlers;
+using Stitchwork.Packs;
 using TeamCherry.Localization;
 using Xunit;
 
@@ -8,6 +10,9 @@ namespace Stitchwork.Tests;
 [Collection("Plugin")]
 public class TextTests
 {
+    private readonly PluginFixture _fx;
+    public TextTests(PluginFixture fx) { _fx = fx; }
+
     [Fact]
     public void AWorkingTextFileReplacesAGameStringUntilItChanges()
     {
@@ -71,5 +76,51 @@ public class TextTests
         Assert.Equal((object)"Bone", DialogueFlagTracker.Changes["lastBench"].Current);
         pd.SetBool("sameAgain", false);           // a write that changes nothing is not recorded
         Assert.False(DialogueFlagTracker.Changes.ContainsKey("sameAgain"));
+    }
+
+    [Fact]
+    public void APacksTextReplacesAGameStringUnderTheWorkingFolderAndAPullMergesItIn()
+    {
+        string packs = Path.Combine(_fx.GameRoot, "TextPacks");
+        Directory.CreateDirectory(packs);
+        Plugin.Config.GlobalPacksPath = packs;
+        string working = Path.Combine(DialogueHandler.TextLoadPath, "Bench", "EN.yml");
+        Language.Set("Bench", "BENCH_REST", "Rest");
+        Language.Set("Bench", "BENCH_LEAVE", "Leave");
+        try
+        {
+            PackCreator.Create("Lines", null, out _);
+            PackManager.ReloadAll("test");
+            var pack = Assert.Single(PackManager.AllPacks);
+            Directory.CreateDirectory(Path.Combine(pack.Path, "Text", "Bench"));
+            File.WriteAllText(Path.Combine(pack.Path, "Text", "Bench", "EN.yml"), "BENCH_REST: \"Sit a while\"\nBENCH_LEAVE: \"Stand up\"\n");
+            Directory.CreateDirectory(Path.GetDirectoryName(working));
+            File.WriteAllText(working, "BENCH_LEAVE: \"Go\"\n");
+            DialogueHandler.InvalidateCache("Bench", "EN");
+
+            Assert.Equal("Sit a while", Language.Get("BENCH_REST", "Bench"));
+            Assert.Equal("Go", Language.Get("BENCH_LEAVE", "Bench"));     // the working folder wins
+
+            TextMergePanel.StartScan(pack);
+            Assert.Equal(1, TextMergePanel.Plan.AddedCount);
+            var clash = Assert.Single(TextMergePanel.Plan.Conflicts);
+            Assert.Equal(("BENCH_LEAVE", "Go", "Stand up"), (clash.Key, clash.RootValue, clash.PackValue));
+            clash.Choice = 1;
+            TextMergePanel.Pull();
+            Assert.False(TextMergePanel.ReviewActive);
+            Assert.Equal(new[] { "BENCH_LEAVE: \"Stand up\"", "BENCH_REST: \"Sit a while\"" }, File.ReadAllLines(working));
+            Assert.True(Directory.Exists(TextMergePanel.LastResult.Backup));
+
+            pack.IsEnabled = false;
+            DialogueHandler.InvalidateCache("Bench", "EN");
+            Assert.Equal("Stand up", Language.Get("BENCH_LEAVE", "Bench"));   // now the working folder's own line
+        }
+        finally
+        {
+            Plugin.Config.GlobalPacksPath = "";
+            PackManager.ReloadAll("test");
+            File.Delete(working);
+            DialogueHandler.InvalidateCache("Bench", "EN");
+        }
     }
 }
