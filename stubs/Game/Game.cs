@@ -17,7 +17,28 @@ public class GameManager : MonoBehaviour
     public bool IsInSceneTransition { get; set; }
     /// <summary>Stand-in: loads the scene at once, as the game's transition does at its end.</summary>
     public void ReturnToMainMenuNoSave() { sceneName = "Menu_Title"; UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title"); }
-    public void BeginSceneTransition(SceneLoadInfo info) { sceneName = info.SceneName; UnityEngine.SceneManagement.SceneManager.LoadScene(info.SceneName); }
+    /// <summary>Stand-in: tells of the transition, loads the scene, raises its activation, and ends the
+    /// transition once the game's memory clear (a coroutine) has run in the new scene.</summary>
+    public void BeginSceneTransition(SceneLoadInfo info)
+    {
+        sceneName = info.SceneName;
+        var load = LastSceneLoad = new SceneLoad { TargetSceneName = info.SceneName };
+        IsInSceneTransition = true;
+        SceneTransitionBegan?.Invoke(load);
+        UnityEngine.SceneManagement.SceneManager.LoadScene(info.SceneName);
+        load.CompleteActivation();
+        var runner = new GameObject("SceneLoad").AddComponent<SceneLoadRunner>();
+        runner.StartCoroutine(runner.Clear(this, load));
+    }
+    private sealed class SceneLoadRunner : MonoBehaviour
+    {
+        public System.Collections.IEnumerator Clear(GameManager game, SceneLoad load)
+        {
+            yield return SceneLoad.TryClearMemory(false, load.IsUnloadAssetsRequired);
+            game.IsInSceneTransition = false;
+            Destroy(gameObject);
+        }
+    }
     public string sceneName { get; set; } = "";
     protected void Awake() { if (instance == null) instance = this; }
     /// <summary>Stand-in only: how many writes reached the save, so a run can see one was made or blocked.</summary>

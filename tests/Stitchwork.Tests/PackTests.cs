@@ -54,6 +54,42 @@ public class PackTests
         Assert.Contains(_fx.Log.GetRange(before, _fx.Log.Count - before), l => l.Contains("[SceneLoadGuard] removed 1"));
         Object.DestroyImmediate(live.gameObject);
     }
+
+    [Fact]
+    public void ARoomEnteredWhileReloadsArePendingWaitsForThemWithTheHeroStill()
+    {
+        var gm = new GameObject("GameManager").AddComponent<GameManager>();
+        var hero = new GameObject("Hero").AddComponent<HeroController>();
+        var body = hero.gameObject.AddComponent<Rigidbody2D>();
+        Object.DontDestroyOnLoad(gm);
+        Object.DontDestroyOnLoad(hero);
+        GameManager.instance = gm;
+        HeroController.instance = hero;
+        Plugin.Config.RoomWaitsForReloads = true;
+        try
+        {
+            Stitchwork.Watchers.TextFileWatcher.ReloadText = true;   // a reload not yet run
+            gm.BeginSceneTransition(new GameManager.SceneLoadInfo { SceneName = "Tut_01" });
+            Assert.True(gm.IsInSceneTransition);
+            Assert.False(body.simulated);
+            StandInEngine.Tick(4);
+            Assert.False(gm.IsInSceneTransition);                  // the reload ran, the room shows
+            Assert.True(body.simulated);
+
+            gm.BeginSceneTransition(new GameManager.SceneLoadInfo { SceneName = "Tut_02" });
+            Assert.False(gm.IsInSceneTransition);                  // nothing pending: no hold
+        }
+        finally
+        {
+            Plugin.Config.RoomWaitsForReloads = false;
+            GameManager.instance = null;
+            HeroController.instance = null;
+            Object.Destroy(gm.gameObject);
+            Object.Destroy(hero.gameObject);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title");
+            StandInEngine.Tick(2);
+        }
+    }
 }
 
 [Collection("Plugin")]
