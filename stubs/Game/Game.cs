@@ -365,7 +365,7 @@ namespace UnityStandardAssets.ImageEffects
     public class ColorCorrectionCurvesAnimator : MonoBehaviour
     {
         public ColorCorrectionCurves curves;
-        public bool getDurationFromCinematic;
+        public global::CinematicPlayer getDurationFromCinematic;
         protected void DoPlay() { }
     }
 }

@@ -187,4 +187,87 @@ public class HandlerJobTests
         Assert.DoesNotContain(PackDoctor.Scan(pack), f => f.Rule == PackDoctor.LightEdgesRule);
         Assert.Single(Directory.GetFiles(Path.Combine(Plugin.BasePath, "Backups", "clean-edges"), "Halo.png", SearchOption.AllDirectories));
     }
+
+    [Fact]
+    public void AReplacedCinematicSkipsItsGradeAnimationAndARideVideoServesItsThirtyFpsTwin()
+    {
+        string file = Path.Combine(VideoHandler.VideoLoadPath, "StagRide30.mp4");
+        Directory.CreateDirectory(VideoHandler.VideoLoadPath);
+        File.WriteAllBytes(file, new byte[] { 0 });
+        VideoHandler.ReloadVideos = true;
+        StandInEngine.Tick(2);
+        CinematicVideoReference Video(string name)
+        {
+            var v = ScriptableObject.CreateInstance<CinematicVideoReference>();
+            v.VideoFileName = name;
+            return v;
+        }
+        var ride = Video("StagRide");
+        var stag = new GameObject("Stag").AddComponent<StagTravel>();
+        stag.normalVideo = ride;
+        stag.normalVideo30FPS = Video("StagRide30");
+        var curves = new GameObject("Grade").AddComponent<UnityStandardAssets.ImageEffects.ColorCorrectionCurves>();
+        var animator = curves.gameObject.AddComponent<UnityStandardAssets.ImageEffects.ColorCorrectionCurvesAnimator>();
+        animator.curves = curves;
+        animator.getDurationFromCinematic = curves.gameObject.AddComponent<CinematicPlayer>();
+        animator.getDurationFromCinematic.videoClip = ride;
+        void Play()
+        {
+            curves.saturation = 0.3f;
+            typeof(UnityStandardAssets.ImageEffects.ColorCorrectionCurvesAnimator)
+                .GetMethod("DoPlay", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(animator, null);
+        }
+        try
+        {
+            Play();
+            Assert.Equal(0.3f, curves.saturation);                  // no file for this name yet: the game's grade plays
+            stag.GetVideoReference();                                // the game picks the ride's video
+            Assert.Equal(file, VideoHandler.FindFor(ride));          // the 30 fps cut's file serves it
+            Play();
+            Assert.Equal(1f, curves.saturation);                     // neutral curves instead of the animation
+            Assert.Equal(0.25f, curves.redChannel.Evaluate(0.25f));
+            Plugin.Config.VideoSkipColorGrading = false;
+            Play();
+            Assert.Equal(0.3f, curves.saturation);
+        }
+        finally
+        {
+            Plugin.Config.VideoSkipColorGrading = true;
+            File.Delete(file);
+            VideoHandler.Reload();
+            Object.Destroy(stag.gameObject);
+            Object.Destroy(curves.gameObject);
+        }
+    }
+
+    [Fact]
+    public void GradeOffKeepsTheScenesCurvesOffAndOnlyOutsideACinematicGivesThemBack()
+    {
+        var cameras = new GameObject("GameCameras").AddComponent<GameCameras>();
+        cameras.sceneColorManager = new GameObject("SceneColorManager").AddComponent<SceneColorManager>();
+        var curves = cameras.sceneColorManager.gameObject.AddComponent<UnityStandardAssets.ImageEffects.ColorCorrectionCurves>();
+        GameCameras.instance = cameras;
+        try
+        {
+            for (int i = 0; i < 100 && !SceneGrade.Available; i++) StandInEngine.Tick();   // looked up at most once a second
+            SceneGrade.SetGradeOff(true);
+            Assert.False(curves.enabled);
+            curves.enabled = true;                                   // the game turns them back on after a cutscene
+            StandInEngine.Tick();
+            Assert.False(curves.enabled);
+            cameras.IsInCinematic = true;
+            SceneGrade.SetGradeOff(false);
+            Assert.False(curves.enabled);                            // the cutscene's end gives them back
+            cameras.IsInCinematic = false;
+            SceneGrade.SetGradeOff(false);
+            Assert.True(curves.enabled);
+        }
+        finally
+        {
+            SceneGrade.SetGradeOff(false);
+            GameCameras.instance = null;
+            Object.Destroy(cameras.gameObject);
+            Object.Destroy(curves.gameObject);
+        }
+    }
 }
