@@ -422,4 +422,57 @@ public class GuiTests
             StandInEngine.Tick(2);
         }
     }
+
+    [Fact]
+    public void TheRosaryTollTakesItsPriceOnlyForACompletedHoldAndTurnsAwayAShortPurse()
+    {
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Tut_01");
+        StandInEngine.Tick(2);
+        GameManager.instance = new GameObject("GameManager").AddComponent<GameManager>();
+        var bank = new GameObject("CurrencyManager").AddComponent<CurrencyManager>();
+        CurrencyManager.UnsafeInstance = bank;
+        PlayerData.instance.SetInt("geo", 30);
+        var host = new GameObject("Host", typeof(RectTransform));
+        host.transform.SetParent(FabricUI.RootCanvas.transform, false);
+        int opened = 0;
+        var edit = KitButton.Create(host.transform, "Edit", "", null);
+        RosaryToll.Attach(edit, () => { opened++; return true; });
+        void Down() => ExecuteEvents.Execute(edit.gameObject,
+            new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerDownHandler);
+        Plugin.Config.RosaryToll = RosaryTollMode.Always;
+        int fails = CurrencyCounter.Fails;
+        try
+        {
+            Click(edit.gameObject);
+            Assert.Equal(0, opened);                                 // a plain click is not a payment
+            StandInEngine.Press(KeyCode.Mouse0);
+            Down();
+            StandInEngine.Tick(30);
+            StandInEngine.Release(KeyCode.Mouse0);                   // let go early: nothing taken
+            StandInEngine.Tick(2);
+            Assert.Equal((0, 30), (opened, PlayerData.instance.GetInt("geo")));
+
+            StandInEngine.Press(KeyCode.Mouse0);
+            Down();
+            StandInEngine.Tick((int)(RosaryToll.HoldSeconds * 60) + 10);
+            Assert.Equal((1, 30 - RosaryToll.Price), (opened, PlayerData.instance.GetInt("geo")));
+
+            Down();                                                  // 5 left: turned away at once
+            StandInEngine.Tick(2);
+            StandInEngine.Release(KeyCode.Mouse0);
+            Assert.Equal(1, opened);
+            Assert.Equal(fails + 1, CurrencyCounter.Fails);
+            Assert.True(_fx.Logged("Denied: the save has 5 rosaries"));
+        }
+        finally
+        {
+            StandInEngine.Release(KeyCode.Mouse0);
+            Plugin.Config.RosaryToll = RosaryTollMode.April1;
+            CurrencyManager.UnsafeInstance = null;
+            GameManager.instance = null;
+            Object.Destroy(host);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title");
+            StandInEngine.Tick(2);
+        }
+    }
 }
