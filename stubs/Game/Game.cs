@@ -405,7 +405,7 @@ public static class HudCanvas { public static bool IsVisible { get; set; } = tru
 public class BindOrbHudFrame : MonoBehaviour
 {
     private object currentFrameCrest;
-    private GameObject reaperModeEffect;
+    private Component reaperModeEffect;
 }
 public class SilkChunk : MonoBehaviour { }
 public class SilkSpool : MonoBehaviour

@@ -475,4 +475,47 @@ public class GuiTests
             StandInEngine.Tick(2);
         }
     }
+
+    [Fact]
+    public void RedrawHudWakesTheHudInARoomWithTheHeroAndIsClosedOnTheMenu()
+    {
+        var host = new GameObject("Host", typeof(RectTransform));
+        host.transform.SetParent(FabricUI.RootCanvas.transform, false);
+        var button = HudRedraw.Button(host.transform);
+        StandInEngine.Tick(20);
+        Assert.False(button.Interactable);                       // the title screen has no HUD
+
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Tut_01");
+        StandInEngine.Tick(2);
+        host = new GameObject("Host", typeof(RectTransform));
+        host.transform.SetParent(FabricUI.RootCanvas.transform, false);
+        button = HudRedraw.Button(host.transform);
+        GameManager.instance = new GameObject("GameManager").AddComponent<GameManager>();
+        HeroController.instance = new GameObject("Hero").AddComponent<HeroController>();
+        var frame = new GameObject("Frame").AddComponent<BindOrbHudFrame>();
+        var reaper = new GameObject("Reaper").AddComponent<SpriteRenderer>();
+        var fields = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        typeof(BindOrbHudFrame).GetField("currentFrameCrest", fields).SetValue(frame, "Reaper");
+        typeof(BindOrbHudFrame).GetField("reaperModeEffect", fields).SetValue(frame, reaper);
+        var fsm = new GameObject("Health").AddComponent<PlayMakerFSM>();
+        fsm.FsmGlobalTransitions = new[] { new HutongGames.PlayMaker.FsmTransition { EventName = "HUD APPEAR RESET" } };
+        fsm.enabled = false;
+        try
+        {
+            StandInEngine.Tick(20);
+            Assert.True(button.Interactable);
+            Click(button.gameObject);
+            Assert.Null(typeof(BindOrbHudFrame).GetField("currentFrameCrest", fields).GetValue(frame));
+            Assert.False(reaper.gameObject.activeSelf);
+            Assert.True(fsm.enabled);
+            Assert.True(_fx.Logged("1 sleeping FSM(s) woken"));
+        }
+        finally
+        {
+            GameManager.instance = null;
+            HeroController.instance = null;
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title");
+            StandInEngine.Tick(2);
+        }
+    }
 }
