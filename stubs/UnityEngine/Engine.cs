@@ -50,6 +50,7 @@ namespace UnityEngine
             foreach (var b in behaviours.Where(b => !b._destroyed && b.isActiveAndEnabled))
                 foreach (var c in b._routines.ToList()) { c.Step(); if (c.Done) b._routines.Remove(c); }
             foreach (var b in behaviours.Where(b => !b._destroyed && b.isActiveAndEnabled)) Call(b, "LateUpdate");
+            Camera.RenderAll();
             foreach (var s in Roots().SelectMany(r => r.Descendants()).SelectMany(g => g.components.OfType<AudioSource>()).ToList()) s.MixFrame(Time.unscaledDeltaTime);
             foreach (var b in behaviours.Where(b => !b._destroyed && b.isActiveAndEnabled)) Call(b, "OnGUI");
             List<Object> doomed;

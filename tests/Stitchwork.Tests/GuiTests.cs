@@ -327,6 +327,22 @@ public class GuiTests
             Assert.True(Move(Plugin.Config.CameraFastKey, KeyCode.D) > plain * 1.5f);
             Assert.True(Move(KeyCode.A) < 0f);
 
+            // The depth key flattens the perspective of each render, and the game's projection comes back after it.
+            cameras.tk2dCam = rig.AddComponent<tk2dCamera>();
+            rig.transform.position = new Vector3(rig.transform.position.x, 0f, -10f);
+            var seen = Matrix4x4.identity;
+            void Look(Camera c) { if (c == cameras.mainCamera) seen = c.projectionMatrix; }
+            Camera.onPreCull += Look;
+            StandInEngine.Press(Plugin.Config.CameraDepthLessKey);
+            StandInEngine.Tick(30);
+            StandInEngine.Release(Plugin.Config.CameraDepthLessKey);
+            StandInEngine.Tick();
+            Camera.onPreCull -= Look;
+            Assert.True(CameraDepth.Value < 0.7f);
+            Assert.NotEqual(Matrix4x4.identity, seen);
+            Assert.Equal(Matrix4x4.identity, cameras.mainCamera.projectionMatrix);
+            Assert.True(_fx.Logged("from the keys"));
+
             // The tracking plate's Clear view takes the HUD out for the use, and gives it back.
             Click(Find<KitButton>("ClearView").gameObject);
             Assert.False(cameras.IsHudVisible);
@@ -344,6 +360,7 @@ public class GuiTests
         }
         finally
         {
+            CameraDepth.Edit(1f);
             HeroController.instance = null;
             GameCameras.instance = null;
             InputHandler.UnsafeInstance = null;
