@@ -369,6 +369,62 @@ public class GuiTests
     }
 
     [Fact]
+    public void ASmallWindowIsToldOnceItHoldsStillAndOnlyOncePerSize()
+    {
+        Screen.width = 1280;
+        Screen.height = 600;
+        try
+        {
+            StandInEngine.Tick(60);
+            Assert.False(_fx.Logged("Unusual screen size: 1280x600"));      // still being dragged, maybe
+            StandInEngine.Tick(90);
+            Assert.True(_fx.Logged("Unusual screen size: 1280x600"));
+            Assert.Equal("SCREEN", ReloadToast.Current.Tag);
+            int version = ReloadToast.Version;
+            Screen.height = 640;
+            StandInEngine.Tick(5);
+            Screen.height = 600;
+            StandInEngine.Tick(150);
+            Assert.Equal(version, ReloadToast.Version);
+        }
+        finally
+        {
+            Screen.width = 1920;
+            Screen.height = 1080;
+            StandInEngine.Tick(150);
+        }
+    }
+
+    [Fact]
+    public void AnotherEventSystemCurrentWithNavigationOnIsWarnedOfOncePerSpell()
+    {
+        var gameSystem = new GameObject("GameEventSystem").AddComponent<EventSystem>();
+        gameSystem.gameObject.AddComponent<HollowKnightInputModule>();
+        var modSystem = new GameObject("ModEventSystem").AddComponent<EventSystem>();
+        modSystem.sendNavigationEvents = true;
+        var was = EventSystem.current;
+        int Warnings() { lock (_fx.Log) return _fx.Log.Count(l => l.Contains("ModEventSystem") && l.Contains("is current with navigation on")); }
+        try
+        {
+            EventSystem.current = modSystem;
+            StandInEngine.Tick(3);
+            Assert.Equal(1, Warnings());
+            EventSystem.current = gameSystem;
+            StandInEngine.Tick(3);
+            Assert.Equal(1, Warnings());
+            EventSystem.current = modSystem;
+            StandInEngine.Tick(3);
+            Assert.Equal(2, Warnings());
+        }
+        finally
+        {
+            EventSystem.current = was;
+            Object.DestroyImmediate(gameSystem.gameObject);
+            Object.DestroyImmediate(modSystem.gameObject);
+        }
+    }
+
+    [Fact]
     public void TheBadgeCountsTheEnabledPacksAndAChangedFontFileShowsTheReloadToast()
     {
         var errors = Errors();
