@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (host program, not rebuilt): rendering commands, native arrays,
 // web requests, text glyphs, events, audio, particles and the IMGUI event. Only the members that
-// src/ calls; nothing is drawn or played.
+// src/ calls; nothing is drawn or played, but font glyphs are rasterised by stb_truetype (StbTrueTypeSharp).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -249,21 +249,87 @@ namespace UnityEngine.TextCore.LowLevel
     public enum GlyphLoadFlags { LOAD_DEFAULT = 0, LOAD_NO_SCALE = 1, LOAD_RENDER = 4, LOAD_NO_HINTING = 2 }
     public enum FontEngineError { Success = 0, Invalid_File_Path = 1, Invalid_File = 3 }
     public enum GlyphPackingMode { BestShortSideFit = 0, BestLongSideFit = 1, BestAreaFit = 2, BottomLeftRule = 3, ContactPointRule = 4 }
-    /// <summary>The engine's native font rasteriser is not rebuilt: a face loads from any non-empty bytes
-    /// at the asked size, but no glyph is found in it, and the internal glyph baker is absent.</summary>
+    /// <summary>The engine's native font rasteriser is not rebuilt: stb_truetype (the StbTrueTypeSharp
+    /// package) reads the face and draws its glyphs. A face loads at a point size taken as pixels per em;
+    /// the internal glyph baker draws one glyph (coverage, or a distance field in the SDF modes) into
+    /// the first free rectangle that holds it with its padding, upright, and moves that space to the used list.</summary>
     public static class FontEngine
     {
         private static FaceInfo _face;
+        private static StbTrueTypeSharp.StbTrueType.stbtt_fontinfo _font;
+        private static float _scale;
         public static FontEngineError InitializeFontEngine() => FontEngineError.Success;
-        public static FontEngineError LoadFontFace(byte[] sourceFontFile, int pointSize)
+        public static unsafe FontEngineError LoadFontFace(byte[] sourceFontFile, int pointSize)
         {
             if (sourceFontFile == null || sourceFontFile.Length == 0) return FontEngineError.Invalid_File;
-            _face = new FaceInfo { pointSize = pointSize, scale = 1f, lineHeight = pointSize * 1.2f, ascentLine = pointSize * 0.8f, descentLine = -pointSize * 0.2f, capLine = pointSize * 0.7f, tabWidth = pointSize * 0.25f };
+            StbTrueTypeSharp.StbTrueType.stbtt_fontinfo font;
+            try { font = StbTrueTypeSharp.StbTrueType.CreateFont(sourceFontFile, 0); }
+            catch (Exception) { font = null; }   // bytes too short for the tables they name
+            if (font == null) return FontEngineError.Invalid_File;
+            _font = font;
+            _scale = StbTrueTypeSharp.StbTrueType.stbtt_ScaleForMappingEmToPixels(font, pointSize);
+            int ascent, descent, gap, advance, bearing;
+            StbTrueTypeSharp.StbTrueType.stbtt_GetFontVMetrics(font, &ascent, &descent, &gap);
+            StbTrueTypeSharp.StbTrueType.stbtt_GetGlyphHMetrics(font, StbTrueTypeSharp.StbTrueType.stbtt_FindGlyphIndex(font, ' '), &advance, &bearing);
+            _face = new FaceInfo
+            {
+                pointSize = pointSize, scale = 1f, ascentLine = ascent * _scale, descentLine = descent * _scale,
+                lineHeight = (ascent - descent + gap) * _scale, capLine = ascent * _scale, tabWidth = advance * _scale,
+                underlineOffset = descent * _scale / 2f, underlineThickness = Math.Max(1f, pointSize / 16f),
+            };
             return FontEngineError.Success;
         }
         public static FaceInfo GetFaceInfo() => _face;
-        public static bool TryGetGlyphIndex(uint unicode, out uint glyphIndex) { glyphIndex = 0; return false; }
-        public static void UnloadAllFontFaces() => _face = default;
+        public static bool TryGetGlyphIndex(uint unicode, out uint glyphIndex)
+        {
+            glyphIndex = _font == null ? 0u : (uint)StbTrueTypeSharp.StbTrueType.stbtt_FindGlyphIndex(_font, (int)unicode);
+            return glyphIndex != 0;
+        }
+        public static void UnloadAllFontFaces() { _face = default; _font = null; }
+
+        internal static unsafe bool TryAddGlyphToTexture(uint glyphIndex, int padding, GlyphPackingMode packingMode,
+            List<GlyphRect> freeGlyphRects, List<GlyphRect> usedGlyphRects, GlyphRenderMode renderMode, Texture2D texture, out Glyph glyph)
+        {
+            glyph = null;
+            if (_font == null || texture == null) return false;
+            int g = (int)glyphIndex, x0, y0, x1, y1, advance, bearing, w = 0, h = 0, xoff, yoff;
+            StbTrueTypeSharp.StbTrueType.stbtt_GetGlyphBitmapBox(_font, g, _scale, _scale, &x0, &y0, &x1, &y1);
+            StbTrueTypeSharp.StbTrueType.stbtt_GetGlyphHMetrics(_font, g, &advance, &bearing);
+            int gw = x1 - x0, gh = y1 - y0, cw = gw + padding * 2, ch = gh + padding * 2;
+            int slot = freeGlyphRects.FindIndex(r => r.width >= cw && r.height >= ch);
+            if (slot < 0) return false;
+            var free = freeGlyphRects[slot];
+            freeGlyphRects.RemoveAt(slot);
+            if (free.width > cw) freeGlyphRects.Add(new GlyphRect(free.x + cw, free.y, free.width - cw, ch));
+            if (free.height > ch) freeGlyphRects.Add(new GlyphRect(free.x, free.y + ch, free.width, free.height - ch));
+            usedGlyphRects.Add(new GlyphRect(free.x, free.y, cw, ch));
+
+            bool sdf = renderMode == GlyphRenderMode.SDF || renderMode == GlyphRenderMode.SDFAA;
+            // The distance field spans the padding on each side; coverage is drawn inside it.
+            byte* bits = gw <= 0 || gh <= 0 ? null : sdf
+                ? StbTrueTypeSharp.StbTrueType.stbtt_GetGlyphSDF(_font, _scale, g, padding, 128, 128f / Math.Max(1, padding), &w, &h, &xoff, &yoff)
+                : StbTrueTypeSharp.StbTrueType.stbtt_GetGlyphBitmap(_font, _scale, _scale, g, &w, &h, &xoff, &yoff);
+            if (bits != null)
+            {
+                var raw = texture.GetRawTextureData<byte>();
+                int left = free.x + (sdf ? 0 : padding), top = free.y + (sdf ? 0 : padding);
+                for (int row = 0; row < Math.Min(h, ch); row++)
+                    for (int col = 0; col < Math.Min(w, cw); col++)
+                    {
+                        int tx = left + col, ty = top + (Math.Min(h, ch) - 1 - row);
+                        if (tx < texture.width && ty < texture.height) raw[ty * texture.width + tx] = bits[row * w + col];
+                    }
+                if (sdf) StbTrueTypeSharp.StbTrueType.stbtt_FreeSDF(bits, null);
+                else StbTrueTypeSharp.StbTrueType.stbtt_FreeBitmap(bits, null);
+            }
+            glyph = new Glyph
+            {
+                index = glyphIndex,
+                glyphRect = new GlyphRect(free.x + padding, free.y + padding, Math.Max(0, gw), Math.Max(0, gh)),
+                metrics = new GlyphMetrics(Math.Max(0, gw), Math.Max(0, gh), x0, -y0, advance * _scale),
+            };
+            return true;
+        }
     }
 }
 

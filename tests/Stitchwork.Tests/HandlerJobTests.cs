@@ -161,6 +161,51 @@ public class HandlerJobTests
     }
 
     [Fact]
+    public void AFallbackFontBakesTheReplacementTextsMissingCharactersIntoTheGamesFallbackList()
+    {
+        var gameFont = ScriptableObject.CreateInstance<TMProOld.TMP_FontAsset>();
+        gameFont.name = "TrajanPro-Regular SDF";
+        gameFont.fontAssetType = TMProOld.TMP_FontAsset.FontAssetTypes.SDF;
+        gameFont.material = new Material(Shader.Find("TextMeshPro/Distance Field"));
+        string sheet = Path.Combine(DialogueHandler.TextLoadPath, "Signs", "EN.yml");
+        Directory.CreateDirectory(Path.GetDirectoryName(sheet));
+        File.WriteAllText(sheet, "SIGN: \"Caf\u00e9 \u014b\"\n");
+        DialogueHandler.InvalidateCache("Signs", "EN");
+        TeamCherry.Localization.Language.Get("SIGN", "Signs");                  // the sheet is read
+        string dir = Path.Combine(Plugin.BasePath, "Fonts", "_fallback");
+        Directory.CreateDirectory(dir);
+        Thread.Sleep(300);                                                       // the new folder is watched first
+        StandInEngine.Tick();
+        string file = Path.Combine(dir, "Tiny.ttf");
+        TMProOld.TMP_FontAsset Ours() => TMProOld.TMP_Settings.fallbackFontAssets.FirstOrDefault(f => f.name == "Stitchwork_Fallback_Tiny");
+        try
+        {
+            File.WriteAllBytes(file, TinyFont.Build('\u00e9', 'Q'));
+            for (int i = 0; i < 200 && Ours() == null; i++) { Thread.Sleep(20); StandInEngine.Tick(); }
+            var baked = Ours();
+            Assert.NotNull(baked);
+            Assert.Equal(new[] { 0xe9 }, baked.characterDictionary.Keys);        // not Q, which the text lacks, nor the font's missing ŋ
+            Assert.True(_fx.Logged("(1 not in font"));
+            var g = baked.characterDictionary[0xe9];
+            // TMP's glyph y counts from the top; the box's middle is deep inside the outline.
+            Color32 middle = baked.atlas.GetPixel((int)(g.x + g.width / 2), baked.atlas.height - (int)(g.y + g.height / 2));
+            Assert.True(middle.a > 200, $"alpha {middle.a}");
+            Assert.True(g.xAdvance > 0 && g.height > g.width);
+
+            File.Delete(file);
+            for (int i = 0; i < 200 && Ours() != null; i++) { Thread.Sleep(20); StandInEngine.Tick(); }
+            Assert.Null(Ours());
+        }
+        finally
+        {
+            if (File.Exists(file)) File.Delete(file);
+            File.Delete(sheet);
+            DialogueHandler.InvalidateCache("Signs", "EN");
+            Object.Destroy(gameFont);
+        }
+    }
+
+    [Fact]
     public void LightEdgesAreFoundByTheDoctorAndTheCleanerBleedsThemAwayKeepingABackup()
     {
         string pack = Path.Combine(_fx.GameRoot, "HaloPack");
