@@ -206,6 +206,57 @@ public class HandlerJobTests
     }
 
     [Fact]
+    public void AFontFolderNamedAfterAGameFontReplacesItInPlaceKeepingItsOwnGlyphsBehindFirstAfterALanguageChange()
+    {
+        var vanilla = new Texture2D(64, 64, TextureFormat.Alpha8, false) { name = "Perpetua Atlas" };
+        var font = ScriptableObject.CreateInstance<TMProOld.TMP_FontAsset>();
+        font.name = "Perpetua SDF";
+        font.fontAssetType = TMProOld.TMP_FontAsset.FontAssetTypes.SDF;
+        font.atlas = vanilla;
+        font.material = new Material(Shader.Find("TextMeshPro/Distance Field"));
+        font.material.SetTexture("_MainTex", vanilla);
+        font.AddFaceInfo(new TMProOld.FaceInfo { Name = "Perpetua", PointSize = 40, Padding = 4 });
+        font.AddGlyphInfo(new[] { new TMProOld.TMP_Glyph { id = 'A', width = 20, height = 30, xAdvance = 22 } });
+        var other = ScriptableObject.CreateInstance<TMProOld.TMP_FontAsset>();
+        other.name = "Another fallback";
+        string dir = Path.Combine(Plugin.BasePath, "Fonts", "Perpetua SDF");
+        Directory.CreateDirectory(dir);
+        Thread.Sleep(300);
+        StandInEngine.Tick();
+        try
+        {
+            File.WriteAllBytes(Path.Combine(dir, "Mine.ttf"), TinyFont.Build('A', 'B'));
+            for (int i = 0; i < 200 && font.atlas == vanilla; i++) { Thread.Sleep(20); StandInEngine.Tick(); }
+            Assert.NotSame(vanilla, font.atlas);
+            Assert.Same(font.atlas, font.material.GetTexture("_MainTex"));
+            Assert.True(font.HasCharacter('A'));
+            var shadow = font.fallbackFontAssets[0];
+            Assert.StartsWith("Stitchwork_Shadow_", shadow.name);
+            Assert.Equal(22f, shadow.characterDictionary['A'].xAdvance);    // the game's own glyph stays behind
+
+            // The game rebuilds the fallback list on a language change; the shadow goes first again.
+            font.fallbackFontAssets.Insert(0, other);
+            var fallback = new GameObject("Label").AddComponent<TextMeshProFontFallback>();
+            fallback.font = font;
+            typeof(TextMeshProFontFallback).GetMethod("OnChangedLanguage", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(fallback, new object[] { TeamCherry.Localization.LanguageCode.EN });
+            Assert.Same(shadow, font.fallbackFontAssets[0]);
+            Object.Destroy(fallback.gameObject);
+
+            Directory.Delete(dir, true);
+            for (int i = 0; i < 200 && font.atlas != vanilla; i++) { Thread.Sleep(20); StandInEngine.Tick(); }
+            Assert.Same(vanilla, font.atlas);
+            Assert.DoesNotContain(shadow, font.fallbackFontAssets);
+            Assert.Equal(22f, font.characterDictionary['A'].xAdvance);
+        }
+        finally
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Object.Destroy(font);
+        }
+    }
+
+    [Fact]
     public void LightEdgesAreFoundByTheDoctorAndTheCleanerBleedsThemAwayKeepingABackup()
     {
         string pack = Path.Combine(_fx.GameRoot, "HaloPack");
