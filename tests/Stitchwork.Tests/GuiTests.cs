@@ -88,6 +88,25 @@ public class GuiTests
         var rows = Object.FindObjectsOfType<PackRowDrag>(true).Select(r => r.gameObject).ToList();
         var names = rows.Select(r => r.GetComponentsInChildren<Text>(true).Select(t => t.text).First(t => t == "Alpha" || t == "Beta")).ToList();
         Assert.Equal(new[] { "Alpha", "Beta" }, names.OrderBy(n => n));
+        // The first row dragged below the other one follows it once applied.
+        var top = rows.OrderBy(r => r.transform.GetSiblingIndex()).First();
+        string topName = names[rows.IndexOf(top)];
+        PointerEventData Drag() => new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left };
+        Input.mousePosition = Vector3.zero;
+        StandInEngine.Press(KeyCode.Mouse0);
+        ExecuteEvents.Execute(top, Drag(), ExecuteEvents.beginDragHandler);
+        Input.mousePosition = new Vector3(0f, -3000f, 0f);
+        StandInEngine.Tick(2);
+        ExecuteEvents.Execute(top, Drag(), ExecuteEvents.endDragHandler);
+        StandInEngine.Release(KeyCode.Mouse0);
+        StandInEngine.Tick(2);
+        Click(Find<KitButton>("Apply").gameObject);
+        Assert.Equal(topName, PackManager.AllPacks[^1].Name);
+        if (!CanvasPackManager.IsVisible) Press(Plugin.Config.ShowPackManagerKey);
+        StandInEngine.Tick(2);
+        rows = Object.FindObjectsOfType<PackRowDrag>(true).Where(r => r.gameObject.activeInHierarchy).Select(r => r.gameObject).ToList();
+        names = rows.Select(r => r.GetComponentsInChildren<Text>(true).Select(t => t.text).First(t => t == "Alpha" || t == "Beta")).ToList();
+
         var beta = rows[names.IndexOf("Beta")];
         bool wasOn = PackManager.AllPacks.First(p => p.Name == "Beta").IsEnabled;
         Click(beta.transform.Find("Switch").gameObject);
