@@ -103,6 +103,7 @@ namespace Stitchwork
             Handlers.SpriteLoader.Reload();
             Util.TextLog.Start();
             Util.MenuReturnWatch.Start();
+            GUI.UiDiagnostics.Init();
             Util.HealthCheck.LogBootSummaryOnce();
             Logger.LogInfo("[Stitchwork] " + Version + " loaded.");
         }

@@ -444,6 +444,28 @@ public class GuiTests
     }
 
     [Fact]
+    public void AnErrorInStitchworkCodeOrALostCanvasIsReportedWithASnapshotAndItsRecoveryIsToo()
+    {
+        // Snapshots come at most every 30 s; another test's may be recent, so the last is set long past.
+        typeof(UiDiagnostics).GetField("_lastDump", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, -999f);
+        Debug.LogError("Stitchwork test: a panel failed");
+        Assert.True(_fx.Logged("[UiHealth] Snapshot: a Error in Stitchwork code: Stitchwork test: a panel failed"));
+        // The health checks run once a second of real time.
+        bool Within(string line) { for (int i = 0; i < 300 && !_fx.Logged(line); i++) { System.Threading.Thread.Sleep(10); StandInEngine.Tick(); } return _fx.Logged(line); }
+        var root = FabricUI.RootCanvas;
+        root.enabled = false;
+        try
+        {
+            Assert.True(Within("[UiHealth] canvas: the root canvas is disabled"));
+        }
+        finally
+        {
+            root.enabled = true;
+        }
+        Assert.True(Within("[UiHealth] canvas is back (was: the root canvas is disabled)"));
+    }
+
+    [Fact]
     public void TheBadgeCountsTheEnabledPacksAndAChangedFontFileShowsTheReloadToast()
     {
         var errors = Errors();
