@@ -119,6 +119,11 @@ public class GuiTests
         for (int i = 0; i < 100 && PackManager.SwitchPending; i++) StandInEngine.Tick();
         Assert.False(PackManager.SwitchPending);
         Assert.Equal("Packs applied", ReloadToast.Current.Title);
+        if (!CanvasPackManager.IsVisible) Press(Plugin.Config.ShowPackManagerKey);
+        PackCreator.Create("Gamma", null, out _);
+        Click(Find<KitButton>("Rescan").gameObject);                  // a pack made meanwhile is told of
+        Assert.StartsWith("New pack:", ReloadToast.Current.Title);
+        Assert.Contains("Gamma", ReloadToast.Current.Title);
 
         if (CanvasPackManager.IsVisible) Press(Plugin.Config.ShowPackManagerKey);
         Assert.False(CanvasPackManager.IsVisible);
