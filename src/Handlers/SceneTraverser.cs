@@ -65,6 +65,11 @@ namespace Stitchwork.Handlers
                 return;
             }
             bool can = Plugin.Config.DumpSprites && InGame;
+            // A press that cannot start the walk is told why, as the dev hub's hint tells it.
+            if (!can && Input.GetKeyDown(Plugin.Config.FullDumpKey))
+                GUI.ReloadToast.ShowDumpRefused(!Plugin.Config.DumpSprites
+                    ? Loc.T("Turn on sprites on scene load first: the full dump is that dump, driven through every scene.")
+                    : Loc.T("Load a save first: the full dump walks the world from a game in progress."));
             _startHeld = can && Input.GetKey(Plugin.Config.FullDumpKey) ? _startHeld + dt : 0f;
             StartHoldFraction = Mathf.Clamp01(_startHeld / StartHoldSeconds);
             if (_startHeld < StartHoldSeconds) return;

@@ -1,4 +1,5 @@
 using System.IO;
+using Stitchwork.GUI;
 using Stitchwork.Handlers;
 using Stitchwork.Util;
 using TeamCherry.Localization;
@@ -81,6 +82,14 @@ public class DevToolTests
     [Fact]
     public void TheFullDumpVisitsEveryGameSceneWithTheSaveGuardOnAndEndsAtTheTitle()
     {
+        // Off the game, the start key is turned away with the reason.
+        StandInEngine.Press(Plugin.Config.FullDumpKey);
+        StandInEngine.Tick();
+        StandInEngine.Release(Plugin.Config.FullDumpKey);
+        StandInEngine.Tick();
+        Assert.Equal("Full dump not started", ReloadToast.Current.Title);
+        Assert.False(SceneTraverser.IsTraversing);
+
         foreach (string s in new[] { "Menu_Title", "Cave_01", "Cave_02" }) SceneManager.LoadScene(s);
         var gm = new GameObject("GM").AddComponent<GameManager>();
         GameManager.instance = gm;
