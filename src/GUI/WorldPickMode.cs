@@ -327,7 +327,8 @@ namespace Stitchwork.GUI
             if (_colourMode)
             {
                 _colourMode = false;
-                GraphicsPillar.SelectColourFromWorldPick(pick.Renderer as SpriteRenderer);
+                if (pick.Renderer is ParticleSystemRenderer pr) GraphicsPillar.SelectParticleFromWorldPick(pr.GetComponent<ParticleSystem>());
+                else GraphicsPillar.SelectColourFromWorldPick(pick.Renderer as SpriteRenderer);
                 DevHub.OpenAt(1);
                 Plugin.Logger.LogInfo("[WorldPick] Colour-picked '" + pick.Label + "'.");
                 return;

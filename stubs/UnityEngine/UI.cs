@@ -265,7 +265,13 @@ namespace UnityEngine.EventSystems
             return list.Count > 0;
         }
         public void UpdateModules() { }
-        protected virtual void Update() { currentInputModule?.Process(); }
+        /// <summary>The module's process, then the selected object's update (where a field runs its queued keys).</summary>
+        protected virtual void Update()
+        {
+            currentInputModule?.Process();
+            if (current == this && currentSelectedGameObject != null)
+                ExecuteEvents.Execute(currentSelectedGameObject, new BaseEventData(this), ExecuteEvents.updateSelectedHandler);
+        }
     }
 
     public static class ExecuteEvents

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.IO;
 using Stitchwork.GUI;
 using Stitchwork.Handlers;
@@ -77,6 +78,49 @@ public class DevToolTests
         DialogueEditor.DeleteSelected();
         Assert.Equal("Rest here", Language.Get("BENCH", "Signs"));
         Assert.Equal("Rest here", DialogueEditor.Draft);
+    }
+
+    [Fact]
+    public void TheTextTabsEditorWrapsTheSelectionInBoldOnItsChord()
+    {
+        Language.Set("Signs", "GATE", "Shut tight");
+        StandInEngine.Press(Plugin.Config.DevHubTextKey);
+        StandInEngine.Tick();
+        StandInEngine.Release(Plugin.Config.DevHubTextKey);
+        StandInEngine.Tick(2);
+        if (Stitchwork.GUI.Kit.KitDialog.Open)
+        {
+            // The first opening asks how Stitchwork is used; key 1 answers.
+            StandInEngine.Press(KeyCode.Alpha1);
+            for (int i = 0; i < 200 && Stitchwork.GUI.Kit.KitDialog.Open; i++) StandInEngine.Tick();
+            StandInEngine.Release(KeyCode.Alpha1);
+        }
+        var was = UnityEngine.EventSystems.EventSystem.current;
+        try
+        {
+            DialogueEditor.SelectEntry("Signs", "GATE", "Shut tight");
+            Stitchwork.GUI.Kit.KitInputField field = null;
+            Tick(() => (field = Object.FindObjectsOfType<Stitchwork.GUI.Kit.KitInputField>().FirstOrDefault(f => f.text == "Shut tight")) != null);
+            Assert.NotNull(field);
+            UnityEngine.EventSystems.EventSystem.current = FabricUI.OwnEventSystem;    // the pointer rests on the hub
+            UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(field.gameObject);
+            field.ActivateInputField();
+            field.selectionAnchorPosition = 0;
+            field.selectionFocusPosition = 4;
+            field.ProcessEvent(new Event { type = EventType.KeyDown, keyCode = KeyCode.B, modifiers = EventModifiers.Control });
+            StandInEngine.Tick(2);
+            Assert.Equal("<b>Shut</b> tight", field.text);
+            Assert.Equal("<b>Shut</b> tight", DialogueEditor.Draft);
+        }
+        finally
+        {
+            UnityEngine.EventSystems.EventSystem.current?.SetSelectedGameObject(null);
+            UnityEngine.EventSystems.EventSystem.current = was;
+            StandInEngine.Press(Plugin.Config.DevHubTextKey);
+            StandInEngine.Tick();
+            StandInEngine.Release(Plugin.Config.DevHubTextKey);
+            StandInEngine.Tick();
+        }
     }
 
     [Fact]
