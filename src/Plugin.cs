@@ -94,6 +94,7 @@ namespace Stitchwork
             SceneManager.sceneLoaded += (_, _) => { Handlers.T2DLoader.ReloadSpritesInScene(); Handlers.T2DLoader.OnSceneLoaded(); };
             Packs.PackManager.ReloadAll("start");
             Util.WorkingRootMigration.Detect();
+            Handlers.RecolourHandler.AdoptOldFolder();
             RulesWatcher = new Watchers.RulesFileWatcher();
             RecolorWatcher = new Watchers.RecolorFileWatcher();
             AudioWatcher = new Watchers.AudioFileWatcher();

@@ -22,6 +22,9 @@ namespace Stitchwork.Tests
         {
             GameRoot = Path.Combine(Path.GetTempPath(), "stitchwork-tests-" + Guid.NewGuid().ToString("N"));
             Paths.SetRoot(GameRoot);
+            // A working folder kept from before the recolour folder's rename.
+            Directory.CreateDirectory(Path.Combine(GameRoot, "Stitchwork", "Recolour"));
+            File.WriteAllText(Path.Combine(GameRoot, "Stitchwork", "Recolour", "Old_Town.txt"), "");
             BepInEx.Logging.Logger.LogEvent += (_, e) => { lock (Log) Log.Add(e.ToString()); };
             Chainloader.Start(typeof(Plugin));
             SceneManager.LoadScene("Menu_Title");

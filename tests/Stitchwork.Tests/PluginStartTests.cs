@@ -18,6 +18,9 @@ namespace Stitchwork.Tests
             Assert.True(_f.Logged("loaded."), string.Join("\n", _f.Log));
             Assert.Equal(Path.Combine(Paths.GameRootPath, "Stitchwork"), Plugin.BasePath);
             Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, "Stitchwork.cfg")));
+            // The old Recolour/ folder is taken over under its new name.
+            Assert.True(File.Exists(Path.Combine(Plugin.BasePath, "Recolor", "Old_Town.txt")));
+            Assert.False(Directory.Exists(Path.Combine(Plugin.BasePath, "Recolour")));
         }
 
         [Fact]
