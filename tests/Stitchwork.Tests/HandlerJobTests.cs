@@ -257,6 +257,56 @@ public class HandlerJobTests
     }
 
     [Fact]
+    public void AClipExtractedToACanvasAndPaintedCompilesBackIntoItsSpriteFile()
+    {
+        var coll = Collection("CanvasTestMoth", tk2dSpriteDefinition.FlipMode.None);
+        var wing = coll.spriteDefinitions[0];
+        // 4x2 pixels at 100 pixels a unit.
+        wing.positions = new[] { Vector3.zero, new Vector3(0.04f, 0f, 0f), new Vector3(0f, 0.02f, 0f), new Vector3(0.04f, 0.02f, 0f) };
+        wing.texelSize = new Vector2(0.01f, 0.01f);
+        var anim = new GameObject("MothAnim").AddComponent<tk2dSpriteAnimation>();
+        anim.clips = new[] { new tk2dSpriteAnimationClip { name = "Flutter", frames = new[] { new tk2dSpriteAnimationFrame { spriteCollection = coll, spriteId = 0 } } } };
+        string dir = Path.Combine(SpriteLoader.LoadPath, "CanvasTestMoth");
+        try
+        {
+            string wip = AnimCanvasAuthoring.ExtractClip(anim.clips[0], 0.5f);
+            Assert.NotNull(wip);
+            string canvasFile = Assert.Single(Directory.GetFiles(wip, "*.png"));
+            var canvas = new Texture2D(2, 2);
+            ImageConversion.LoadImage(canvas, File.ReadAllBytes(canvasFile));
+            // The wing's own pixels are on the canvas: the atlas names each pixel's place in red and green.
+            var px = canvas.GetPixels32();
+            Assert.Contains(px, c => c.a == 255 && c.r == 2 && c.g == 4);
+            for (int i = 0; i < px.Length; i++) if (px[i].a > 0) px[i] = new Color32(0, 0, 255, 255);
+            canvas.SetPixels32(px);
+            File.WriteAllBytes(canvasFile, canvas.EncodeToPNG());
+
+            var outcomes = AnimCanvasCompile.CompileClip(anim.clips[0]);
+            Assert.False(AnimCanvasCompile.IsRefused(outcomes));
+            string sprite = Directory.GetFiles(dir, "Wing*.png", SearchOption.AllDirectories).Single(f => !f.Contains("_WIP"));
+            var written = new Texture2D(2, 2);
+            ImageConversion.LoadImage(written, File.ReadAllBytes(sprite));
+            Assert.Equal((4, 2), (written.width, written.height));
+            Assert.All(written.GetPixels32(), c => Assert.Equal(new Color32(0, 0, 255, 255), c));
+
+            SpriteLoader.Reload();                                              // the sprite loader draws it into the atlas
+            var rt = Assert.IsType<RenderTexture>(coll.materials[0].mainTexture);
+            RenderTexture.active = rt;
+            var read = new Texture2D(8, 8);
+            read.ReadPixels(new Rect(0, 0, 8, 8), 0, 0);
+            RenderTexture.active = null;
+            Assert.Equal(new Color32(0, 0, 255, 255), (Color32)read.GetPixel(3, 4));
+        }
+        finally
+        {
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            SpriteLoader.Reload();
+            Object.Destroy(anim.gameObject);
+            Object.Destroy(coll.gameObject);
+        }
+    }
+
+    [Fact]
     public void LightEdgesAreFoundByTheDoctorAndTheCleanerBleedsThemAwayKeepingABackup()
     {
         string pack = Path.Combine(_fx.GameRoot, "HaloPack");
