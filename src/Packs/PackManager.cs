@@ -65,10 +65,11 @@ namespace Stitchwork.Packs
                 foreach (string dir in Directory.GetDirectories(PackLayout.CustomizerRoot))
                     if (PackLayout.LooksLikeCustomizerSkin(dir)) found.Add(Read(dir, PackSource.Customizer));
 
-            // Saved packs keep their place and state; new ones go on top, enabled.
+            // Saved packs keep their place and state; new ones go on top, off until the player
+            // turns them on (as the dashboard and the rescan toast tell).
             AllPacks.Clear();
             AllPacks.AddRange(found.Where(p => !saved.ContainsKey(p.StableId)));
-            foreach (var p in AllPacks) p.IsEnabled = true;
+            foreach (var p in AllPacks) p.IsEnabled = false;
             foreach (var (id, state) in saved.OrderBy(kv => kv.Value.Order))
             {
                 var p = found.FirstOrDefault(f => f.StableId == id && !AllPacks.Contains(f));

@@ -34,11 +34,10 @@ public class PackManagerTests
             PackManager.ReloadAll("test");
             Assert.Equal(new[] { "Alpha", "Beta" }, PackManager.AllPacks.Select(p => p.Name));
             Assert.Equal(1, PackManager.SkippedFolders);
-            Assert.All(PackManager.AllPacks, p => Assert.True(p.IsEnabled));
+            Assert.All(PackManager.AllPacks, p => Assert.False(p.IsEnabled));     // new packs start off
 
             // The player's order and switches survive a rescan, and a renamed folder keeps them.
-            var beta = PackManager.AllPacks[1];
-            beta.IsEnabled = false;
+            PackManager.AllPacks[0].IsEnabled = true;
             PackManager.AllPacks.Reverse();
             PackManager.SaveState();
             Directory.Move(Path.Combine(packs, "Beta"), Path.Combine(packs, "Beta v2"));
@@ -60,6 +59,9 @@ public class PackManagerTests
             Directory.CreateDirectory(Path.Combine(content, "Sets", "Night"));
             File.WriteAllText(Path.Combine(content, "conditions.json"), @"{ ""conditions"": { ""Night"": { ""scene"": ""Dark"" } } }");
             WorkingRootMigration.PollReloadRequest();     // a reload another test queued would re-read everything
+            PackManager.ReloadAll("test");
+            PackManager.AllPacks.Single().IsEnabled = true;                  // the player turns it on
+            PackManager.SaveState();
             PackManager.ReloadAll("test");
             var pack = PackManager.AllPacks.Single();
             Assert.Equal("scene: Dark", pack.Rules.Sets.Single().Node.ToString());

@@ -93,6 +93,7 @@ public class SpriteTests
         {
             PackCreator.Create("Silk", null, out _);
             PackManager.ReloadAll("test");
+            PackManager.AllPacks[0].IsEnabled = true;
             string pack = Assert.Single(PackManager.ActivePackPaths);
             string sheet = Path.Combine(pack, "Spritesheets", "SpriteTestHornet", "atlas0.png");
             WritePng(sheet, 16, 8, new Color32(0, 255, 0, 255));          // not the atlas's shape

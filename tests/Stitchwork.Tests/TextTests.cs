@@ -92,6 +92,7 @@ public class TextTests
             PackCreator.Create("Lines", null, out _);
             PackManager.ReloadAll("test");
             var pack = Assert.Single(PackManager.AllPacks);
+            pack.IsEnabled = true;
             Directory.CreateDirectory(Path.Combine(pack.Path, "Text", "Bench"));
             File.WriteAllText(Path.Combine(pack.Path, "Text", "Bench", "EN.yml"), "BENCH_REST: \"Sit a while\"\nBENCH_LEAVE: \"Stand up\"\n");
             Directory.CreateDirectory(Path.GetDirectoryName(working));
