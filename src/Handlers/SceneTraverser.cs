@@ -64,12 +64,10 @@ namespace Stitchwork.Handlers
                 if (_cancelHeld >= CancelHoldSeconds) _cancel = true;
                 return;
             }
-            bool can = Plugin.Config.DumpSprites && InGame;
+            string refusal = StartRefusal;
+            bool can = refusal == null;
             // A press that cannot start the walk is told why, as the dev hub's hint tells it.
-            if (!can && Input.GetKeyDown(Plugin.Config.FullDumpKey))
-                GUI.ReloadToast.ShowDumpRefused(!Plugin.Config.DumpSprites
-                    ? Loc.T("Turn on sprites on scene load first: the full dump is that dump, driven through every scene.")
-                    : Loc.T("Load a save first: the full dump walks the world from a game in progress."));
+            if (!can && Input.GetKeyDown(Plugin.Config.FullDumpKey)) GUI.ReloadToast.ShowDumpRefused(refusal);
             _startHeld = can && Input.GetKey(Plugin.Config.FullDumpKey) ? _startHeld + dt : 0f;
             StartHoldFraction = Mathf.Clamp01(_startHeld / StartHoldSeconds);
             if (_startHeld < StartHoldSeconds) return;
@@ -77,6 +75,12 @@ namespace Stitchwork.Handlers
             StartHoldFraction = 0f;
             TraverseAllScenes();
         }
+
+        /// <summary>Why the walk cannot start now (sprite dumping off before no save loaded); null when it can.</summary>
+        internal static string StartRefusal =>
+            !Plugin.Config.DumpSprites ? Loc.T("Turn on sprites on scene load first: the full dump is that dump, driven through every scene.")
+            : !InGame ? Loc.T("Load a save first: the full dump walks the world from a game in progress.")
+            : null;
 
         internal static void TraverseAllScenes()
         {

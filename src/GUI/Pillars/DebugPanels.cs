@@ -429,10 +429,8 @@ internal static class DebugPanels
         // Precedence: a running walk shows no hint. After that, the missing sprite dump is
         // reported before a missing save, and the armed prompt comes last.
         string hint = running ? null
-            : !on ? Loc.T("Turn on sprites on scene load first: the full dump is that dump, driven through every scene.")
-            : !ready ? Loc.T("Load a save first: the full dump walks the world from a game in progress.")
-            : _fullDump.Armed ? Loc.T("Click again to start. Your session ends here; the dump stops at the main menu.")
-            : null;
+            : SceneTraverser.StartRefusal
+              ?? (_fullDump.Armed ? Loc.T("Click again to start. Your session ends here; the dump stops at the main menu.") : null);
         _fullHint.SetActive(hint != null);
         if (hint != null) _fullHintText.text = hint;
 
