@@ -32,6 +32,18 @@ public class GuiTests
     private static T Find<T>(string name) where T : Component =>
         Object.FindObjectsOfType<T>(true).First(c => c.gameObject.name == name && c.gameObject.activeInHierarchy);
 
+    /// <summary>An orthographic main camera 10 units in front of the origin, 10 units tall.</summary>
+    private static Camera MainCamera()
+    {
+        var eye = new GameObject("Main");
+        eye.tag = "MainCamera";
+        var cam = eye.AddComponent<Camera>();
+        cam.orthographic = true;
+        cam.orthographicSize = 5f;
+        eye.transform.position = new Vector3(0f, 0f, -10f);
+        return cam;
+    }
+
     /// <summary>Collects what the engine reports as errors while the test runs.</summary>
     private static List<string> Errors()
     {
@@ -205,12 +217,7 @@ public class GuiTests
         var animator = hero.AddComponent<tk2dSpriteAnimator>();
         animator.Library = lib;
         animator.Play(clip);
-        var eye = new GameObject("Main");
-        eye.tag = "MainCamera";
-        var cam = eye.AddComponent<Camera>();
-        cam.orthographic = true;
-        cam.orthographicSize = 5f;
-        eye.transform.position = new Vector3(0f, 0f, -10f);
+        var cam = MainCamera();
         StandInEngine.Tick();
 
         // The pick key, then a click on the hero: its animator is selected in the Graphics tab.
@@ -250,7 +257,7 @@ public class GuiTests
         Plugin.ShowDevHub = false;
         StandInEngine.Tick();
         Assert.Empty(errors);
-        Object.Destroy(eye);
+        Object.Destroy(cam.gameObject);
         Object.Destroy(hero);
         Object.Destroy(coll.gameObject);
     }
@@ -502,12 +509,7 @@ public class GuiTests
         StandInEngine.Tick(2);
         var gm = new GameObject("GameManager").AddComponent<GameManager>();
         GameManager.instance = gm;
-        var eye = new GameObject("Main");
-        eye.tag = "MainCamera";
-        var cam = eye.AddComponent<Camera>();
-        cam.orthographic = true;
-        cam.orthographicSize = 5f;
-        eye.transform.position = new Vector3(0f, 0f, -10f);
+        var cam = MainCamera();
         var hero = new GameObject("Hero").AddComponent<HeroController>();
         HeroController.instance = hero;
         hero.transitionState = GlobalEnums.HeroTransitionState.WAITING_TO_TRANSITION;
