@@ -83,7 +83,7 @@ internal static class FabricUI
         var own = OwnEventSystem;
         if (EventSystem.current != own) _previous = EventSystem.current;
         own.enabled = true;
-        EventSystem.current = own;
+        Util.UniverseLibBridge.SetCurrentUnrecorded(own);
     }
 
     /// <summary>Lets go for a holder; the last one out puts the game's event system back.</summary>

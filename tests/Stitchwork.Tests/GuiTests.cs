@@ -455,6 +455,49 @@ public class GuiTests
         }
     }
 
+    private static System.Reflection.FieldInfo _libraryRecord;
+    private static void LibraryRecords(EventSystem value) => _libraryRecord.SetValue(null, value);
+
+    [Fact]
+    public void OpeningAWindowLeavesUniverseLibsRecordedEventSystemAsItWas()
+    {
+        // UniverseLib as the bridge looks for it: its helper records every EventSystem made current.
+        var module = System.Reflection.Emit.AssemblyBuilder.DefineDynamicAssembly(new System.Reflection.AssemblyName("UniverseLib.Mono"),
+            System.Reflection.Emit.AssemblyBuilderAccess.Run).DefineDynamicModule("UniverseLib.Mono");
+        var helper = module.DefineType("UniverseLib.Input.EventSystemHelper", System.Reflection.TypeAttributes.Public);
+        helper.DefineField("lastEventSystem", typeof(EventSystem), System.Reflection.FieldAttributes.Public | System.Reflection.FieldAttributes.Static);
+        helper.DefineField("lastInputModule", typeof(BaseInputModule), System.Reflection.FieldAttributes.Public | System.Reflection.FieldAttributes.Static);
+        _libraryRecord = helper.CreateType().GetField("lastEventSystem");
+        var harmony = new HarmonyLib.Harmony("tests.universelib");
+        var setter = typeof(EventSystem).GetProperty("current").GetSetMethod();
+        harmony.Patch(setter, postfix: new HarmonyLib.HarmonyMethod(typeof(GuiTests), nameof(LibraryRecords)));
+        var bridge = typeof(Plugin).Assembly.GetType("Stitchwork.Util.UniverseLibBridge");
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        var gameSystem = new GameObject("GameEventSystem").AddComponent<EventSystem>();
+        try
+        {
+            bridge.GetField("_init", flags).SetValue(null, false);
+            EventSystem.current = gameSystem;
+            Press(Plugin.Config.ShowSettingsKey);
+            var corners = new Vector3[4];
+            SettingsWindow.ShownPanel.GetComponent<RectTransform>().GetWorldCorners(corners);
+            Input.mousePosition = (corners[0] + corners[2]) / 2f;   // the pointer over the window
+            StandInEngine.Tick();
+            Assert.True(FabricUI.OursIsCurrent);
+            Assert.Same(gameSystem, _libraryRecord.GetValue(null));
+            Press(Plugin.Config.ShowSettingsKey);
+            Assert.Same(gameSystem, EventSystem.current);
+            Assert.True(_fx.Logged("[UniverseLib] Bridge ready"));
+        }
+        finally
+        {
+            harmony.UnpatchAll("tests.universelib");
+            bridge.GetField("_last", flags).SetValue(null, null);
+            bridge.GetField("_lastModule", flags).SetValue(null, null);
+            Object.DestroyImmediate(gameSystem.gameObject);
+        }
+    }
+
     [Fact]
     public void AnErrorInStitchworkCodeOrALostCanvasIsReportedWithASnapshotAndItsRecoveryIsToo()
     {
