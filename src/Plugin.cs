@@ -20,7 +20,8 @@ namespace Stitchwork
         public const string Version = "0.9.1";
 
         public static Plugin Instance { get; private set; }
-        public new static ManualLogSource Logger { get; private set; }
+        /// <summary>The log; before Awake hands over the loader's source, one of the same name stands in.</summary>
+        public new static ManualLogSource Logger { get; private set; } = BepInEx.Logging.Logger.CreateLogSource(Guid);
         public new static StitchworkConfig Config { get; private set; }
         public static Harmony HarmonyInstance { get; private set; }
 
@@ -53,7 +54,9 @@ namespace Stitchwork
             Logger.LogInfo("[Stitchwork] " + Version + " working folder: " + BasePath);
 
             Util.GameBridge.InitBridge();
-            Util.BootConfigGC.Sync(Config.AutoEnableIncrementalGC);
+            if (Util.BootConfigGC.Sync(Config.AutoEnableIncrementalGC) == Util.BootConfigGC.Result.KeyWritten)
+                GUI.MenuNotice.Queue(Util.Loc.T("Restart the game"), Util.Loc.T("Stitchwork turned on incremental garbage collection in boot.config, for smoother frames."),
+                    Util.Loc.T("It takes effect the next time the game starts."));
             Util.GCUtil.InitBridge();
             HarmonyInstance = new Harmony(Guid);
             HarmonyInstance.PatchAll(typeof(Plugin).Assembly);
@@ -89,6 +92,8 @@ namespace Stitchwork
             };
             SceneManager.sceneLoaded += (scene, _) => Util.DumpSaveGuard.OnSceneLoaded(scene.name);
             SceneManager.sceneLoaded += (_, _) => Handlers.RecolourHandler.ApplyToScene();
+            SceneManager.sceneLoaded += (_, _) => Handlers.SlashColourHandler.ApplyToConfigs();
+            Application.quitting += Handlers.AudioCatalog.Flush;
             SceneManager.sceneUnloaded += _ => Handlers.RecolourHandler.OnSceneUnloaded();
             SceneManager.sceneLoaded += (_, _) => Handlers.SpriteLoader.Reload();
             SceneManager.sceneLoaded += (_, _) => { Handlers.T2DLoader.ReloadSpritesInScene(); Handlers.T2DLoader.OnSceneLoaded(); };

@@ -37,6 +37,10 @@ namespace Stitchwork.Handlers
             source.Play();
         }
 
+        /// <summary>The plug-in's own preview and capture sources, which play the game's clip as it is.</summary>
+        internal static bool IsOwnSource(AudioSource source) =>
+            source.gameObject == _previewGO || source.GetComponent<AudioCaptureFilter>() != null;
+
         public static bool PreviewPlaying
         {
             get

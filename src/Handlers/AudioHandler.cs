@@ -54,6 +54,7 @@ namespace Stitchwork.Handlers
                 Index(SoundFolder, _rootMuted);
                 foreach (string pack in PackManager.ActivePackPaths) Index(Path.Combine(pack, "Sounds"), _packMuted);
                 _indexed = true;
+                AudioCatalog.Rebase();
                 Plugin.Logger.LogInfo($"[Audio] {_files.Count} replacement(s), {_rootMuted.Count + _packMuted.Count} muted clip(s).");
             }
             finally { _loading--; }
@@ -243,13 +244,13 @@ namespace Stitchwork.Handlers
         [HarmonyPatch(typeof(AudioSource), nameof(AudioSource.Play), new Type[0])]
         private static class PlayPatch
         {
-            private static void Prefix(AudioSource __instance) { Util.AudioLog.Record(__instance, __instance.clip); if (HasAudioReplacements) __instance.clip = Heard(__instance.clip); }
+            private static void Prefix(AudioSource __instance) { if (AudioDumper.IsOwnSource(__instance)) return; Util.AudioLog.Record(__instance, __instance.clip); if (HasAudioReplacements) __instance.clip = Heard(__instance.clip); }
         }
 
         [HarmonyPatch(typeof(AudioSource), nameof(AudioSource.PlayOneShot), new[] { typeof(AudioClip), typeof(float) })]
         private static class PlayOneShotPatch
         {
-            private static void Prefix(AudioSource __instance, ref AudioClip clip) { Util.AudioLog.Record(__instance, clip); if (HasAudioReplacements) clip = Heard(clip); }
+            private static void Prefix(AudioSource __instance, ref AudioClip clip) { if (AudioDumper.IsOwnSource(__instance)) return; Util.AudioLog.Record(__instance, clip); if (HasAudioReplacements) clip = Heard(clip); }
         }
     }
 }

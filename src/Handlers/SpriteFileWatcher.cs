@@ -46,11 +46,17 @@ namespace Stitchwork.Handlers
             Flag(e.FullPath, IsT2DPath(e.FullPath));
         }
 
-        private static bool IsT2DPath(string path) =>
-            Array.Exists(path.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), p => p.Equals("T2D", StringComparison.OrdinalIgnoreCase));
+        private static bool IsT2DPath(string path) => Under(path, "T2D");
+
+        private static bool Under(string path, string folder) =>
+            Array.Exists(path.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), p => p.Equals(folder, StringComparison.OrdinalIgnoreCase));
 
         private static void Flag(string path, bool isT2D)
         {
+            // A sprite file names its sprite, which the toast checks on screen; a whole sheet does not.
+            bool sheet = Under(path, "Spritesheets");
+            GUI.ReloadToast.Record(isT2D ? GUI.ReloadToast.Kind.T2D : sheet ? GUI.ReloadToast.Kind.Atlas : GUI.ReloadToast.Kind.Sprite,
+                path, isT2D || sheet ? null : Path.GetFileNameWithoutExtension(path));
             if (!isT2D) { ReloadSprites = true; return; }
             lock (_t2dChanges) if (!_t2dChanges.Contains(path)) _t2dChanges.Add(path);
             ReloadT2DSprites = true;

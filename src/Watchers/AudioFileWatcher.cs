@@ -36,6 +36,7 @@ namespace Stitchwork.Watchers
                 && !string.Equals(Path.GetFileName(e.FullPath), "mute.txt", StringComparison.OrdinalIgnoreCase))
                 return;
             Plugin.Logger.LogDebug($"[FileWatcher] Sound file event: {e.ChangeType} — {e.FullPath}");
+            Stitchwork.GUI.ReloadToast.Record(Stitchwork.GUI.ReloadToast.Kind.Audio, e.FullPath);
             ReloadAudio = true;
         }
     }

@@ -33,6 +33,7 @@ namespace Stitchwork.Watchers
         {
             if (!e.FullPath.EndsWith(".yml", StringComparison.OrdinalIgnoreCase)) return;
             Plugin.Logger.LogDebug($"[FileWatcher] Text file event: {e.ChangeType} — {e.FullPath}");
+            Stitchwork.GUI.ReloadToast.Record(Stitchwork.GUI.ReloadToast.Kind.Text, e.FullPath);
             ReloadText = true;
         }
     }

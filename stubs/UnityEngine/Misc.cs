@@ -221,7 +221,7 @@ namespace UnityEngine.Scripting
     {
         public enum Mode { Disabled, Enabled, Manual }
         public static Mode GCMode { get; set; } = Mode.Enabled;
-        public static bool isIncremental => true;
+        public static bool isIncremental { get; set; } = true;   // the player's mode at launch
         public static ulong incrementalTimeSliceNanoseconds { get; set; } = 3000000;
         public static bool CollectIncremental(ulong nanoseconds = 0) => true;
         public static event Action<Mode> GCModeChanged;

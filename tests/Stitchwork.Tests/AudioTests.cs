@@ -88,4 +88,47 @@ public class AudioTests
         Directory.Delete(AudioHandler.SoundFolder, true);
         AudioHandler.Reload();
     }
+
+    [Fact]
+    public void TheDumpAndThePreviewOfAReplacedClipGiveTheGamesOwnSound()
+    {
+        Directory.CreateDirectory(AudioHandler.SoundFolder);
+        File.WriteAllBytes(Path.Combine(AudioHandler.SoundFolder, "shaw.wav"), Wav16(new short[4800], 1, 48000));   // a silent replacement
+        AudioHandler.Reload();
+        var clip = AudioClip.Create("shaw", 4800, 1, 48000, false);
+        var tone = new float[4800];
+        for (int i = 0; i < tone.Length; i++) tone[i] = i % 100 / 100f - 0.5f;
+        clip.SetData(tone, 0);
+
+        AudioDumper.Preview(clip);
+        Assert.Contains(Object.FindObjectsOfType<AudioSource>(true), s => s.name == "StitchworkAudioPreview" && s.LastPlayed == clip);
+        AudioDumper.StopPreview();
+        bool? ok = null;
+        Plugin.Instance.StartCoroutine(AudioDumper.CaptureClipAsync(clip, (o, _) => ok = o));
+        for (int i = 0; i < 200 && ok == null; i++) { StandInEngine.Tick(); System.Threading.Thread.Sleep(1); }
+        var wav = File.ReadAllBytes(Path.Combine(AudioDumper.DumpPath, "shaw.wav"));
+        Assert.Equal(tone[75], System.BitConverter.ToInt16(wav, 44 + 2 * 75) / 32768f, 3);
+        Directory.Delete(AudioHandler.SoundFolder, true);
+        AudioHandler.Reload();
+    }
+
+    [Fact]
+    public void TheClipsOfASessionAreInTheCatalogAtItsEndAndOnAReload()
+    {
+        Directory.CreateDirectory(AudioHandler.SoundFolder);
+        File.WriteAllText(Path.Combine(AudioHandler.SoundFolder, "mute.txt"), "bell_toll\n");
+        AudioHandler.Reload();
+        string catalog = Path.Combine(Plugin.BasePath, "audio-catalog.txt");
+        var source = new GameObject("Organ").AddComponent<AudioSource>();
+        source.PlayOneShot(AudioClip.Create("organ_drone", 10, 1, 44100, false));
+        Application.Quit();
+        Assert.Contains("organ_drone", File.ReadAllLines(catalog));
+        source.PlayOneShot(AudioClip.Create("organ_swell", 10, 1, 44100, false));
+        AudioHandler.Reload();
+        Assert.Contains("organ_swell", File.ReadAllLines(catalog));
+        Object.Destroy(source.gameObject);
+        Directory.Delete(AudioHandler.SoundFolder, true);
+        AudioHandler.Reload();
+    }
+
 }

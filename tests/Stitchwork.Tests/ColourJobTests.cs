@@ -54,6 +54,34 @@ public class ColourJobTests
     }
 
     [Fact]
+    public void AHeroEnteringARoomAfterTheSlashFileWasReadGetsItsFireColour()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(SlashColourHandler.RootFile));
+        File.WriteAllText(SlashColourHandler.RootFile, "fire: #00FF00\n");
+        SlashColourHandler.Reload();                           // no hero yet
+        var hero = new GameObject("Hero");
+        Object.DontDestroyOnLoad(hero);
+        var imbuement = hero.AddComponent<HeroNailImbuement>();
+        var fire = ScriptableObject.CreateInstance<NailImbuementConfig>();
+        imbuement.nailConfigs = new[] { null, fire, null };
+        HeroController.instance = hero.AddComponent<HeroController>();
+        try
+        {
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Tut_01");
+            StandInEngine.Tick();
+            Assert.Equal(Color.green, fire.NailTintColor);
+        }
+        finally
+        {
+            File.Delete(SlashColourHandler.RootFile);
+            SlashColourHandler.Reload();
+            HeroController.instance = null;
+            Object.Destroy(hero);
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title");
+        }
+    }
+
+    [Fact]
     public void TheHeroFileDesaturatesTheHeroAPreviewWinsAndRemovalGivesTheGameBack()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(HeroColourHandler.RootFile));

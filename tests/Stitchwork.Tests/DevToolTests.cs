@@ -84,17 +84,7 @@ public class DevToolTests
     public void TheTextTabsEditorWrapsTheSelectionInBoldOnItsChord()
     {
         Language.Set("Signs", "GATE", "Shut tight");
-        StandInEngine.Press(Plugin.Config.DevHubTextKey);
-        StandInEngine.Tick();
-        StandInEngine.Release(Plugin.Config.DevHubTextKey);
-        StandInEngine.Tick(2);
-        if (Stitchwork.GUI.Kit.KitDialog.Open)
-        {
-            // The first opening asks how Stitchwork is used; key 1 answers.
-            StandInEngine.Press(KeyCode.Alpha1);
-            for (int i = 0; i < 200 && Stitchwork.GUI.Kit.KitDialog.Open; i++) StandInEngine.Tick();
-            StandInEngine.Release(KeyCode.Alpha1);
-        }
+        PressTextTabKey();
         var was = UnityEngine.EventSystems.EventSystem.current;
         try
         {
@@ -116,11 +106,42 @@ public class DevToolTests
         {
             UnityEngine.EventSystems.EventSystem.current?.SetSelectedGameObject(null);
             UnityEngine.EventSystems.EventSystem.current = was;
-            StandInEngine.Press(Plugin.Config.DevHubTextKey);
-            StandInEngine.Tick();
-            StandInEngine.Release(Plugin.Config.DevHubTextKey);
-            StandInEngine.Tick();
+            PressTextTabKey();
         }
+    }
+
+    /// <summary>Opens or closes the dev hub on its Text tab.</summary>
+    private static void PressTextTabKey()
+    {
+        StandInEngine.Press(Plugin.Config.DevHubTextKey);
+        StandInEngine.Tick();
+        StandInEngine.Release(Plugin.Config.DevHubTextKey);
+        StandInEngine.Tick(2);
+        if (Stitchwork.GUI.Kit.KitDialog.Open)
+        {
+            // The first opening asks how Stitchwork is used; key 1 answers.
+            StandInEngine.Press(KeyCode.Alpha1);
+            for (int i = 0; i < 200 && Stitchwork.GUI.Kit.KitDialog.Open; i++) StandInEngine.Tick();
+            StandInEngine.Release(KeyCode.Alpha1);
+        }
+    }
+
+    [Fact]
+    public void ASheetAndKeyTypedInTheTextTabOpenWithTheGamesLine()
+    {
+        Language.Set("Signs", "WELL", "Deep water");
+        PressTextTabKey();
+        try
+        {
+            UnityEngine.UI.InputField Field(string name) => Object.FindObjectsOfType<UnityEngine.UI.InputField>().First(f => f.name == name && f.gameObject.activeInHierarchy);
+            Field("Sheet").text = "Signs";
+            Field("Key").text = "WELL";
+            var open = Object.FindObjectsOfType<Stitchwork.GUI.Kit.KitButton>().First(b => b.name == "Open" && b.gameObject.activeInHierarchy);
+            UnityEngine.EventSystems.ExecuteEvents.Execute(open.gameObject, new UnityEngine.EventSystems.PointerEventData(null)
+                { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+            Assert.Equal(("WELL", "Deep water"), (DialogueEditor.SelectedKey, DialogueEditor.Draft));
+        }
+        finally { PressTextTabKey(); }
     }
 
     [Fact]

@@ -545,6 +545,32 @@ public class GuiTests
     }
 
     [Fact]
+    public void EditingASoundATextFileAndASpritePngEachShowsItsReloadToast()
+    {
+        var png = new Texture2D(2, 2).EncodeToPNG();
+        var edits = new[]
+        {
+            (Path.Combine(Stitchwork.Handlers.AudioHandler.SoundFolder, "ToastProbe", "probe_hum.wav"), "AUDIO", new byte[] { 1, 2, 3 }),
+            (Path.Combine(Stitchwork.Handlers.DialogueHandler.TextLoadPath, "ToastProbe", "EN.yml"), "TEXT", System.Text.Encoding.UTF8.GetBytes("PROBE: \"Hum\"\n")),
+            (Path.Combine(Stitchwork.Handlers.SpriteLoader.LoadPath, "ToastProbe", "atlas0", "probe.png"), "SPRITES", png),
+        };
+        foreach (var (file, tag, bytes) in edits)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            System.Threading.Thread.Sleep(300);           // the new folder is watched before a file lands in it
+            StandInEngine.Tick();
+            int version = ReloadToast.Version;
+            File.WriteAllBytes(file, bytes);
+            for (int i = 0; i < 200 && ReloadToast.Version == version; i++) { System.Threading.Thread.Sleep(20); StandInEngine.Tick(); }
+            Assert.Equal(tag, ReloadToast.Current.Tag);
+            Assert.Contains(ReloadToast.Current.Files, f => f.Name == Path.GetFileName(file));
+            Directory.Delete(Path.GetDirectoryName(file), true);
+        }
+        Directory.Delete(Path.Combine(Stitchwork.Handlers.SpriteLoader.LoadPath, "ToastProbe"), true);
+        StandInEngine.Tick(5);
+    }
+
+    [Fact]
     public void AnAltClickInAGameSceneMovesTheHeroToTheCursorUnlessTheGameIsPaused()
     {
         var errors = Errors();

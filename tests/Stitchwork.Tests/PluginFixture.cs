@@ -25,6 +25,14 @@ namespace Stitchwork.Tests
             // A working folder kept from before the recolour folder's rename.
             Directory.CreateDirectory(Path.Combine(GameRoot, "Stitchwork", "Recolour"));
             File.WriteAllText(Path.Combine(GameRoot, "Stitchwork", "Recolour", "Old_Town.txt"), "");
+            // The player asked for incremental GC; the game's boot.config lacks its line, and the
+            // player was launched without it.
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "Stitchwork.cfg"), "[Performance]\nAutoEnableIncrementalGC = true\n");
+            Application.dataPath = Path.Combine(GameRoot, "Game_Data");
+            Directory.CreateDirectory(Application.dataPath);
+            File.WriteAllText(Path.Combine(Application.dataPath, "boot.config"), "gfx-enable-gfx-jobs=1\n");
+            UnityEngine.Scripting.GarbageCollector.isIncremental = false;
             BepInEx.Logging.Logger.LogEvent += (_, e) => { lock (Log) Log.Add(e.ToString()); };
             Chainloader.Start(typeof(Plugin));
             SceneManager.LoadScene("Menu_Title");

@@ -1,5 +1,8 @@
 using System.IO;
+using System.Linq;
 using BepInEx;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Stitchwork.Tests
@@ -36,6 +39,37 @@ namespace Stitchwork.Tests
             Assert.Null(Plugin.SwitchWorkingRoot(folder));
             Assert.Equal(folder, Plugin.ConfiguredRoot(Plugin.Config.WorkingRootPath));
             Plugin.Config.WorkingRootPath = before;
+        }
+
+        [Fact]
+        public void AWrittenBootConfigShowsTheRestartNoticeOnTheTitleScreen()
+        {
+            Assert.Equal(Util.BootConfigGC.Result.KeyWritten, Util.BootConfigGC.LastResult);
+            Assert.Contains("gc-max-time-slice=3", File.ReadAllLines(Path.Combine(Application.dataPath, "boot.config")));
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title");
+            StandInEngine.Tick(2);
+            Assert.Contains(Object.FindObjectsOfType<Text>(), t => t.text == "Restart the game" && t.gameObject.activeInHierarchy);
+            var gotIt = Object.FindObjectsOfType<GUI.Kit.KitButton>().First(b => b.name == "GotIt");
+            UnityEngine.EventSystems.ExecuteEvents.Execute(gotIt.gameObject, new UnityEngine.EventSystems.PointerEventData(null)
+                { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+            StandInEngine.Tick();
+            Assert.DoesNotContain(Object.FindObjectsOfType<Text>(), t => t.text == "Restart the game" && t.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void AnApiCallBeforeThePluginStartsIsAnsweredNotReady()
+        {
+            // A fresh copy of the plug-in's assembly, as another plug-in sees it before Awake has run.
+            var early = new System.Runtime.Loader.AssemblyLoadContext("early", true);
+            try
+            {
+                var api = early.LoadFromAssemblyPath(typeof(Plugin).Assembly.Location).GetType("Stitchwork.StitchworkApi");
+                object registered = api.GetNestedType("Fonts").GetMethod("Register").Invoke(null, new object[] { "early.mod", "Serif", "/no/serif.ttf" });
+                Assert.Equal(false, registered);
+                Assert.Equal("not-ready", api.GetMethod("LastResult").Invoke(null, new object[] { "early.mod" }));
+                Assert.True(_f.Logged("Fonts.Register was called by early.mod, but it is not ready"));
+            }
+            finally { early.Unload(); }
         }
     }
 }

@@ -63,6 +63,8 @@ public class SpriteTests
         using var watcher = new SpriteFileWatcher();
         Texture vanilla = coll.materials[0].mainTexture;
         string file = Path.Combine(SpriteLoader.LoadPath, "SpriteTestKnight", "atlas0", "Idle.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        System.Threading.Thread.Sleep(300);       // the watcher takes up the new folder before the file comes
         WritePng(file, 4, 4, new Color32(0, 0, 255, 255));
         for (int i = 0; i < 200 && coll.materials[0].mainTexture == vanilla; i++)
         {
