@@ -96,6 +96,7 @@ namespace Stitchwork
             Application.quitting += Handlers.AudioCatalog.Flush;
             SceneManager.sceneUnloaded += _ => Handlers.RecolourHandler.OnSceneUnloaded();
             SceneManager.sceneLoaded += (_, _) => Handlers.SpriteLoader.Reload();
+            SceneManager.sceneLoaded += (scene, _) => Handlers.SpriteDumper.DumpScene(scene.name);
             SceneManager.sceneLoaded += (_, _) => { Handlers.T2DLoader.ReloadSpritesInScene(); Handlers.T2DLoader.OnSceneLoaded(); };
             Packs.PackManager.ReloadAll("start");
             Util.WorkingRootMigration.Detect();

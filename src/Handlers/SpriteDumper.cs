@@ -34,24 +34,63 @@ namespace Stitchwork.Handlers
             return null;
         }
 
-        /// <summary>Writes one sprite, cut from its vanilla atlas and upright, to Dumps/Sprites.</summary>
-        public static void DumpSingleSprite(tk2dSpriteDefinition def, tk2dSpriteCollectionData coll)
+        /// <summary>Writes one sprite, cut from its vanilla atlas and upright, to Dumps/Sprites; false when nothing was written.</summary>
+        public static bool DumpSingleSprite(tk2dSpriteDefinition def, tk2dSpriteCollectionData coll)
         {
-            if (!SpriteLoader.TryGetVanilla(coll, def, out Texture atlas, out Vector2[] uvs, out _) || uvs == null || uvs.Length == 0) return;
-            Color32[] pixels = ReadPixels(atlas);
+            if (!SpriteLoader.TryGetVanilla(coll, def, out Texture atlas, out Vector2[] uvs, out _) || uvs == null || uvs.Length == 0) return false;
+            Color32[] pixels = atlas == _heldAtlas ? _heldPixels : ReadPixels(atlas);
+            if (_holdAtlas) (_heldAtlas, _heldPixels) = (atlas, pixels);
             Texture2D upright = Cut(pixels, atlas.width, atlas.height, SpriteUtil.GetSpriteRect(uvs, atlas), def.flipped);
             try
             {
-                string material = coll.materials[def.materialId].name.Split(' ')[0];
-                string file = Path.Combine(SpriteDumpPath, coll.name, material, def.name + ".png");
+                string file = Path.Combine(SpriteDumpPath, coll.name, MaterialFolder(coll, def), def.name + ".png");
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.WriteAllBytes(file, upright.EncodeToPNG());
+                return true;
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
                 Plugin.Logger.LogWarning($"[Dump] {coll.name}/{def.name}: {e.Message}");
+                return false;
             }
             finally { Object.Destroy(upright); }
+        }
+
+        /// <summary>The folder a sprite's dump goes in: its material's name up to the first space.</summary>
+        private static string MaterialFolder(tk2dSpriteCollectionData coll, tk2dSpriteDefinition def) =>
+            coll.materials[def.materialId].name.Split(' ')[0];
+
+        // While a scene is dumped, the atlas read last is kept, so its sprites do not read it again.
+        private static bool _holdAtlas;
+        private static Texture _heldAtlas;
+        private static Color32[] _heldPixels;
+
+        /// <summary>
+        /// With sprites on scene load switched on: every sprite of the loaded collections that has
+        /// no dump yet is written, and one line counts them.
+        /// </summary>
+        public static void DumpScene(string scene)
+        {
+            if (!Plugin.Config.DumpSprites) return;
+            int written = 0, collections = 0;
+            _holdAtlas = true;
+            try
+            {
+                foreach (var coll in Object.FindObjectsOfType<tk2dSpriteCollectionData>(true))
+                {
+                    if (coll.spriteDefinitions == null || coll.materials == null) continue;
+                    int before = written;
+                    foreach (tk2dSpriteDefinition def in coll.spriteDefinitions)
+                    {
+                        if (def == null || string.IsNullOrEmpty(def.name) || def.materialId < 0 || def.materialId >= coll.materials.Length
+                            || coll.materials[def.materialId] == null || FindSpriteDump(coll.name, MaterialFolder(coll, def), def.name) != null) continue;
+                        if (DumpSingleSprite(def, coll)) written++;
+                    }
+                    if (written > before) collections++;
+                }
+            }
+            finally { _holdAtlas = false; _heldAtlas = null; _heldPixels = null; }
+            Plugin.Logger.LogInfo($"[Dump] {scene}: {written} sprite(s) written from {collections} collection(s).");
         }
 
         /// <summary>The materials of a collection that have a sheet replacement, with the sheet's atlas name.</summary>

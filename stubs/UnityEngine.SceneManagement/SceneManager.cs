@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (host program, not rebuilt): scenes and the scene manager. A
-// host loads a scene by name; the stand-in makes an empty scene and raises the load events.
+// host loads a scene by name; the stand-in makes a scene, empty or built by what
+// StandInEngine.SceneContents holds for its name, and raises the load events.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -88,6 +89,7 @@ namespace UnityEngine.SceneManagement
                 activeSceneChanged?.Invoke(previous, scene);
             }
             else _loaded.Add(scene);
+            if (StandInEngine.SceneContents.TryGetValue(sceneName, out var build)) build();
             sceneLoaded?.Invoke(scene, mode);
         }
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)

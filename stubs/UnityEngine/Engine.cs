@@ -13,6 +13,8 @@ namespace UnityEngine
     {
         private static readonly List<Object> _pendingDestroy = new List<Object>();
         public static float FrameSeconds { get; set; } = 1f / 60f;
+        /// <summary>What a scene holds: built each time it loads, before sceneLoaded is raised.</summary>
+        public static readonly Dictionary<string, Action> SceneContents = new Dictionary<string, Action>();
 
         internal static void DestroyLater(Object o) { lock (_pendingDestroy) _pendingDestroy.Add(o); }
 

@@ -163,6 +163,12 @@ public class DevToolTests
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(SpriteDumper.DumpPath).FullName, "fulldump-progress.txt"), "Cave_01\n");
         var seen = new System.Collections.Generic.List<string>();
         SceneManager.sceneLoaded += (s, _) => seen.Add(s.name + (DumpSaveGuard.Active ? "+guard" : ""));
+        StandInEngine.SceneContents["Cave_02"] = () =>       // the room's one sprite collection
+        {
+            var coll = new GameObject("DumpTestLake").AddComponent<tk2dSpriteCollectionData>();
+            coll.materials = new[] { new Material(Shader.Find("Sprites/Default")) { name = "atlas0", mainTexture = Solid(4, 4, new Color32(0, 0, 255, 255)) } };
+            coll.spriteDefinitions = new[] { new tk2dSpriteDefinition { name = "Ripple", uvs = new[] { Vector2.zero, Vector2.right, Vector2.up, Vector2.one } } };
+        };
         try
         {
             SceneTraverser.TraverseAllScenes();
@@ -174,10 +180,12 @@ public class DevToolTests
             Assert.Equal("Menu_Title", seen[seen.Count - 1]);
             Assert.True(SceneTraverser.TerminalWhole);
             Assert.False(File.Exists(SceneTraverser.ProgressFile));
+            Assert.True(File.Exists(Path.Combine(SpriteDumper.SpriteDumpPath, "DumpTestLake", "atlas0", "Ripple.png")));
         }
         finally
         {
             Plugin.Config.DumpSprites = false;
+            StandInEngine.SceneContents.Clear();
             GameManager.instance = null;
             Object.Destroy(gm.gameObject);
         }

@@ -167,4 +167,35 @@ public class SpriteTests
             Object.Destroy(coll.gameObject);
         }
     }
+
+    [Fact]
+    public void EachSceneEnteredWithSpriteDumpingOnWritesItsSpritesOnce()
+    {
+        StandInEngine.SceneContents["Dump_Cave"] = () => Collection("DumpTestCave");
+        StandInEngine.SceneContents["Dump_Peak"] = () => Collection("DumpTestPeak");
+        string idle = Path.Combine(SpriteDumper.SpriteDumpPath, "DumpTestCave", "atlas0", "Idle.png");
+        try
+        {
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Dump_Cave");
+            Assert.False(File.Exists(idle));                          // off: nothing is written
+            Plugin.Config.DumpSprites = true;
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Dump_Cave");
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Dump_Peak");
+            var png = new Texture2D(1, 1);
+            Assert.True(png.LoadImage(File.ReadAllBytes(idle)));
+            Assert.Equal((4, 4), (png.width, png.height));
+            Assert.Equal(new Color32(255, 0, 0, 255), png.GetPixels32()[0]);
+            Assert.True(File.Exists(Path.Combine(SpriteDumper.SpriteDumpPath, "DumpTestPeak", "atlas0", "Run.png")));
+            Assert.True(_fx.Logged("[Dump] Dump_Peak: 2 sprite(s) written from 1 collection(s)."));
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Dump_Cave");   // already dumped
+            Assert.True(_fx.Logged("[Dump] Dump_Cave: 0 sprite(s) written"));
+        }
+        finally
+        {
+            Plugin.Config.DumpSprites = false;
+            StandInEngine.SceneContents.Clear();
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title");
+        }
+    }
+
 }
