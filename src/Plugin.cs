@@ -76,6 +76,7 @@ namespace Stitchwork
             {
                 Handlers.VideoGradeSkip.Patch(HarmonyInstance);
                 Handlers.VideoTwins.Patch(HarmonyInstance);
+                Handlers.VideoHandler.PatchPlayback(HarmonyInstance);
             }
             // A unit whose hook cannot go in stands aside for the session instead of stopping the start.
             try { GUI.CameraDepth.ApplyPatches(HarmonyInstance); }

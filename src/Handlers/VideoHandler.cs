@@ -3,13 +3,18 @@
  * working folder first, then the packs in order), indexed by file name without extension, stand
  * for the game's cinematic of that name. NoteTwin pairs two references that show the same scene
  * (a normal and a 30 fps cut), so a file for one also serves the other. The index is read on
- * first use and again on Reload; ReloadVideos asks the reload coordinator for one.
+ * first use and again on Reload; ReloadVideos asks the reload coordinator for one. The playback
+ * patch runs after the game's cinematic player has started its clip: it logs the cinematic for
+ * the Video tab, sets frame dropping on every cinematic, and points one with a file at that file.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using Stitchwork.Packs;
+using UnityEngine;
+using UnityEngine.Video;
 
 namespace Stitchwork.Handlers;
 
@@ -80,5 +85,38 @@ internal static class VideoHandler
         _twins[y] = x;
         _seen.Add(x);
         _seen.Add(y);
+    }
+
+    /// <summary>Hooks the game's cinematic start.</summary>
+    internal static void PatchPlayback(Harmony harmony) =>
+        harmony.Patch(AccessTools.Method(typeof(CinematicPlayer), nameof(CinematicPlayer.Play)),
+            postfix: new HarmonyMethod(typeof(VideoHandler), nameof(PlayPostfix)));
+
+    /// <summary>
+    /// Every cinematic drops frames or slows down as VideoSkipFrameOnDrop says; one with a file
+    /// plays the file instead of the game's clip, its sound sent directly or through the player's
+    /// audio source as VideoAudioDirect says.
+    /// </summary>
+    private static void PlayPostfix(CinematicPlayer __instance)
+    {
+        var player = __instance.GetComponent<VideoPlayer>();
+        if (player == null) return;
+        player.skipOnDrop = Plugin.Config.VideoSkipFrameOnDrop;
+        string name = __instance.videoClip != null ? __instance.videoClip.VideoFileName : __instance.name;
+        string file = FindFor(__instance.videoClip);
+        GUI.Pillars.VideoPillar.LogCinematic(name, file != null);
+        if (file == null) return;
+        player.Stop();
+        player.source = VideoSource.Url;
+        player.url = file;
+        if (Plugin.Config.VideoAudioDirect) player.audioOutputMode = VideoAudioOutputMode.Direct;
+        else
+        {
+            var audio = __instance.GetComponent<AudioSource>();
+            player.audioOutputMode = VideoAudioOutputMode.AudioSource;
+            player.SetTargetAudioSource(0, audio != null ? audio : __instance.gameObject.AddComponent<AudioSource>());
+        }
+        player.Play();
+        Plugin.Logger.LogInfo($"[Video] '{name}' plays {file}.");
     }
 }

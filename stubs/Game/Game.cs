@@ -427,7 +427,19 @@ public static class ObjectPoolExtensions
     public static void Recycle(this GameObject obj) { if (obj != null) obj.SetActive(false); }
 }
 
-public class CinematicPlayer : MonoBehaviour { public CinematicVideoReference videoClip; }
+/// <summary>The game's cinematic player: Play starts the referenced clip on the video player beside it.</summary>
+public class CinematicPlayer : MonoBehaviour
+{
+    public CinematicVideoReference videoClip;
+    public void Play()
+    {
+        var player = GetComponent<UnityEngine.Video.VideoPlayer>();
+        if (player == null) player = gameObject.AddComponent<UnityEngine.Video.VideoPlayer>();
+        player.source = UnityEngine.Video.VideoSource.VideoClip;
+        player.clip = new UnityEngine.Video.VideoClip { name = videoClip != null ? videoClip.VideoFileName : "" };
+        player.Play();
+    }
+}
 public class UIManager : MonoBehaviour
 {
     public static UIManager instance { get; set; }

@@ -387,6 +387,53 @@ public class HandlerJobTests
     }
 
     [Fact]
+    public void AReplacedCinematicPlaysItsFileAndAnotherTheGamesClipAsTheVideoSettingsSay()
+    {
+        string file = Path.Combine(VideoHandler.VideoLoadPath, "Opening.mp4");
+        Directory.CreateDirectory(VideoHandler.VideoLoadPath);
+        File.WriteAllBytes(file, new byte[] { 0 });
+        VideoHandler.Reload();
+        CinematicPlayer Cinematic(string name)
+        {
+            var c = new GameObject(name).AddComponent<CinematicPlayer>();
+            c.videoClip = ScriptableObject.CreateInstance<CinematicVideoReference>();
+            c.videoClip.VideoFileName = name;
+            return c;
+        }
+        var opening = Cinematic("Opening");
+        var ending = Cinematic("Ending");
+        try
+        {
+            opening.Play();
+            var player = opening.GetComponent<UnityEngine.Video.VideoPlayer>();
+            Assert.Equal((UnityEngine.Video.VideoSource.Url, file, true), (player.source, player.url, player.isPlaying));
+            Assert.Equal((true, UnityEngine.Video.VideoAudioOutputMode.AudioSource), (player.skipOnDrop, player.audioOutputMode));
+            Assert.Same(opening.GetComponent<AudioSource>(), player.GetTargetAudioSource(0));
+            ending.Play();
+            var game = ending.GetComponent<UnityEngine.Video.VideoPlayer>();
+            Assert.Equal((UnityEngine.Video.VideoSource.VideoClip, "Ending", true), (game.source, game.clip.name, game.isPlaying));
+            Assert.Equal(("Ending", false), (Stitchwork.GUI.Pillars.VideoPillar.LogEntry(0).Name, Stitchwork.GUI.Pillars.VideoPillar.LogEntry(0).Replaced));
+            Assert.Equal(("Opening", true), (Stitchwork.GUI.Pillars.VideoPillar.LogEntry(1).Name, Stitchwork.GUI.Pillars.VideoPillar.LogEntry(1).Replaced));
+
+            Plugin.Config.VideoSkipFrameOnDrop = false;
+            Plugin.Config.VideoAudioDirect = true;
+            opening.Play();
+            Assert.Equal((false, UnityEngine.Video.VideoAudioOutputMode.Direct), (player.skipOnDrop, player.audioOutputMode));
+            ending.Play();
+            Assert.False(game.skipOnDrop);
+        }
+        finally
+        {
+            Plugin.Config.VideoSkipFrameOnDrop = true;
+            Plugin.Config.VideoAudioDirect = false;
+            File.Delete(file);
+            VideoHandler.Reload();
+            Object.Destroy(opening.gameObject);
+            Object.Destroy(ending.gameObject);
+        }
+    }
+
+    [Fact]
     public void GradeOffKeepsTheScenesCurvesOffAndOnlyOutsideACinematicGivesThemBack()
     {
         var cameras = new GameObject("GameCameras").AddComponent<GameCameras>();
