@@ -118,21 +118,6 @@ public class HandlerJobTests
     }
 
     [Fact]
-    public void PackDoctorReportsARuleMistakeAndAManifestWithoutAName()
-    {
-        string pack = Path.Combine(_fx.GameRoot, "DoctorPack");
-        Directory.CreateDirectory(Path.Combine(pack, "Sprites"));
-        File.WriteAllText(Path.Combine(pack, "pack.json"), "{ \"author\": \"Ann\" }");
-        File.WriteAllText(Path.Combine(pack, "conditions.json"), "{ not json");
-        var info = new PackInfo(pack, "DoctorPack", PackSource.Global);
-        string report = PackDoctor.ScanAndReport(info, out var findings);
-        Assert.Contains(findings, f => f.Severity == PackDoctor.Severity.Warn && f.Rule == "manifest" && f.RelPath == "pack.json");
-        Assert.Contains(findings, f => f.Severity == PackDoctor.Severity.Error && f.Rule == "rules" && f.RelPath == "conditions.json");
-        Assert.True(File.Exists(report));
-        Assert.Contains("conditions.json", File.ReadAllText(report));
-    }
-
-    [Fact]
     public void AnEditOfTheConfigFileTakesEffectWhileTheGameRuns()
     {
         string path = Plugin.Config.File.ConfigFilePath;
@@ -304,34 +289,6 @@ public class HandlerJobTests
             Object.Destroy(anim.gameObject);
             Object.Destroy(coll.gameObject);
         }
-    }
-
-    [Fact]
-    public void LightEdgesAreFoundByTheDoctorAndTheCleanerBleedsThemAwayKeepingABackup()
-    {
-        string pack = Path.Combine(_fx.GameRoot, "HaloPack");
-        string file = Path.Combine(pack, "Sprites", "Coll", "atlas", "Halo.png");
-        Directory.CreateDirectory(Path.GetDirectoryName(file));
-        File.WriteAllText(Path.Combine(pack, "pack.json"), "{ \"name\": \"HaloPack\" }");
-        // A red 2x2 in the middle of a 4x4, the rest invisible white: a white halo when scaled.
-        var tex = new Texture2D(4, 4);
-        var px = new Color32[16];
-        for (int i = 0; i < 16; i++) px[i] = new Color32(255, 255, 255, 0);
-        foreach (int i in new[] { 5, 6, 9, 10 }) px[i] = new Color32(200, 0, 0, 255);
-        tex.SetPixels32(px);
-        File.WriteAllBytes(file, tex.EncodeToPNG());
-
-        Assert.Contains(PackDoctor.Scan(pack), f => f.Rule == PackDoctor.LightEdgesRule);
-        List<string> cleaned = null;
-        Plugin.Instance.StartCoroutine(EdgeCleaner.Clean(new PackInfo(pack, "HaloPack", PackSource.Global), (c, failed, total) => cleaned = c));
-        for (int i = 0; i < 100 && cleaned == null; i++) StandInEngine.Tick();
-        Assert.Equal(new[] { "Sprites/Coll/atlas/Halo.png" }, cleaned);
-        var after = new Texture2D(2, 2);
-        after.LoadImage(File.ReadAllBytes(file));
-        var edge = after.GetPixels32()[4];                       // beside the red, still invisible
-        Assert.Equal((200, 0, 0, 0), (edge.r, edge.g, edge.b, edge.a));
-        Assert.DoesNotContain(PackDoctor.Scan(pack), f => f.Rule == PackDoctor.LightEdgesRule);
-        Assert.Single(Directory.GetFiles(Path.Combine(Plugin.BasePath, "Backups", "clean-edges"), "Halo.png", SearchOption.AllDirectories));
     }
 
     [Fact]

@@ -145,29 +145,130 @@ public class PackManagerTests
         finally { Plugin.Config.GlobalPacksPath = ""; PackManager.ReloadAll("test"); }
     }
 
-    [Fact]
-    public void ACustomizerSkinIsCopiedIntoANewPackKeepingItsSheetFolders()
+    private static void PressPackManagerKey()
     {
-        string packs = NewPacksFolder("ConvertPacks");
+        StandInEngine.Press(Plugin.Config.ShowPackManagerKey);
+        StandInEngine.Tick();
+        StandInEngine.Release(Plugin.Config.ShowPackManagerKey);
+        StandInEngine.Tick(2);
+    }
+
+    /// <summary>Opens the pack manager and rescans, as the player does after adding packs.</summary>
+    private static void OpenPackManager()
+    {
+        PressPackManagerKey();
+        Rescan();
+    }
+
+    private static void Rescan() =>
+        Click(Object.FindObjectsOfType<Stitchwork.GUI.Kit.KitButton>().First(b => b.name == "Rescan" && b.gameObject.activeInHierarchy));
+
+    /// <summary>Back to the default packs folder, rescanned, and the window closed.</summary>
+    private static void ClosePackManager()
+    {
+        Plugin.Config.GlobalPacksPath = "";
+        Rescan();
+        PressPackManagerKey();
+    }
+
+    private static void Click(Component c) =>
+        UnityEngine.EventSystems.ExecuteEvents.Execute(c.gameObject, new UnityEngine.EventSystems.PointerEventData(null)
+            { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+
+    /// <summary>Clicks the button of that name on the pack manager's row of the pack; false when the row has none.</summary>
+    private static bool ClickOnRow(string pack, string button)
+    {
+        StandInEngine.Tick();
+        var row = Object.FindObjectsOfType<Stitchwork.GUI.PackRowDrag>().First(r => r.GetComponentsInChildren<UnityEngine.UI.Text>().Any(t => t.text == pack));
+        var found = row.GetComponentsInChildren<Stitchwork.GUI.Kit.KitButton>().FirstOrDefault(b => b.name == button);
+        if (found == null) return false;
+        Click(found);
+        return true;
+    }
+
+    private static string AwaitToast(int version)
+    {
+        for (int i = 0; i < 200 && Stitchwork.GUI.ReloadToast.Version == version; i++) { Thread.Sleep(10); StandInEngine.Tick(); }
+        return Stitchwork.GUI.ReloadToast.Current.Title;
+    }
+
+    [Fact]
+    public void ThePackManagerChecksAGoodAndABrokenPackIntoReportsThatDiffer()
+    {
+        string packs = NewPacksFolder("CheckPacks");
         try
         {
-            string skin = Path.Combine(_fx.GameRoot, "OldSkin");
-            Directory.CreateDirectory(Path.Combine(skin, "Hornet"));
-            File.WriteAllText(Path.Combine(skin, "Hornet", "run.png"), "run");
-            PackConverter.Result result = null;
-            PackConverter.Start(skin, "Old", PackConverter.Source.Customizer, r => result = r);
-            for (int i = 0; i < 200 && result == null; i++) { Thread.Sleep(10); StandInEngine.Tick(); }
+            PackCreator.Create("Sound", null, out _);
+            string broken = PackCreator.Create("Cracked", null, out _);
+            File.WriteAllText(Path.Combine(broken, "pack.json"), "{ \"author\": \"Ann\" }");
+            File.WriteAllText(Path.Combine(broken, "conditions.json"), "{ not json");
+            OpenPackManager();
+            Assert.True(ClickOnRow("Sound", "Check") && ClickOnRow("Cracked", "Check"));
+            string Report(string name) => File.ReadAllText(Directory.GetFiles(Path.Combine(Plugin.BasePath, "doctor-reports"), name + "*").Single());
+            Assert.Contains("conditions.json", Report("Cracked"));
+            Assert.Contains("pack.json", Report("Cracked"));                 // a manifest without a name
+            Assert.DoesNotContain("conditions.json", Report("Sound"));
+            Assert.True(ClickOnRow("Cracked", "ShowReport"));
+            Assert.False(ClickOnRow("Sound", "CleanEdges"));
+        }
+        finally { ClosePackManager(); }
+    }
 
-            Assert.NotNull(result);
-            Assert.Null(result.Error);
-            Assert.Equal(Path.Combine(packs, "Old (Stitchwork)"), result.Target);
-            Assert.Equal("run", File.ReadAllText(Path.Combine(result.Target, "Stitchwork", "Spritesheets", "Hornet", "run.png")));
-            Assert.True(File.Exists(Path.Combine(result.Target, "Stitchwork", "pack.json")));
+    [Fact]
+    public void ACheckedPacksLightEdgesAreCleanedFromItsRowKeepingABackupAndASecondCleanFindsNothing()
+    {
+        string packs = NewPacksFolder("HaloPacks");
+        try
+        {
+            string file = Path.Combine(PackCreator.Create("HaloPack", null, out _), "Sprites", "Coll", "atlas", "Halo.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            // A red 2x2 in the middle of a 4x4, the rest invisible white: a white halo when scaled.
+            var tex = new Texture2D(4, 4);
+            var px = new Color32[16];
+            for (int i = 0; i < 16; i++) px[i] = new Color32(255, 255, 255, 0);
+            foreach (int i in new[] { 5, 6, 9, 10 }) px[i] = new Color32(200, 0, 0, 255);
+            tex.SetPixels32(px);
+            File.WriteAllBytes(file, tex.EncodeToPNG());
+            OpenPackManager();
+            Assert.False(ClickOnRow("HaloPack", "CleanEdges"));                // offered once a check finds them
+            Assert.True(ClickOnRow("HaloPack", "Check"));
+            int version = Stitchwork.GUI.ReloadToast.Version;
+            Assert.True(ClickOnRow("HaloPack", "CleanEdges"));
+            Assert.Equal("Edges cleaned", AwaitToast(version));
+            var after = new Texture2D(2, 2);
+            after.LoadImage(File.ReadAllBytes(file));
+            var edge = after.GetPixels32()[4];                       // beside the red, still invisible
+            Assert.Equal((200, 0, 0, 0), (edge.r, edge.g, edge.b, edge.a));
+            Assert.Single(Directory.GetFiles(Path.Combine(Plugin.BasePath, "Backups", "clean-edges"), "Halo.png", SearchOption.AllDirectories));
+            version = Stitchwork.GUI.ReloadToast.Version;
+            Assert.True(ClickOnRow("HaloPack", "CleanEdges"));
+            Assert.Equal("Nothing to clean", AwaitToast(version));
+        }
+        finally { ClosePackManager(); }
+    }
+
+    [Fact]
+    public void ACustomizerSkinConvertedFromItsRowBecomesANewPackSwitchedOff()
+    {
+        string packs = NewPacksFolder("ConvertPacks");
+        string skin = Path.Combine(PackLayout.CustomizerRoot, "OldSkin");
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(skin, "Hornet"));
+            File.WriteAllText(Path.Combine(skin, "active.txt"), "");
+            File.WriteAllText(Path.Combine(skin, "Hornet", "atlas0.png"), "run");
+            OpenPackManager();
+            int version = Stitchwork.GUI.ReloadToast.Version;
+            Assert.True(ClickOnRow("OldSkin", "Convert"));
+            Assert.Equal("Pack converted", AwaitToast(version));
+            string target = Path.Combine(packs, "OldSkin (Stitchwork)");
+            Assert.Equal("run", File.ReadAllText(Path.Combine(target, "Stitchwork", "Spritesheets", "Hornet", "atlas0.png")));
+            Assert.False(PackManager.AllPacks.Single(p => p.Path == Path.Combine(target, "Stitchwork")).IsEnabled);
 
             PackConverter.Result empty = null;
             PackConverter.Start(Directory.CreateDirectory(Path.Combine(_fx.GameRoot, "Blank")).FullName, "Blank", PackConverter.Source.Customizer, r => empty = r);
             Assert.NotNull(empty.Error);
         }
-        finally { Plugin.Config.GlobalPacksPath = ""; PackManager.ReloadAll("test"); }
+        finally { Directory.Delete(skin, true); ClosePackManager(); }
     }
 }
