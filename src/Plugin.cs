@@ -84,6 +84,9 @@ namespace Stitchwork
             Util.TexUtil.Initialize();
             StitchworkApi.BindMainThread();
             StitchworkApi.Conditions.ReadyInternal = StitchworkApi.Fonts.ReadyInternal = StitchworkApi.ObjectSkins.ReadyInternal = true;
+            // The packs' sets are decided first, so the loaders below read the room's sets.
+            SceneManager.sceneLoaded += (_, _) => Packs.PackManager.EvaluateSets();
+            Packs.RuleMods.Changed += (_, _) => Packs.PackManager.EvaluateSetsSoon();
             SceneManager.sceneLoaded += (scene, _) =>
             {
                 Util.FrameWatch.OnSceneLoaded(scene.name);
@@ -154,6 +157,7 @@ namespace Stitchwork
             GUI.DevProfiler.FrameStart();
             Util.T2DLog.Scan();
             Util.WorkingRootMigration.PollReloadRequest();
+            Packs.PackManager.PollEvaluateSets();
             // The watchers' flags and the reloads they ask for, in order.
             Handlers.ReloadCoordinator.Poll();
             GUI.HotkeyController.Poll();

@@ -81,6 +81,8 @@ namespace Stitchwork.Packs
         // The pack's own sets.
         internal PackRules Rules { get; set; }
         internal bool HasSets => Rules != null && Rules.Sets.Count > 0;
+        /// <summary>The folders of this pack's sets that are on, set by PackManager.EvaluateSets.</summary>
+        internal List<string> ActiveSetRoots { get; set; } = new List<string>();
 
         // The identity, from the author and the name, free of the characters used as separators.
         private string _stableId;

@@ -5,7 +5,11 @@
  * subfolder, described by its pack.json; a folder without one is counted in SkippedFolders. The
  * player's order, enabled packs and switched-off sets are kept by pack identity (StableId) in
  * packs.json in the working folder, so they survive a renamed folder. AllPacks is highest first;
- * each pack's conditions.json and Sets are read and bound in one rule scope.
+ * each pack's conditions.json and Sets are read and bound in one rule scope. EvaluateSets decides
+ * which sets of the enabled packs are on (their rule holds now and the player has not switched
+ * them off); those sets' folders are content ahead of their pack's own, and a set that comes or
+ * goes flags the reloads of what it holds. Plugin.PluginPackPaths and the pack watchers follow
+ * the content folders.
  */
 using System;
 using System.Collections.Generic;
@@ -24,14 +28,15 @@ namespace Stitchwork.Packs
         /// <summary>Every pack found, highest first, enabled or not.</summary>
         public static List<PackInfo> AllPacks { get; } = new List<PackInfo>();
 
-        /// <summary>The content folders of the enabled packs, highest first.</summary>
-        public static IEnumerable<string> ActivePackPaths => AllPacks.Where(p => p.IsEnabled).Select(p => p.Path).ToList();
+        /// <summary>The content folders of the enabled packs, highest first: each pack's sets that are on, then its own.</summary>
+        public static IEnumerable<string> ActivePackPaths => AllPacks.Where(p => p.IsEnabled).SelectMany(p => p.ActiveSetRoots.Append(p.Path)).ToList();
 
         /// <summary>Folders in the packs folder that hold no pack.</summary>
         public static int SkippedFolders { get; private set; }
 
         /// <summary>Stitchwork's own conditions, which every pack may name.</summary>
-        public static RuleRegistry BuiltInRules { get; } = RuleRegistry.Parse("{}", "built-in");
+        public static RuleRegistry BuiltInRules { get; } =
+            RuleRegistry.Parse("{ \"conditions\": { \"" + PackMerger.AlwaysName + "\": { \"always\": true } } }", "built-in");
 
         /// <summary>A full reload is being applied; ReloadCoordinator ends it.</summary>
         public static bool SwitchPending { get; private set; }
@@ -45,12 +50,10 @@ namespace Stitchwork.Packs
             var found = new List<PackInfo>();
             SkippedFolders = 0;
 
-            Plugin.PluginPackPaths.Clear();
             if (Directory.Exists(Paths.PluginPath))
                 foreach (string dir in Directory.GetDirectories(Paths.PluginPath))
                     foreach (string inner in new[] { "Stitchwork", "Patchwork" })
-                        if (Directory.Exists(Path.Combine(dir, inner))) { Plugin.PluginPackPaths.Add(Path.Combine(dir, inner)); break; }
-            foreach (string content in Plugin.PluginPackPaths) found.Add(Read(content, PackSource.Plugin));
+                        if (Directory.Exists(Path.Combine(dir, inner))) { found.Add(Read(Path.Combine(dir, inner), PackSource.Plugin)); break; }
 
             string root = PackLayout.GlobalPacksRoot;
             if (Directory.Exists(root))
@@ -80,6 +83,7 @@ namespace Stitchwork.Packs
             }
             ReloadRulesFromDisk();
             Plugin.RulesWatcher?.RebuildWatchers();
+            RefreshContentFolders();
             SaveState();
             Plugin.Logger.LogInfo($"[Packs] {AllPacks.Count} pack(s), {AllPacks.Count(p => p.IsEnabled)} enabled ({reason}).");
         }
@@ -126,9 +130,76 @@ namespace Stitchwork.Packs
         public static void ReloadRulesFromDisk()
         {
             foreach (var p in AllPacks)
+            {
                 p.Rules = p.Source == PackSource.Customizer ? null : PackRules.Load(p.Path);
+                foreach (var f in p.Rules?.Findings.Where(f => f.Severity == RuleSeverity.Error) ?? Enumerable.Empty<RuleFinding>())
+                    Plugin.Logger.LogWarning($"[Packs] {p.Name}: {f.Where}: {f.Text}");
+            }
             var scope = CurrentRuleScope();
             foreach (var p in AllPacks) p.Rules?.Bind(scope, p.Name);
+            EvaluateSets();
+        }
+
+        /// <summary>The set folders on at the last evaluation.</summary>
+        private static List<string> _setRoots = new List<string>();
+
+        /// <summary>
+        /// Decides which sets of the enabled packs are on: their rule holds now, on the current
+        /// scene and packs, and the player has not switched them off. A set that came or went
+        /// flags the reloads of what its folder holds.
+        /// </summary>
+        public static void EvaluateSets()
+        {
+            string scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
+            var state = GameRuleState.Begin(scene, AllPacks);
+            var now = new List<string>();
+            foreach (var p in AllPacks)
+            {
+                p.ActiveSetRoots = new List<string>();
+                if (!p.IsEnabled || p.Rules == null || !p.EvaluateConditions(scene, AllPacks)) continue;
+                bool[] on = p.Rules.Evaluate(state);
+                for (int i = 0; i < on.Length; i++)
+                    if (on[i] && p.UserAllows(p.Rules.Sets[i].Name, scene, AllPacks)) p.ActiveSetRoots.Add(p.Rules.Sets[i].Root);
+                now.AddRange(p.ActiveSetRoots);
+            }
+            var changed = now.Except(_setRoots).Concat(_setRoots.Except(now)).ToList();
+            _setRoots = now;
+            if (changed.Count == 0) return;
+            Plugin.Logger.LogInfo($"[Packs] Sets on in {scene}: {now.Count} ({string.Join(", ", now.Select(Path.GetFileName))}).");
+            foreach (string root in changed)
+                foreach (string part in PackLayout.ContentRoots.Where(c => Directory.Exists(Path.Combine(root, c))))
+                    switch (part)
+                    {
+                        case "Sounds": Watchers.AudioFileWatcher.ReloadAudio = true; break;
+                        case "Text": Watchers.TextFileWatcher.ReloadText = true; break;
+                        case "Fonts": Watchers.FontFileWatcher.ReloadFonts = true; break;
+                        case "Videos": Handlers.VideoHandler.ReloadVideos = true; break;
+                        case "Recolor": Handlers.RecolourHandler.ReloadRequested = true; break;
+                        default: Handlers.ReloadCoordinator.RequestSpriteReload(); break;
+                    }
+            RefreshContentFolders();
+        }
+
+        /// <summary>Evaluates the sets again on the next frame, once a mod's answer has moved.</summary>
+        private static bool _evaluateDue;
+        public static void EvaluateSetsSoon() => _evaluateDue = true;
+        public static void PollEvaluateSets()
+        {
+            if (!_evaluateDue) return;
+            _evaluateDue = false;
+            EvaluateSets();
+        }
+
+        /// <summary>Plugin.PluginPackPaths takes the content folders, and every pack watcher follows them.</summary>
+        private static void RefreshContentFolders()
+        {
+            Plugin.PluginPackPaths.Clear();
+            Plugin.PluginPackPaths.AddRange(ActivePackPaths);
+            Plugin.RecolorWatcher?.RebuildPackWatchers();
+            Plugin.AudioWatcher?.RebuildPackWatchers();
+            Plugin.TextWatcher?.RebuildPackWatchers();
+            Plugin.SpriteWatcher?.RebuildPackWatchers();
+            Plugin.FontWatcher?.RebuildPackWatchers();
         }
 
         /// <summary>A top-level string of a JSON object, or null when the text or the key is not there.</summary>
@@ -141,7 +212,7 @@ namespace Stitchwork.Packs
         /// <summary>The name of the pack at this path, or the folder's name.</summary>
         public static string GetPackName(string packPath)
         {
-            var p = AllPacks.FirstOrDefault(x => IOUtil.SamePath(x.Path, packPath));
+            var p = AllPacks.FirstOrDefault(x => IOUtil.SamePath(x.Path, packPath) || x.ActiveSetRoots.Any(r => IOUtil.SamePath(r, packPath)));
             if (p != null) return p.DisplayName;
             string leaf = Path.GetFileName(packPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             return string.Equals(leaf, "Stitchwork", StringComparison.OrdinalIgnoreCase)
