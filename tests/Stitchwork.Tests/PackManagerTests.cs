@@ -137,6 +137,11 @@ public class PackManagerTests
             Assert.Empty(rules.Findings);
             rules.Bind(PackManager.CurrentRuleScope(), "Both");
             Assert.Equal(set, Assert.Single(rules.Sets).Name);
+            PackManager.ReloadAll("test");
+            PackManager.AllPacks.Single(p => p.Name == "Both").IsEnabled = true;
+            PackManager.SaveState();
+            PackManager.ReloadAll("test");
+            Assert.Contains(Path.Combine(result.Root, "Sets", set), PackManager.ActivePackPaths);   // on by the always-on rule
 
             PackMerger.Result again = null;
             PackMerger.Start(PackMerger.MakePlan("Both", new PackMerger.Part { Pack = base_ }, new PackMerger.Part[0], null), r => again = r);
@@ -270,5 +275,127 @@ public class PackManagerTests
             Assert.NotNull(empty.Error);
         }
         finally { Directory.Delete(skin, true); ClosePackManager(); }
+    }
+
+    /// <summary>Turns every listed pack on, as packs.json keeps it, and reads the packs again.</summary>
+    private static void EnableAll()
+    {
+        PackManager.ReloadAll("test");
+        foreach (var p in PackManager.AllPacks) p.IsEnabled = true;
+        PackManager.SaveState();
+        PackManager.ReloadAll("test");
+    }
+
+    private static void TickUntil(System.Func<bool> done)
+    {
+        for (int i = 0; i < 200 && !done(); i++) { Thread.Sleep(20); StandInEngine.Tick(); }
+    }
+
+    [Fact]
+    public void AnEditInAnEnabledPackOfThePacksFolderReloadsAndABrokenRulesFileIsLogged()
+    {
+        NewPacksFolder("WatchedPacks");
+        try
+        {
+            string content = PackCreator.Create("Watched", null, out _);
+            string sheet = Directory.CreateDirectory(Path.Combine(content, "Text", "PackSigns")).FullName;
+            File.WriteAllText(Path.Combine(content, "conditions.json"), "{ not json");
+            EnableAll();
+            Assert.Contains(content, Plugin.PluginPackPaths);
+            Assert.True(_fx.Logged("[Packs] Watched: conditions.json: not valid JSON"));
+            Thread.Sleep(300);                                   // the new watchers settle
+            TeamCherry.Localization.Language.Set("PackSigns", "TOLL", "Ring twice");
+            Assert.Equal("Ring twice", TeamCherry.Localization.Language.Get("TOLL", "PackSigns"));
+            File.WriteAllText(Path.Combine(sheet, "EN.yml"), "TOLL: \"Ring once\"\n");
+            TickUntil(() => TeamCherry.Localization.Language.Get("TOLL", "PackSigns") == "Ring once");
+            Assert.Equal("Ring once", TeamCherry.Localization.Language.Get("TOLL", "PackSigns"));
+        }
+        finally { Plugin.Config.GlobalPacksPath = ""; PackManager.ReloadAll("test"); }
+    }
+
+    [Fact]
+    public void ASetGatedOnASceneIsContentInThatSceneOnly()
+    {
+        NewPacksFolder("ScenePacks");
+        try
+        {
+            string content = PackCreator.Create("Caves", null, out _);
+            string set = Path.Combine(content, "Sets", "Damp");
+            Directory.CreateDirectory(Path.Combine(set, "Text", "CaveSigns"));
+            File.WriteAllText(Path.Combine(set, "Text", "CaveSigns", "EN.yml"), "DRIP: \"Drip\"\n");
+            File.WriteAllText(Path.Combine(content, "conditions.json"),
+                @"{ ""conditions"": { ""InCave"": { ""scene"": ""Cave_01"" } }, ""sets"": [ { ""name"": ""Damp"", ""when"": ""InCave"" } ] }");
+            TeamCherry.Localization.Language.Set("CaveSigns", "DRIP", "Dry");
+            EnableAll();
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Cave_01");
+            TickUntil(() => TeamCherry.Localization.Language.Get("DRIP", "CaveSigns") == "Drip");
+            Assert.Equal(new[] { set, content }, PackManager.ActivePackPaths);
+            Assert.Equal("Drip", TeamCherry.Localization.Language.Get("DRIP", "CaveSigns"));
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Cave_02");
+            TickUntil(() => TeamCherry.Localization.Language.Get("DRIP", "CaveSigns") == "Dry");
+            Assert.Equal(new[] { content }, PackManager.ActivePackPaths);
+            Assert.Equal("Dry", TeamCherry.Localization.Language.Get("DRIP", "CaveSigns"));
+        }
+        finally
+        {
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Menu_Title");
+            Plugin.Config.GlobalPacksPath = "";
+            PackManager.ReloadAll("test");
+        }
+    }
+
+    [Fact]
+    public void ASetGatedOnAnApiConditionTurnsOnWhenTheRegisteringPluginNotifies()
+    {
+        NewPacksFolder("ModPacks");
+        bool night = false;
+        try
+        {
+            string content = PackCreator.Create("Moonlit", null, out _);
+            string set = Directory.CreateDirectory(Path.Combine(content, "Sets", "Night", "Sprites")).Parent.FullName;
+            File.WriteAllText(Path.Combine(content, "conditions.json"), @"{ ""sets"": [ { ""name"": ""Night"", ""when"": ""test.clock:night"" } ] }");
+            Assert.True(StitchworkApi.Conditions.Register("test.clock", "night", () => night));
+            EnableAll();
+            StandInEngine.Tick(2);
+            Assert.DoesNotContain(set, PackManager.ActivePackPaths);
+            night = true;
+            StitchworkApi.Conditions.Notify("test.clock", "night");
+            StandInEngine.Tick(2);
+            Assert.Contains(set, PackManager.ActivePackPaths);
+            Assert.Contains(set, Plugin.PluginPackPaths);
+        }
+        finally
+        {
+            StitchworkApi.Conditions.RemoveAll("test.clock");
+            Plugin.Config.GlobalPacksPath = "";
+            PackManager.ReloadAll("test");
+        }
+    }
+
+    [Fact]
+    public void ASetSwitchedOffInTheConditionsPanelStaysOffAfterApply()
+    {
+        NewPacksFolder("PanelPacks");
+        try
+        {
+            string content = PackCreator.Create("Crested", null, out _);
+            string set = Directory.CreateDirectory(Path.Combine(content, "Sets", "Shine")).FullName;
+            File.WriteAllText(Path.Combine(content, "conditions.json"), @"{ ""sets"": [ { ""name"": ""Shine"", ""when"": ""Always"" } ] }");
+            EnableAll();
+            Assert.Contains(set, PackManager.ActivePackPaths);         // the built-in always-on rule
+            OpenPackManager();
+            Assert.True(ClickOnRow("Crested", "Sets"));
+            StandInEngine.Tick(2);
+            var shine = Object.FindObjectsOfType<Stitchwork.GUI.Kit.KitClickable>().First(c => c.name == "SwitchRow"
+                && c.GetComponentsInChildren<UnityEngine.UI.Text>().Any(t => t.text.StartsWith("Shine")));
+            Click(shine);                                                // the player switches the set off
+            StandInEngine.Tick();
+            Click(Object.FindObjectsOfType<Stitchwork.GUI.Kit.KitButton>().First(b => b.name == "Apply" && b.gameObject.activeInHierarchy));
+            Assert.DoesNotContain(set, PackManager.ActivePackPaths);
+            PackManager.ReloadAll("test");                               // as at the next start
+            Assert.True(PackManager.AllPacks.Single().SetStates["Shine"].Off);
+            Assert.DoesNotContain(set, PackManager.ActivePackPaths);
+        }
+        finally { ClosePackManager(); }
     }
 }
