@@ -53,10 +53,11 @@ namespace Stitchwork.Handlers
 
         private static void Flag(string path, bool isT2D)
         {
-            // A sprite file names its sprite, which the toast checks on screen; a whole sheet does not.
+            // A sprite file names its sprite, which the toast checks on screen; a whole sheet or a
+            // removed file does not.
             bool sheet = Under(path, "Spritesheets");
             GUI.ReloadToast.Record(isT2D ? GUI.ReloadToast.Kind.T2D : sheet ? GUI.ReloadToast.Kind.Atlas : GUI.ReloadToast.Kind.Sprite,
-                path, isT2D || sheet ? null : Path.GetFileNameWithoutExtension(path));
+                path, isT2D || sheet || !File.Exists(path) ? null : Path.GetFileNameWithoutExtension(path));
             if (!isT2D) { ReloadSprites = true; return; }
             lock (_t2dChanges) if (!_t2dChanges.Contains(path)) _t2dChanges.Add(path);
             ReloadT2DSprites = true;

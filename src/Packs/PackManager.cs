@@ -1,7 +1,7 @@
 /*
  * The list of packs. ReloadAll scans the packs folder (PackLayout.GlobalPacksRoot), the
  * Customizer folder and the plug-ins folder, where a plug-in carries its pack in a Stitchwork or
- * Patchwork subfolder (Plugin.PluginPackPaths). A pack folder's content is its Stitchwork
+ * Patchwork subfolder. A pack folder's content is its Stitchwork
  * subfolder, described by its pack.json; a folder without one is counted in SkippedFolders. The
  * player's order, enabled packs and switched-off sets are kept by pack identity (StableId) in
  * packs.json in the working folder, so they survive a renamed folder. AllPacks is highest first;
