@@ -291,6 +291,14 @@ public class HandlerJobTests
         }
     }
 
+    /// <summary>The game's reference to the cinematic of that name.</summary>
+    private static CinematicVideoReference Video(string name)
+    {
+        var v = ScriptableObject.CreateInstance<CinematicVideoReference>();
+        v.VideoFileName = name;
+        return v;
+    }
+
     [Fact]
     public void AReplacedCinematicSkipsItsGradeAnimationAndARideVideoServesItsThirtyFpsTwin()
     {
@@ -299,12 +307,6 @@ public class HandlerJobTests
         File.WriteAllBytes(file, new byte[] { 0 });
         VideoHandler.ReloadVideos = true;
         StandInEngine.Tick(2);
-        CinematicVideoReference Video(string name)
-        {
-            var v = ScriptableObject.CreateInstance<CinematicVideoReference>();
-            v.VideoFileName = name;
-            return v;
-        }
         var ride = Video("StagRide");
         var stag = new GameObject("Stag").AddComponent<StagTravel>();
         stag.normalVideo = ride;
@@ -353,8 +355,7 @@ public class HandlerJobTests
         CinematicPlayer Cinematic(string name)
         {
             var c = new GameObject(name).AddComponent<CinematicPlayer>();
-            c.videoClip = ScriptableObject.CreateInstance<CinematicVideoReference>();
-            c.videoClip.VideoFileName = name;
+            c.videoClip = Video(name);
             return c;
         }
         var opening = Cinematic("Opening");

@@ -193,7 +193,7 @@ public class PackManagerTests
 
     private static string AwaitToast(int version)
     {
-        for (int i = 0; i < 200 && Stitchwork.GUI.ReloadToast.Version == version; i++) { Thread.Sleep(10); StandInEngine.Tick(); }
+        TickUntil(() => Stitchwork.GUI.ReloadToast.Version != version);
         return Stitchwork.GUI.ReloadToast.Current.Title;
     }
 
