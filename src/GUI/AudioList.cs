@@ -26,7 +26,8 @@ public static class AudioList
 	{
 		_needsRefresh = false;
 		// Replaces the list rather than changing it, so lists already read through Entries keep
-		// their old contents.
+		// their old contents. The groups are swept first, so the list sorts cue and voice clips out.
+		AudioGroups.Sweep();
 		_entries = AudioHandler.GetClipInventory();
 		_version++;
 	}

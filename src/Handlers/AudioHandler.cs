@@ -240,17 +240,17 @@ namespace Stitchwork.Handlers
             return list;
         }
 
-        // The plain ways the game starts a clip.
+        // The plain ways the game starts a clip. Each play is recorded in the catalog, with replacements or without.
         [HarmonyPatch(typeof(AudioSource), nameof(AudioSource.Play), new Type[0])]
         private static class PlayPatch
         {
-            private static void Prefix(AudioSource __instance) { if (AudioDumper.IsOwnSource(__instance)) return; Util.AudioLog.Record(__instance, __instance.clip); if (HasAudioReplacements) __instance.clip = Heard(__instance.clip); }
+            private static void Prefix(AudioSource __instance) { if (AudioDumper.IsOwnSource(__instance)) return; Util.AudioLog.Record(__instance, __instance.clip); if (HasAudioReplacements) __instance.clip = Heard(__instance.clip); else AudioCatalog.ObservePlay(__instance.clip?.name); }
         }
 
         [HarmonyPatch(typeof(AudioSource), nameof(AudioSource.PlayOneShot), new[] { typeof(AudioClip), typeof(float) })]
         private static class PlayOneShotPatch
         {
-            private static void Prefix(AudioSource __instance, ref AudioClip clip) { if (AudioDumper.IsOwnSource(__instance)) return; Util.AudioLog.Record(__instance, clip); if (HasAudioReplacements) clip = Heard(clip); }
+            private static void Prefix(AudioSource __instance, ref AudioClip clip) { if (AudioDumper.IsOwnSource(__instance)) return; Util.AudioLog.Record(__instance, clip); if (HasAudioReplacements) clip = Heard(clip); else AudioCatalog.ObservePlay(clip?.name); }
         }
     }
 }

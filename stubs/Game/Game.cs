@@ -282,7 +282,13 @@ public class HeroNailImbuement : MonoBehaviour
     public NailImbuementConfig GetConfig(NailElements element) => (int)element < nailConfigs.Length ? nailConfigs[(int)element] : null;
 }
 public class HeroAnimationController : MonoBehaviour { public tk2dSpriteAnimation windyAnimLib; }
-public class RandomAudioClipTable : ScriptableObject { public AudioClip[] clips = new AudioClip[0]; public int type; }
+public enum AudioTableType { Other, Player }
+public class RandomAudioClipTable : ScriptableObject
+{
+    [Serializable] public class ProbabilityAudioClip { public AudioClip Clip; public float Probability = 1f; }
+    public ProbabilityAudioClip[] clips = new ProbabilityAudioClip[0];
+    public AudioTableType type;
+}
 public class SceneAdditiveLoadConditional : MonoBehaviour
 {
     private static List<SceneAdditiveLoadConditional> _additiveSceneLoads = new List<SceneAdditiveLoadConditional>();
