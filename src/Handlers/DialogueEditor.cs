@@ -105,7 +105,7 @@ namespace Stitchwork.Handlers
                 foreach (string line in File.ReadAllLines(FilePath))
                     if (SheetLine.TryEntry(line, out string k, out string rest) && k == SelectedKey)
                         return SheetLine.Unquote(rest);
-            return shown ?? DialogueHandler.GameText(SelectedSheet, SelectedKey) ?? "";
+            return shown ?? TeamCherry.Localization.Language.Get(SelectedKey, SelectedSheet) ?? "";
         }
 
         private static bool Rewrite(Action<List<string>> edit, string done)
