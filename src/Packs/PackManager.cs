@@ -2,7 +2,9 @@
  * The list of packs. ReloadAll scans the packs folder (PackLayout.GlobalPacksRoot), the
  * Customizer folder and the plug-ins folder, where a plug-in carries its pack in a Stitchwork or
  * Patchwork subfolder. A pack folder's content is its Stitchwork
- * subfolder, described by its pack.json; a folder without one is counted in SkippedFolders. The
+ * subfolder, described by its pack.json; a Custom Knight skin there is kept in CustomKnightSkins
+ * for the pack manager to convert, and any other folder without one is logged and counted in
+ * SkippedFolders. The
  * player's order, enabled packs and switched-off sets are kept by pack identity (StableId) in
  * packs.json in the working folder, so they survive a renamed folder. AllPacks is highest first;
  * each pack's conditions.json and Sets are read and bound in one rule scope. EvaluateSets decides
@@ -34,6 +36,9 @@ namespace Stitchwork.Packs
         /// <summary>Folders in the packs folder that hold no pack.</summary>
         public static int SkippedFolders { get; private set; }
 
+        /// <summary>Custom Knight skin folders in the packs folder, which the pack manager offers to convert.</summary>
+        public static List<string> CustomKnightSkins { get; } = new List<string>();
+
         /// <summary>Stitchwork's own conditions, which every pack may name.</summary>
         public static RuleRegistry BuiltInRules { get; } =
             RuleRegistry.Parse("{ \"conditions\": { \"" + PackMerger.AlwaysName + "\": { \"always\": true } } }", "built-in");
@@ -49,6 +54,7 @@ namespace Stitchwork.Packs
             var saved = ReadState();
             var found = new List<PackInfo>();
             SkippedFolders = 0;
+            CustomKnightSkins.Clear();
 
             if (Directory.Exists(Paths.PluginPath))
                 foreach (string dir in Directory.GetDirectories(Paths.PluginPath))
@@ -62,7 +68,8 @@ namespace Stitchwork.Packs
                     string content = Path.Combine(dir, "Stitchwork");
                     if (Directory.Exists(content)) found.Add(Read(content, PackSource.Global));
                     else if (PackLayout.LooksLikeCustomizerSkin(dir)) { PackLayout.RegisterMarkerRoot(dir); found.Add(Read(dir, PackSource.Customizer)); }
-                    else SkippedFolders++;
+                    else if (PackLayout.LooksLikeCustomKnightSkin(dir)) CustomKnightSkins.Add(dir);
+                    else { SkippedFolders++; Plugin.Logger.LogWarning($"[Packs] Skipped {dir}: no pack in it."); }
                 }
             if (Directory.Exists(PackLayout.CustomizerRoot))
                 foreach (string dir in Directory.GetDirectories(PackLayout.CustomizerRoot))
