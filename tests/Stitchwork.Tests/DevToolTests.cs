@@ -13,6 +13,9 @@ namespace Stitchwork.Tests;
 [Collection("Plugin")]
 public class DevToolTests
 {
+    private readonly PluginFixture _fx;
+    public DevToolTests(PluginFixture fx) { _fx = fx; }
+
     private static Texture2D Solid(int w, int h, Color32 c)
     {
         var t = new Texture2D(w, h);
@@ -84,7 +87,7 @@ public class DevToolTests
     public void TheTextTabsEditorWrapsTheSelectionInBoldOnItsChord()
     {
         Language.Set("Signs", "GATE", "Shut tight");
-        PressTextTabKey();
+        PressDevHubKey(Plugin.Config.DevHubTextKey);
         var was = UnityEngine.EventSystems.EventSystem.current;
         try
         {
@@ -106,16 +109,17 @@ public class DevToolTests
         {
             UnityEngine.EventSystems.EventSystem.current?.SetSelectedGameObject(null);
             UnityEngine.EventSystems.EventSystem.current = was;
-            PressTextTabKey();
+            DialogueEditor.RevertDraft();                       // no unsaved draft for the next line opened
+            PressDevHubKey(Plugin.Config.DevHubTextKey);
         }
     }
 
-    /// <summary>Opens or closes the dev hub on its Text tab.</summary>
-    private static void PressTextTabKey()
+    /// <summary>Opens or closes the dev hub on the tab of that key.</summary>
+    private static void PressDevHubKey(KeyCode key)
     {
-        StandInEngine.Press(Plugin.Config.DevHubTextKey);
+        StandInEngine.Press(key);
         StandInEngine.Tick();
-        StandInEngine.Release(Plugin.Config.DevHubTextKey);
+        StandInEngine.Release(key);
         StandInEngine.Tick(2);
         if (Stitchwork.GUI.Kit.KitDialog.Open)
         {
@@ -126,22 +130,69 @@ public class DevToolTests
         }
     }
 
+    /// <summary>Clicks the shown button of that name.</summary>
+    private static void Click(string name) =>
+        UnityEngine.EventSystems.ExecuteEvents.Execute(Object.FindObjectsOfType<Stitchwork.GUI.Kit.KitButton>().First(b => b.name == name && b.gameObject.activeInHierarchy).gameObject,
+            new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+
     [Fact]
-    public void ASheetAndKeyTypedInTheTextTabOpenWithTheGamesLine()
+    public void ASheetAndKeyTypedInTheTextTabOpenWithTheLineTheGameShows()
     {
         Language.Set("Signs", "WELL", "Deep water");
-        PressTextTabKey();
+        string packs = Path.Combine(_fx.GameRoot, "WordingPacks");
+        Directory.CreateDirectory(packs);
+        PressDevHubKey(Plugin.Config.DevHubTextKey);
         try
         {
-            UnityEngine.UI.InputField Field(string name) => Object.FindObjectsOfType<UnityEngine.UI.InputField>().First(f => f.name == name && f.gameObject.activeInHierarchy);
-            Field("Sheet").text = "Signs";
-            Field("Key").text = "WELL";
-            var open = Object.FindObjectsOfType<Stitchwork.GUI.Kit.KitButton>().First(b => b.name == "Open" && b.gameObject.activeInHierarchy);
-            UnityEngine.EventSystems.ExecuteEvents.Execute(open.gameObject, new UnityEngine.EventSystems.PointerEventData(null)
-                { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
-            Assert.Equal(("WELL", "Deep water"), (DialogueEditor.SelectedKey, DialogueEditor.Draft));
+            string Open()
+            {
+                UnityEngine.UI.InputField Field(string name) => Object.FindObjectsOfType<UnityEngine.UI.InputField>().First(f => f.name == name && f.gameObject.activeInHierarchy);
+                Field("Sheet").text = "Signs";
+                Field("Key").text = "WELL";
+                Click("Open");
+                return DialogueEditor.SelectedKey + ": " + DialogueEditor.Draft;
+            }
+            Assert.Equal("WELL: Deep water", Open());
+            Plugin.Config.GlobalPacksPath = packs;
+            string content = Stitchwork.Packs.PackCreator.Create("Wording", null, out _);
+            Directory.CreateDirectory(Path.Combine(content, "Text", "Signs"));
+            File.WriteAllText(Path.Combine(content, "Text", "Signs", "EN.yml"), "WELL: \"Deep water v2\"\n");
+            Stitchwork.Packs.PackManager.ReloadAll("test");
+            Stitchwork.Packs.PackManager.AllPacks.Single().IsEnabled = true;
+            DialogueHandler.ReloadIfChanged();                 // as the text reload after Apply
+            Assert.Equal("WELL: Deep water v2", Open());
         }
-        finally { PressTextTabKey(); }
+        finally
+        {
+            PressDevHubKey(Plugin.Config.DevHubTextKey);
+            Plugin.Config.GlobalPacksPath = "";
+            Stitchwork.Packs.PackManager.ReloadAll("test");
+        }
+    }
+
+    [Fact]
+    public void TheAudioTabListsAPlayedCueClipUnderMusicAndAPlayerSetsClipUnderVoice()
+    {
+        var theme = AudioClip.Create("moss_grotto_theme", 10, 1, 44100, false);
+        var grunt = AudioClip.Create("hornet_grunt", 10, 1, 44100, false);
+        ScriptableObject.CreateInstance<MusicCue>().channelInfos = new[] { new MusicCue.MusicChannelInfo { clip = theme } };
+        var table = ScriptableObject.CreateInstance<RandomAudioClipTable>();
+        table.type = AudioTableType.Player;
+        table.clips = new[] { new RandomAudioClipTable.ProbabilityAudioClip { Clip = grunt } };
+        var source = new GameObject("Music").AddComponent<AudioSource>();
+        source.clip = theme;
+        source.Play();
+        source.PlayOneShot(grunt);
+        PressDevHubKey(Plugin.Config.DevHubAudioKey);
+        try
+        {
+            Click("Resweep");
+            string[] titles = null;
+            Tick(() => (titles = Object.FindObjectsOfType<UnityEngine.UI.Text>().Where(t => t.gameObject.activeInHierarchy).Select(t => t.text).ToArray()).Contains("Music"));
+            Assert.Contains("Music", titles);
+            Assert.Contains("Hornet's voice", titles);
+        }
+        finally { PressDevHubKey(Plugin.Config.DevHubAudioKey); Object.Destroy(source.gameObject); }
     }
 
     [Fact]

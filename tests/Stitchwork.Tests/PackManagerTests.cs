@@ -34,6 +34,7 @@ public class PackManagerTests
             PackManager.ReloadAll("test");
             Assert.Equal(new[] { "Alpha", "Beta" }, PackManager.AllPacks.Select(p => p.Name));
             Assert.Equal(1, PackManager.SkippedFolders);
+            Assert.True(_fx.Logged("Skipped " + Path.Combine(packs, "NotAPack")));
             Assert.All(PackManager.AllPacks, p => Assert.False(p.IsEnabled));     // new packs start off
 
             // The player's order and switches survive a rescan, and a renamed folder keeps them.
@@ -161,6 +162,7 @@ public class PackManagerTests
     /// <summary>Opens the pack manager and rescans, as the player does after adding packs.</summary>
     private static void OpenPackManager()
     {
+        TickUntil(() => !PackManager.SwitchPending);       // an earlier apply ends with its own toast
         PressPackManagerKey();
         Rescan();
     }
@@ -180,11 +182,11 @@ public class PackManagerTests
         UnityEngine.EventSystems.ExecuteEvents.Execute(c.gameObject, new UnityEngine.EventSystems.PointerEventData(null)
             { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
 
-    /// <summary>Clicks the button of that name on the pack manager's row of the pack; false when the row has none.</summary>
+    /// <summary>Clicks the button of that name on the pack manager's row that names the pack; false when the row has none.</summary>
     private static bool ClickOnRow(string pack, string button)
     {
         StandInEngine.Tick();
-        var row = Object.FindObjectsOfType<Stitchwork.GUI.PackRowDrag>().First(r => r.GetComponentsInChildren<UnityEngine.UI.Text>().Any(t => t.text == pack));
+        var row = Stitchwork.GUI.CanvasPackManager.ShownPanel.GetComponentsInChildren<UnityEngine.UI.Text>().First(t => t.text == pack).transform.parent;
         var found = row.GetComponentsInChildren<Stitchwork.GUI.Kit.KitButton>().FirstOrDefault(b => b.name == button);
         if (found == null) return false;
         Click(found);
@@ -275,6 +277,26 @@ public class PackManagerTests
             Assert.NotNull(empty.Error);
         }
         finally { Directory.Delete(skin, true); ClosePackManager(); }
+    }
+
+    [Fact]
+    public void ACustomKnightSkinInThePacksFolderIsConvertedFromItsRowIntoAKnightPackSwitchedOff()
+    {
+        string packs = NewPacksFolder("KnightPacks");
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(packs, "Pale"));
+            File.WriteAllText(Path.Combine(packs, "Pale", "Knight.png"), "knight");
+            OpenPackManager();
+            Assert.Equal(0, PackManager.SkippedFolders);
+            int version = Stitchwork.GUI.ReloadToast.Version;
+            Assert.True(ClickOnRow("Pale", "Convert"));
+            Assert.Equal("Pack converted", AwaitToast(version));
+            string target = Path.Combine(packs, "Pale (Knight)", "Stitchwork");
+            Assert.Equal("knight", File.ReadAllText(Path.Combine(target, "Spritesheets", "Knight(Hollownest)", "atlas0.png")));
+            Assert.False(PackManager.AllPacks.Single(p => p.Path == target).IsEnabled);
+        }
+        finally { ClosePackManager(); }
     }
 
     /// <summary>Turns every listed pack on, as packs.json keeps it, and reads the packs again.</summary>
