@@ -132,8 +132,7 @@ public class DevToolTests
 
     /// <summary>Clicks the shown button of that name.</summary>
     private static void Click(string name) =>
-        UnityEngine.EventSystems.ExecuteEvents.Execute(Object.FindObjectsOfType<Stitchwork.GUI.Kit.KitButton>().First(b => b.name == name && b.gameObject.activeInHierarchy).gameObject,
-            new UnityEngine.EventSystems.PointerEventData(null) { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+        Pointer.Click(Object.FindObjectsOfType<Stitchwork.GUI.Kit.KitButton>().First(b => b.name == name && b.gameObject.activeInHierarchy).gameObject);
 
     [Fact]
     public void ASheetAndKeyTypedInTheTextTabOpenWithTheLineTheGameShows()

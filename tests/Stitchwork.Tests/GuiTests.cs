@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Stitchwork.Tests.Pointer;
 
 namespace Stitchwork.Tests;
 
@@ -25,9 +26,6 @@ public class GuiTests
         StandInEngine.Release(key);
         StandInEngine.Tick();
     }
-
-    private static void Click(GameObject go) =>
-        ExecuteEvents.Execute(go, new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler);
 
     private static T Find<T>(string name) where T : Component =>
         Object.FindObjectsOfType<T>(true).First(c => c.gameObject.name == name && c.gameObject.activeInHierarchy);

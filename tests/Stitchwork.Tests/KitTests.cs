@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static Stitchwork.Tests.Pointer;
 
 namespace Stitchwork.Tests;
 
@@ -19,9 +20,6 @@ public class KitTests
 
     /// <summary>Ticks the key captures each frame, as the settings window does.</summary>
     private sealed class CaptureDriver : MonoBehaviour { private void Update() => KitKeyCapture.Tick(); }
-
-    private static void Click(GameObject go, PointerEventData.InputButton button = PointerEventData.InputButton.Left) =>
-        ExecuteEvents.Execute(go, new PointerEventData(EventSystem.current) { button = button }, ExecuteEvents.pointerClickHandler);
 
     private static void Frame(KeyCode key)
     {

@@ -178,9 +178,7 @@ public class PackManagerTests
         PressPackManagerKey();
     }
 
-    private static void Click(Component c) =>
-        UnityEngine.EventSystems.ExecuteEvents.Execute(c.gameObject, new UnityEngine.EventSystems.PointerEventData(null)
-            { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+    private static void Click(Component c) => Pointer.Click(c.gameObject);
 
     /// <summary>Clicks the button of that name on the pack manager's row that names the pack; false when the row has none.</summary>
     private static bool ClickOnRow(string pack, string button)

@@ -47,6 +47,15 @@ namespace Stitchwork.Tests
         }
     }
 
+    /// <summary>The pointer, as the tests use it.</summary>
+    internal static class Pointer
+    {
+        /// <summary>A click on the object, as a mouse button's press and release over it.</summary>
+        public static void Click(GameObject go, UnityEngine.EventSystems.PointerEventData.InputButton button = UnityEngine.EventSystems.PointerEventData.InputButton.Left) =>
+            UnityEngine.EventSystems.ExecuteEvents.Execute(go, new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current) { button = button },
+                UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+    }
+
     [CollectionDefinition("Plugin")]
     public sealed class PluginCollection : ICollectionFixture<PluginFixture> { }
 }

@@ -50,8 +50,7 @@ namespace Stitchwork.Tests
             StandInEngine.Tick(2);
             Assert.Contains(Object.FindObjectsOfType<Text>(), t => t.text == "Restart the game" && t.gameObject.activeInHierarchy);
             var gotIt = Object.FindObjectsOfType<GUI.Kit.KitButton>().First(b => b.name == "GotIt");
-            UnityEngine.EventSystems.ExecuteEvents.Execute(gotIt.gameObject, new UnityEngine.EventSystems.PointerEventData(null)
-                { button = UnityEngine.EventSystems.PointerEventData.InputButton.Left }, UnityEngine.EventSystems.ExecuteEvents.pointerClickHandler);
+            Pointer.Click(gotIt.gameObject);
             StandInEngine.Tick();
             Assert.DoesNotContain(Object.FindObjectsOfType<Text>(), t => t.text == "Restart the game" && t.gameObject.activeInHierarchy);
         }
