@@ -28,7 +28,7 @@ public static partial class AnimationController
         _pvShown = default;
         _pvSpriteTex = null;
         _pvReadoutSig = null;
-        _pvStale = true;
+        _pvStale = false; // fresh keys start live: interactable, with their normal tips
 
         // One slot for both empty passages — Recheck can only reset the stage.
         _pvEmpty = CreateColumn(col, "Empty", 10f, new RectOffset(SI(24f), SI(24f), SI(24f), SI(24f)));
