@@ -305,6 +305,12 @@ internal static partial class AnimationController
         if (_picked != null && animator != _picked && name == SelectedAnimator)
             return;
 
+        // While the selected entry is paused, its paused animator stays Live so the pause can end
+        // on it.
+        if (Paused && name == SelectedAnimator && _entries.TryGetValue(name, out var cur) &&
+            cur.Live != null && cur.Live != animator)
+            return;
+
         if (!_entries.TryGetValue(name, out var e))
         {
             // Seq records creation order; ClearAnimators resets the counter to zero.
