@@ -498,7 +498,7 @@ public static partial class AnimationController
         if (!File.Exists(file))
         {
             // the existing loose file, then a cached dump, then a fresh dump.
-            string loose = Path.Combine(SpriteLoader.LoadPath, coll.name, matName, $"{def.name}.png");
+            string loose = FindTaggedOrPlain(Path.Combine(SpriteLoader.LoadPath, coll.name, matName), def.name);
             // The loose workspace file comes first, so the per-clip copy starts from edits already
             // made to the shared sprite.
             string src = File.Exists(loose)
@@ -554,7 +554,7 @@ public static partial class AnimationController
 
             string matName = m.name.Split(' ')[0];
             string folder = Path.Combine(SpriteLoader.LoadPath, coll.name, matName);
-            string file = Path.Combine(folder, $"{def.name}.png");
+            string file = FindTaggedOrPlain(folder, def.name) ?? Path.Combine(folder, $"{def.name}.png");
             // Dedup ignores case, so Sprites and Existed count distinct files, not frames.
             if (!seenFiles.Add(file)) // consecutive frames often reuse one sprite
                 continue;
