@@ -127,7 +127,7 @@ namespace Stitchwork.GUI
             _target = KitDock.Intent(screen, rect, KitDock.StageW, KitDock.StageH);
             List<int> dots = null;
             if (_target != DockEdge.None) {
-                _slot = KitDock.Slot(_target, size, OtherPanels(this), KitDock.StageW, KitDock.StageH);
+                _slot = KitDock.Slot(_target, size, OtherPanels(this, true), KitDock.StageW, KitDock.StageH);
 
                 if (_target == DockEdge.BL || _target == DockEdge.BR)
                     dots = KitDock.CoveredZones(new Rect(_slot.x, _slot.y, size.width, size.height));
