@@ -44,7 +44,7 @@ namespace Stitchwork.GUI.Kit
                          ? Mathf.Max(LayoutUtility.GetMinHeight(rt), flexTotal > 0f ? room * h / flexTotal : 0f)
                          : h;
                 SetChildAlongAxis(rt, 1, y, ch);
-                y += ch + spacing;
+                y += ch + this.spacing;
             }
         }
     }
