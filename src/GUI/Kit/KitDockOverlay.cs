@@ -119,6 +119,7 @@ namespace Stitchwork.GUI.Kit
         static void Ensure()
         {
             if (_layer != null) return;
+            _warnings.Clear();
             _layer = new GameObject("KitDockOverlay", typeof(RectTransform));
             // This is created once under the root canvas and kept until that canvas is destroyed.
             _layer.transform.SetParent(FabricUI.RootCanvas.transform, false);
