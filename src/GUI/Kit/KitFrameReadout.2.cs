@@ -116,6 +116,7 @@ public sealed class KitFrameReadout : MonoBehaviour, IPointerDownHandler, IDragH
 
         var glow = new GameObject("Glow", typeof(RectTransform));
         glow.transform.SetParent(row.transform, false);
+        glow.transform.SetAsFirstSibling();
         who._glow = glow.AddComponent<Image>();
         who._glow.sprite = KitSprites.Glow(FabricUI.SI(TickRowH));
         who._glow.color = new Color(1, 1, 1, 0.35f);
