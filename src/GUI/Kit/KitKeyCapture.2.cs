@@ -266,7 +266,7 @@ public sealed class KitKeyCapture : MonoBehaviour,
         Entry.Value = key;
         if (key != KeyCode.None)
         {
-            var other = _all.Find(o => o != this && o != null && o.Entry.Value == key);
+            var other = _all.Find(o => o != this && o != null && o.Entry != Entry && o.Entry.Value == key);
             string game = _gameUse?.Invoke(key);
             // A clash with another action outranks a clash with the game, and only one strip
             // shows.
@@ -274,8 +274,8 @@ public sealed class KitKeyCapture : MonoBehaviour,
             {
                 ShowStrip(Rose, 0.10f,
                     string.Format(Loc.T("{0} is {1}'s key too."), Bold(KitKeys.Name(key)), other.Action),
-                    (Loc.T("Swap"), () => { other.Entry.Value = old; CloseStrip(); }),
-                    (Loc.T("Undo"), () => { Entry.Value = old; CloseStrip(); }),
+                    (Loc.T("Swap"), () => { other.Entry.Value = old; CloseStrip(); RepaintAll(); }),
+                    (Loc.T("Undo"), () => { Entry.Value = old; CloseStrip(); RepaintAll(); }),
                     (Loc.T("Keep both"), CloseStrip));
             }
             else if (game != null)
@@ -285,7 +285,7 @@ public sealed class KitKeyCapture : MonoBehaviour,
                 ShowStrip(Amber, 0.09f,
                     string.Format(Loc.T("The game uses {0} too, for {1}. A press does both."),
                                   Bold(KitKeys.Name(key)), Bold(game)),
-                    (Loc.T("Undo"), () => { Entry.Value = old; CloseStrip(); }),
+                    (Loc.T("Undo"), () => { Entry.Value = old; CloseStrip(); RepaintAll(); }),
                     (Loc.T("Keep"), CloseStrip));
             }
         }
