@@ -326,12 +326,12 @@ internal sealed class KitKeyCapture : MonoBehaviour, IPointerClickHandler, IPoin
             // entry keeps only its key.
             if (other != null)
                 ShowStrip(Rose, 0.1f, string.Format(Loc.T("{0} is {1}'s key too."), Bold(KitKeys.Name(chord)), other.Action),
-                    (Loc.T("Swap"), () => { other.Assign(old); CloseStrip(); }),
-                    (Loc.T("Undo"), () => { Assign(old); CloseStrip(); }),
+                    (Loc.T("Swap"), () => { other.Assign(old); CloseStrip(); RepaintAll(); }),
+                    (Loc.T("Undo"), () => { Assign(old); CloseStrip(); RepaintAll(); }),
                     (Loc.T("Keep both"), CloseStrip));
             else if (game != null)
                 ShowStrip(Amber, 0.09f, string.Format(Loc.T("The game uses {0} too, for {1}. A press does both."), Bold(KitKeys.Name(k)), Bold(game)),
-                    (Loc.T("Undo"), () => { Assign(old); CloseStrip(); }),
+                    (Loc.T("Undo"), () => { Assign(old); CloseStrip(); RepaintAll(); }),
                     (Loc.T("Keep"), CloseStrip));
         }
         RepaintAll();
