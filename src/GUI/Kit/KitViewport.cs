@@ -157,6 +157,7 @@ namespace Stitchwork.GUI.Kit
         public void MakePivotSwitch(bool shown, System.Func<bool, KitHint> hint, System.Action<bool> changed)
         {
             _pivotShown = shown;
+            _pivot.gameObject.SetActive(_pivotSet && _pivotShown);
             // Plate turned raycasts off; the switch needs them on to receive clicks.
             _infoPlate.GetComponent<Image>().raycastTarget = true;
             KitHover.Attach(_infoPlate);
