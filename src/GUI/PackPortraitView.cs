@@ -60,9 +60,15 @@ internal sealed class PackPortraitView : MonoBehaviour,
         {
             view = card.AddComponent<PackPortraitView>();
         }
+        else if (view._img != null)
+        {
+            Destroy(view._img.gameObject);
+        }
         view._pack = packPath;
         view._img = img;
         view._height = height;
+        view._seen = -1;
+        view._strip = null;
         PackPortraits.Want(packPath);
     }
 
