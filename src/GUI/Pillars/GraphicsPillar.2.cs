@@ -1416,6 +1416,7 @@ namespace Stitchwork.GUI.Pillars {
             _heroInit = false;
             _poisonHueInit = false;
             Reselect(sel, ActiveScene);
+            if (sel >= 0 && sel < _palette.Count && _globalSel && RecolourHandler.TryGetGlobalRule(_palette[sel].color, out var gr)) _customC = gr;
             OnSelected();
             RefreshColors();
         }
