@@ -1544,17 +1544,23 @@ namespace Stitchwork.GUI.Pillars
                     // A focused field keeps what the user is typing; otherwise it shows a pending
                     // edit first, then the current value, else empty.
                     if (!refs.Field.isFocused)
-                        refs.Field.text = _flagEdit.TryGetValue(name, out var t) ? t : c.Current?.ToString() ?? "";
+                        refs.Field.SetTextWithoutNotify(_flagEdit.TryGetValue(name, out var t) ? t : c.Current?.ToString() ?? "");
                     refs.Set.Click = () =>
                     {
                         var v = refs.Field.text ?? "";
                         if (kind == FlagKind.Int) // Unparseable text keeps its flag and edit both.
                         {
                             if (int.TryParse(v, out var n))
+                            {
                                 DialogueFlagTracker.TrySet(name, kind, n);
+                                _flagEdit.Remove(name);
+                            }
                         }
                         else
+                        {
                             DialogueFlagTracker.TrySet(name, kind, v);
+                            _flagEdit.Remove(name);
+                        }
 
                         RefreshFlags();
                     };
