@@ -136,6 +136,7 @@ internal static class TextPanels
             // game text they run here to catch up on anything that changed meanwhile.
             RefreshRecent();
             RefreshEditor();
+            if (_editor != null) Grow(_wasReview);
         }
     }
 
@@ -1131,8 +1132,8 @@ internal static class TextPanels
     /// </summary>
     private static void Grow(bool review)
     {
-        // Called only when the review state changes; every other case, including a rolled-up
-        // panel, sets the grow to 0.
+        // Called when the review state changes and on the return to game text; every other case,
+        // including a rolled-up panel, sets the grow to 0.
         var grow = 0f;
         // A rolled-up panel is not grown.
         if (review && !_editor.Rolled)
@@ -1287,7 +1288,7 @@ internal static class TextPanels
                 TextReview.Clear();
                 SetFlagsOpen(_flagsBeforeReview);
             }
-            // Height changes only on these transitions, not on every refresh.
+            // Height changes on these transitions and on the return to game text, not on every refresh.
             Grow(review);
         }
         _reviewCol.SetActive(review);
@@ -1650,7 +1651,7 @@ internal static class TextPanels
             case FlagKind.String:
                 // A half-typed value survives rebinds until it is set or reverted.
                 if (!r.Field.isFocused)
-                    r.Field.text = _flagEdit.TryGetValue(name, out var edit) ? edit : f.Current?.ToString() ?? "";
+                    r.Field.SetTextWithoutNotify(_flagEdit.TryGetValue(name, out var edit) ? edit : f.Current?.ToString() ?? "");
                 r.Set.Click = () =>
                 {
                     var text = r.Field.text ?? "";
