@@ -127,13 +127,19 @@ namespace Stitchwork.GUI.Pillars
             for (int i = 0; i < VideoPillar.LogCount; i++) _played.Add(VideoPillar.LogEntry(i).Name);
 
             int replaceable = 0;
-            foreach (string name in catalog) if (VideoPillar.HasReplacement(name)) replaceable++;
+            var sigNames = new System.Text.StringBuilder();
+            foreach (string name in catalog)
+            {
+                bool has = VideoPillar.HasReplacement(name);
+                if (has) replaceable++;
+                sigNames.Append(name).Append(has ? "+|" : "|");
+            }
             _summary.text = string.Format(Loc.T("{0} cinematics  ·  {1} replaceable on disk"), catalog.Count, replaceable);
             _hk1.SetActive(GameBridge.IsHK1);
 
-            // Rows are rebound only when this changes. Names a and b, one replaceable and nothing
-            // played, give "a|b#1#0".
-            string catalogSig = string.Join("|", catalog) + "#" + replaceable + "#" + _played.Count;
+            // Rows are rebound only when this changes. Names a and b, with a replaceable and nothing
+            // played, give "a+|b|#1#0".
+            string catalogSig = sigNames + "#" + replaceable + "#" + _played.Count;
             if (catalogSig != _catalogSig)
             {
                 _catalogSig = catalogSig;
