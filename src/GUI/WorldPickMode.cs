@@ -1043,7 +1043,7 @@ namespace Stitchwork.GUI
                 UV = uv,
                 Swatch = swatch,
                 // "n / N" — only when there IS more than one entry under the cursor.
-                Index = _stack.Count > 1 ? (_manualIndex >= 0 ? _manualIndex : AutoIndexForChip()) + 1 : 0,
+                Index = _stack.Count > 1 ? (_manualIndex >= 0 ? Mathf.Min(_manualIndex, _stack.Count - 1) : AutoIndexForChip()) + 1 : 0,
                 Count = _stack.Count,
                 ColourMode = _colourMode,
             };
