@@ -428,7 +428,7 @@ public static partial class AnimationController
         _lbObjectsEmpty = KitParts.Label(_lbStage1.transform, Loc.T("No animators registered."), 14, GUIHelper.ColFaint);
         HudRedraw.Button(_lbStage1.transform);
 
-        _lbStage2 = FabricUI.CreateColumn(col, "Clips", PreviewFallbackFps, null);
+        _lbStage2 = FabricUI.CreateColumn(col, "Clips", 10, null);
         FabricUI.AddLayout(_lbStage2, flexibleWidth: 1);
         BuildPickedRow(_lbStage2.transform);
         _pkStopped = KitParts.Label(_lbStage2.transform, Loc.T("(stopped: showing its last clip)"), 13, GUIHelper.ColFaint);
