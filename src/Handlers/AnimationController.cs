@@ -210,6 +210,9 @@ public static partial class AnimationController
         ReleasePause();
         SelectedAnimator = name;
         _browseClips = true;
+        _clipSearch = "";
+        ClearLens();
+        StopPreview();
         _revealPending = true;
     }
 
