@@ -58,7 +58,7 @@ namespace Stitchwork.Handlers
         public static bool TryLastPlayedAt(string clipName, out float at)
         {
             at = 0f;
-            return !string.IsNullOrEmpty(clipName) && _lastPlayed.TryGetValue(clipName, out at);
+            return !string.IsNullOrEmpty(clipName) && _lastPlayed.TryGetValue(Clean(clipName), out at);
         }
 
         /// <summary>Seconds since this clip last played. False if it never has.</summary>
