@@ -550,8 +550,11 @@ internal static class ObjectSkinBinding
                 {
                     variant.Users++;
                     b.Swaps[m] = variant;
+                    Variant shifted = b.Shifts[m]?.Variant;
+                    if (shifted != null) shifted.Users++;
                     Rebase(b, m);
                     Sync(s);
+                    if (shifted != null) Release(shifted);
                     if (old != null) Release(old);
                 }
             }
@@ -841,11 +844,14 @@ internal static class ObjectSkinBinding
                     b.Swaps[m] = null;
                     b.Owners[m] = null;
                     b.Roots[m] = null;
-                    // The colour variant built on the old sheet is dropped before Sync. The shift
-                    // stays, so Sync rebuilds it from the live atlas, and the renderer leaves the
-                    // old copy before Release.
+                    // The colour variant built on the old sheet is unbound before Sync and released
+                    // after it. The shift stays, so Sync rebuilds it from the live atlas, and the
+                    // renderer leaves the old copy before Release.
+                    Variant shifted = b.Shifts[m]?.Variant;
+                    if (shifted != null) shifted.Users++;
                     Rebase(b, m);
                     Sync(s);
+                    if (shifted != null) Release(shifted);
                     Release(old);
                     cleared = true;
                 }
