@@ -168,7 +168,7 @@ internal static class PatternReport
         foreach (var clip in clips.Where(c => c.State == State.Partial && !starter.Contains(c))
                      .OrderBy(static c => c.Sprites - c.Own).ThenBy(static c => c.Name))
         {
-            if (more++ == 10)
+            if (more++ >= 10)
                 break;
             sb.AppendLine("  " + Line(clip));
         }
