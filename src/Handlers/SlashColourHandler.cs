@@ -385,7 +385,7 @@ internal static class SlashColourHandler
                     // The earlier pack's colour stays in merged. The later pack's rule is only
                     // recorded, never applied.
                     ConflictTracker.Record(
-                        "recolour-slash", $"_slash/{key}", loser: prior.Source, winner: source,
+                        "recolour-slash", $"_slash/{key}", loser: source, winner: prior.Source,
                         winnerIdentityPath: null, loserIdentityPath: null);
                 }
             }
@@ -654,9 +654,13 @@ internal static class SlashColourHandler
 
         var lines = new List<string>(File.ReadAllLines(RootFile.LongSafe()));
 
-        // Removes every line with the key's prefix, duplicates included.
-        var removed = lines.RemoveAll(
-            l => l.TrimStart().StartsWith($"{key}:", StringComparison.OrdinalIgnoreCase));
+        // Removes every line whose key matches, duplicates included.
+        var removed = lines.RemoveAll(l =>
+        {
+            var colon = l.IndexOf(':');
+            return colon > 0 && string.Equals(
+                l.Substring(0, colon).Trim(), key, StringComparison.OrdinalIgnoreCase);
+        });
 
         // When nothing matched, the file is not rewritten and nothing is reloaded.
         if (removed == 0)
