@@ -23,6 +23,7 @@ namespace Stitchwork.Packs
         /// <summary>The file's content. <paramref name="content"/> is the pack folder's name.</summary>
         internal static string Text(string content, string cover = null)
         {
+            content = Escape(content);
             var b = new StringBuilder();
             b.Append("# Stitchwork made this file for a pack under version control (Git). You can change it.\n");
             b.Append("# It keeps the files that Stitchwork reads. It ignores all other files.\n\n");
@@ -42,7 +43,7 @@ namespace Stitchwork.Packs
 
             // The cover that the manifest names, when it is not one of those.
             if (!string.IsNullOrEmpty(cover) && Array.FindIndex(KeptFiles, f =>
-                f.Equals(cover, StringComparison.OrdinalIgnoreCase)) < 0)
+                f.Equals(cover, StringComparison.Ordinal)) < 0)
                 b.Append("!/").Append(content).Append('/').Append(Escape(cover)).Append('\n');
 
             // Keep the folders in which the files live, and their subfolders: Git cannot keep a file
