@@ -90,7 +90,10 @@ namespace Stitchwork.Packs
             _customizerRootFull ??= Path.GetFullPath(CustomizerRoot);
             // Any path under the root, and the root itself, counts, so "Mods\Customizer\Pack\Set"
             // matches.
-            return full.StartsWith(_customizerRootFull, StringComparison.OrdinalIgnoreCase);
+            return full.StartsWith(_customizerRootFull, StringComparison.OrdinalIgnoreCase)
+                && (full.Length == _customizerRootFull.Length
+                    || full[_customizerRootFull.Length] == Path.DirectorySeparatorChar
+                    || full[_customizerRootFull.Length] == Path.AltDirectorySeparatorChar);
         }
 
         /// <summary>
