@@ -154,7 +154,9 @@ public static class StitchworkApi
 
     private static void WarnOnce(string key, string text)
     {
-        if (_warned.Add(key)) Plugin.Logger.LogWarning("[StitchworkApi] " + text);
+        bool added;
+        lock (_warned) added = _warned.Add(key);
+        if (added) Plugin.Logger.LogWarning("[StitchworkApi] " + text);
     }
 
     private static void WarnNotReadyOnce()
