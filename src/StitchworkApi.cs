@@ -459,7 +459,7 @@ namespace Stitchwork
             // swapped.
             if (!ObjectSkins.SwapReady || !OnMainThread("ClearInstanceSkins", LegacyOwner))
                 return;
-            try { Done(LegacyOwner, "ok", Stitchwork.Handlers.ObjectSkinBinding.RemoveAll(LegacyOwner)); }
+            try { int n = Stitchwork.Handlers.ObjectSkinBinding.RemoveAll(LegacyOwner); Done(LegacyOwner, n > 0 ? "ok" : "nothing", n); }
             catch (System.Exception e) { Fault("ClearInstanceSkins", LegacyOwner, e); }
         }
 
