@@ -64,6 +64,7 @@ internal static class ApplyTotalWatch
         _reloadWorstWhat = "";
         _tailWorstMs = 0;
         _room = "";
+        _roomReload = false;
         _roomFrames = 0;
         _roomMs = 0;
     }
