@@ -104,7 +104,13 @@ internal static class ArchitectBridge
                 // from then on nothing is suppressed this session, and the call that trips it is
                 // not counted.
                 _stuckReleased = true;
+                _inEpisode = false;
                 Plugin.Logger.LogWarning("[ArchitectBridge] Architect has reported 'preloading' for >90 s — releasing " + "the guard for this session so skins aren't suppressed indefinitely. If " + "Architect's preload genuinely runs this long on this machine, report it to us.");
+                if (_suppressedThisEpisode > 0)
+                {
+                    SpriteFileWatcher.ReloadSpritesSliced = true;
+                    SpriteFileWatcher.ReloadSprites = true;
+                }
                 return false;
             }
             _suppressedThisEpisode++;
