@@ -54,6 +54,14 @@ internal static class DialogueTagRules
             // the loop.
             if (close < 0) break;
             sb.Append(text, start, open - start);
+            var inner = text.IndexOf('<', open + 1, close - open - 1);
+            if (inner >= 0)
+            {
+                // the earlier '<' is literal text; the scan goes on from the later one
+                sb.Append(text, open, inner - open);
+                start = inner;
+                continue;
+            }
             // Example: "<size=40>big</size>" yields the name "size" twice, so kept is 2 and each
             // tag's inner text, "size=40" and "/size", ends up between U+FDD0 and U+FDD1.
             var skip = open + 1;
