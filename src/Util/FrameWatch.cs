@@ -54,7 +54,7 @@ namespace Stitchwork.Util
 
             float now = Time.unscaledTime;
             // Any window older than WindowSec is restarted while its line is not yet due. A logged
-            // span is therefore at most WindowSec plus one frame.
+            // span is therefore normally the frames since the previous line.
             if (now - _windowStart > WindowSec && now < _nextLine) Reset();   // a stale window from a long pause
             if (now < _nextLine || _frames == 0) return;
             // Rescheduled and discarded without verbose logging, so the sort and the formatting
@@ -117,7 +117,7 @@ namespace Stitchwork.Util
         /// <summary>
         /// The longest a window may run before its line is due without being restarted.
         /// </summary>
-        private const float WindowSec = 5f;
+        private const float WindowSec = RepeatSec;
         /// <summary>
         /// About one frame at 30 fps.
         /// </summary>
