@@ -284,7 +284,7 @@ namespace Stitchwork.Util
 
         /// <summary>Drop a line's override and fall back to the game's line.</summary>
         internal static bool RemoveOverride(string target, LocFile.Entry e, out string error) =>
-            Rewrite(target, e, lines => Remove(lines, e.Name, false), out error,
+            Rewrite(target, e, lines => Remove(lines, e.Name, true), out error,
             () => { e.InFile = false; e.Value = e.GameLine; e.Mark = LocFile.Mark.None; e.Note = null; Classify(e, false); });
 
         /// <summary>Remove a key's lines from the bottom up — the line itself, and its
