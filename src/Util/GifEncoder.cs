@@ -366,6 +366,8 @@ namespace Stitchwork.Util
                 prefix = b;
             }
             Emit(prefix, width);
+            // The decoder adds one more entry on reading the final code, which can widen it.
+            if (next == 1 << width && width < 12) width++;
             Emit(EndCode, width);
             // A partial final byte is written with its unused high bits as zero.
             if (bitCnt > 0) block.Add((byte)(bitBuf & 0xFF));
