@@ -45,6 +45,7 @@ namespace Stitchwork.Util
             }
             // For example, "C:\mods\...\x.png" becomes "\\?\C:\mods\...\x.png". The prefix only
             // works on a fully normalized path, which is why GetFullPath runs first.
+            if (full.StartsWith(@"\\", StringComparison.Ordinal)) return @"\\?\UNC\" + full.Substring(2);
             return @"\\?\" + full;
         }
 
@@ -292,7 +293,17 @@ namespace Stitchwork.Util
         /// backslashes normalized and percent-encoded (spaces etc).
         /// </summary>
         public static string FileUrl(string path) =>
-            "file:///" + Uri.EscapeUriString(path.Replace("\\", "/"));
+            BuildFileUrl(path.Replace("\\", "/"));
+
+        // Helper (FileUrl): escapes each segment (including '#' and '%'), keeps drive colons,
+        // and avoids a fourth slash for paths that already start with '/'.
+        private static string BuildFileUrl(string p)
+        {
+            var parts = p.Split('/');
+            for (int i = 0; i < parts.Length; i++) parts[i] = Uri.EscapeDataString(parts[i]);
+            string escaped = string.Join("/", parts).Replace("%3A", ":");
+            return (p.StartsWith("/", StringComparison.Ordinal) ? "file://" : "file:///") + escaped;
+        }
 
         /// <summary>
         /// Width/height of a PNG file from its 24-byte header, 0,0 on any failure.</summary>
