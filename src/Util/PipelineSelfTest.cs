@@ -234,6 +234,7 @@ namespace Stitchwork.Util {
                     var mat = mats != null && entry.def.materialId >= 0 && entry.def.materialId < mats.Length
                         ? mats[entry.def.materialId] : null;
                     atlas = mat != null ? mat.mainTexture : null;
+                    uvs = entry.def.uvs;
                 }
                 if (atlas == null) {
                     log.LogInfo($"[SelfTest] D {ModeTag(flip)} live: def '{entry.def.name}' has no atlas — skipped");
