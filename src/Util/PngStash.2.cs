@@ -105,7 +105,7 @@ internal sealed class PngStash {
         if ((long)size.x * size.y <= MainThreadMaxPixels)
         {
             Decode(path);
-            return Ask.Decoded;
+            return _held.ContainsKey(path) ? Ask.Decoded : Ask.Bad;
         }
         // Only requests count toward MaxInFlight, so main-thread decodes above never hit this
         // limit.
@@ -212,7 +212,8 @@ internal sealed class PngStash {
     internal void Drop(List<string> paths)
     {
         foreach (var p in paths)
-            if (_held.Remove(p, out var tex))
+        foreach (var key in new[] { p, Key(p, true) })
+            if (_held.Remove(key, out var tex))
             {
                 Bytes -= Size(tex);
                 if (tex != null) UnityEngine.Object.Destroy(tex);
@@ -241,7 +242,8 @@ internal sealed class PngStash {
         // The same list is reused to collect held keys.
         cancel?.Clear();
         foreach (var key in _held.Keys)
-            if (!paths.Contains(key)) (cancel ??= new List<string>()).Add(key);
+            if (!paths.Contains(key) && !(key.EndsWith("|r", StringComparison.Ordinal) && paths.Contains(key.Substring(0, key.Length - 2))))
+                (cancel ??= new List<string>()).Add(key);
         if (cancel != null) Drop(cancel);
     }
 
