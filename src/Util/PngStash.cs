@@ -129,6 +129,7 @@ internal sealed class PngStash(bool unpad = false) {
 			}
 			p.Req.Dispose();
 			if (tex == null) continue;
+			if (_held.ContainsKey(path)) { Object.Destroy(tex); continue; }
 			// Border removal reads the pixels back, which is why Request asked for a readable
 			// texture only when a border exists.
 			if (p.Border.Any) tex = TexUtil.RemoveBorder(tex, p.Border, markNonReadable: false);
