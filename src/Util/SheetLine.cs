@@ -128,12 +128,13 @@ internal static class SheetLine {
 	internal static void Put(List<string> lines, string key, string line) {
 		var at = -1;
 		// Walking from the end lets RemoveAt run without shifting lines still to be visited. The
-		// first entry met this way, the last in file order, is the slot that gets reused.
+		// last entry met this way, the first in file order, is the slot that gets reused.
 		for (var i = lines.Count - 1; i >= 0; i--) {
 			var dupSeal = TryKept(lines[i], out var k, out _) && k == key;
 			var dupEntry = !dupSeal && TryEntry(lines[i], out var ek, out _) && ek == key;
 			if (!dupSeal && !dupEntry) continue;
-			if (dupEntry && at < 0) {
+			if (dupEntry) {
+				if (at >= 0) lines.RemoveAt(at); // an entry later in the file goes
 				at = i; // reuse the first slot; later duplicates go
 				continue;
 			}
