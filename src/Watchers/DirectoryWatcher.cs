@@ -48,6 +48,12 @@ namespace Stitchwork.Watchers
             /// </summary>
             public long Signature;
 
+            /// <summary>
+            /// Its listing failed during the silent first scan, so its first good listing raises
+            /// nothing.
+            /// </summary>
+            public bool Silent;
+
             public readonly HashSet<string> Files = new HashSet<string>(Paths);
             public readonly HashSet<string> Subdirs = new HashSet<string>(Paths);
         }
@@ -367,8 +373,10 @@ namespace Stitchwork.Watchers
             var entries = List(dir, folder.Pattern);
             if (entries == null)
             {
-                // Unread differs from any real signature, so the next pass relists this folder.
+                // Unread differs from any real signature, so a later pass relists this folder; one
+                // that failed during the silent first scan is then listed silently too.
                 folder.Signature = Unread;
+                folder.Silent = !emit;
                 return;
             }
             foreach (var e in entries)
@@ -441,6 +449,8 @@ namespace Stitchwork.Watchers
             if (entries == null)
                 return; // enumeration failed this pass; the signature stays stale, so the next pass retries
             folder.Signature = signature;
+            bool emit = !folder.Silent;
+            folder.Silent = false;
 
             var before = folder.Files;
             var now = new HashSet<string>(Paths);
@@ -465,7 +475,8 @@ namespace Stitchwork.Watchers
                 if (before.Add(e.FullPath))
                 {
                     _files[e.FullPath] = e.Stamp;
-                    Raise(WatcherChangeTypes.Created, e.FullPath);
+                    if (emit)
+                        Raise(WatcherChangeTypes.Created, e.FullPath);
                 }
                 else if (_files.TryGetValue(e.FullPath, out var old) && old != e.Stamp)
                 {
@@ -493,7 +504,7 @@ namespace Stitchwork.Watchers
             }
             foreach (var d in nowDirs)
                 if (keep.Add(d))
-                    AddTree(d, emit: true);
+                    AddTree(d, emit);
         }
 
         private bool Matches(string name)
