@@ -83,12 +83,12 @@ public static partial class AnimationController
     internal static void BuildPreview(Transform col)
     {
         // Clearing these makes RefreshPreview treat atlas, sprite and readout as changed. _pvStale
-        // starts true, so the deck's tip and interactable block runs on the first refresh of a
-        // live object.
+        // starts false, as fresh keys are live (interactable, with their normal tips), so the
+        // deck's tip and interactable block runs on the first refresh of a stopped object.
         _pvShown = default;
         _pvSpriteTex = null;
         _pvReadoutSig = null;
-        _pvStale = true;
+        _pvStale = false;
         _pvEmpty = FabricUI.CreateColumn(col, "Empty", 10, new RectOffset(FabricUI.SI(24), FabricUI.SI(24), FabricUI.SI(24), FabricUI.SI(24)));
         _pvEmpty.GetComponent<VerticalLayoutGroup>().childAlignment = TextAnchor.MiddleCenter;
         FabricUI.AddLayout(_pvEmpty, flexibleWidth: 1);

@@ -224,6 +224,11 @@ public static partial class AnimationController
         // last one registered becomes Live.
         if (animator == null || animator.gameObject == null) return;
         var name = animator.gameObject.name;
+        // While the selected entry is paused, its paused animator stays Live so the pause can end
+        // on it.
+        if (Paused && name == SelectedAnimator && _entries.TryGetValue(name, out var cur) &&
+            cur.Live != null && cur.Live != animator)
+            return;
         if (!_entries.TryGetValue(name, out var entry))
         {
             // Seq is never reused until ClearAnimators resets the counter.

@@ -107,6 +107,7 @@ namespace Stitchwork.GUI.Kit
 
             GameObject glow = new GameObject("Glow", typeof(RectTransform));
             glow.transform.SetParent(strip.transform, false);
+            glow.transform.SetAsFirstSibling();
             me._glow = glow.AddComponent<Image>();
             me._glow.sprite = KitSprites.Glow(FabricUI.SI(24f));
             me._glow.color = new Color(1f, 1f, 1f, 0.35f);

@@ -1707,6 +1707,8 @@ namespace Stitchwork.GUI.Pillars
             _heroInit = false;
             _poisonHueInit = false;
             Reselect(sel, ActiveScene);
+            if (sel >= 0 && sel < _palette.Count && _globalSel && RecolourHandler.TryGetGlobalRule(_palette[sel].Color, out var gRule))
+                _customC = gRule;
             OnSelected();
             RefreshColors();
         }
