@@ -1658,9 +1658,15 @@ internal static class TextPanels
                     // Text that does not parse as an integer sets nothing for an Int flag; the
                     // list just refreshes.
                     if (kind == FlagKind.Int && int.TryParse(text, out var number))
+                    {
                         DialogueFlagTracker.TrySet(name, kind, number);
+                        _flagEdit.Remove(name);
+                    }
                     else if (kind == FlagKind.String)
+                    {
                         DialogueFlagTracker.TrySet(name, kind, text);
+                        _flagEdit.Remove(name);
+                    }
                     RefreshFlags();
                 };
                 r.Revert.Interactable = changed;
