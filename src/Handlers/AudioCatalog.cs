@@ -65,7 +65,7 @@ namespace Stitchwork.Handlers
         public static bool TrySecondsSincePlayed(string clipName, out float seconds)
         {
             seconds = 0f;
-            if (string.IsNullOrEmpty(clipName) || !_lastPlayed.TryGetValue(clipName, out float at))
+            if (string.IsNullOrEmpty(clipName) || !_lastPlayed.TryGetValue(Clean(clipName), out float at))
                 return false;
             // A clip played at 120.0 and queried at 125.5 gives 5.5 seconds.
             seconds = Time.realtimeSinceStartup - at;
