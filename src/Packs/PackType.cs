@@ -281,8 +281,10 @@ namespace Stitchwork.Packs
             if (_markerRoots.Contains(full)) return true;
             // The full Customizer root is resolved once and then matched as a case-insensitive
             // prefix.
-            return full.StartsWith(_customizerRootFull ?? (_customizerRootFull = System.IO.Path.GetFullPath(CustomizerRoot)),
-                StringComparison.OrdinalIgnoreCase);
+            string root = _customizerRootFull ?? (_customizerRootFull = System.IO.Path.GetFullPath(CustomizerRoot));
+            return full.StartsWith(root, StringComparison.OrdinalIgnoreCase)
+                && (full.Length == root.Length || full[root.Length] == System.IO.Path.DirectorySeparatorChar
+                    || full[root.Length] == System.IO.Path.AltDirectorySeparatorChar);
         }
 
         public static bool LooksLikeCustomizerSkin(string dir)
