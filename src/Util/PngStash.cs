@@ -91,7 +91,7 @@ internal sealed class PngStash(bool unpad = false) {
 		// Small files are decoded here, after the cap check, so they too can be refused as Full.
 		if (pixels <= MainThreadMaxPixels) {
 			Decode(path);
-			return Ask.Decoded;
+			return _held.ContainsKey(path) ? Ask.Decoded : Ask.Bad;
 		}
 		// Here Full means every in-flight slot is taken, not that the byte cap was reached.
 		if (_pending.Count >= MaxInFlight) return Ask.Full;
