@@ -146,6 +146,7 @@ internal sealed class PngStash {
             // The request is disposed once its content is taken, and the texture outlives it.
             pending.Req.Dispose();
             if (tex == null) continue;
+            if (_held.ContainsKey(path)) { UnityEngine.Object.Destroy(tex); continue; }
             tex.wrapMode = TextureWrapMode.Clamp;
             // This flag keeps Resources.UnloadUnusedAssets from unloading a held texture that no
             // scene object references yet.
