@@ -84,7 +84,7 @@ namespace Stitchwork.Handlers
         {
             if (!HasSelection) return;
             if (File.Exists(FilePath)) IOUtil.RevealPath(FilePath);
-            else Application.OpenURL("file://" + DialogueHandler.TextLoadPath);
+            else Application.OpenURL(IOUtil.FileUrl(DialogueHandler.TextLoadPath));
         }
 
         /// <summary>Puts <paramref name="tag"/> at the caret; gives the new text and the caret after the tag.</summary>
