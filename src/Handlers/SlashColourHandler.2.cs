@@ -191,7 +191,8 @@ public static partial class SlashColourHandler
         var lines = new List<string>(File.ReadAllLines(IOUtil.LongSafe(RootFile)));
         // Removes every line for the key. If none are found, the file is not written and nothing
         // is reloaded.
-        if (lines.RemoveAll(l => l.TrimStart().StartsWith(key + ":", StringComparison.OrdinalIgnoreCase)) == 0)
+        if (lines.RemoveAll(l => l.IndexOf(':') > 0
+                && string.Equals(l.Substring(0, l.IndexOf(':')).Trim(), key, StringComparison.OrdinalIgnoreCase)) == 0)
             return;
         File.WriteAllLines(IOUtil.LongSafe(RootFile), lines);
         Reload();
