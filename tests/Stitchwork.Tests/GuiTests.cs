@@ -251,6 +251,15 @@ public class GuiTests
         hero.transform.position = new Vector3(9f, 9f, 0f);
         StandInEngine.Tick();
         Assert.Equal(new Vector3(9f, 9f, 0f), hero.transform.position);
+        Press(Plugin.Config.AnimationControllerPauseKey);
+        var twin = new GameObject("Hornet");                     // another object of that name plays meanwhile
+        twin.AddComponent<tk2dSprite>().SetSprite(coll, 0);
+        var twinAnimator = twin.AddComponent<tk2dSpriteAnimator>();
+        twinAnimator.Library = lib;
+        twinAnimator.Play(clip);
+        Press(Plugin.Config.AnimationControllerPauseKey);
+        Assert.False(animator.Paused);
+        Object.Destroy(twin);
         Stitchwork.Handlers.AnimationController.ClearAnimators();
         Plugin.ShowDevHub = false;
         StandInEngine.Tick();
