@@ -48,6 +48,13 @@ public class ColourJobTests
             imbuement.CurrentElement = NailElements.None;
             swing.Start();
             Assert.Equal(Color.white, sprite.color);
+
+            File.WriteAllText(SlashColourHandler.RootFile, "fire : #00FF00\n");   // a space before the colon
+            SlashColourHandler.Reload();
+            Assert.Equal(Color.green, fire.NailTintColor);
+            SlashColourHandler.RemoveRule("fire");
+            Assert.Equal(Color.white, fire.NailTintColor);
+            File.Delete(SlashColourHandler.RootFile);
             Object.Destroy(slash);
         }
         finally { HeroController.instance = null; Object.Destroy(hero); }
