@@ -71,6 +71,8 @@ public class UtilTests
         Assert.Same(plain, DialogueTagRules.Hide(plain, out kept));
         Assert.Equal(0, kept);
         Assert.Equal("a <b", DialogueTagRules.Hide("a <b", out kept));
+        Assert.DoesNotContain("<b>", DialogueTagRules.Hide("1 < 2 <b>x</b>", out kept));   // a literal '<' before a tag
+        Assert.Equal(2, kept);
     }
 
     [Fact]
