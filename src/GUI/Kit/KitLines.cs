@@ -38,32 +38,29 @@ namespace Stitchwork.GUI.Kit
 				{
 					_lines.Add(NewLine());
 				}
-				(GameObject go, Text headLine, Text detailLine) tuple = _lines[i];
-				GameObject item = tuple.go;
-				Text item2 = tuple.headLine;
-				Text item3 = tuple.detailLine;
+				var (go, head, detail) = _lines[i];
 				string text = lines[i].text ?? "";
-				int num = text.IndexOf('\n');
-				string text2 = ((num >= 0) ? text.Substring(0, num) : text);
-				string text3 = ((num >= 0) ? text.Substring(num + 1) : null);
-				if (item2.text != text2)
+				int newline = text.IndexOf('\n');
+				string headText = ((newline >= 0) ? text.Substring(0, newline) : text);
+				string detailText = ((newline >= 0) ? text.Substring(newline + 1) : null);
+				if (head.text != headText)
 				{
-					item2.text = text2;
+					head.text = headText;
 				}
-				((Graphic)item2).color = lines[i].color;
-				((Component)((Component)item3).transform.parent).gameObject.SetActive(text3 != null);
-				if (text3 != null)
+				head.color = lines[i].color;
+				detail.transform.parent.gameObject.SetActive(detailText != null);
+				if (detailText != null)
 				{
-					if (item3.text != text3)
+					if (detail.text != detailText)
 					{
-						item3.text = text3;
+						detail.text = detailText;
 					}
 					Color color = lines[i].color;
-					((Graphic)item3).color = ((color == GUIHelper.ColMuted) ? GUIHelper.ColFaint : new Color(color.r, color.g, color.b, color.a * 0.8f));
+					detail.color = ((color == GUIHelper.ColMuted) ? GUIHelper.ColFaint : new Color(color.r, color.g, color.b, color.a * 0.8f));
 				}
-				if (!item.activeSelf)
+				if (!go.activeSelf)
 				{
-					item.SetActive(true);
+					go.SetActive(true);
 				}
 			}
 			for (int j = lines.Count; j < _lines.Count; j++)
@@ -77,10 +74,10 @@ namespace Stitchwork.GUI.Kit
 
 		private (GameObject go, Text headLine, Text detailLine) NewLine()
 		{
-			GameObject gameObject = FabricUI.CreateVerticalGroup(Root.transform, "Line");
-			Text item = KitParts.Label(gameObject.transform, "", _size, GUIHelper.ColMuted, wrap: true);
-			Text item2 = KitParts.Label(FabricUI.CreateVerticalGroup(gameObject.transform, "Detail", 0f, new RectOffset(FabricUI.SI(12f), 0, 0, 0)).transform, "", _size, GUIHelper.ColFaint, wrap: true);
-			return (gameObject, item, item2);
+			GameObject line = FabricUI.CreateVerticalGroup(Root.transform, "Line");
+			Text head = KitParts.Label(line.transform, "", _size, GUIHelper.ColMuted, wrap: true);
+			Text detail = KitParts.Label(FabricUI.CreateVerticalGroup(line.transform, "Detail", 0f, new RectOffset(FabricUI.SI(12f), 0, 0, 0)).transform, "", _size, GUIHelper.ColFaint, wrap: true);
+			return (line, head, detail);
 		}
 	}
 }

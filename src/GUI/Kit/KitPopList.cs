@@ -23,28 +23,28 @@ namespace Stitchwork.GUI.Kit
 
 		public static KitPopList Create(Transform host, string name)
 		{
-			KitPopList kitPopList = new KitPopList
+			KitPopList list = new KitPopList
 			{
 				_host = host
 			};
-			kitPopList._root = new GameObject(name, new System.Type[1] { typeof(RectTransform) });
-			kitPopList._root.transform.SetParent(host, false);
-			FabricUI.AddLayout(kitPopList._root, -1f, -1f, -1f, -1f, -1f, -1f, ignoreLayout: true);
-			RectTransform rectTransform = (RectTransform)(object)kitPopList._root.transform;
+			list._root = new GameObject(name, typeof(RectTransform));
+			list._root.transform.SetParent(host, false);
+			FabricUI.AddLayout(list._root, -1f, -1f, -1f, -1f, -1f, -1f, ignoreLayout: true);
+			RectTransform rectTransform = (RectTransform)list._root.transform;
 			// Anchors and pivot at top-left, so localPosition sets the list's top-left corner.
-			Vector2 vector2 = (rectTransform.anchorMin = (rectTransform.anchorMax = (rectTransform.pivot = new Vector2(0f, 1f))));
-			FabricUI.SetStretch((RectTransform)(object)KitParts.Layer(kitPopList._root.transform, "Shadow", KitSprites.SoftShadow(FabricUI.SI(4f), FabricUI.SI(24f)), new Color(0f, 0f, 0f, 0.5f), stretch: false).rectTransform, 0f - FabricUI.S(24f), 0f - FabricUI.S(24f), 0f - FabricUI.S(14f), 0f - FabricUI.S(34f));
-			Image image = KitParts.Layer(kitPopList._root.transform, "Card", FabricUI.CreateRoundedSprite(FabricUI.SI(4f), FabricUI.SI(12f)), GUIHelper.ColSurface2);
-			((Graphic)image).raycastTarget = true;
-			FabricUI.AddBorder(((Component)image).gameObject, GUIHelper.ColBorderHi, 4);
-			GameObject gameObject = FabricUI.CreateScrollView(((Component)image).transform, "Rows");
-			FabricUI.SetStretch((RectTransform)(object)gameObject.transform, FabricUI.S(4f), FabricUI.S(4f), FabricUI.S(4f), FabricUI.S(4f));
-			kitPopList.Rows = gameObject.GetComponent<ScrollRect>().content;
-			VerticalLayoutGroup component = ((Component)kitPopList.Rows).GetComponent<VerticalLayoutGroup>();
-			((LayoutGroup)component).padding = new RectOffset(0, 0, 0, 0);
-			((HorizontalOrVerticalLayoutGroup)component).spacing = 0f;
-			kitPopList._root.SetActive(false);
-			return kitPopList;
+			rectTransform.anchorMin = rectTransform.anchorMax = rectTransform.pivot = new Vector2(0f, 1f);
+			FabricUI.SetStretch(KitParts.Layer(list._root.transform, "Shadow", KitSprites.SoftShadow(FabricUI.SI(4f), FabricUI.SI(24f)), new Color(0f, 0f, 0f, 0.5f), stretch: false).rectTransform, -FabricUI.S(24f), -FabricUI.S(24f), -FabricUI.S(14f), -FabricUI.S(34f));
+			Image card = KitParts.Layer(list._root.transform, "Card", FabricUI.CreateRoundedSprite(FabricUI.SI(4f), FabricUI.SI(12f)), GUIHelper.ColSurface2);
+			card.raycastTarget = true;
+			FabricUI.AddBorder(card.gameObject, GUIHelper.ColBorderHi, 4);
+			GameObject scroll = FabricUI.CreateScrollView(card.transform, "Rows");
+			FabricUI.SetStretch((RectTransform)scroll.transform, FabricUI.S(4f), FabricUI.S(4f), FabricUI.S(4f), FabricUI.S(4f));
+			list.Rows = scroll.GetComponent<ScrollRect>().content;
+			VerticalLayoutGroup layout = list.Rows.GetComponent<VerticalLayoutGroup>();
+			layout.padding = new RectOffset(0, 0, 0, 0);
+			layout.spacing = 0f;
+			list._root.SetActive(false);
+			return list;
 		}
 
 		public void Toggle()
@@ -61,10 +61,10 @@ namespace Stitchwork.GUI.Kit
 		/// </summary>
 		public void Place(RectTransform opener, float width, int rowCount, float rowHeight)
 		{
-			RectTransform rectTransform = (RectTransform)(object)_root.transform;
+			RectTransform rectTransform = (RectTransform)_root.transform;
 			opener.GetWorldCorners(Corners);
-			Vector3 vector = _host.InverseTransformPoint(Corners[0]);
-			((Transform)rectTransform).localPosition = new Vector3(vector.x, vector.y - FabricUI.S(2f), 0f);
+			Vector3 corner = _host.InverseTransformPoint(Corners[0]);
+			rectTransform.localPosition = new Vector3(corner.x, corner.y - FabricUI.S(2f), 0f);
 			rectTransform.sizeDelta = new Vector2(width, Mathf.Clamp(rowCount, 1, 8) * rowHeight + FabricUI.S(8f));
 			_root.transform.SetAsLastSibling();
 		}
@@ -95,7 +95,7 @@ namespace Stitchwork.GUI.Kit
 		{
 			IsOpen = false;
 			// The root may already be destroyed when the host is torn down.
-			if ((Object)_root != (Object)null)
+			if (_root != null)
 			{
 				_root.SetActive(false);
 				KitCancel.Wait(_root, on: false);
@@ -113,13 +113,13 @@ namespace Stitchwork.GUI.Kit
 			{
 				return false;
 			}
-			bool flag = Input.GetMouseButtonDown(1);
-			bool flag2 = Input.GetMouseButtonDown(0) && !Over(_root) && !Over(opener) && !Over(otherOpener);
-			if (flag)
+			bool rightClick = Input.GetMouseButtonDown(1);
+			bool clickOutside = Input.GetMouseButtonDown(0) && !Over(_root) && !Over(opener) && !Over(otherOpener);
+			if (rightClick)
 			{
 				KitRightClick.Take();
 			}
-			if (!flag && !flag2)
+			if (!rightClick && !clickOutside)
 			{
 				return false;
 			}
@@ -129,10 +129,10 @@ namespace Stitchwork.GUI.Kit
 
 		private static bool Over(GameObject go)
 		{
-			if ((Object)go != (Object)null && go.activeInHierarchy)
+			if (go != null && go.activeInHierarchy)
 			{
 				// The null camera fits a screen-space overlay canvas.
-				return RectTransformUtility.RectangleContainsScreenPoint((RectTransform)(object)go.transform, Input.mousePosition, null);
+				return RectTransformUtility.RectangleContainsScreenPoint((RectTransform)go.transform, Input.mousePosition, null);
 			}
 			return false;
 		}
