@@ -1,7 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace Stitchwork.GUI.Kit
@@ -15,17 +14,17 @@ namespace Stitchwork.GUI.Kit
 
 		public static Text Label(Transform parent, string text, int size, Color color, bool wrap = false, bool ink = true, bool center = false)
 		{
-			Text component = FabricUI.CreateText(parent, "Text", text, size, color, center ? TextAnchor.MiddleCenter : TextAnchor.MiddleLeft).GetComponent<Text>();
+			Text label = FabricUI.CreateText(parent, "Text", text, size, color, center ? TextAnchor.MiddleCenter : TextAnchor.MiddleLeft).GetComponent<Text>();
 			// Without ink, markup characters show as they are.
-			component.supportRichText = ink;
+			label.supportRichText = ink;
 			// Wrapped labels anchor at the upper left so added lines run downward.
 			if (wrap)
 			{
-				component.alignment = TextAnchor.UpperLeft;
-				component.horizontalOverflow = HorizontalWrapMode.Wrap;
-				((Component)component).gameObject.AddComponent<KitTextHeight>();
+				label.alignment = TextAnchor.UpperLeft;
+				label.horizontalOverflow = HorizontalWrapMode.Wrap;
+				label.gameObject.AddComponent<KitTextHeight>();
 			}
-			return component;
+			return label;
 		}
 
 		/// <summary>
@@ -45,7 +44,7 @@ namespace Stitchwork.GUI.Kit
 
 		public static void Spacer(Transform row)
 		{
-			GameObject gameObject = new GameObject("Spacer", new Type[1] { typeof(RectTransform) });
+			GameObject gameObject = new GameObject("Spacer", typeof(RectTransform));
 			gameObject.transform.SetParent(row, false);
 			FabricUI.AddLayout(gameObject, 0f, -1f, -1f, -1f, 1f, -1f);
 		}
@@ -56,7 +55,7 @@ namespace Stitchwork.GUI.Kit
 		/// </summary>
 		public static void OnEnter(InputField field, Action act)
 		{
-			((UnityEvent<string>)(object)field.onEndEdit).AddListener((UnityAction<string>)delegate
+			field.onEndEdit.AddListener(delegate
 			{
 				if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
 				{
@@ -67,38 +66,38 @@ namespace Stitchwork.GUI.Kit
 
 		public static InputField Field(Transform parent, string name, string placeholder, string value)
 		{
-			GameObject obj = FabricUI.CreateInputField(parent, name, placeholder);
-			FabricUI.AddLayout(obj, 0f, FabricUI.S(28f), -1f, FabricUI.S(28f), 1f);
-			InputField component = obj.GetComponent<InputField>();
-			component.textComponent.fontSize = FabricUI.FontSize(14);
+			GameObject go = FabricUI.CreateInputField(parent, name, placeholder);
+			FabricUI.AddLayout(go, 0f, FabricUI.S(28f), -1f, FabricUI.S(28f), 1f);
+			InputField field = go.GetComponent<InputField>();
+			field.textComponent.fontSize = FabricUI.FontSize(14);
 			// A null value gives an empty field.
-			component.text = value ?? "";
-			return component;
+			field.text = value ?? "";
+			return field;
 		}
 
 		public static Image Icon(Transform parent, string icon, Color color, float size = 16f)
 		{
-			GameObject gameObject = new GameObject("Icon", new Type[1] { typeof(RectTransform) });
+			GameObject gameObject = new GameObject("Icon", typeof(RectTransform));
 			gameObject.transform.SetParent(parent, false);
 			Image image = gameObject.AddComponent<Image>();
 			// With a null icon the Image has no sprite and draws as a plain tinted rectangle.
 			image.sprite = ((icon != null) ? KitAssets.ButtonIcon(icon) : null);
-			((Graphic)image).color = color;
+			image.color = color;
 			image.preserveAspect = true;
-			((Graphic)image).raycastTarget = false;
+			image.raycastTarget = false;
 			FabricUI.AddLayout(gameObject, FabricUI.S(size), FabricUI.S(size), FabricUI.S(size), FabricUI.S(size));
 			return image;
 		}
 
 		public static Image Layer(Transform parent, string name, Sprite sprite, Color color, bool stretch = true, bool ignoreLayout = false)
 		{
-			GameObject gameObject = new GameObject(name, new Type[1] { typeof(RectTransform) });
+			GameObject gameObject = new GameObject(name, typeof(RectTransform));
 			gameObject.transform.SetParent(parent, false);
 			Image image = gameObject.AddComponent<Image>();
 			image.sprite = sprite;
 			image.type = Image.Type.Sliced;
-			((Graphic)image).color = color;
-			((Graphic)image).raycastTarget = false;
+			image.color = color;
+			image.raycastTarget = false;
 			// Kept out of the parent layout group so it neither takes space nor gets moved by it.
 			if (ignoreLayout)
 			{
@@ -106,20 +105,20 @@ namespace Stitchwork.GUI.Kit
 			}
 			if (stretch)
 			{
-				FabricUI.SetStretch((RectTransform)(object)gameObject.transform);
+				FabricUI.SetStretch((RectTransform)gameObject.transform);
 			}
 			return image;
 		}
 
 		public static RawImage RawLayer(Transform parent, string name, Texture texture, Color color)
 		{
-			GameObject gameObject = new GameObject(name, new Type[1] { typeof(RectTransform) });
+			GameObject gameObject = new GameObject(name, typeof(RectTransform));
 			gameObject.transform.SetParent(parent, false);
 			RawImage rawImage = gameObject.AddComponent<RawImage>();
 			rawImage.texture = texture;
-			((Graphic)rawImage).color = color;
-			((Graphic)rawImage).raycastTarget = false;
-			FabricUI.SetStretch((RectTransform)(object)gameObject.transform);
+			rawImage.color = color;
+			rawImage.raycastTarget = false;
+			FabricUI.SetStretch((RectTransform)gameObject.transform);
 			return rawImage;
 		}
 
@@ -130,12 +129,12 @@ namespace Stitchwork.GUI.Kit
 		public static Image EdgeBar(Transform parent, string name, Color color)
 		{
 			Image image = Layer(parent, name, null, color, stretch: false, ignoreLayout: true);
-			RectTransform rectTransform = ((Graphic)image).rectTransform;
+			RectTransform rectTransform = image.rectTransform;
 			rectTransform.anchorMin = Vector2.zero;
 			rectTransform.anchorMax = new Vector2(0f, 1f);
 			rectTransform.pivot = new Vector2(0f, 0.5f);
 			rectTransform.offsetMin = new Vector2(0f, FabricUI.S(3f));
-			rectTransform.offsetMax = new Vector2(FabricUI.S(3f), 0f - FabricUI.S(3f));
+			rectTransform.offsetMax = new Vector2(FabricUI.S(3f), -FabricUI.S(3f));
 			return image;
 		}
 
@@ -147,10 +146,10 @@ namespace Stitchwork.GUI.Kit
 		public static Text QuietHeader(Transform parent, string text)
 		{
 			// Invariant upper-casing keeps the header the same in every locale.
-			Text text2 = Label(parent, text.ToUpperInvariant(), 13, GUIHelper.ColMuted, wrap: false);
-			text2.fontStyle = FontStyle.Bold;
-			KitLetterSpacing.Set(text2, 0.04f);
-			return text2;
+			Text header = Label(parent, text.ToUpperInvariant(), 13, GUIHelper.ColMuted, wrap: false);
+			header.fontStyle = FontStyle.Bold;
+			KitLetterSpacing.Set(header, 0.04f);
+			return header;
 		}
 
 		/// <summary>
@@ -160,14 +159,14 @@ namespace Stitchwork.GUI.Kit
 		public static void SelectableRow(GameObject row)
 		{
 			Image bg = row.AddComponent<Image>();
-			((Graphic)bg).color = Color.clear;
-			GameObject line = new GameObject("Selected", new Type[1] { typeof(RectTransform) });
+			bg.color = Color.clear;
+			GameObject line = new GameObject("Selected", typeof(RectTransform));
 			line.transform.SetParent(row.transform, false);
 			Image accent = line.AddComponent<Image>();
-			((Graphic)accent).color = GUIHelper.ColText;
-			((Graphic)accent).raycastTarget = false;
+			accent.color = GUIHelper.ColText;
+			accent.raycastTarget = false;
 			FabricUI.AddLayout(line, -1f, -1f, -1f, -1f, -1f, -1f, ignoreLayout: true);
-			RectTransform lineRect = (RectTransform)(object)line.transform;
+			RectTransform lineRect = (RectTransform)line.transform;
 			lineRect.anchorMin = Vector2.zero;
 			lineRect.anchorMax = new Vector2(0f, 1f);
 			lineRect.pivot = new Vector2(0f, 0.5f);
@@ -180,7 +179,7 @@ namespace Stitchwork.GUI.Kit
 				// MarkSelected.
 				if (!line.activeSelf)
 				{
-					((Graphic)bg).color = (on ? GUIHelper.ColSurface1 : Color.clear);
+					bg.color = (on ? GUIHelper.ColSurface1 : Color.clear);
 				}
 			};
 		}
@@ -191,8 +190,8 @@ namespace Stitchwork.GUI.Kit
 		/// </summary>
 		public static void MarkSelected(RectTransform row, bool selected)
 		{
-			((Component)((Transform)row).Find("Selected")).gameObject.SetActive(selected);
-			((Graphic)((Component)row).GetComponent<Image>()).color = (selected ? new Color(1f, 1f, 1f, 0.08f) : Color.clear);
+			row.Find("Selected").gameObject.SetActive(selected);
+			row.GetComponent<Image>().color = (selected ? new Color(1f, 1f, 1f, 0.08f) : Color.clear);
 		}
 
 		/// <summary>
