@@ -84,7 +84,7 @@ internal sealed class ApplyLine : MonoBehaviour
 		{
 			return;
 		}
-		GameObject host = new GameObject("ApplyLine", new System.Type[1] { typeof(RectTransform) });
+		GameObject host = new GameObject("ApplyLine", typeof(RectTransform));
 		host.transform.SetParent(FabricUI.RootCanvas.transform, false);
 		FabricUI.SetStretch((RectTransform)host.transform);
 		CanvasGroup group = host.AddComponent<CanvasGroup>();
@@ -101,21 +101,21 @@ internal sealed class ApplyLine : MonoBehaviour
 		// Remembered so that LateUpdate can rebuild everything when the UI scale changes.
 		_builtScale = GUIHelper.Scale;
 		_mode = Mode.Off;
-		_body = new GameObject("Body", new System.Type[1] { typeof(RectTransform) });
+		_body = new GameObject("Body", typeof(RectTransform));
 		_body.transform.SetParent(transform, false);
 		FabricUI.SetStretch((RectTransform)_body.transform);
 		Color tint = GUIHelper.TabIdentity[2].Item1;
 		_line = Group("Line");
 		RectTransform rt = KitParts.Layer(_line.transform, "Track", null, new Color(GUIHelper.ColLampCore.r, GUIHelper.ColLampCore.g, GUIHelper.ColLampCore.b, 0.1f), false, false).rectTransform;
 		Edge(rt, 1f);
-		GameObject fillObject = new GameObject("Fill", new System.Type[1] { typeof(RectTransform) });
+		GameObject fillObject = new GameObject("Fill", typeof(RectTransform));
 		fillObject.transform.SetParent(_line.transform, false);
 		_fill = (RectTransform)fillObject.transform;
 		// Starts with zero width; SetFill widens it by moving anchorMax.x within 0..1.
 		Edge(_fill, 0f);
 		Blade(_fill, 6f, 24f, new Color(tint.r, tint.g, tint.b, 0.41f), new Color(tint.r, tint.g, tint.b, 0.1f));
 		_flash = Group("Flash");
-		GameObject bladeObject = new GameObject("Blade", new System.Type[1] { typeof(RectTransform) });
+		GameObject bladeObject = new GameObject("Blade", typeof(RectTransform));
 		bladeObject.transform.SetParent(_flash.transform, false);
 		Edge((RectTransform)bladeObject.transform, 1f);
 		Blade(bladeObject.transform, 12f, 84f, new Color(tint.r, tint.g, tint.b, 0.82f), new Color(tint.r, tint.g, tint.b, 0.35f));
@@ -135,7 +135,7 @@ internal sealed class ApplyLine : MonoBehaviour
 
 	private CanvasGroup Group(string name)
 	{
-		GameObject groupObject = new GameObject(name, new System.Type[1] { typeof(RectTransform) });
+		GameObject groupObject = new GameObject(name, typeof(RectTransform));
 		groupObject.transform.SetParent(_body.transform, false);
 		FabricUI.SetStretch((RectTransform)groupObject.transform);
 		return groupObject.AddComponent<CanvasGroup>();

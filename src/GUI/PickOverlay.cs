@@ -65,7 +65,7 @@ namespace Stitchwork.GUI
             // nothing until FabricUI has a root canvas.
             if (_inst != null || FabricUI.RootCanvas == null) return;
             var go = new GameObject("PickOverlay", typeof(RectTransform));
-            go.transform.SetParent(((Component)FabricUI.RootCanvas).transform, false);
+            go.transform.SetParent(FabricUI.RootCanvas.transform, false);
             FabricUI.SetStretch((RectTransform)go.transform, 0, 0, 0, 0);
             _inst = go.AddComponent<PickOverlay>();
             _inst.Build();

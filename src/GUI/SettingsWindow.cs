@@ -1066,7 +1066,7 @@ internal static class SettingsWindow
                 // Two shortcuts on a pair; the gutter between them is the space, and it is part
                 // of every row: a lone action keeps the space its partner would have had.
                 var pair = FabricUI.CreateHorizontalGroup(body, "Pair", spacing: 16f);
-                ((HorizontalOrVerticalLayoutGroup)pair.GetComponent<HorizontalLayoutGroup>()).childForceExpandWidth = true;
+                pair.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = true;
                 // Each pair is a fixed-height line, so the two cells line up across the whole
                 // group.
                 FabricUI.AddLayout(pair, preferredHeight: FabricUI.S(34f));

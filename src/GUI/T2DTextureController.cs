@@ -1105,14 +1105,14 @@ namespace Stitchwork.GUI
             // The spritesheet chip wins over the count. For example, an override with 3 loaded
             // sprites shows only S, no override with 3 shows N with "3", and neither shows Blank.
             bool magCap = !inSheet && e.LoadedIndividualCount > 0;
-            ((Transform)row).Find("S").gameObject.SetActive(inSheet);
-            Transform n = ((Transform)row).Find("N");
+            row.Find("S").gameObject.SetActive(inSheet);
+            Transform n = row.Find("N");
             n.gameObject.SetActive(magCap);
             if (magCap) n.GetComponentInChildren<Text>().text = e.LoadedIndividualCount.ToString();
-            ((Transform)row).Find("Blank").gameObject.SetActive(!inSheet && !magCap);
-            Text size = ((Transform)row).Find("Size").GetComponent<Text>();
+            row.Find("Blank").gameObject.SetActive(!inSheet && !magCap);
+            Text size = row.Find("Size").GetComponent<Text>();
             size.text = $"{e.Width}×{e.Height}";
-            Text name = ((Transform)row).Find("Name").GetComponent<Text>();
+            Text name = row.Find("Name").GetComponent<Text>();
             // The name gets the row width minus a fixed scaled margin and the size text's
             // preferred width.
             FitOrSet(name, e.DisplayName, row.rect.width - FabricUI.S(64) - size.preferredWidth);
@@ -1163,8 +1163,8 @@ namespace Stitchwork.GUI
             string name = _tlSpriteRows[i];
             // The entry the row was bound against, not whatever is picked when the click arrives.
             T2DSceneEntry entry = _selected;
-            var edit = ((Transform)row).Find("Edit").GetComponent<KitButton>();
-            Text t = ((Transform)row).Find("Name").GetComponent<Text>();
+            var edit = row.Find("Edit").GetComponent<KitButton>();
+            Text t = row.Find("Name").GetComponent<Text>();
             // The name gets the row width minus a fixed scaled margin and the Edit button's width.
             FitOrSet(t, name, row.rect.width - FabricUI.S(24) - ((RectTransform)edit.transform).rect.width);
             KitTip.Set(t.gameObject, t.text != name ? name : null);

@@ -14,7 +14,7 @@ namespace Stitchwork.GUI.Kit
 				// Destroyed or inactive GameObjects and Components are dropped on each read, so a
 				// pop-up hidden without Wait(false) stops counting. Other objects stay until
 				// removed explicitly.
-				_waiting.RemoveWhere((object w) => (w is GameObject gameObject) ? ((Object)gameObject == (Object)null || !gameObject.activeInHierarchy) : (w is Component component && ((Object)component == (Object)null || !((Component)component).gameObject.activeInHierarchy)));
+				_waiting.RemoveWhere((object w) => (w is GameObject gameObject) ? (gameObject == null || !gameObject.activeInHierarchy) : (w is Component component && (component == null || !component.gameObject.activeInHierarchy)));
 				return _waiting.Count > 0;
 			}
 		}

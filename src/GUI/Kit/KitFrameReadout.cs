@@ -88,7 +88,7 @@ namespace Stitchwork.GUI.Kit
             strip.AddComponent<Image>().color = Color.clear;
             strip.AddComponent<KitFrameReadoutHit>().Owner = me;
             GameObject row = FabricUI.CreateHorizontalGroup(strip.transform, "Row", 2f, null);
-            ((HorizontalOrVerticalLayoutGroup)row.GetComponent<HorizontalLayoutGroup>()).childForceExpandWidth = true;
+            row.GetComponent<HorizontalLayoutGroup>().childForceExpandWidth = true;
             me._ticks = (RectTransform)row.transform;
             // The row and the dense layer below are stretched with the same insets, so both modes
             // cover the same area.

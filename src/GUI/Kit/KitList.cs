@@ -303,7 +303,7 @@ public sealed class KitList : MonoBehaviour
         var local = (RectTransform)transform;
         // The chip is anchored at the list's vertical centre, so y is measured from the rect's
         // centre.
-        var y = ((Transform)local).InverseTransformPoint(mid).y - local.rect.center.y;
+        var y = local.InverseTransformPoint(mid).y - local.rect.center.y;
         _tag.anchoredPosition = new Vector2(-FabricUI.S(16f), y);
     }
 

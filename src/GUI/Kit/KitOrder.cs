@@ -17,7 +17,7 @@ namespace Stitchwork.GUI.Kit
 			_overlays.Add(t);
 			Transform parent = t.parent;
 			// Without a parent, t is only registered.
-			if (!((Object)parent == (Object)null))
+			if (parent != null)
 			{
 				int num = t.GetSiblingIndex() + 1;
 				int childCount = parent.childCount;

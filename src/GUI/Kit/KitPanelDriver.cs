@@ -10,11 +10,11 @@ namespace Stitchwork.GUI.Kit
 		{
 			get
 			{
-				if ((Object)_panel == (Object)null)
+				if (_panel == null)
 				{
 					_panel = GetComponentInParent<KitPanel>(true);
 				}
-				return (Object)_panel != (Object)null && !_panel.ContentShown;
+				return _panel != null && !_panel.ContentShown;
 			}
 		}
 	}

@@ -18,7 +18,7 @@ namespace Stitchwork.GUI.Kit
 			{
 				if (_frame != Time.frameCount)
 				{
-					return (Object)_over != (Object)null && ((Component)_over).gameObject.activeInHierarchy;
+					return _over != null && _over.gameObject.activeInHierarchy;
 				}
 				return true;
 			}

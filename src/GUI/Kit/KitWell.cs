@@ -25,7 +25,7 @@ public static class KitWell
         KitParts.Layer(group.transform, "Inset", KitSprites.InnerShadow(FabricUI.SI(6), Mathf.Max(1, FabricUI.SI(1)), Mathf.Max(1, FabricUI.SI(3))),
             new Color(0f, 0f, 0f, .45f), true, true);
         // A faint lip along the bottom edge, the receding side catching the light.
-        RectTransform lip = ((Graphic)KitParts.Layer(group.transform, "Lip", null, new Color(1f, 1f, 1f, .045f)))
+        RectTransform lip = KitParts.Layer(group.transform, "Lip", null, new Color(1f, 1f, 1f, .045f))
             .rectTransform;
         // Hangs 1 unit below the bottom edge, inset 6 from each side to clear the rounded corners.
         lip.anchorMin = new Vector2(0, 0);

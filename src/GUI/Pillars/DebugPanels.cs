@@ -59,7 +59,7 @@ internal static class DebugPanels
         Transform fpsRow = KitParts.Row(col, "Fps", 8f);
         // The default style centres its children vertically, which leaves the fps figure
         // floating between its two companion lines. They sit on the figure's baseline.
-        ((LayoutGroup)fpsRow.GetComponent<HorizontalLayoutGroup>()).childAlignment = TextAnchor.LowerLeft;
+        fpsRow.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.LowerLeft;
         _fps = KitParts.Label(fpsRow, "", 16, GUIHelper.ColConfirm, false);
         _fps.fontStyle = FontStyle.Bold;
         _worst = KitParts.Label(fpsRow, "", 13, GUIHelper.ColFaint, false);
