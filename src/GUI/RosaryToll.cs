@@ -481,10 +481,10 @@ public sealed class RosaryToll : MonoBehaviour, IPointerDownHandler, IPointerUpH
         _coin.gameObject.SetActive(have);
         // Sizing from the full price keeps the tag's width fixed while the count drops.
         _count.text = Price.ToString(); // the price always fits in the width it was designed for
-        var num = Mathf.Ceil(_count.preferredWidth);
+        var countW = Mathf.Ceil(_count.preferredWidth);
         var left = FabricUI.S(7f);
         var right = have ? FabricUI.S(20f) : FabricUI.S(7f);
-        _tagRt.sizeDelta = new Vector2(left + num + right, FabricUI.S(20f));
+        _tagRt.sizeDelta = new Vector2(left + countW + right, FabricUI.S(20f));
         _countRt.offsetMin = new Vector2(left, 0f);
         _countRt.offsetMax = new Vector2(-right, 0f);
         // The text was set directly above, so the SetCount cache is brought in line with it.

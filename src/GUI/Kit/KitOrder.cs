@@ -19,16 +19,16 @@ namespace Stitchwork.GUI.Kit
 			// Without a parent, t is only registered.
 			if (parent != null)
 			{
-				int num = t.GetSiblingIndex() + 1;
+				int next = t.GetSiblingIndex() + 1;
 				int childCount = parent.childCount;
-				while (num < childCount)
+				while (next < childCount)
 				{
-					if (!_overlays.Contains(parent.GetChild(num)))
+					if (!_overlays.Contains(parent.GetChild(next)))
 					{
 						t.SetAsLastSibling();
 						break;
 					}
-					num++;
+					next++;
 				}
 			}
 		}
