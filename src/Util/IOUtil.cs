@@ -295,8 +295,8 @@ namespace Stitchwork.Util
         public static string FileUrl(string path) =>
             BuildFileUrl(path.Replace("\\", "/"));
 
-        // Helper (FileUrl): escapes each segment (including '#' and '%'), keeps drive colons,
-        // and avoids a fourth slash for paths that already start with '/'.
+        // Escapes each segment (including '#' and '%'), keeps drive colons, and adds no fourth
+        // slash to a path that already starts with '/'.
         private static string BuildFileUrl(string p)
         {
             var parts = p.Split('/');
