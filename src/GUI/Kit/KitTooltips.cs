@@ -173,7 +173,6 @@ public static class KitTooltipLayer
             body.lineSpacing = 1.1f;
             body.horizontalOverflow = HorizontalWrapMode.Wrap;
             float want = Mathf.Min(body.preferredWidth, wrap);
-            body.horizontalOverflow = HorizontalWrapMode.Wrap;
             FabricUI.AddLayout(body.gameObject, want);
         }
 
@@ -197,7 +196,6 @@ public static class KitTooltipLayer
                 float whyWrap = Mathf.Max(FabricUI.S(80f),
                     wrap - FabricUI.S(18) - title.preferredWidth);
                 float whyWidth = Mathf.Min(why.preferredWidth, whyWrap);
-                why.horizontalOverflow = HorizontalWrapMode.Wrap;
                 FabricUI.AddLayout(why.gameObject, whyWidth);
             }
         }
