@@ -68,8 +68,7 @@ internal static class DialogueTagRules
             if (text[skip] == '/') skip++;
             var end = skip;
             while (end < close && text[end] != '=' && text[end] != ' ') end++;
-            // a tag with a further '<' inside it is not carried
-            if (text.IndexOf('<', open + 1, close - open - 1) < 0 && IsFormatTag(text.Substring(skip, end - skip)))
+            if (IsFormatTag(text.Substring(skip, end - skip)))
             {
                 sb.Append(Open).Append(text, open + 1, close - open - 1).Append(Close);
                 kept++;
