@@ -64,7 +64,7 @@ namespace Stitchwork.GUI.Kit
 			// Both stay clear until SetLamp is called.
 			plate._glow = Glow(lamp.transform, 8f, 1f);
 			plate._near = Glow(lamp.transform, 4f, 0f);
-			FabricUI.SetStretch((RectTransform)KitParts.Layer(lamp.transform, "Core", FabricUI.CreateRoundedSprite(FabricUI.SI(3f), FabricUI.SI(8f)), new Color(GUIHelper.ColLampCore.r, GUIHelper.ColLampCore.g, GUIHelper.ColLampCore.b, 0.9f), stretch: true, ignoreLayout: false).rectTransform);
+			FabricUI.SetStretch(KitParts.Layer(lamp.transform, "Core", FabricUI.CreateRoundedSprite(FabricUI.SI(3f), FabricUI.SI(8f)), new Color(GUIHelper.ColLampCore.r, GUIHelper.ColLampCore.g, GUIHelper.ColLampCore.b, 0.9f), stretch: true, ignoreLayout: false).rectTransform);
 			plate.Title = KitParts.Label(plate.Head, "", titleSize, GUIHelper.ColText, wrap: false);
 			plate.Title.fontStyle = FontStyle.Bold;
 			KitParts.Clip(plate.Title);

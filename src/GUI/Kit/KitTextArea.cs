@@ -115,7 +115,7 @@ namespace Stitchwork.GUI.Kit
             bg.sprite = FabricUI.CreateRoundedSprite(FabricUI.SI(3f), FabricUI.SI(12f));
             bg.type = Image.Type.Sliced;
             bg.color = new Color(0.141f, 0.141f, 0.149f, 0.7f);
-            FabricUI.SetStretch((RectTransform)KitParts.Layer(go.transform, "Sunk", KitSprites.InnerShadow(FabricUI.SI(3f), Mathf.Max(1, FabricUI.SI(2f)),
+            FabricUI.SetStretch(KitParts.Layer(go.transform, "Sunk", KitSprites.InnerShadow(FabricUI.SI(3f), Mathf.Max(1, FabricUI.SI(2f)),
                 Mathf.Max(1, FabricUI.SI(3f)), -Mathf.Max(1, FabricUI.SI(1f))), new Color(0f, 0f, 0f, 0.6f), false, false).transform, 0f, 0f, 0f, 0f);
 
             // A faint strip along the bottom edge, inset at both sides and at least one unit tall.
