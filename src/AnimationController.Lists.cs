@@ -106,7 +106,7 @@ public static partial class AnimationController
         // the entry now shown.
         row.GetComponent<KitClickable>().Click = () =>
         {
-            SelectAnimator(e);
+            SelectAnimator(e.Name);
             RefreshLibrary();
             RefreshPreview();
         };

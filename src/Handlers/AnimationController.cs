@@ -204,15 +204,7 @@ public static partial class AnimationController
     /// <summary>Selects an animator picked in the world and opens its clips.</summary>
     internal static void SelectFromWorldPick(string name)
     {
-        // Unpausing before the selection changes replays held requests and resumes the old
-        // animator, since ReleasePause only resumes the current selection.
-        Frozen = false;
-        ReleasePause();
-        SelectedAnimator = name;
-        _browseClips = true;
-        _clipSearch = "";
-        ClearLens();
-        StopPreview();
+        SelectAnimator(name);
         _revealPending = true;
     }
 
@@ -534,12 +526,14 @@ public static partial class AnimationController
             _entries.Remove(stale[i].Name);
     }
 
-    /// <summary>Row-click selection.</summary>
-    private static void SelectAnimator(AnimEntry e)
+    /// <summary>Row-click selection, and the world pick's.</summary>
+    private static void SelectAnimator(string name)
     {
+        // Unpausing before the selection changes replays held requests and resumes the old
+        // animator, since ReleasePause only resumes the current selection.
         Frozen = false;
         ReleasePause();
-        SelectedAnimator = e.Name;
+        SelectedAnimator = name;
         _browseClips = true;
         _clipSearch = "";
         ClearLens();
