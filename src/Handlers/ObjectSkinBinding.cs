@@ -550,9 +550,7 @@ internal static class ObjectSkinBinding
                 {
                     variant.Users++;
                     b.Swaps[m] = variant;
-                    Variant shifted = b.Shifts[m]?.Variant;
-                    if (shifted != null) shifted.Users++;
-                    Rebase(b, m);
+                    Variant shifted = Rebase(b, m);
                     Sync(s);
                     if (shifted != null) Release(shifted);
                     if (old != null) Release(old);
@@ -609,15 +607,16 @@ internal static class ObjectSkinBinding
         return b;
     }
 
-    // A colour variant is shifted from the swap under it, so it is dropped when that swap
-    // changes and built again from the new one on the next sync.
-    private static void Rebase(Binding b, int m)
+    // A colour variant is shifted from the swap under it, so it is unbound when that swap
+    // changes and built again from the new one on the next sync. The old one is handed back for
+    // the caller to release once Sync has moved the renderer off its copy.
+    private static Variant Rebase(Binding b, int m)
     {
         Shift shift = b.Shifts[m];
-        if (shift == null || shift.Variant == null) return;
+        if (shift == null || shift.Variant == null) return null;
         Variant old = shift.Variant;
         shift.Variant = null;
-        Release(old);
+        return old;
     }
 
     // Shifts the colour of the named material, or of every material, on every tk2d sprite under
@@ -847,9 +846,7 @@ internal static class ObjectSkinBinding
                     // The colour variant built on the old sheet is unbound before Sync and released
                     // after it. The shift stays, so Sync rebuilds it from the live atlas, and the
                     // renderer leaves the old copy before Release.
-                    Variant shifted = b.Shifts[m]?.Variant;
-                    if (shifted != null) shifted.Users++;
-                    Rebase(b, m);
+                    Variant shifted = Rebase(b, m);
                     Sync(s);
                     if (shifted != null) Release(shifted);
                     Release(old);
