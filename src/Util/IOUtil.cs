@@ -292,13 +292,11 @@ namespace Stitchwork.Util
         /// Build a file:// URL from an absolute file path:
         /// backslashes normalized and percent-encoded (spaces etc).
         /// </summary>
-        public static string FileUrl(string path) =>
-            BuildFileUrl(path.Replace("\\", "/"));
-
-        // Escapes each segment (including '#' and '%'), keeps drive colons, and adds no fourth
-        // slash to a path that already starts with '/'.
-        private static string BuildFileUrl(string p)
+        public static string FileUrl(string path)
         {
+            // Each segment is escaped (including '#' and '%'), drive colons are kept, and a path
+            // that already starts with '/' gets no fourth slash.
+            string p = path.Replace("\\", "/");
             var parts = p.Split('/');
             for (int i = 0; i < parts.Length; i++) parts[i] = Uri.EscapeDataString(parts[i]);
             string escaped = string.Join("/", parts).Replace("%3A", ":");
